@@ -1,0 +1,59 @@
+using System.Diagnostics;
+using System.Threading;
+using forever.Goap.Planning;
+
+namespace forever.Goap.Agents
+{
+    /// <summary>Planner counters read by the load runner (Architecture §14: plan
+    /// requests, expanded nodes, planner latency, intents per second).</summary>
+    public sealed class BrainMetrics
+    {
+        /// <summary>
+        /// Every counter changes only through Interlocked, so threads can record at the same time.
+        /// Each read is atomic, but the reads together are not one consistent snapshot.
+        /// </summary>
+        private long plans;
+        private long planTicks;
+        private long expanded;
+        private long intents;
+        private long failures;
+        private long decisions;
+        private long heldUnprocessed;
+
+        public void Plan(PlanResult result, long ticks)
+        {
+            Interlocked.Increment(ref plans);
+            Interlocked.Add(ref planTicks, ticks);
+            Interlocked.Add(ref expanded, result.ExpandedNodes);
+            // Only NoPlan and NoEvidence count as failures. Any other status is recorded as a plan
+            // without a failure.
+            if (result.Status == PlanStatus.NoPlan || result.Status == PlanStatus.NoEvidence) Interlocked.Increment(ref failures);
+        }
+
+        /// <summary>A directive evaluation counts as one "plan" for the load runner's
+        /// per-minute comparison (spec §36.10) while also exposing the directive count.</summary>
+        public void Evaluate(int directives, long ticks)
+        {
+            Interlocked.Increment(ref plans);
+            Interlocked.Add(ref planTicks, ticks);
+            // Directive counts go into the same total as planner nodes, so ExpandedNodes mixes
+            // both.
+            Interlocked.Add(ref expanded, directives);
+        }
+
+        public void Intent() => Interlocked.Increment(ref intents);
+        public void Decision() => Interlocked.Increment(ref decisions);
+        public void HeldUnprocessed() => Interlocked.Increment(ref heldUnprocessed);
+        public long Plans => Interlocked.Read(ref plans);
+        public long Intents => Interlocked.Read(ref intents);
+        public long Failures => Interlocked.Read(ref failures);
+        public long Decisions => Interlocked.Read(ref decisions);
+        public long HeldUnprocessedIntents => Interlocked.Read(ref heldUnprocessed);
+        public long ExpandedNodes => Interlocked.Read(ref expanded);
+        /// <summary>
+        /// Ticks are Stopwatch ticks. For example, 20,000,000 ticks at a 10 MHz frequency is 2,000
+        /// ms.
+        /// </summary>
+        public double PlanMilliseconds => Interlocked.Read(ref planTicks) * 1000.0 / Stopwatch.Frequency;
+    }
+}

@@ -1,0 +1,4 @@
+namespace forever.Goap.Agents;
+public sealed partial class BusinessCentralSettlementStore
+{
+}

@@ -1,0 +1,4 @@
+namespace forever.LiveState;
+
+using forever.Terrain;
+using Wire = forever.Codec.Wire;
