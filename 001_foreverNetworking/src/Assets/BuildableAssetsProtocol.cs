@@ -102,7 +102,7 @@ namespace forever.Networking.Assets
         public ItemAssetMetadataResult CheckTimeout(DateTime utcNow) => inner.CheckTimeout(utcNow);
         private readonly ItemAssetMetadataAssembler inner = new ItemAssetMetadataAssembler(
             BuildableAssetsProtocol.Version, BuildableAssetsProtocol.MaxCompressedBytes,
-            BuildableAssetsProtocol.ChunkBytes, compactMetadata: true, BuildableAssetsProtocol.Decode,
+            BuildableAssetsProtocol.ChunkBytes, ordered: true, BuildableAssetsProtocol.Decode,
             BuildableAssetsProtocol.Validate);
     }
 }
