@@ -221,7 +221,7 @@ public sealed class SettlementViewPacket
                 throw new InvalidDataException("Invalid building view suffix.");
             for (int i = 0; i < count2; i++)
             {
-                var site = AgentProtocol.ReadGuid(r), building = AgentProtocol.ReadGuid(r), owner = AgentProtocol.ReadGuid(r);
+                Guid site = AgentProtocol.ReadGuid(r), building = AgentProtocol.ReadGuid(r), owner = AgentProtocol.ReadGuid(r);
                 // Site, building and owner must all be non-empty, the building id must differ from
                 // the site id, and each site may be mapped only once.
                 if (site == Guid.Empty || building == Guid.Empty || site == building ||

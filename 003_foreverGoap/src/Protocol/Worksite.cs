@@ -248,6 +248,23 @@ public static class NpcSpeechKeys
     private static string Word(Func<string, string, string> lookup, string key) => lookup(WordSection, key) ?? key;
 }
 
+/// <summary>
+/// Place is the client's name for BuildGoal (all materials at hand, go and build), and Research
+/// its name for BuildWorksite (a workshop that a later craft needs). Trade is chosen by the client
+/// itself.
+/// </summary>
+public enum PlayerChainAction
+{
+    Gather,
+    Buy,
+    Craft,
+    BuildWorksite,
+    BuildGoal,
+    Trade,
+    Place = BuildGoal,
+    Research = BuildWorksite
+}
+
 public sealed class PlayerChainStep
 {
     public PlayerChainAction Action;
