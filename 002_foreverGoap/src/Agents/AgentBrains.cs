@@ -59,6 +59,7 @@ namespace forever.Goap.Agents
         public List<IntentMessage> Decide(FactsMessage facts)
         {
             var intents = new List<IntentMessage>();
+            Metrics.BeginCall();
             switch (facts.Role)
             {
                 case "strategy":
@@ -88,6 +89,7 @@ namespace forever.Goap.Agents
                 intent.Epoch = facts.Epoch;
                 Metrics.Intent();
             }
+            Metrics.EndCall();
             return intents;
         }
 
@@ -160,10 +162,10 @@ namespace forever.Goap.Agents
         /// </summary>
         bool Waiting(BrainMemory memory, Guid activeCommand, long observedActorStateVersion = -1)
         {
-            if (activeCommand != Guid.Empty) return true;
+            if (activeCommand != Guid.Empty) { Metrics.Held(); return true; }
             if (memory.PendingCommand == Guid.Empty) return false;
             var age = nowMilliseconds() - memory.PendingSinceMs;
-            if (age < PendingTimeoutMs) return true;
+            if (age < PendingTimeoutMs) { Metrics.Held(); return true; }
             // A command the game has not acknowledged stays live while the actor still stands on the
             // state version it was issued against, up to the longer timeout.
             if (!memory.PendingAcknowledged && memory.PendingActorStateVersion >= 0
@@ -171,6 +173,7 @@ namespace forever.Goap.Agents
                 && age < UnprocessedPendingTimeoutMs)
             {
                 Metrics.HeldUnprocessed();
+                Metrics.Held();
                 return true;
             }
             // The expired command leaves Issued, so a result that arrives later neither blocks nor

@@ -137,6 +137,14 @@ namespace forever.Goap.Agents
         public bool IsFood(string resourceKey)
         { return Resources.TryGetValue(resourceKey ?? "", out var r) && r.IsFood; }
 
+        // A keyed selector matches its key or an alternative key; a keyless one matches resources carrying all its tags.
+        public bool Matches(ResourceSelector selector, string resourceKey)
+        {
+            if (selector.Key.Length > 0)
+            { return string.Equals(selector.Key, resourceKey, StringComparison.OrdinalIgnoreCase) || selector.AlternativeKeys.Contains(resourceKey, StringComparer.OrdinalIgnoreCase); }
+            return selector.Tags.Length > 0 && Resources.TryGetValue(resourceKey ?? "", out var r) && selector.Tags.All(r.Tags.Contains);
+        }
+
         // Stack size comes from the data; unknown resources stack to 10.
         public int StackSize(string resourceKey)
         { return Resources.TryGetValue(resourceKey ?? "", out var r) ? r.StackSize : 10; }

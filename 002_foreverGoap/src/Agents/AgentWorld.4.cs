@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using forever.Goap;
 using forever.Goap.Planning;
-using forever.RuntimeSupport;
 
 namespace forever.Goap.Agents;
 

@@ -45,7 +45,7 @@ namespace forever.Goap.Agents
         private readonly Dictionary<Guid, Building> buildingById = new Dictionary<Guid, Building>();
         private readonly Dictionary<Guid, ResidentActionStateRecord> loadedActionStates = new Dictionary<Guid, ResidentActionStateRecord>();
         private readonly List<Building> playerSites = new List<Building>();
-        private readonly Dictionary<Guid, (Guid, Dictionary<string, int>)> playerLoads = new Dictionary<Guid, (Guid, Dictionary<string, int>)>();
+        private readonly Dictionary<Guid, (Guid Site, Dictionary<string, int> Items)> playerLoads = new Dictionary<Guid, (Guid Site, Dictionary<string, int> Items)>();
         private readonly HashSet<string> reservedNodes = new HashSet<string>(StringComparer.Ordinal);
         private readonly List<Resident> independents = new List<Resident>();
         private bool homesDirty = true;

@@ -1,7 +1,5 @@
 namespace forever.Goap.Agents;
 
-using forever.Goap.Journeys;
-using forever.Goap.Paths;
 using forever.Goap.Planning;
 using forever.Goap.Protocol;
 using Newtonsoft.Json;

@@ -97,11 +97,10 @@ public sealed partial class AgentWorld
                 RecipeDef? recipe = catalog.Recipes.FirstOrDefault(x => x.Id == intent.Target && x.IsConsume);
                 if (recipe == null) return "unknown_recipe";
                 if (!catalog.Covers(r.Record.JobId, recipe.WorkerJobId)) return "wrong_job";
-                // A recipe with an empty Station accepts any completed kitchen or workshop.
+                // Any completed building of one of the recipe's worksite kinds serves.
                 Building? site = Nearest(r, r.Settlement.Buildings.Where(x =>
                     x.Blueprint != null && x.Record.Completed &&
-                    (x.Blueprint.Special == "kitchen" || x.Blueprint.Special == "workshop") &&
-                    (recipe.Station.Length == 0 || x.Blueprint.RequiredRecipeIds.Contains(recipe.Id))));
+                    recipe.WorksiteKinds.Contains(x.Record.WorksiteId, StringComparer.OrdinalIgnoreCase)));
                 if (site == null) return "no_worksite";
                 if (!HasInputs(r.Settlement, recipe)) return "missing_inputs";
                 task.SiteId = site.Record.Id;
@@ -296,7 +295,7 @@ public sealed partial class AgentWorld
         // snapshot completes.
         if (task.Finalizing)
         {
-            if (CheckpointSnapshot(r.Record.Id) != CheckpointSnapshotResult.Complete)
+            if (CheckpointSnapshot(r.Record.Id) != PersistenceCheckpointStatus.Durable)
             {
                 r.Activity = "saving_state";
                 return;
@@ -440,7 +439,7 @@ public sealed partial class AgentWorld
             SetTerminalState(r, task.CommandId, task.UnitKey, task.Kind, task.Target,
                 task.FailReason.Length == 0 ? CommandStatus.Succeeded : CommandStatus.Failed,
                 task.FailReason);
-            if (CheckpointSnapshot(r.Record.Id) != CheckpointSnapshotResult.Complete)
+            if (CheckpointSnapshot(r.Record.Id) != PersistenceCheckpointStatus.Durable)
             {
                 r.Activity = "saving_state";
                 return;
@@ -528,7 +527,7 @@ public sealed partial class AgentWorld
             case CheckpointStep:
                 double reserved = r.Record.SimulationState.WorkCreditSeconds;
                 r.Record.SimulationState.WorkCreditSeconds = reserved + budget;
-                if (CheckpointSnapshot(r.Record.Id) == CheckpointSnapshotResult.Complete)
+                if (CheckpointSnapshot(r.Record.Id) == PersistenceCheckpointStatus.Durable)
                 {
                     r.Record.SimulationState.WorkCreditSeconds = reserved;
                     return true;

@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using forever.Goap.Protocol;
-using forever.RuntimeSupport;
-using forever.RuntimeSupport.Entities;
-using forever.Registries;
 namespace forever.Goap.Agents
 {
     public sealed partial class AgentWorld

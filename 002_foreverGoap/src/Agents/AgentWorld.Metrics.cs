@@ -19,12 +19,20 @@ namespace forever.Goap.Agents
         private long failures;
         private long decisions;
         private long heldUnprocessed;
+        private long probed;
+        private long cooled;
+        /// <summary>
+        /// Per Decide call on the calling thread: decisions that reached the planner, and decisions
+        /// held by a command in flight.
+        /// </summary>
+        [System.ThreadStatic] private static int callPlans, callHeld;
 
         public void Plan(PlanResult result, long ticks)
         {
             Interlocked.Increment(ref plans);
             Interlocked.Add(ref planTicks, ticks);
             Interlocked.Add(ref expanded, result.ExpandedNodes);
+            callPlans++;
             // Only NoPlan and NoEvidence count as failures. Any other status is recorded as a plan
             // without a failure.
             if (result.Status == PlanStatus.NoPlan || result.Status == PlanStatus.NoEvidence) Interlocked.Increment(ref failures);
@@ -39,6 +47,19 @@ namespace forever.Goap.Agents
             // Directive counts go into the same total as planner nodes, so ExpandedNodes mixes
             // both.
             Interlocked.Add(ref expanded, directives);
+            callPlans++;
+        }
+
+        internal void BeginCall() { callPlans = 0; callHeld = 0; }
+        internal void Held() => callHeld++;
+
+        /// <summary>A call in which nothing reached the planner only probed commands in flight, or
+        /// was settled by cooldowns and blocked options.</summary>
+        internal void EndCall()
+        {
+            if (callPlans > 0) return;
+            if (callHeld > 0) Interlocked.Increment(ref probed);
+            else Interlocked.Increment(ref cooled);
         }
 
         public void Intent() => Interlocked.Increment(ref intents);
@@ -49,6 +70,8 @@ namespace forever.Goap.Agents
         public long Failures => Interlocked.Read(ref failures);
         public long Decisions => Interlocked.Read(ref decisions);
         public long HeldUnprocessedIntents => Interlocked.Read(ref heldUnprocessed);
+        public long ProbedCalls => Interlocked.Read(ref probed);
+        public long CooledCalls => Interlocked.Read(ref cooled);
         public long ExpandedNodes => Interlocked.Read(ref expanded);
         /// <summary>
         /// Ticks are Stopwatch ticks. For example, 20,000,000 ticks at a 10 MHz frequency is 2,000

@@ -54,7 +54,7 @@ public sealed partial class BusinessCentralSettlementStore : ISettlementStore, I
     public BusinessCentralSettlementStore(BusinessCentralOptions options, int worldSeed,
         HttpMessageHandler? handler = null)
     {
-        http = new BusinessCentralHttp(options, handler, ownsHandler: false);
+        http = new BusinessCentralHttp(options, handler, interactiveRequests: false);
         this.worldSeed = worldSeed;
     }
 
@@ -283,9 +283,9 @@ public sealed partial class BusinessCentralSettlementStore : ISettlementStore, I
                 var entityPath = $"{http.CompanySegment}{set}({keyQuote}{row.Key}{keyQuote})";
                 operations.Add(row.Kind switch
                 {
-                    WriteKind.Post => new BatchOperation("POST", $"{http.CompanySegment}{set}", row.Body!, silent: false),
-                    WriteKind.Patch => new BatchOperation("PATCH", entityPath, row.Body!, silent: true),
-                    _ => new BatchOperation("DELETE", entityPath, null, silent: true)
+                    WriteKind.Post => new BatchOperation("POST", $"{http.CompanySegment}{set}", row.Body!, ifMatchAny: false),
+                    WriteKind.Patch => new BatchOperation("PATCH", entityPath, row.Body!, ifMatchAny: true),
+                    _ => new BatchOperation("DELETE", entityPath, null, ifMatchAny: true)
                 });
             }
             var stopwatch = Stopwatch.StartNew();

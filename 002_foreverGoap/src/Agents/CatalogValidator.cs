@@ -5,7 +5,7 @@ using forever.Goap;
 
 namespace forever.Goap.Agents
 {
-    public enum DefinitionIssueSeverity { Error, Warning }
+    public enum DefinitionIssueSeverity { Error, Warning, Info }
 
     /// <summary>
     /// One load/validation finding.

@@ -91,4 +91,31 @@ public sealed class InventoryCraftingCatalog
         Outputs = new(r.Recipe.Outputs, StringComparer.OrdinalIgnoreCase),
         Tools = new(r.Recipe.Tools), ToolOptions = r.Recipe.ToolOptions.Select(o => o.ToArray()).ToList()
     }).ToList();
+
+    /// <summary>
+    /// Plans cycles of an inventory recipe, found by id before output name. A recipe that exists
+    /// but needs a workstation is told apart from an unknown one.
+    /// </summary>
+    public bool TryPlan(string player, string recipeOrOutput, int cycles, out PlayerCraftPlan plan, out string error)
+    {
+        plan = new PlayerCraftPlan { Inventory = true };
+        error = "";
+        if (string.IsNullOrWhiteSpace(player)) { error = "unknown_player"; return false; }
+        if (cycles < 1 || cycles > AgentWorld.MaxPlayerCraftCycles) { error = "invalid_amount"; return false; }
+        var match = recipes.FirstOrDefault(r => string.Equals(r.Recipe.Id, recipeOrOutput, StringComparison.OrdinalIgnoreCase));
+        if (match.Recipe == null) match = recipes.FirstOrDefault(r => r.Recipe.Outputs.ContainsKey(recipeOrOutput ?? ""));
+        if (match.Recipe == null)
+        {
+            error = known.Contains(recipeOrOutput ?? "") ? "not_inventory_craftable" : "unknown_recipe";
+            return false;
+        }
+        plan.RecipeId = match.Recipe.Id;
+        plan.Cycles = cycles;
+        plan.Give = match.Recipe.Inputs.ToDictionary(i => i.Key, i => i.Value * cycles, StringComparer.OrdinalIgnoreCase);
+        plan.Take = match.Recipe.Outputs.ToDictionary(o => o.Key, o => o.Value * cycles, StringComparer.OrdinalIgnoreCase);
+        plan.Tools = new(match.Recipe.Tools);
+        plan.ToolOptions = match.Recipe.ToolOptions.Select(o => o.ToArray()).ToList();
+        plan.Seconds = match.Seconds * cycles;
+        return true;
+    }
 }

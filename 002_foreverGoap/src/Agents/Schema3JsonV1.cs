@@ -245,6 +245,64 @@ internal static partial class Schema3JsonV1
             }
 
             private static double FromBits(ulong bits) => BitConverter.Int64BitsToDouble((long)bits);
+
+            /// <summary>
+            /// Writes the shortest decimal that Parse reads back to the same bits, found with exact
+            /// integer arithmetic so every machine writes the same text. Fixed notation is used for
+            /// decimal exponents from -4 to 16 and always carries a fraction ("4.0"); beyond that
+            /// the form is "1.5E+20" or "1E-07". Non-finite values have no JSON form and throw.
+            /// </summary>
+            internal static string Format(double value)
+            {
+                    if (double.IsNaN(value) || double.IsInfinity(value)) throw new ArgumentException("definition_number_invalid");
+                    ulong bits = (ulong)BitConverter.DoubleToInt64Bits(value);
+                    string sign = (bits & SignMask) != 0 ? "-" : "";
+                    bits &= ~SignMask;
+                    if (bits == 0) return sign + "0.0";
+                    // The value is units / 2^1074. Its rounding interval, in units of 2^-1075, spans
+                    // half a step each side, where a step is the gap to the next double; below a
+                    // power of two the lower gap is half as wide. Ties round to an even fraction.
+                    BigInteger units = Units(bits);
+                    int biased = (int)(bits >> 52);
+                    BigInteger step = biased <= 1 ? BigInteger.One : BigInteger.One << (biased - 1);
+                    BigInteger upper = 2 * units + step;
+                    BigInteger lower = 2 * units - ((bits & FractionMask) == 0 && biased > 1 ? step / 2 : step);
+                    bool inclusive = (bits & 1) == 0;
+                    // The decimal exponent of the leading digit: 10^exponent <= value < 10^(exponent + 1).
+                    int exponent = (int)Math.Floor(Math.Log10(value < 0 ? -value : value));
+                    while (AtLeastPower(units, exponent + 1)) exponent += 1;
+                    while (!AtLeastPower(units, exponent)) exponent -= 1;
+                    for (int count = 1; ; count += 1)
+                    {
+                            int scale = exponent - count + 1;
+                            BigInteger numerator = scale <= 0 ? units * Pow10(-scale) : units;
+                            BigInteger denominator = scale <= 0 ? BigInteger.One << 1074 : (BigInteger.One << 1074) * Pow10(scale);
+                            BigInteger nearest = Round(numerator, denominator, false);
+                            // The nearest candidate first, then its neighbours; an asymmetric
+                            // interval can hold a neighbour but not the nearest.
+                            foreach (BigInteger candidate in new[] { nearest, nearest - 1, nearest + 1 })
+                                    if (InRange(candidate, scale, lower, upper, inclusive)) return sign + Text(candidate, scale);
+                    }
+            }
+
+            private static bool AtLeastPower(BigInteger units, int exponent) =>
+                    exponent >= 0 ? units >= Pow10(exponent) << 1074 : units * Pow10(-exponent) >= BigInteger.One << 1074;
+
+            private static string Text(BigInteger candidate, int scale)
+            {
+                    string digits = candidate.ToString(CultureInfo.InvariantCulture);
+                    int trimmed = digits.Length;
+                    while (trimmed > 1 && digits[trimmed - 1] == '0') trimmed -= 1;
+                    scale += digits.Length - trimmed;
+                    digits = digits.Substring(0, trimmed);
+                    int exponent = scale + digits.Length - 1;
+                    if (exponent >= 17 || exponent < -4)
+                            return digits.Substring(0, 1) + (digits.Length > 1 ? "." + digits.Substring(1) : "") + "E"
+                                    + (exponent < 0 ? "-" : "+") + Math.Abs(exponent).ToString("00", CultureInfo.InvariantCulture);
+                    if (exponent < 0) return "0." + new string('0', -exponent - 1) + digits;
+                    if (digits.Length <= exponent + 1) return digits + new string('0', exponent + 1 - digits.Length) + ".0";
+                    return digits.Substring(0, exponent + 1) + "." + digits.Substring(exponent + 1);
+            }
     }
 
     /// <summary>

@@ -44,6 +44,13 @@ namespace forever.Goap.Agents
         /// Defaults to twice the base amount when no value is set.
         /// </summary>
         public double AutoReserveFactor = 2.00;
+
+        /// <summary>
+        /// Applies to the listed worksites (a variant through its base id) and to worksites carrying
+        /// one of the tags.
+        /// </summary>
+        public bool AppliesTo(WorksiteDef site) =>
+            site != null && (WorksiteIds.Contains(site.Id) || (site.VariantOf.Length > 0 && WorksiteIds.Contains(site.VariantOf)) || Tags.Overlaps(site.Tags));
     }
 
     /// <summary>
