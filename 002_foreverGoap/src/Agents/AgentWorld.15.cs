@@ -212,7 +212,13 @@ public sealed partial class AgentWorld
             {
                 if (worldCheckpointToken == 0 && pendingCheckpointToken != 0) return;
                 var status = CheckpointSnapshot();
-                if (status == PersistenceCheckpointStatus.Pending) { worldCheckpointToken = pendingCheckpointToken; return; }
+                if (status == PersistenceCheckpointStatus.Pending)
+                {
+                    // Like an accepted command's checkpoint, it resolves before residents run on.
+                    worldCheckpointToken = pendingCheckpointToken;
+                    initialCommandCheckpointPending = true;
+                    return;
+                }
                 worldCheckpointToken = 0;
                 if (status != PersistenceCheckpointStatus.Durable) return;
             }
