@@ -424,14 +424,14 @@ namespace UnityEngine
                     WaitForEndOfFrame => endOfFrame,
                     WaitForSeconds => !endOfFrame && Time.time >= co.m_WaitUntil,
                     Coroutine other => !endOfFrame && other.m_Done,
-                    _ => !endOfFrame,
+                    _ => !endOfFrame && Time.frameCount > co.m_YieldFrame,
                 };
                 if (ready) Step(co);
             }
             lock (s_Lock) s_Coroutines.RemoveAll(c => c.m_Done);
         }
 
-        /// <summary>Runs the coroutine to its next yield; a yielded IEnumerator runs nested at once.</summary>
+        /// <summary>Runs the coroutine to its next yield; a yielded IEnumerator runs nested at once, a null resumes next frame.</summary>
         private static void Step(Coroutine co)
         {
             co.m_Waiting = null;
@@ -451,6 +451,7 @@ namespace UnityEngine
                 if (yielded is IEnumerator nested) { co.m_Stack.Push(nested); continue; }
                 if (yielded is WaitForSeconds w) co.m_WaitUntil = Time.time + w.m_Seconds;
                 co.m_Waiting = yielded;
+                co.m_YieldFrame = Time.frameCount;
                 return;
             }
             co.m_Done = true;

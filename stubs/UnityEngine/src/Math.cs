@@ -501,7 +501,7 @@ namespace UnityEngine
             {
                 // Cofactor expansion in double precision.
                 var a = new double[16];
-                for (int i = 0; i < 16; i++) a[i] = this[i % 4, i / 4];
+                for (int i = 0; i < 16; i++) a[i] = this[i / 4, i % 4];
                 double A(int r, int c) => a[r * 4 + c];
                 var inv = new double[16];
                 inv[0] = A(1,1)*A(2,2)*A(3,3) - A(1,1)*A(2,3)*A(3,2) - A(2,1)*A(1,2)*A(3,3) + A(2,1)*A(1,3)*A(3,2) + A(3,1)*A(1,2)*A(2,3) - A(3,1)*A(1,3)*A(2,2);

@@ -287,6 +287,7 @@ namespace UnityEngine
         internal MonoBehaviour m_Owner;
         internal object m_Waiting;
         internal float m_WaitUntil;
+        internal int m_YieldFrame;
         internal bool m_Done;
     }
 
