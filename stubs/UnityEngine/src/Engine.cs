@@ -204,6 +204,7 @@ namespace UnityEngine
 
         internal static void ComponentAdded(Component c)
         {
+            if (c is Collider collider) Physics.Register(collider);
             if (c is not MonoBehaviour b) return;
             b.m_Order = MessagesOf(b).Order;
             lock (s_Lock) { s_Behaviours.Add(b); s_Sorted = null; }

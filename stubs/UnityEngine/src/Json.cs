@@ -102,19 +102,30 @@ namespace UnityEngine
             WriteObject(w, value ?? Activator.CreateInstance(type, true));
         }
 
-        private static object Populate(object target, JsonElement json)
+        /// <summary>Sets the fields found in the JSON; as in Unity, no serialized field stays null.</summary>
+        private static object Populate(object target, JsonElement json, int depth = 0)
         {
-            if (json.ValueKind != JsonValueKind.Object) return target;
             foreach (var f in Fields(target.GetType()))
             {
-                if (!json.TryGetProperty(f.Name, out var element)) continue;
-                try { f.SetValue(target, ReadValue(element, f.FieldType, f.GetValue(target))); }
-                catch (Exception e) when (e is FormatException || e is InvalidOperationException || e is OverflowException) { }
+                if (json.ValueKind == JsonValueKind.Object && json.TryGetProperty(f.Name, out var element))
+                {
+                    try { f.SetValue(target, ReadValue(element, f.FieldType, f.GetValue(target), depth)); }
+                    catch (Exception e) when (e is FormatException || e is InvalidOperationException || e is OverflowException) { }
+                }
+                if (f.GetValue(target) == null && depth < 10) f.SetValue(target, Empty(f.FieldType, depth));
             }
             return target;
         }
 
-        private static object ReadValue(JsonElement e, Type type, object existing)
+        private static object Empty(Type type, int depth)
+        {
+            if (type == typeof(string)) return "";
+            if (type.IsArray) return Array.CreateInstance(type.GetElementType(), 0);
+            if (type.IsGenericType) return Activator.CreateInstance(type);
+            return Populate(Activator.CreateInstance(type, true), default, depth + 1);
+        }
+
+        private static object ReadValue(JsonElement e, Type type, object existing, int depth)
         {
             if (type == typeof(string)) return e.ValueKind == JsonValueKind.String ? e.GetString() : e.ToString();
             if (type == typeof(bool)) return e.ValueKind == JsonValueKind.True || (e.ValueKind == JsonValueKind.Number && e.GetDouble() != 0);
@@ -129,7 +140,7 @@ namespace UnityEngine
             {
                 var element = type.IsArray ? type.GetElementType() : type.GetGenericArguments()[0];
                 var items = e.ValueKind == JsonValueKind.Array
-                    ? e.EnumerateArray().Select(x => ReadValue(x, element, null)).ToList()
+                    ? e.EnumerateArray().Select(x => ReadValue(x, element, null, depth + 1)).ToList()
                     : new List<object>();
                 if (type.IsArray)
                 {
@@ -141,7 +152,7 @@ namespace UnityEngine
                 foreach (var item in items) list.Add(item);
                 return list;
             }
-            return Populate(existing ?? Activator.CreateInstance(type, true), e);
+            return Populate(existing ?? Activator.CreateInstance(type, true), e, depth + 1);
         }
     }
 }

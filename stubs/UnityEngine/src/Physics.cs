@@ -331,11 +331,20 @@ namespace UnityEngine
         public static bool queriesHitTriggers { get; set; } = true;
         public static bool queriesHitBackfaces { get; set; }
 
+        private static readonly List<Collider> s_Colliders = new List<Collider>();
+
+        internal static void Register(Collider collider) { lock (s_Colliders) s_Colliders.Add(collider); }
+
         private static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction query)
         {
             bool triggers = query == QueryTriggerInteraction.Collide || (query == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
-            return Object.FindObjectsOfType<Collider>()
-                .Where(c => c.enabled && (triggers || !c.isTrigger) && (layerMask & (1 << c.gameObject.layer)) != 0);
+            Collider[] all;
+            lock (s_Colliders)
+            {
+                s_Colliders.RemoveAll(c => c.m_Destroyed);
+                all = s_Colliders.ToArray();
+            }
+            return all.Where(c => c.enabled && (triggers || !c.isTrigger) && (layerMask & (1 << c.gameObject.layer)) != 0 && c.gameObject.activeInHierarchy);
         }
 
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
