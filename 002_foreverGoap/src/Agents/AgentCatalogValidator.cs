@@ -153,6 +153,49 @@ public static partial class AgentCatalogValidator
         return producers;
     }
 
+    /// <summary>
+    /// The settlement production graph: everything residents can come to hold when harvest rules,
+    /// harvest and production recipes (at their worksites) and blueprints (costs and tools, giving
+    /// the worksite and its children) may all fire, starting from the worksites the world itself
+    /// offers (no settlement building, no building's child). Catalog resources outside it are
+    /// counted as unreachable and reported as warnings with the chain that blocks them.
+    /// </summary>
+    private static void CheckProductionGraph(AgentCatalog catalog, List<HarvestSource> harvest, CatalogValidationReport report)
+    {
+        List<Producer> producers = HarvestProducers(harvest);
+        foreach (var recipe in catalog.Recipes.Where(r => r.IsHarvest || r.IsConsume))
+        {
+            producers.Add(RecipeProducer(catalog, recipe, "recipe", false, true));
+        }
+        foreach (var blueprint in catalog.Blueprints.Values)
+        {
+            catalog.Worksites.TryGetValue(blueprint.WorksiteId, out var site);
+            var producer = new Producer
+            {
+                Label = $"blueprint '{blueprint.WorksiteId}'",
+                Outputs = new[] { blueprint.WorksiteId }.Concat(site?.ChildWorksites ?? new List<string>()).Select(w => WorksitePrefix + w).ToArray()
+            };
+            producer.Requirements.AddRange(blueprint.Costs.Select(cost => Selector(catalog, cost, "cost")));
+            producer.Requirements.AddRange(blueprint.Tools.Select(tool => Selector(catalog, tool, "tool")));
+            producers.Add(producer);
+        }
+        var owned = new HashSet<string>(catalog.Worksites.Values
+            .Where(w => !w.IsSettlementBuilding && !catalog.Worksites.Values.Any(p => p.ChildWorksites.Contains(w.Id, StringComparer.OrdinalIgnoreCase)))
+            .Select(w => WorksitePrefix + w.Id), StringComparer.OrdinalIgnoreCase);
+        Run(producers, owned, null);
+        foreach (string key in catalog.Resources.Keys.OrderBy(k => k, StringComparer.Ordinal))
+        {
+            if (owned.Contains(key))
+            {
+                report.ReachableItems++;
+                continue;
+            }
+            report.UnreachableItems++;
+            report.Issues.Add(new DefinitionIssue(DefinitionIssueSeverity.Warning, "production_unreachable", key,
+                string.Join(" <- ", Explain(key, producers, owned, catalog))));
+        }
+    }
+
     private sealed class Requirement
     {
         public string Text = "";
