@@ -221,7 +221,7 @@ public sealed class CommandLedger {
         int changed = 0;
         foreach (Receipt receipt in receipts.Values) {
             if (receipt.Outcome == CommandOutcome.Executed && receipt.Durability < durability &&
-                receipt.LastEvent.Value != 0 && receipt.LastEvent <= upTo) {
+                receipt.LastEvent.Value != 0 && receipt.LastEvent.CompareTo(upTo) <= 0) {
                 receipt.Durability = durability; changed++;
             }
         }
