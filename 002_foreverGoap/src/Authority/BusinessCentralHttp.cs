@@ -116,8 +116,13 @@ internal sealed class BusinessCentralHttp : IDisposable
 
     internal const string SharedGateKey = "forever.BusinessCentral.ConcurrencyGate";
 
+    /// <summary>
+    /// Every status is handed back to the caller, success or not, so acceptSuccessStatuses and
+    /// seatConsumingSuccessStatus change nothing.
+    /// </summary>
     public async Task<HttpResponseMessage> SendAsync(
-        HttpMethod method, string path, JObject body, CancellationToken ct, int maxPageSize = 0, bool ifMatchAny = false, bool continueOnError = false, bool interactive = false, string ifMatch = null)
+        HttpMethod method, string path, JObject body, CancellationToken ct, int maxPageSize = 0, bool ifMatchAny = false, bool continueOnError = false, bool interactive = false, string ifMatch = null,
+        bool acceptSuccessStatuses = false, bool seatConsumingSuccessStatus = false)
     {
         // Interactive calls draw from their own pool of two, so they never queue behind the shared
         // background gate.

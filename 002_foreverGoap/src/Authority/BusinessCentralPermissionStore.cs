@@ -32,11 +32,11 @@ public sealed class BusinessCentralPermissionStore : System.IDisposable
         var defaultGroup = groups.FirstOrDefault(g => g.Value<bool?>("isDefault") == true)
             ?.Value<string>("code");
         return new PermissionSnapshot(
-            Grants: grants.Select(g => (g.Value<string>("groupCode") ?? "", g.Value<string>("permissionCode") ?? "")),
-            Assignments: assignments.Select(
+            grants: grants.Select(g => (g.Value<string>("groupCode") ?? "", g.Value<string>("permissionCode") ?? "")),
+            assignments: assignments.Select(
                 p => (p.Value<string>("playerName") ?? "", p.Value<string>("groupCode") ?? "")),
-            DefaultGroupCode: defaultGroup,
-            Groups: groups.Select(g => g.Value<string>("code") ?? "").Where(g => g.Length > 0));
+            defaultGroup: defaultGroup,
+            knownGroups: groups.Select(g => g.Value<string>("code") ?? "").Where(g => g.Length > 0));
     }
 
     /// <summary>Assigns the validated player to exactly one permission group.</summary>

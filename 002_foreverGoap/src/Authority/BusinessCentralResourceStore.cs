@@ -31,7 +31,7 @@ namespace forever.Goap.Authority
         public BusinessCentralResourceStore(
             BusinessCentralOptions options, HttpMessageHandler handler = null)
         {
-            this.http = new BusinessCentralHttp(options, handler, interactiveRequestTimeout: false);
+            this.http = new BusinessCentralHttp(options, handler, interactiveRequests: false);
             this.worldPath = this.http.WorldPath;
         }
 
@@ -624,7 +624,7 @@ namespace forever.Goap.Authority
             bool interactive = false)
         {
             return this.http.SendAsync(
-                method, path, body, ct, noAutomaticRetry: false,
+                method, path, body, ct,
                 interactive: interactive);
         }
 
