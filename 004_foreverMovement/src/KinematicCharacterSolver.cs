@@ -77,8 +77,8 @@ public sealed class KinematicCharacterSolver
         double verticalInput = 0;
         if (state.Swimming)
         {
-            Vec3d swimForward = input.CameraForward.LengthSquared > 1e-12 ? input.CameraForward.Normalized() : tangentForward;
-            Vec3d swim = swimForward * input.Forward + tangentRight * input.Right + up * ((input.Jump ? 1 : 0) - (input.CrouchPressed ? 1 : 0));
+            Vec3d swimForward = IsFinite(input.CameraForward) && input.CameraForward.LengthSquared > 1e-12 ? input.CameraForward.Normalized() : tangentForward;
+            Vec3d swim = swimForward * forwardInput + tangentRight * rightInput + up * ((input.Jump ? 1 : 0) - (input.CrouchPressed ? 1 : 0));
             if (swim.LengthSquared > 1) swim = swim.Normalized();
             desiredDirection = MovementMath.Tangent(swim, up);
             verticalInput = Vec3d.Dot(swim, up);

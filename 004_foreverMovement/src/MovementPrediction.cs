@@ -1,6 +1,7 @@
 namespace forever.Movement;
 
 using System;
+using forever.Terrain;
 
 /// <summary>Client predicted history and server-state replay with a hard divergence boundary.</summary>
 public sealed class MovementPrediction
