@@ -19,6 +19,15 @@ static class StandIn
     public static async Task<BusinessCentralOptions> OptionsAsync() =>
         new(new Uri("https://127.0.0.1:" + (await Server.Value).Port + "/BC/api/"), Company, "forever", "test");
 
+    /// <summary>A stand-in of the test's own, its data kept in dataFile if one is given. The shared
+    /// one starts first, so only one start makes the certificate.</summary>
+    public static async Task<(BusinessCentralStandIn Server, BusinessCentralOptions Options)> OwnAsync(Guid company, string? dataFile = null)
+    {
+        await Server.Value;
+        var server = await BusinessCentralStandIn.StartAsync("forever", "test", company, dataFile);
+        return (server, new BusinessCentralOptions(new Uri("https://127.0.0.1:" + server.Port + "/BC/api/"), company, "forever", "test"));
+    }
+
     /// <summary>The stand-in's certificate is its own; the stores get a handler that accepts it.</summary>
     public static HttpMessageHandler Handler() =>
         new HttpClientHandler { ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator };
