@@ -63,7 +63,7 @@ public static class AccountNames
 }
 
 /// <summary>A device's public identity key.</summary>
-public sealed class IdentityKey
+public sealed partial class IdentityKey
 {
     /// <summary>The key id of a public key: the first 8 bytes of its SHA-256, as lower-case hex.</summary>
     public static string KeyIdOf(byte[] publicKey) =>
