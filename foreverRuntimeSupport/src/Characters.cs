@@ -44,7 +44,7 @@ public static class CharacterAppearanceCatalog
 }
 
 /// <summary>Keys of character body assets, as NPC kinds and equipment presets name them.</summary>
-public static class CharacterBodyAssets
+public static partial class CharacterBodyAssets
 {
     /// <summary>1 to 64 lower-case ASCII letters, digits and underscores, starting with a letter.</summary>
     public static bool IsValidKey(string? key) =>

@@ -86,7 +86,7 @@ public static class UserDefaults
 }
 
 /// <summary>The grass and object view distances: their bounds, defaults and resolution.</summary>
-public static class GraphicsDistances
+public static partial class GraphicsDistances
 {
     public static float Min(string key) => key == "objectDistance" ? 50f : 10f;
     public static float Max(string key) => key == "objectDistance" ? 5000f : 500f;
@@ -121,7 +121,7 @@ public static class GraphicsDistances
 }
 
 /// <summary>The account's designer document: the yaw and height steps of the build tools.</summary>
-public static class DesignerWorkflow
+public static partial class DesignerWorkflow
 {
     public static bool TryStep(string key, string? value, out float step)
     {

@@ -21,7 +21,7 @@ public sealed class PlacementPreset
 }
 
 /// <summary>The shared designer_presets document: a JSON array of placement presets.</summary>
-public static class DesignerPlacement
+public static partial class DesignerPlacement
 {
     public const float MaxHeight = 12f;
 
