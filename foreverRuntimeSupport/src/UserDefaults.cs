@@ -13,7 +13,6 @@ namespace forever.RuntimeSupport;
 public static class UserDefaults
 {
     static readonly string[] UiFlags = { "allowBots", "showTargetBounds", "showBreadcrumbs", "buildCtrlSuspendsSnap", "buildAltSuspendsGrid" };
-    static readonly string[] CameraTimes = { "cameraFollowDeadzone", "cameraFollowDelay", "cameraFollowSmoothTime", "cameraRotationDelay", "cameraRotationSmoothTime" };
 
     /// <summary>Parses and validates a defaults document; throws FormatException when invalid.</summary>
     public static JObject Parse(string json)
@@ -53,7 +52,7 @@ public static class UserDefaults
         : key == "mouseSensitivity" ? InRange(value, .1, 5)
         : key == "maxZoomDistance" ? InRange(value, 6, 100)
         : UiFlags.Contains(key) ? value.Type == JTokenType.Boolean
-        : CameraTimes.Contains(key) && InRange(value, 0, double.MaxValue);
+        : ThirdPersonCameraSettings.Contains(key) && InRange(value, 0, ThirdPersonCameraSettings.Maximum(key));
 
     static bool InRange(JToken value, double min, double max) =>
         (value.Type == JTokenType.Float || value.Type == JTokenType.Integer) && (double)value >= min && (double)value <= max;
