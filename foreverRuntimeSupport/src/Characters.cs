@@ -44,7 +44,7 @@ public static class CharacterAppearanceCatalog
 }
 
 /// <summary>Keys of character body assets, as NPC kinds and equipment presets name them.</summary>
-public static class CharacterBodyAssets
+public static partial class CharacterBodyAssets
 {
     /// <summary>1 to 64 lower-case ASCII letters, digits and underscores, starting with a letter.</summary>
     public static bool IsValidKey(string? key) =>
@@ -63,7 +63,7 @@ public static class AccountNames
 }
 
 /// <summary>A device's public identity key.</summary>
-public sealed class IdentityKey
+public sealed partial class IdentityKey
 {
     /// <summary>The key id of a public key: the first 8 bytes of its SHA-256, as lower-case hex.</summary>
     public static string KeyIdOf(byte[] publicKey) =>
