@@ -47,7 +47,7 @@ namespace forever.Terrain.Unity
         bool disposing;
         bool disposed;
         public TerrainChunkSet(PlanetTerrain terrain,Transform parent,string namePrefix,
-            Func<ChunkKey,PatchBuildOptions> optionsFor,Material material,bool colliders,int layer=0)
+            Func<ChunkKey,PatchBuildOptions> optionsFor,Material material,bool colliders=false,int layer=0)
         {
             this.terrain=terrain;this.parent=parent;this.namePrefix=namePrefix;this.optionsFor=optionsFor;
             this.material=material;this.colliders=colliders;this.layer=layer;segments=terrain.Parameters.PatchSegments;

@@ -54,7 +54,7 @@ namespace forever.Terrain.Unity {
                 key => new PatchBuildOptions {
                     WorldSpace = true, WorldOrigin = ColliderOrigin(key),
                     Normals = visual, Colors = visual },
-                visualMaterial, destroyMeshOnCleanup: true, layer);
+                visualMaterial, colliders: true, layer);
             this.vegetation = vegetation;
             if (vegetation != null) {
                 chunks.BuildExtra = key => {
@@ -69,8 +69,8 @@ namespace forever.Terrain.Unity {
         }
 
         void OnDeltasChanged(ChunkKey cell, VegetationLayer layer) {
-            // Only tree and bush layers have colliders.
-            if (layer == VegetationLayer.Tree || layer == VegetationLayer.Bush)
+            // Only tree and rock layers have colliders.
+            if (layer == VegetationLayer.Trees || layer == VegetationLayer.Rocks)
                 changedCells.Enqueue(cell);
         }
 
@@ -93,12 +93,12 @@ namespace forever.Terrain.Unity {
         void AttachVegetationColliders(ChunkKey key, GameObject chunk, object extra) {
             var placed = extra as List<VegetationInstance>;
             ChunkKey cell = vegetation.CellOf(key);
-            // The list built with the chunk is used only when the cell has no tree or bush deltas.
+            // The list built with the chunk is used only when the cell has no tree or rock deltas.
             // Otherwise, and on refresh (null extra), the instances are queried again here so they
             // reflect the current deltas.
             if (placed == null || vegetation.Deltas.TryGetCell(cell,
-                VegetationLayer.Tree, out _, out _)
-                || vegetation.Deltas.TryGetCell(cell, VegetationLayer.Bush, out _, out _)) {
+                VegetationLayer.Trees, out _, out _)
+                || vegetation.Deltas.TryGetCell(cell, VegetationLayer.Rocks, out _, out _)) {
                 placed = new List<VegetationInstance>();
                 vegetation.CollidersInChunk(key, placed);
             }
@@ -213,15 +213,15 @@ namespace forever.Terrain.Unity {
             if (vegetation == null) return;
             refreshCells.Clear();
             while (changedCells.TryDequeue(out var changed)) refreshCells.Add(changed);
-            // Growing tree and bush cells are polled every 5 s so capsule sizes follow growth.
+            // Growing tree and rock cells are polled every 5 s so capsule sizes follow growth.
             // Changed events alone do not cover this.
             if (now - lastGrowthRefresh >= GrowthRefreshInterval) {
                 lastGrowthRefresh = now;
                 growing.Clear();
                 vegetation.Deltas.GrowingCells(growing, vegetation.Deltas.Now);
                 foreach (var (cell, layer) in growing)
-                    if (layer == VegetationLayer.Tree ||
-                        layer == VegetationLayer.Bush) refreshCells.Add(cell);
+                    if (layer == VegetationLayer.Trees ||
+                        layer == VegetationLayer.Rocks) refreshCells.Add(cell);
             }
             if (refreshCells.Count == 0) return;
             var keys = new List<ChunkKey>();
@@ -491,7 +491,7 @@ namespace forever.Terrain.Unity {
             Vec3d a, b, c;
             for (int face = 0; face < 20; face++) {
                 IcoSphere.FaceCorners(face, out a, out b, out c);
-                SelectNode(new ChunkKey(face), a, b, c, camera, direction, horizon);
+                SelectNode(new ChunkKey(face, 0, 0), a, b, c, camera, direction, horizon);
             }
             foreach (ChunkKey key in selectedList) selected.Add(key);
         }

@@ -123,9 +123,9 @@ namespace forever.Terrain.Unity {
                 Destroy(target);
             }
             // Bootstrap creates the probe only when Option() is non-null.
-            string path = Path.GetFullPath(Option()!);
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            File.WriteAllText(path, JsonUtility.ToJson(report, true));
+            string reportPath = Path.GetFullPath(Option()!);
+            Directory.CreateDirectory(Path.GetDirectoryName(reportPath)!);
+            File.WriteAllText(reportPath, JsonUtility.ToJson(report, true));
             Debug.Log("[TerrainRenderProbe] " + JsonUtility.ToJson(report));
             Application.Quit(report.Passed ? 0 : 1);
         }

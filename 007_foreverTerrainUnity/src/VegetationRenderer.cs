@@ -969,7 +969,7 @@ namespace forever.Terrain.Unity {
                 // cast shadows.
                 bool cutoutGrass = species.Layer == VegetationLayer.Grass;
                 result = new Prototype { Mesh = filter.sharedMesh, Material = cutoutGrass ? CutoutGrassMaterialFor(texture) : MaterialFor(texture),
-                    Shadows = cutoutGrass || species.Layer == VegetationLayer.Small ? ShadowCastingMode.Off : ShadowCastingMode.On };
+                    Shadows = cutoutGrass || species.Layer == VegetationLayer.Details ? ShadowCastingMode.Off : ShadowCastingMode.On };
             }
             var resultSet = new Prototype[] { result };
             prototypes[key] = resultSet;

@@ -194,7 +194,8 @@ namespace UnityEngine
     /// <summary>A headless player: no graphics device, so GPU work switches itself off.</summary>
     public static class SystemInfo
     {
-        public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Null;
+        /// <summary>A host or a test may name a device so that the GPU paths run; they still draw nothing.</summary>
+        public static GraphicsDeviceType graphicsDeviceType { get; set; } = GraphicsDeviceType.Null;
         public static string graphicsDeviceName => "Null Device";
         public static int processorCount => Environment.ProcessorCount;
         public static bool supportsInstancing => false;
