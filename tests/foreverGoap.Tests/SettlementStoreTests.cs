@@ -84,6 +84,12 @@ public class SettlementStoreTests
         var founding = saved.CommandReceipts.Single(r => r.Kind == IntentKinds.FoundSettlement);
         var replay = restored.World.Execute(new IntentMessage
         { CommandId = founding.CommandId, Kind = founding.Kind, Target = founding.Target, UnitKey = founding.UnitKey });
+        // A replay whose receipt is still being fetched answers Accepted and reports it after a tick.
+        for (int i = 0; replay.Status == CommandStatus.Accepted && i < 500; i++)
+        {
+            Thread.Sleep(10); restored.World.Tick();
+            replay = restored.Results.LastOrDefault(r => r.CommandId == founding.CommandId) ?? replay;
+        }
         Assert.Equal(CommandStatus.Completed, replay.Status);
         // Once the store confirmed the finished production, its receipt leaves the next snapshot.
         store.Save(restored.World.Snapshot());
