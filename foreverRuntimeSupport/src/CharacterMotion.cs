@@ -67,3 +67,57 @@ public static class CharacterMotionRules
         return submergence > threshold && shoreDepth > threshold;
     }
 }
+
+/// <summary>What an actor's body shows it working at; Craft while a player craft job is working.</summary>
+public enum CharacterWorkAction : byte
+{
+    None,
+    Craft
+}
+
+/// <summary>The motion an animator shows: posture, ground contact, roll, and a jump counter that wraps at 256.</summary>
+public readonly struct CharacterMotionSnapshot
+{
+    public CharacterMotionSnapshot(CharacterPosture posture, bool grounded, bool rolling, int jumpSequence)
+    {
+        Posture = posture;
+        Grounded = grounded;
+        Rolling = rolling;
+        JumpSequence = jumpSequence & 0xFF;
+    }
+
+    public CharacterPosture Posture { get; }
+    public bool Grounded { get; }
+    public bool Rolling { get; }
+    /// <summary>Changes with each jump, so back-to-back jumps are told apart.</summary>
+    public int JumpSequence { get; }
+
+    /// <summary>Reads the motion bits of NetEntityData.motionState; an undefined posture is a FormatException.</summary>
+    public static CharacterMotionSnapshot Unpack(int packed)
+    {
+        var posture = (CharacterPosture)(packed & 0xF);
+        Wire.Require(Enum.IsDefined(posture), "character_motion_invalid");
+        return new CharacterMotionSnapshot(posture, (packed & 0x10) != 0, (packed & 0x20) != 0, packed >> 8);
+    }
+}
+
+/// <summary>
+/// The one integer a remote body's animation travels in (NetEntityData.motionState): posture in
+/// bits 0–3, grounded bit 4, rolling bit 5, jump sequence bits 8–15, work action bits 16–23.
+/// </summary>
+public static class CharacterWorkAnimation
+{
+    public static int Pack(CharacterMotionSnapshot motion, CharacterWorkAction work)
+    {
+        Wire.Require(Enum.IsDefined(motion.Posture) && Enum.IsDefined(work), "character_motion_invalid");
+        return (int)motion.Posture | (motion.Grounded ? 0x10 : 0) | (motion.Rolling ? 0x20 : 0) | motion.JumpSequence << 8 | (int)work << 16;
+    }
+
+    /// <summary>Reads the work bits; an undefined action is a FormatException.</summary>
+    public static CharacterWorkAction Unpack(int packed)
+    {
+        var work = (CharacterWorkAction)(packed >> 16 & 0xFF);
+        Wire.Require(Enum.IsDefined(work), "character_motion_invalid");
+        return work;
+    }
+}

@@ -1,5 +1,6 @@
 using System;
 using System.Buffers.Binary;
+using forever.Networking.NetworkPacket;
 
 namespace forever.RuntimeSupport;
 
@@ -208,4 +209,56 @@ public sealed class CharacterSound
     }
 
     bool Valid() => CharacterId != Guid.Empty && Sequence >= 0 && float.IsFinite(X) && float.IsFinite(Y) && float.IsFinite(Z);
+}
+
+/// <summary>
+/// Sections of the client's frame trace: FrameTrace.End(section, started) adds the time to
+/// FrameTrace.Last[section]. One numbering for every caller: the update loop's phases 0 to 3,
+/// the camera 4, the chat 5, the minimap 6, the terrain mesh 7, the globe's data and drawing 8
+/// and 9.
+/// </summary>
+public static class FramePhase
+{
+    public const int PacketQueues = 0, GoapProcess = 1, SpawnerFilesystem = 2, RadarUi = 3, Camera = 4, Chat = 5, Minimap = 6,
+        TerrainMesh = 7, MapData = 8, MapRender = 9;
+}
+
+/// <summary>The frame trace section of the camera input.</summary>
+public static class FrameSlot
+{
+    public const int Camera = FramePhase.Camera;
+}
+
+public enum ClientUpdateState
+{
+    Current,
+    /// <summary>The server speaks a newer netcode: this client needs an update.</summary>
+    ClientOutdated,
+    /// <summary>The server speaks an older netcode than this client.</summary>
+    ServerOutdated
+}
+
+/// <summary>Whether the selected server takes this client's netcode; a refusal (VersionMismatch) blocks the login until another server is chosen.</summary>
+public static class ClientUpdateCheck
+{
+    public static ClientUpdateState State { get; private set; }
+    public static bool ServerRejected => State != ClientUpdateState.Current;
+    public static bool LoginBlocked => ServerRejected;
+
+    /// <summary>The server's VersionMismatch answer (NetcodeInfo.FormatMismatch).</summary>
+    public static void ReportServerMismatch(byte[] payload) =>
+        State = NetcodeInfo.ParseMismatchServerVersion(payload) > ClientVersionInfo.NetcodeVersion ? ClientUpdateState.ClientOutdated : ClientUpdateState.ServerOutdated;
+
+    /// <summary>Another server was selected: the last one's refusal no longer applies.</summary>
+    public static void Recheck() => State = ClientUpdateState.Current;
+}
+
+public static class UnityAssetPaths
+{
+    /// <summary>
+    /// The asset cache key of a spawned object's prefab: a path as the server names it, with
+    /// forward slashes and lower-case like every bundle key, or a character body key's prefab.
+    /// </summary>
+    public static string PrefabPath(string assetName) =>
+        assetName?.IndexOfAny(new[] { '/', '\\' }) >= 0 ? assetName.Replace('\\', '/').ToLowerInvariant() : CharacterBodyAssets.AssetPath(assetName);
 }
