@@ -819,9 +819,10 @@ public sealed class AgentHost : System.IDisposable
             : hello.Roles.Any(r => !forever.Goap.Protocol.UnitRoles.All.Contains(r))
                 ? "unknown_role"
             : null;
-        string serviceId = string.IsNullOrWhiteSpace(hello.ServiceId) ? "service" : hello.ServiceId.Trim();
+        string baseId = string.IsNullOrWhiteSpace(hello.ServiceId) ? "service" : hello.ServiceId.Trim();
+        string serviceId = baseId;
         int suffix = 2;
-        while (sessions.ContainsKey(serviceId)) serviceId = hello.ServiceId + "#" + suffix++;
+        while (sessions.ContainsKey(serviceId)) serviceId = baseId + "#" + suffix++;
         session.Channel.Send(new forever.Goap.Protocol.WelcomeMessage
         {
             Accepted = rejection == null,

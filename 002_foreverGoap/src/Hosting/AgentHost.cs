@@ -3,9 +3,7 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Net.Sockets;
 using System.Threading;
-using forever.Goap.Core;
 using forever.Goap.Protocol;
-using forever.Goap.Virtual;
 
 namespace forever.Goap.Hosting
 {
