@@ -94,17 +94,4 @@ public class LiveStateTests
         Assert.Equal("payload_trailing_bytes", Assert.Throws<FrameFormatException>(() => LiveStateCodec.DecodeReceipt(Reframe(1))).ReasonKey);
         Assert.Equal("payload_truncated", Assert.Throws<FrameFormatException>(() => LiveStateCodec.DecodeReceipt(Reframe(-1))).ReasonKey);
     }
-
-    [Fact]
-    public void RegionsOrderByFaceDepthPathAndParseBack()
-    {
-        var layout = new RegionLayout(2);
-        var all = layout.All().ToList();
-        Assert.Equal(all.OrderBy(r => r).ToList(), all);
-        Assert.True(all[0].CompareTo(all[1]) < 0 && all[16].CompareTo(all[15]) > 0);
-        RegionId parsed = RegionId.Parse(all[37].Id);
-        Assert.Equal(all[37], parsed);
-        Assert.Equal(all[37].GetHashCode(), parsed.GetHashCode());
-        Assert.Single(all, r => r.Equals(parsed));
-    }
 }

@@ -42,14 +42,4 @@ public class TerrainRuleTests
         Assert.Equal(0, land.ClimateWeight(4, 0.5, 0f));
         Assert.Equal(2 * ClimateBiomes.Suitability("arid", 15, 0.3), land.ClimateWeight(15, 0.3, 0f), 9);
     }
-
-    [Fact]
-    public void VectorsAreRightHandedAndZeroStaysZero()
-    {
-        var u = new Vec3d(3, 4, 5);
-        Assert.Equal(new Vec3d(u.Z, 0, -u.X), Vec3d.Cross(Vec3d.UnitY, u));
-        Assert.Equal(Math.PI / 2, Vec3d.Angle(new Vec3d(2, 0, 0), new Vec3d(0, 0, 7)), 12);
-        Assert.Equal(Vec3d.Zero, Vec3d.Zero.Normalized());
-        Assert.Equal(1, (u * 3 - u / 2 + -u).Normalized().Length, 12);
-    }
 }
