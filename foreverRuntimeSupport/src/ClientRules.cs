@@ -219,8 +219,7 @@ public sealed class CharacterSound
 /// </summary>
 public static class FramePhase
 {
-    public const int PacketQueues = 0, GoapProcess = 1, SpawnerFilesystem = 2, RadarUi = 3, Camera = 4, Chat = 5, Minimap = 6,
-        TerrainMesh = 7, MapData = 8, MapRender = 9;
+    public const int Camera = 4, MapData = 8, MapRender = 9;
 }
 
 /// <summary>The frame trace section of the camera input.</summary>

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json;
 
@@ -93,7 +92,7 @@ public static class FeedbackProtocol
 
     /// <summary>Identifies a report's content: SHA-256 (lower-case hex) of its fields in order.</summary>
     public static string Hash(FeedbackSubmission submission) =>
-        Convert.ToHexString(SHA256.HashData(StrictUtf8.GetBytes(JsonConvert.SerializeObject(submission, Formatting.None)))).ToLowerInvariant();
+        SettingsSync.Hash(JsonConvert.SerializeObject(submission, Formatting.None));
 
     public static FeedbackHistoryRequest DecodeHistoryRequest(byte[] payload)
     {

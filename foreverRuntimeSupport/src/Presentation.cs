@@ -9,7 +9,7 @@ namespace forever.RuntimeSupport;
 public static partial class CharacterBodyAssets
 {
     /// <summary>The prefab of a body key in the asset release (the default body's for an invalid key).</summary>
-    public static string AssetPath(string key) => "assets/thirdparty/curatedb6/generated/" + KeyOrDefault(key) + ".prefab";
+    public static string AssetPath(string? key) => "assets/thirdparty/curatedb6/generated/" + KeyOrDefault(key) + ".prefab";
 
     /// <summary>Bodies outside the player appearances: they bring their own materials and clips.</summary>
     public static bool IsSourceLocalBody(string body) => Array.IndexOf(CharacterAppearanceCatalog.Bodies, body) < 0;

@@ -46,8 +46,8 @@ public class ClientRuleTests
         Assert.Equal(512, MapInteractionBudget.ProjectionSize(300f));
 
         float[] ranges = new float[5];
-        GraphicsDistances.LayerRanges(GraphicsDistances.Default("objectDistance"), GraphicsDistances.Default("grassDistance"), ranges);
-        Assert.Equal(new[] { 380f, 150f, 180f, 60f, 55f }, ranges);
+        GraphicsDistances.LayerRanges(2 * GraphicsDistances.Default("objectDistance"), GraphicsDistances.Default("grassDistance"), ranges);
+        Assert.Equal(new[] { 760f, 300f, 360f, 60f, 55f }, ranges); // trees, bushes, rocks by the object distance; details, grass by the grass distance
 
         var sound = new CharacterSound { CharacterId = Guid.NewGuid(), Sequence = 7, X = 1.5f, Y = -2f, Z = 6371000f };
         CharacterSound heard = CharacterSound.Decode(sound.Encode());

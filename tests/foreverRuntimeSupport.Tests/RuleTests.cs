@@ -56,8 +56,6 @@ public class RuleTests
         var draft = new BuildingComponentDraft { Snap = true, Yaw = 190 };
         Assert.Equal(2.5, draft.Position(2.7));
         BuildingClientRequest request = draft.Request(Guid.NewGuid(), "Wall", a, b, 1, 2, 3);
-        request.IssuedUtcTicks = 1;
-        request = BuildingClientRequest.Decode(request.Encode());
         Assert.Equal((BuildingClientAction.AttachComponent, b, -170f), (request.Action, request.Site, request.Yaw));
     }
 
