@@ -12,8 +12,6 @@ namespace forever.Goap.Agents
 {
     public sealed partial class AgentCatalog
     {
-        public const string ActionsFile = "settlement_strategy_action_definitions.json";
-
         /// <summary>
         /// Builds the catalog from the JSON files by name. Each file holds its own section
         /// (resources, worksites, blueprints, recipes, jobs, actions, strategyGoals, strategies);
@@ -116,7 +114,7 @@ namespace forever.Goap.Agents
 
             // Founding actions and strategy actions share one id space.
             var actions = new Dictionary<string, StrategyActionDef>(StringComparer.OrdinalIgnoreCase);
-            foreach (var (_, o) in Section("actions", ActionsFile, FoundingActionsFile))
+            foreach (var (_, o) in Section("actions", "settlement_strategy_action_definitions.json", FoundingActionsFile))
             {
                 var a = new StrategyActionDef
                 {
