@@ -189,7 +189,7 @@ public class BusinessCentralStoreTests
         static object World(AgentWorldSnapshot s) => (s.SnapshotRevision, string.Join(",", s.Settlements.Select(x => x.Id + x.Name)), string.Join(",", s.Residents.Select(r => r.Id + r.Name)));
 
         var village = new Village();
-        village.Producing();
+        var (settlement, _, _) = village.Producing();
         village.Run(3);
         var saved = village.World.Snapshot();
         village.Run(3);
@@ -203,20 +203,43 @@ public class BusinessCentralStoreTests
         }
         await running.DisposeAsync();
 
-        // Business Central kept what was saved; the host's journal brings the checkpoint back on top.
+        // Business Central kept what was saved, its terminal receipts as the archive, and an
+        // unchanged world saves nothing; the host's journal brings the checkpoint back on top.
         await using var restarted = await Start();
         using (var plain = new BusinessCentralSettlementStore(BusinessCentralOptions.Load(optionsFile), 7))
         {
             var loaded = plain.Load();
-            Assert.Equal(World(saved), World(loaded));
+            Assert.Equal((World(saved), Math.Round(saved.SavedHours, 4)), (World(loaded), loaded.SavedHours));
             Assert.Equal(saved.CommandReceipts.Count - 1, plain.ArchivedReceiptCount);
             plain.Save(loaded);
             Assert.Equal(0, plain.LastSaveWrites);
         }
         using var host2 = Journaled();
-        Assert.Equal(World(checkpointed), World(host2.Load()));
+        var recovered = host2.Load();
+        Assert.Equal(World(checkpointed), World(recovered));
         Assert.Equal(1, host2.Replays);
         Assert.False(File.Exists(journal));
+
+        // The world goes on from it. The founding receipt left its snapshot for the archive, and
+        // a replay of it, answered Accepted while the archive fetches it, is reported after a tick.
+        var restored = new Village(hours: village.Adapter.GameHours);
+        restored.World.ReceiptArchive = host2.ReceiptArchive;
+        restored.World.Load(recovered);
+        restored.Run(60);
+        Assert.Equal(3, restored.Stock(settlement)["boards"]);
+        var founding = saved.CommandReceipts.Single(r => r.Kind == IntentKinds.FoundSettlement);
+        Assert.DoesNotContain(restored.World.Snapshot().CommandReceipts, r => r.CommandId == founding.CommandId);
+        var replay = restored.World.Execute(new IntentMessage
+        { CommandId = founding.CommandId, Kind = founding.Kind, Target = founding.Target, UnitKey = founding.UnitKey });
+        for (int i = 0; replay.Status == CommandStatus.Accepted && i < 500; i++)
+        {
+            Thread.Sleep(10); restored.World.Tick();
+            replay = restored.Results.LastOrDefault(r => r.CommandId == founding.CommandId) ?? replay;
+        }
+        Assert.Equal(CommandStatus.Completed, replay.Status);
+        // Once the store confirmed the finished production, its receipt leaves the next snapshot.
+        host2.Save(restored.World.Snapshot());
+        Assert.Empty(restored.World.Snapshot().CommandReceipts);
     }
 
     [Fact]
