@@ -7,26 +7,19 @@ using UnityEngine;
 
 namespace KinematicCharacterController
 {
-    public enum BonusOrientationMethod { None, TowardsGravity, TowardsGroundSlopeAndGravity }
+    public enum BonusOrientationMethod { None, TowardsGravity }
 
     public struct CharacterGroundingReport
     {
         public bool FoundAnyGround;
         public bool IsStableOnGround;
-        public bool SnappingPrevented;
         public Vector3 GroundNormal;
-        public Vector3 InnerGroundNormal;
-        public Vector3 OuterGroundNormal;
-        public Collider GroundCollider;
-        public Vector3 GroundPoint;
     }
 
     public class KCCSettings : ScriptableObject
     {
         public bool AutoSimulation = true;
         public bool Interpolate = true;
-        public int MotorsListInitialCapacity = 100;
-        public int MoversListInitialCapacity = 100;
     }
 
     public class KinematicCharacterMotor : MonoBehaviour
@@ -45,7 +38,6 @@ namespace KinematicCharacterController
         public Quaternion TransientRotation => m_TransientRotation;
         public Vector3 CharacterUp => m_TransientRotation * Vector3.up;
         public Vector3 CharacterForward => m_TransientRotation * Vector3.forward;
-        public Vector3 CharacterRight => m_TransientRotation * Vector3.right;
 
         /// <summary>The pose at the start of the current fixed tick, where interpolation begins.</summary>
         public Vector3 InitialTickPosition { get; set; }

@@ -10,15 +10,8 @@ namespace UnityEngine
 
     public enum HumanBodyBones
     {
-        Hips, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, Spine, Chest, Neck, Head,
-        LeftShoulder, RightShoulder, LeftUpperArm, RightUpperArm, LeftLowerArm, RightLowerArm, LeftHand, RightHand,
-        LeftToes, RightToes, LeftEye, RightEye, Jaw,
-        LeftThumbProximal, LeftThumbIntermediate, LeftThumbDistal, LeftIndexProximal, LeftIndexIntermediate, LeftIndexDistal,
-        LeftMiddleProximal, LeftMiddleIntermediate, LeftMiddleDistal, LeftRingProximal, LeftRingIntermediate, LeftRingDistal,
-        LeftLittleProximal, LeftLittleIntermediate, LeftLittleDistal,
-        RightThumbProximal, RightThumbIntermediate, RightThumbDistal, RightIndexProximal, RightIndexIntermediate, RightIndexDistal,
-        RightMiddleProximal, RightMiddleIntermediate, RightMiddleDistal, RightRingProximal, RightRingIntermediate, RightRingDistal,
-        RightLittleProximal, RightLittleIntermediate, RightLittleDistal, UpperChest, LastBone,
+        LeftUpperArm, RightUpperArm, LeftHand, RightHand, LeftIndexProximal, LeftMiddleProximal, LeftLittleProximal,
+        RightIndexProximal, RightMiddleProximal, RightLittleProximal,
     }
 
     public class AnimationClip : Object
@@ -89,8 +82,6 @@ namespace UnityEngine
 
     public struct HumanPose
     {
-        public Vector3 bodyPosition;
-        public Quaternion bodyRotation;
         public float[] muscles;
     }
 

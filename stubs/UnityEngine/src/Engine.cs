@@ -403,11 +403,6 @@ namespace UnityEngine
             return co;
         }
 
-        internal static void StopCoroutine(Coroutine co)
-        {
-            if (co != null) co.m_Done = true;
-        }
-
         internal static void StopCoroutines(MonoBehaviour owner)
         {
             lock (s_Lock) foreach (var co in s_Coroutines) if (co.m_Owner == owner) co.m_Done = true;
@@ -423,7 +418,6 @@ namespace UnityEngine
                 bool ready = co.m_Waiting switch
                 {
                     WaitForEndOfFrame => endOfFrame,
-                    WaitForSeconds => !endOfFrame && Time.time >= co.m_WaitUntil,
                     Coroutine other => !endOfFrame && other.m_Done,
                     _ => !endOfFrame && Time.frameCount > co.m_YieldFrame,
                 };
@@ -450,7 +444,6 @@ namespace UnityEngine
                 if (!moved) { co.m_Stack.Pop(); continue; }
                 var yielded = top.Current;
                 if (yielded is IEnumerator nested) { co.m_Stack.Push(nested); continue; }
-                if (yielded is WaitForSeconds w) co.m_WaitUntil = Time.time + w.m_Seconds;
                 co.m_Waiting = yielded;
                 co.m_YieldFrame = Time.frameCount;
                 return;

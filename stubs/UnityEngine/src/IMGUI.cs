@@ -29,10 +29,7 @@ namespace UnityEngine
         public Vector2 delta { get; set; }
         public int button { get; set; }
         public KeyCode keyCode { get; set; }
-        public char character { get; set; }
         public bool shift { get; set; }
-        public bool control { get; set; }
-        public bool alt { get; set; }
 
         public void Use() => m_Type = EventType.Used;
     }

@@ -36,12 +36,6 @@ namespace UnityEngine
             return Populate(target, doc.RootElement);
         }
 
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            using var doc = JsonDocument.Parse(json);
-            Populate(objectToOverwrite, doc.RootElement);
-        }
-
         private static IEnumerable<FieldInfo> Fields(Type type)
         {
             var chain = new List<Type>();

@@ -14,7 +14,7 @@ namespace UnityEngine
 
     public enum FindObjectsInactive { Exclude, Include }
     public enum FindObjectsSortMode { None, InstanceID }
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Capsule, Cube }
 
     public class Object
     {
@@ -220,9 +220,7 @@ namespace UnityEngine
             switch (type)
             {
                 case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
-                case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
-                case PrimitiveType.Capsule:
-                case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
+                case PrimitiveType.Capsule: go.AddComponent<CapsuleCollider>(); break;
             }
             return go;
         }
@@ -275,8 +273,6 @@ namespace UnityEngine
         public bool useGUILayout { get; set; } = true;
 
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
-        public void StopCoroutine(Coroutine routine) => Engine.StopCoroutine(routine);
-        public void StopAllCoroutines() => Engine.StopCoroutines(this);
     }
 
     public class YieldInstruction { }
@@ -286,18 +282,11 @@ namespace UnityEngine
         internal readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
         internal MonoBehaviour m_Owner;
         internal object m_Waiting;
-        internal float m_WaitUntil;
         internal int m_YieldFrame;
         internal bool m_Done;
     }
 
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float m_Seconds;
-        public WaitForSeconds(float seconds) { m_Seconds = seconds; }
-    }
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }
@@ -312,11 +301,7 @@ namespace UnityEngine
     public sealed class ImageEffectOpaque : Attribute { }
 
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed class CreateAssetMenuAttribute : Attribute
-    {
-        public string fileName { get; set; }
-        public string menuName { get; set; }
-    }
+    public sealed class CreateAssetMenuAttribute : Attribute { }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute

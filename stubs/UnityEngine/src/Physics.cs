@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: physics queries. Raycasts and box overlaps test the box, sphere,
+// Stand-in for the Unity engine: physics queries. Raycasts and box overlaps test the box,
 // capsule and mesh colliders that exist (enabled, on active objects, in the layer mask); there is no
 // simulation. As in Unity, a ray starting inside a collider does not hit it, and mesh backfaces are skipped.
 using System;
@@ -117,42 +117,6 @@ namespace UnityEngine
             var inv = Quaternion.Inverse(orientation);
             var axes = new[] { inv * m.MultiplyVector(Vector3.right), inv * m.MultiplyVector(Vector3.up), inv * m.MultiplyVector(Vector3.forward) };
             return Physics.ConvexOverlapsBox(corners, axes, halfExtents);
-        }
-    }
-
-    public class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-
-        private float WorldRadius
-        {
-            get { var s = transform.lossyScale; return radius * Math.Max(Math.Abs(s.x), Math.Max(Math.Abs(s.y), Math.Abs(s.z))); }
-        }
-
-        public override Bounds bounds => new Bounds(transform.TransformPoint(center), Vector3.one * (2f * WorldRadius));
-
-        internal override bool Intersect(Vector3 origin, Vector3 direction, float maxDistance, out float distance, out Vector3 normal)
-        {
-            var c = transform.TransformPoint(center);
-            normal = Vector3.zero;
-            if (!Physics.RaySphere(origin, direction, c, WorldRadius, out distance) || distance > maxDistance) return false;
-            normal = (origin + direction * distance - c).normalized;
-            return true;
-        }
-
-        internal override Vector3 Closest(Vector3 position)
-        {
-            var c = transform.TransformPoint(center);
-            float r = WorldRadius;
-            return (position - c).sqrMagnitude <= r * r ? position : c + (position - c).normalized * r;
-        }
-
-        internal override bool OverlapsBox(Vector3 boxCenter, Vector3 halfExtents, Quaternion orientation)
-        {
-            var p = Physics.ToBoxFrame(transform.TransformPoint(center), boxCenter, orientation);
-            var q = Vector3.Max(-halfExtents, Vector3.Min(halfExtents, p));
-            return (p - q).sqrMagnitude <= WorldRadius * WorldRadius;
         }
     }
 
@@ -277,7 +241,7 @@ namespace UnityEngine
             foreach (var (a, b, c) in Triangles())
             {
                 var n = Vector3.Cross(b - a, c - a);
-                if (!Physics.queriesHitBackfaces && Vector3.Dot(n, d) >= 0f) continue;
+                if (Vector3.Dot(n, d) >= 0f) continue;
                 if (Physics.RayTriangle(o, d, a, b, c, out float t) && t < distance && t <= maxDistance)
                 {
                     distance = t;
@@ -324,12 +288,8 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4;
         public const int DefaultRaycastLayers = -5;
         public const int AllLayers = -1;
-
-        public static bool queriesHitTriggers { get; set; } = true;
-        public static bool queriesHitBackfaces { get; set; }
 
         private static readonly List<Collider> s_Colliders = new List<Collider>();
 
@@ -337,7 +297,8 @@ namespace UnityEngine
 
         private static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction query)
         {
-            bool triggers = query == QueryTriggerInteraction.Collide || (query == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
+            // Triggers are hit unless the query ignores them (Unity's default for UseGlobal).
+            bool triggers = query != QueryTriggerInteraction.Ignore;
             Collider[] all;
             lock (s_Colliders)
             {

@@ -12,7 +12,7 @@ namespace UnityEngine.Rendering
     public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLES3 = 11, Metal = 16, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21 }
     public enum IndexFormat { UInt16, UInt32 }
     public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
-    public enum CameraEvent { BeforeDepthTexture, AfterDepthTexture, BeforeDepthNormalsTexture, AfterDepthNormalsTexture, BeforeGBuffer, AfterGBuffer, BeforeLighting, AfterLighting, BeforeFinalPass, AfterFinalPass, BeforeForwardOpaque, AfterForwardOpaque }
+    public enum CameraEvent { AfterForwardOpaque }
     public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
     public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
     public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
@@ -146,11 +146,8 @@ namespace UnityEngine
         {
             this.width = width;
             this.height = height;
-            format = textureFormat;
             m_Pixels = new Color[width * height];
         }
-
-        public TextureFormat format { get; }
 
         public static Texture2D whiteTexture { get; } = Filled(Color.white);
         public static Texture2D blackTexture { get; } = Filled(Color.black);
@@ -235,8 +232,6 @@ namespace UnityEngine
 
         internal Vector3[] VerticesNoCopy => m_Vertices;
         internal List<int[]> SubMeshes => m_SubMeshes;
-
-        public int[] GetTriangles(int submesh) => (int[])m_SubMeshes[submesh].Clone();
 
         public void Clear()
         {

@@ -8,7 +8,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, LinuxPlayer = 13, LinuxEditor = 16 }
+    public enum RuntimePlatform { LinuxPlayer = 13 }
 
     public static class Application
     {
@@ -98,7 +98,6 @@ namespace UnityEngine
         public static void LogError(object message) => Write(message?.ToString() ?? "Null");
         public static void LogError(object message, Object context) => LogError(message);
         public static void LogException(Exception exception) => Write(exception.ToString());
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
     }
 
     public enum KeyCode

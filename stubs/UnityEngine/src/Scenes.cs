@@ -27,7 +27,6 @@ namespace UnityEngine.SceneManagement
         public bool isLoaded => m_Data != null && m_Data.Loaded;
         public bool IsValid() => m_Data != null;
         public GameObject[] GetRootGameObjects() => m_Data == null ? Array.Empty<GameObject>() : Engine.RootsOf(m_Data);
-        public int rootCount => GetRootGameObjects().Length;
 
         public bool Equals(Scene other) => m_Data == other.m_Data;
         public override bool Equals(object other) => other is Scene s && Equals(s);
@@ -64,7 +63,6 @@ namespace UnityEngine.SceneManagement
         /// <summary>Loaded scenes, the DontDestroyOnLoad scene not counted.</summary>
         public static int sceneCount => s_Scenes.Count;
         public static Scene GetSceneAt(int index) => new Scene(s_Scenes[index]);
-        public static Scene GetActiveScene() => new Scene(Active);
 
         public static Scene GetSceneByName(string name)
             => new Scene(s_Scenes.FirstOrDefault(s => s.Name == name) ?? s_Pending.Select(p => p.scene).FirstOrDefault(s => s.Name == name));
@@ -140,10 +138,5 @@ namespace UnityEngine.SceneManagement
 
 namespace UnityEngine
 {
-    public class AsyncOperation : YieldInstruction
-    {
-        public bool isDone => true;
-        public float progress => 1f;
-        public bool allowSceneActivation { get; set; } = true;
-    }
+    public class AsyncOperation : YieldInstruction { }
 }

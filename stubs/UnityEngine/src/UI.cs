@@ -20,7 +20,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction> m_Listeners = new List<UnityAction>();
         public void AddListener(UnityAction call) => m_Listeners.Add(call);
-        public void RemoveListener(UnityAction call) => m_Listeners.Remove(call);
         public override void RemoveAllListeners() => m_Listeners.Clear();
         public void Invoke() { foreach (var l in m_Listeners.ToArray()) l(); }
     }
@@ -29,7 +28,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction<T0>> m_Listeners = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) => m_Listeners.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => m_Listeners.Remove(call);
         public override void RemoveAllListeners() => m_Listeners.Clear();
         public void Invoke(T0 arg0) { foreach (var l in m_Listeners.ToArray()) l(arg0); }
     }
@@ -39,12 +37,7 @@ namespace UnityEngine.EventSystems
 {
     public class UIBehaviour : MonoBehaviour { }
 
-    public class EventSystem : UIBehaviour
-    {
-        public static EventSystem current { get; set; }
-        public GameObject currentSelectedGameObject { get; private set; }
-        public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
-    }
+    public class EventSystem : UIBehaviour { }
 }
 
 namespace UnityEngine
@@ -80,10 +73,8 @@ namespace UnityEngine.UI
     {
         public bool interactable { get; set; } = true;
 
-        public virtual void Select()
-        {
-            if (EventSystems.EventSystem.current != null) EventSystems.EventSystem.current.SetSelectedGameObject(gameObject);
-        }
+        /// <summary>Nothing here reads the selection.</summary>
+        public void Select() { }
     }
 
     public class Button : Selectable
@@ -95,26 +86,12 @@ namespace UnityEngine.UI
 
     public class Toggle : Selectable
     {
-        public class ToggleEvent : UnityEvent<bool> { }
-
-        private bool m_IsOn;
-        public ToggleEvent onValueChanged { get; } = new ToggleEvent();
-
-        public bool isOn
-        {
-            get => m_IsOn;
-            set
-            {
-                if (m_IsOn == value) return;
-                m_IsOn = value;
-                onValueChanged.Invoke(value);
-            }
-        }
+        public bool isOn { get; set; }
     }
 
     public class InputField : Selectable
     {
-        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
+        public enum ContentType { Password }
         public class SubmitEvent : UnityEvent<string> { }
 
         private string m_Text = "";
@@ -129,10 +106,9 @@ namespace UnityEngine.UI
         public Text textComponent { get; set; }
         public ContentType contentType { get; set; }
         public int characterLimit { get; set; }
-        public bool isFocused { get; private set; }
         public SubmitEvent onEndEdit { get; } = new SubmitEvent();
 
-        public void ActivateInputField() => isFocused = true;
+        public void ActivateInputField() { }
     }
 
     public static class DefaultControls
