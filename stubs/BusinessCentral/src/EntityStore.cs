@@ -47,6 +47,7 @@ internal sealed class EntityStore
     private readonly string? file;
     private long etag;
     private long entryNo;
+    private bool dirty;
 
     public EntityStore(string? file)
     {
@@ -59,8 +60,6 @@ internal sealed class EntityStore
             tables[table.Key] = new SortedDictionary<string, JsonObject>(
                 table.Value!.AsObject().ToDictionary(row => row.Key, row => row.Value!.AsObject()), StringComparer.Ordinal);
     }
-
-    public bool Dirty { get; set; }
 
     private static Dictionary<string, SetDefinition> Define()
     {
@@ -111,8 +110,6 @@ internal sealed class EntityStore
         return rows;
     }
 
-    public IEnumerable<JsonObject> Rows(string company, string group, string name) => Rows(company, Set(group, name)).Values;
-
     public JsonObject? Find(string company, SetDefinition set, string key) =>
         Rows(company, set).TryGetValue(key, out var row) ? row : null;
 
@@ -146,23 +143,23 @@ internal sealed class EntityStore
     public void Touch(JsonObject row)
     {
         row["@odata.etag"] = "W/\"" + (++etag).ToString(CultureInfo.InvariantCulture) + "\"";
-        Dirty = true;
+        dirty = true;
     }
 
     public bool Delete(string company, SetDefinition set, string key)
     {
-        Dirty = true;
+        dirty = true;
         return Rows(company, set).Remove(key);
     }
 
     public void Save()
     {
-        if (file == null || !Dirty) return;
+        if (file == null || !dirty) return;
         var saved = new JsonObject { ["etag"] = etag, ["entryNo"] = entryNo, ["tables"] = new JsonObject(
             tables.Select(t => new KeyValuePair<string, JsonNode?>(t.Key, new JsonObject(
                 t.Value.Select(r => new KeyValuePair<string, JsonNode?>(r.Key, r.Value.DeepClone())))))) };
         File.WriteAllText(file + ".tmp", saved.ToJsonString(Json));
         File.Move(file + ".tmp", file, true);
-        Dirty = false;
+        dirty = false;
     }
 }
