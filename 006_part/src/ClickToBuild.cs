@@ -40,7 +40,7 @@ public class ClickToBuild : MonoBehaviour
     public const float BuildReach = 12f;
     private const float CameraRayDistance = 52f;
     private InputClient _input;
-    private static readonly VegetationLayer[] PickupLayers = { VegetationLayer.ForageSurface };
+    private static readonly VegetationLayer[] PickupLayers = { VegetationLayer.Details };
     public const double PickupRadius = 3;
     private static readonly RaycastHit[] sightHits = new RaycastHit[16];
     private const float BuildRequestEyeHeight = 1.6f;
@@ -1049,7 +1049,7 @@ public class ClickToBuild : MonoBehaviour
         // never keeps the previous frame's socket, problem, detail or touched buildings.
         position = default;
         rotation = Quaternion.identity;
-        ComponentSocketKind = HostedSocketKind.Free;
+        ComponentSocketKind = HostedSocketKind.None;
         componentSocketHost = null;
         componentAimBuilding = Guid.Empty;
         ComponentAimProblem = "";
@@ -1307,11 +1307,11 @@ public class ClickToBuild : MonoBehaviour
             return false;
         }
 
-        aim = ComponentSocketKind == HostedSocketKind.Free
+        aim = ComponentSocketKind == HostedSocketKind.None
             ? "free" : ComponentSocketKind + ":" + componentSocketHost.Id.ToString("D");
         // Free poses are refused unless allowed, and the aim code is still set so the caller can
         // see what was under the cursor.
-        if (ComponentSocketKind == HostedSocketKind.Free && !allowFree)
+        if (ComponentSocketKind == HostedSocketKind.None && !allowFree)
             return false;
         if (ComponentAimProblem != "")
         {
@@ -1361,7 +1361,7 @@ public class ClickToBuild : MonoBehaviour
                     host.Size, size, point, out position, out double entryYaw))
                 return false;
             rotation = ComponentRotation(up, (float)entryYaw, 0f, 0f);
-            ComponentSocketKind = HostedSocketKind.UnderEntry;
+            ComponentSocketKind = HostedSocketKind.EntryEdge;
             componentSocketHost = host;
             componentSocketYaw = entryYaw;
             return true;
@@ -1372,7 +1372,7 @@ public class ClickToBuild : MonoBehaviour
         if (Mathf.Abs(Vector3.Dot(hit.normal.normalized, up)) < 0.5f
             && HostedSocketPlacement.TryPlateSide(host.Origin, host.Up, host.Yaw,
                 host.Size, size, point, out position, out double sideYaw))
-            kind = HostedSocketKind.WallLayoutSide;
+            kind = HostedSocketKind.PlateSide;
         else if (!HostedSocketPlacement.TryFindSocket(host.Origin, host.Up, host.Yaw,
             host.Size, size, point, out position, out sideYaw, out kind))
             return false;
@@ -1433,11 +1433,11 @@ public class ClickToBuild : MonoBehaviour
         {
             case SideSlabTerrain.Supported:
                 break;
-            case SideSlabTerrain.TooHigh:
+            case SideSlabTerrain.TerrainAboveTop:
                 ComponentAimProblem = "building_aim_side_too_high";
                 break;
-            case SideSlabTerrain.Obstructed:
-            case SideSlabTerrain.Unsupported:
+            case SideSlabTerrain.SupportGap:
+            case SideSlabTerrain.NoContact:
                 ComponentAimProblem = "building_aim_side_unsupported";
                 break;
             default:
@@ -1474,7 +1474,7 @@ public class ClickToBuild : MonoBehaviour
                 SimpleChatHandler.AddWarning(Localization.Ui(ComponentAimProblem));
                 return;
             }
-            if (shifted && ComponentSocketKind != HostedSocketKind.Free
+            if (shifted && ComponentSocketKind != HostedSocketKind.None
                 && componentSocketHost != null)
             {
                 _nextSiteRequest = Time.unscaledTime + 0.5f;

@@ -784,9 +784,9 @@ public sealed class ClientBotDriver : MonoBehaviour
             return;
         }
         Vec3d origin = FloatingOrigin.ToWorld(position);
-        VegetationLayer[] layers = gatherItem == "Stone" ? new[] { VegetationLayer.Mineral } : new[] { VegetationLayer.Tree };
+        VegetationLayer[] layers = gatherItem == "Stone" ? new[] { VegetationLayer.Rocks } : new[] { VegetationLayer.Trees };
         // Falls back to any mineral, bush or loose node when the wanted layer has none in range.
-        if (!TryNearest(view, origin, layers) && !TryNearest(view, origin, new[] { VegetationLayer.Mineral, VegetationLayer.SmallBush, VegetationLayer.Loose })) {
+        if (!TryNearest(view, origin, layers) && !TryNearest(view, origin, new[] { VegetationLayer.Rocks, VegetationLayer.Bushes, VegetationLayer.Details })) {
             StartWander(FloatingOrigin.Up(position), now, 5f);
             return;
         }
@@ -1307,14 +1307,14 @@ public sealed class ClientBotDriver : MonoBehaviour
         if (view == null || view.Vegetation == null)
             return false;
         HashSet<string> wanted = new HashSet<string>(species ?? Array.Empty<string>(), StringComparer.Ordinal);
-        VegetationLayer[] layers = { VegetationLayer.Mineral, VegetationLayer.SmallBush, VegetationLayer.Loose, VegetationLayer.Tree };
+        VegetationLayer[] layers = { VegetationLayer.Rocks, VegetationLayer.Bushes, VegetationLayer.Details, VegetationLayer.Trees };
         // Searches all four layers.
         if (!view.Vegetation.FindNearest(FloatingOrigin.ToWorld(position), GatherCycleSeconds, layers, candidate => {
             if (failedTargets.Contains(PositionKey(candidate.Position)))
                 return false;
             VegetationSpecies s = view.Vegetation.Catalog[(int)candidate.Species];
             // With species ids given, only those ids qualify. An empty list means any tree.
-            if (wanted.Count > 0 ? !wanted.Contains(s.Id) : s.Layer != VegetationLayer.Tree)
+            if (wanted.Count > 0 ? !wanted.Contains(s.Id) : s.Layer != VegetationLayer.Trees)
                 return false;
             return ClickToBuild.CanHarvestNow(s.Layer.ToString(), s.Id);
         }, out ChunkKey key, out VegetationLayer layer, out VegetationInstance instance))

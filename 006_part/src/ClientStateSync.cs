@@ -85,7 +85,7 @@ public static class ClientStateSync {
       stale = Cursor.Stale;
       // After a gap the cursor has already asked, so the request goes out without a second
       // Invalidate.
-      if (result == StateSyncResult.SequenceGap) RequestResync(true);
+      if (result == StateSyncResult.ResyncRequired) RequestResync(true);
       if (result != StateSyncResult.Applied) return;
       if (batch.Snapshot) {
         // A snapshot resets settlement tracking; entities it omits are retired with their stored

@@ -112,7 +112,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
         liveSeekForward = 0f;
         if (vegetation == null) return false;
         var position = input.Character.Motor.TransientPosition;
-        var layers = new[] { VegetationLayer.Large, VegetationLayer.Natural, VegetationLayer.Small };
+        var layers = new[] { VegetationLayer.Trees, VegetationLayer.Rocks, VegetationLayer.Details };
         VegetationInstance nearest = default;
         var found = vegetation.FindNearest(FloatingOrigin.ToWorld(position), 100d, layers,
             candidate => !unharvestableSpecies.Contains(vegetation.Catalog[(int)candidate.Species].Id) &&

@@ -112,7 +112,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
                 UnitySceneManager.GameState, ClientWorldSession.TeardownCount, ClientWorldSession.Leftovers(),
                 ClientWorldSession.AssetsUnloaded)); return;
         }
-        if (UnitySceneManager.GameState != GameState.Menu) return;
+        if (UnitySceneManager.GameState != ForeverGameState.AskForServerIP) return;
         // A teardown within the last three frames holds the check, so a second teardown in those
         // frames is still counted. A teardown at frame 100 lets the checks resume at frame 103.
         if (ClientWorldSession.TeardownCount > sessionLeaveTeardowns
@@ -460,7 +460,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
         // frozen. With too few NPCs it does not wait and fails below.
         if (expectedNpcs > 0 && NetEntityUpdateHandler.NpcCount >= expectedNpcs && !npcRate.Ready && !npcRate.Frozen) return;
         InitialAuthorityState initial = ObserveInitialAuthoritativeState(input.StatesReceived, Time.realtimeSinceStartup);
-        if (initial == InitialAuthorityState.Pending) return;
+        if (initial == InitialAuthorityState.Waiting) return;
         int errorCount; string firstEntry;
         // Count and first entry are read together under the lock so they stay consistent with each
         // other.
@@ -474,7 +474,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
             maxSpawnRotationStep > MaxSpawnRotationStep ? string.Format("Character rotated {0:F0} degrees in one frame after spawn ({1}).", maxSpawnRotationStep, spawnRotationNote) :
             maxSpawnUpDeviation > 30f ? string.Format("Character up axis deviated {0:F0} degrees from the surface normal after spawn ({1}).", maxSpawnUpDeviation, spawnRotationNote) :
             expectedNpcs > 0 && NetEntityUpdateHandler.NpcCount < expectedNpcs ? string.Format("Only {0} of {1} NPCs are tracked by the client.", NetEntityUpdateHandler.NpcCount, expectedNpcs) :
-            expectedNpcs > 0 && !npcRate.Ready ? string.Format("NPC update observation lasted only {0:F1}s (expected >= {1}).", npcRate.Seconds, NpcUpdateRateWindow.MinimumObservationSeconds) :
+            expectedNpcs > 0 && !npcRate.Ready ? string.Format("NPC update observation lasted only {0:F1}s (expected >= {1}).", npcRate.Seconds, NpcUpdateRateWindow.MinimumSeconds) :
             expectedNpcs > 0 && NpcUpdatesPerSecond < 3f ? string.Format("Only {0:F1} NPC update packets/s (expected >= {1}).", NpcUpdatesPerSecond, 3f) :
             !MapManager.IsProcedural && movedDistance > MinDistanceForUnload && System.Threading.Volatile.Read(ref chunkUnloads) == 0 ? string.Format("Moved {0:F0} units but the server unloaded no terrain chunks.", movedDistance) :
             MapManager.IsProcedural && movedDistance > MinDistanceForUnload && TerrainColliders != null && TerrainColliders.Chunks.TotalBuilt <= TerrainColliders.Chunks.LoadedCount ? string.Format("Moved {0:F0} units but no terrain collider chunk was unloaded.", movedDistance) :

@@ -56,7 +56,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
                 GameClient.RequestSpawnObject(buildAsset,
                     UnitySerializer.ToSVector3(FloatingOrigin.ToWorldVector3(motor.TransientPosition + motor.CharacterForward * 60f)),
                     UnitySerializer.ToSQuaternion(motor.TransientRotation),
-                    1f, 0f, asStatic: false, setOwner: false);
+                    1f, 0f, storage: false, consumeItem: false);
                 break;
 
             case Step.DestroyRejected:
@@ -76,7 +76,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
                 GameClient.RequestSpawnObject(buildAsset,
                     UnitySerializer.ToSVector3(buildPoint),
                     UnitySerializer.ToSQuaternion(Quaternion.FromToRotation(Vector3.up, buildHit.normal)),
-                    1f, 0f, asStatic: false, setOwner: false);
+                    1f, 0f, storage: false, consumeItem: false);
                 break;
 
             case Step.Destroy:
@@ -283,7 +283,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
                 foreach (var stale in GoapClientView.FindPlayerSites(
                     owner => owner != playerName &&
                         owner.StartsWith("tester", StringComparison.Ordinal),
-                    input.Character.Motor.TransientPosition, searchRadius: 15f))
+                    input.Character.Motor.TransientPosition, radius: 15f))
                 {
                     staleSites.Enqueue(stale);
                 }
@@ -602,8 +602,8 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
 
         var layers = new[]
         {
-            VegetationLayer.TreesB, VegetationLayer.TreesA,
-            VegetationLayer.Shrubs, VegetationLayer.Rocks,
+            VegetationLayer.Trees,
+            VegetationLayer.Bushes, VegetationLayer.Rocks,
         };
         var position = input.Character.Motor.TransientPosition;
         // The eye sits 1.6 m above the feet along local up, and line of sight is judged from

@@ -202,7 +202,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
 				// it so the delivery is sent again.
 				if (!this.deliverSent && Time.realtimeSinceStartup >= this.retryPlaceAt
 					&& GoapClientView.TryGetBuilding(this.playerSiteId, out GameObject delivered)
-					&& this.TrySendAutomationSiteDelivery(delivered.GetComponent<GoapBuildingTarget>(),
+					&& TrySendAutomationSiteDelivery(delivered.GetComponent<GoapBuildingTarget>(),
 						this.playerSiteId, this.playerSiteWorksite, ref this.deliverSent))
 				{
 					Debug.Log(Tag + $"player_site_deliver site={this.playerSiteId};worksite={this.playerSiteWorksite}");
@@ -223,7 +223,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
 				// Besides the teleport, the other player must be seen within 6 units and at least
 				// 2 s must have passed since the step started.
 				return input.Teleports > this.teleportsBefore
-					&& this.RemotePlayerVisible(this.teleportToPlayer, 6f, input)
+					&& RemotePlayerVisible(this.teleportToPlayer, 6f, input)
 					&& Time.realtimeSinceStartup - this.stepStartedAt > 2f;
 		}
 

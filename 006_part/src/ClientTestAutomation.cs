@@ -988,7 +988,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
     {
         // Reconnect happens only from the main menu. The flag is cleared first, so a failed
         // connect ends the run instead of retrying every frame.
-        if (!liveReconnectRequested || UnitySceneManager.GameState != ClientGameState.MainMenu) return;
+        if (!liveReconnectRequested || UnitySceneManager.GameState != ForeverGameState.AskForServerIP) return;
         liveReconnectRequested = false;
         // The cursor is reset so the new session's sync is not judged against the old one.
         lock (automationSyncGate) automationCursor.Reset();

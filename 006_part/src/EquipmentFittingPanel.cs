@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading;
 using forever.RuntimeSupport;
 using forever.Networking.Equipment;
+using forever.Networking.NetworkPacket;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine;

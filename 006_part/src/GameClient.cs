@@ -265,7 +265,7 @@ public static class GameClient
                 {
                     PacketType = (int)PacketType.RequestLogout,
                     PacketData = System.Array.Empty<byte>(),
-                    Flags = PacketFlags.Deliver
+                    Flags = (int)PacketFlags.Reliable
                 });
             }
             catch (System.Exception exception) when (
@@ -646,7 +646,7 @@ public static class GameClient
             NetworkClient.Send(new NetworkPacket
             {
                 PacketType = (int)PacketType.RequestBuildingAccessPage,
-                Flags = PacketFlags.Deliver,
+                Flags = (int)PacketFlags.Reliable,
                 PacketData = query.Encode()
             });
             return true;

@@ -528,7 +528,7 @@ public static class GoapClientView
                     if (!forever.Movement.MovementSolid.TryUpright(
                         new forever.Terrain.Vec3d(v.Position.X, v.Position.Y, v.Position.Z), up, v.Yaw,
                         new forever.Terrain.Vec3d(part.Center.X, part.Center.Y, part.Center.Z),
-                        new forever.Terrain.Vec3d(part.Size.X, part.Size.Y, part.Size.Z), ref solid))
+                        new forever.Terrain.Vec3d(part.Size.X, part.Size.Y, part.Size.Z), out solid))
                     { next.RemoveRange(added, next.Count - added); break; }
                     next.Add(solid);
                 }
@@ -540,7 +540,7 @@ public static class GoapClientView
             var slab = new forever.Terrain.Vec3d(v.Size.X, v.Size.Y, v.Size.Z);
             if (forever.Movement.MovementSolid.TryUpright(
                 new forever.Terrain.Vec3d(v.Position.X, v.Position.Y, v.Position.Z), up, v.Yaw,
-                new forever.Terrain.Vec3d(0, slab.Y * 0.5, 0), slab, ref upright)) next.Add(upright);
+                new forever.Terrain.Vec3d(0, slab.Y * 0.5, 0), slab, out upright)) next.Add(upright);
         }
         // The version is bumped only when the order-sensitive list differs in centre, axis or half
         // extents.

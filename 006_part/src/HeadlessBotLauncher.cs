@@ -7,6 +7,7 @@ using System.IO;
 using System.Text;
 using UnityEngine;
 using forever.Networking;
+using NetworkPacket = forever.Networking.NetworkPacket;
 using forever.RuntimeSupport;
 
 /// <summary>
@@ -82,7 +83,7 @@ public sealed class HeadlessBotLauncher : MonoBehaviour
             if (!HasExited(children[childIndex].process))
                 continue;
             // ExitCode is read before Dispose.
-            Debug.Log(Tag + $"exited name={children[childIndex].name};profile={children[childIndex].profile};exit={children[childIndex].process.ExitCode}");
+            UnityEngine.Debug.Log(Tag + $"exited name={children[childIndex].name};profile={children[childIndex].profile};exit={children[childIndex].process.ExitCode}");
             children[childIndex].process.Dispose();
             children.RemoveAt(childIndex);
         }
@@ -114,7 +115,7 @@ public sealed class HeadlessBotLauncher : MonoBehaviour
             catch (Exception exception)
             {
                 Report("Bots konnten nicht gestartet werden: " + exception.Message);
-                Debug.LogWarning(Tag + exception);
+                UnityEngine.Debug.LogWarning(Tag + exception);
             }
         }
     }
@@ -123,7 +124,7 @@ public sealed class HeadlessBotLauncher : MonoBehaviour
     {
         if (!NetworkPacket.BotCommand.TryParse(payload, out var command))
         {
-            Debug.LogWarning("[Bots] invalid command ignored");
+            UnityEngine.Debug.LogWarning("[Bots] invalid command ignored");
             return;
         }
 
@@ -141,7 +142,7 @@ public sealed class HeadlessBotLauncher : MonoBehaviour
         }
         if (ClientBotDriver.IsBot || !allowed)
         {
-            Debug.LogWarning(Tag + $"command of '{command.Issuer}' ignored (bot={ClientBotDriver.IsBot}, allowed={allowed})");
+            UnityEngine.Debug.LogWarning(Tag + $"command of '{command.Issuer}' ignored (bot={ClientBotDriver.IsBot}, allowed={allowed})");
             // Only a regular client reports the refusal in chat.
             if (!ClientBotDriver.IsBot)
                 Report("Bot-Anforderung von " + command.Issuer + " abgelehnt (Bot-Hosting in den Client-Einstellungen deaktiviert).");
@@ -182,7 +183,7 @@ public sealed class HeadlessBotLauncher : MonoBehaviour
                 !IsInside(botDirectory, Path.Combine(botDirectory, name + "-report.json")) ||
                 !IsInside(botDirectory, Path.Combine(botDirectory, name + ".log")))
             {
-                Debug.LogWarning(Tag + $"bot name '{name}' rejected: path leaves {logDirectory}");
+                UnityEngine.Debug.LogWarning(Tag + $"bot name '{name}' rejected: path leaves {logDirectory}");
                 continue;
             }
             Directory.CreateDirectory(botDirectory);
@@ -201,7 +202,7 @@ public sealed class HeadlessBotLauncher : MonoBehaviour
             // Started counts every launch and is never decremented.
             started++;
             launched++;
-            Debug.Log(Tag + $"started name={name};profile={command.Profile};seconds={command.Seconds};pid={process.Id}");
+            UnityEngine.Debug.Log(Tag + $"started name={name};profile={command.Profile};seconds={command.Seconds};pid={process.Id}");
             BotLaunched?.Invoke(command.Profile);
         }
         Report($"{launched} Bot(s) '{command.Profile}' gestartet (Logs: {logDirectory}).");
@@ -309,11 +310,11 @@ public sealed class HeadlessBotLauncher : MonoBehaviour
                     {
                         process.Kill();
                         stopped++;
-                        Debug.Log(Tag + "stopped " + name);
+                        UnityEngine.Debug.Log(Tag + "stopped " + name);
                     }
                     catch (Exception exception)
                     {
-                        Debug.LogWarning(Tag + "stop " + name + " failed: " + exception.Message);
+                        UnityEngine.Debug.LogWarning(Tag + "stop " + name + " failed: " + exception.Message);
                     }
                 }
             // Bots that have already exited after Kill are removed here.
@@ -331,7 +332,7 @@ public sealed class HeadlessBotLauncher : MonoBehaviour
 
     private static void Report(string text)
     {
-        Debug.Log(Tag + text);
+        UnityEngine.Debug.Log(Tag + text);
         SimpleChatHandler.AddMessage(Tag + text);
     }
 }

@@ -580,7 +580,7 @@ public class InputClient : MonoBehaviour
             {
                 // Only ticks the predictor still holds are resent. stepInput is just scratch for
                 // the lookup; the packet comes from the wire ring.
-                if (_prediction.TryGetInput(replayTick, ref stepInput))
+                if (_prediction.TryGetInput(replayTick, out stepInput))
                 {
                     SendToServer(_wireInputs[replayTick % BUFFER_SIZE]);
                 }
@@ -700,7 +700,7 @@ public class InputClient : MonoBehaviour
             LastAuthoritativeFlying = state.flying;
             AuthoritativeWorkAction = (CharacterWorkAction)state.workAction;
             var authoritativePosition = new Vec3d(state.position.x, state.position.y, state.position.z);
-            MovementState? decoded = null;
+            MovementState decoded;
             if (state.movementState != null && state.movementState.Length != 0) {
                 decoded = MovementStateCodec.Decode(state.movementState);
                 _awaitingCompleteSnapshot = false;
@@ -712,7 +712,7 @@ public class InputClient : MonoBehaviour
                 decoded = MovementState.At(authoritativePosition);
                 // A negative tick becomes LastTick 0, so the reset state never carries a negative
                 // tick into numbering.
-                decoded!.LastTick = state.tick < 0 ? 0 : state.tick;
+                decoded.LastTick = state.tick < 0 ? 0 : state.tick;
             }
 
             // A negative tick is a complete lifecycle replacement, not a temporarily stale history.
@@ -720,16 +720,16 @@ public class InputClient : MonoBehaviour
             // acknowledged reset.
             if (state.tick < 0)
             {
-                _prediction!.Reset(decoded!);
+                _prediction!.Reset(decoded);
                 _inputLatch.Clear();
                 Array.Clear(_wireInputs, 0, _wireInputs.Length);
                 while (_receivedStates.TryDequeue(out _))
                 {
                 }
             }
-            else if (!_prediction!.Reconcile(decoded!, snap: true))
+            else if (!_prediction!.Reconcile(decoded, acceptCurrentAcknowledgement: true))
             {
-                _prediction.Reset(decoded!);
+                _prediction.Reset(decoded);
             }
 
             // Tick numbering restarts from the predictor's state, not from the payload tick, so

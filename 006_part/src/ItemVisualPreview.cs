@@ -50,7 +50,7 @@ public sealed class ItemVisualPreview : IDisposable
         foreach (var body in model.GetComponentsInChildren<Rigidbody>(true)) UnityEngine.Object.DestroyImmediate(body);
         foreach (var audio in model.GetComponentsInChildren<AudioSource>(true)) UnityEngine.Object.DestroyImmediate(audio);
         foreach (var cam in model.GetComponentsInChildren<Camera>(true)) UnityEngine.Object.DestroyImmediate(cam);
-        foreach (var light in model.GetComponentsInChildren<Light>(true)) UnityEngine.Object.DestroyImmediate(light);
+        foreach (var lamp in model.GetComponentsInChildren<Light>(true)) UnityEngine.Object.DestroyImmediate(lamp);
         // Animators are disabled rather than destroyed, and particle objects are deactivated, so
         // the model's hierarchy stays intact.
         foreach (var animator in model.GetComponentsInChildren<Animator>(true)) animator.enabled = false;

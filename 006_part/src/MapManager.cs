@@ -67,7 +67,7 @@ public static class MapManager
         lock (resourceLock)
         {
             resourceTarget = null;
-            resourceClockDomain = VegetationDeltaCodec.ClockDomain.Simulated;
+            resourceClockDomain = VegetationDeltaCodec.ClockDomain.WallClock;
             pendingResourceDeltas.Clear();
             ResourceDeltaBatches = 0;
         }
@@ -131,7 +131,7 @@ public static class MapManager
         // UpdateSimulationClock uses the domain of the most recently applied batch to choose its
         // sync path.
         resourceClockDomain = clockDomain;
-        if (clockDomain == VegetationDeltaCodec.ClockDomain.PlayerWorld)
+        if (clockDomain == VegetationDeltaCodec.ClockDomain.WorldClock)
         {
             // Sky.Clock may exist before any world-time packet, so the rate comes from Clock only
             // once a server clock has arrived. Otherwise it is 0.
@@ -166,7 +166,7 @@ public static class MapManager
             // The scatter is captured under the lock. The simulated path below then uses that
             // captured reference outside the lock.
             if (clock is null || scatter is null) return;
-            if (resourceClockDomain == VegetationDeltaCodec.ClockDomain.PlayerWorld)
+            if (resourceClockDomain == VegetationDeltaCodec.ClockDomain.WorldClock)
             {
                 // Same guard as in ApplyResourceDeltas: there is no PlayerWorld resync until a
                 // real server clock exists.
@@ -251,9 +251,9 @@ public static class MapManager
         {
             var sw = Stopwatch.StartNew();
             var hydrology = HydrologyMap.LoadOrBuild(terrain, hydrologyCache,
-                message: m => UnityEngine.Debug.Log("[Hydrology] " + m));
+                log: m => UnityEngine.Debug.Log("[Hydrology] " + m));
             var standing = StandingWater.LoadOrBuild(terrain, hydrology, hydrologyCache,
-                message: m => UnityEngine.Debug.Log("[Hydrology] " + m));
+                log: m => UnityEngine.Debug.Log("[Hydrology] " + m));
             terrain.AttachHydrology(hydrology, standing);
             UnityEngine.Debug.Log(
                 $"[Hydrology] {terrain.Hydrology.Bodies.Count} water bodies, {sw.ElapsedMilliseconds} ms");
@@ -296,7 +296,7 @@ public static class MapManager
         if (Sky != null) return;
         var firstClock = Volatile.Read(ref latestClock);
         Sky = PlanetSkyLighting.Create(firstClock?.Clone(),
-            localCamera: () => GameClient.LocalPlayer != null
+            focus: () => GameClient.LocalPlayer != null
                 ? FloatingOrigin.ToLocal(GameClient.LocalPlayer.Position)
                 : (Vector3?)null);
         forever.UnityLogger.UnityLogger.Info($"[MapManager] Sky created ({(firstClock is null ? "no server clock yet" : firstClock.ToString())})");

@@ -259,7 +259,7 @@ public class NetworkClient
             return;
         }
 
-        NetworkPacketReceived.Invoke(this, new NetworkPacketReceivedEventArgs(packet));
+        NetworkPacketReceived?.Invoke(this, new NetworkPacketReceivedEventArgs(packet));
     }
 
     private int reportedPathMtu;

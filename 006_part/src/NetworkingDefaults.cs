@@ -278,7 +278,7 @@ public static class ServerProfiles
     }
 
     /// <summary>Switches to a different server. The update check then follows that server's assets.</summary>
-    public static void Select(ServerProfile profile, bool byUser)
+    public static void Select(ServerProfile profile, bool persist)
     {
         // Must run first: once active is set, initialization is skipped for good, and launcher
         // options would never feed explicitSelection.
@@ -286,7 +286,7 @@ public static class ServerProfiles
         active = profile ?? throw new ArgumentNullException(nameof(profile));
         RuntimePaths.SelectedAssetUrl = profile.AssetUrl;
         // A non-user switch never clears an earlier explicit choice.
-        if (byUser) explicitSelection = true;
+        if (persist) explicitSelection = true;
         // The new server gets its own single local asset fallback.
         assetFallbackUsed = false;
         UnityLogger.Info($"[SERVER] selected {profile}");
@@ -312,7 +312,7 @@ public static class ServerProfiles
     /// Connects the TCP game client to a profile.
     /// Every resolved address is tried in turn (IPv4 first, then IPv6) and each result is recorded.
     /// </summary>
-    public static bool TryConnect(ServerProfile profile, bool showServerSelectionOnFailure)
+    public static bool TryConnect(ServerProfile profile, bool showServerSelectionOnFailure = false)
     {
         // ResolveAll never returns an empty list, so at least one connect is attempted or the DNS
         // branch runs.

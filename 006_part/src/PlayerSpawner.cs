@@ -206,7 +206,7 @@ public static class PlayerSpawner
         localUser.AddComponent<CraftingPanel>();
 
         localUser.AddComponent<ClientToast>();
-        OnAfterSpawnPlayer.Invoke(cc);
+        OnAfterSpawnPlayer?.Invoke(cc);
     }
 
 } 

@@ -12,7 +12,7 @@ public static class VegetationPicking {
   /// Scanned in this order in every cell; a later hit must be strictly nearer, so on equal distance
   /// the earlier cell and layer keep the pick.
   /// </summary>
-  static readonly VegetationLayer[] layers = { VegetationLayer.Tree, VegetationLayer.Size, VegetationLayer.Rock, VegetationLayer.Prop };
+  static readonly VegetationLayer[] layers = { VegetationLayer.Trees, VegetationLayer.Details, VegetationLayer.Rocks, VegetationLayer.Bushes };
   static readonly Unity.Profiling.ProfilerMarker CellQueryMarker = new Unity.Profiling.ProfilerMarker("VegetationPicking.CellQuery");
   static readonly Unity.Profiling.ProfilerMarker GetCellMarker = new Unity.Profiling.ProfilerMarker("VegetationPicking.GetCell");
   static readonly Unity.Profiling.ProfilerMarker CandidateScanMarker = new Unity.Profiling.ProfilerMarker("VegetationPicking.CandidateScan");
@@ -68,8 +68,8 @@ public static class VegetationPicking {
       float sink = VegetationRenderer.MaximumSink(layer);
       foreach (var current in instances) {
         var candidate = current;
-        ref readonly var species = ref view.Vegetation.Catalog[candidate.Species];
-        if (species.Layer == VegetationLayer.Size && !species.Pickable) continue;
+        var species = view.Vegetation.Catalog[candidate.Species];
+        if (species.Layer == VegetationLayer.Details && !species.Pickable) continue;
         candidateChecks++;
         VegetationInstance uploaded = default;
         Bounds localBounds = default;

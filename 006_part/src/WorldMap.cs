@@ -211,7 +211,7 @@ public class WorldMap : MonoBehaviour
         pendingFrame = frame;
         samplingCancellation = new CancellationTokenSource();
         CancellationToken cancellation = samplingCancellation.Token;
-        pending = Task.Run(() => SampleGround(terrain, fog, frame, cancellation), cancellation);
+        pending = System.Threading.Tasks.Task.Run(() => SampleGround(terrain, fog, frame, cancellation), cancellation);
     }
 
     private void FinishSampling()

@@ -26,7 +26,7 @@ public static class FloatingOrigin {
     public static Vec3d ToWorld(Vector3 local) =>
         new(local.x + Offset.X, local.y + Offset.Y, local.z + Offset.Z);
 
-    public static Vector3 ToWorldVector3(Vector3 local) => TerrainConvert.ToVector3(ToWorld(local));
+    public static Vector3 ToWorldVector3(this Vector3 local) => TerrainConvert.ToVector3(ToWorld(local));
 
     /// <summary>
     /// Rounds each axis to the nearest multiple of 256 with ties to even, so 384 gives 512 and 128

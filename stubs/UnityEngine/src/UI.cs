@@ -108,6 +108,7 @@ namespace UnityEngine.UI
         public int characterLimit { get; set; }
         public SubmitEvent onEndEdit { get; } = new SubmitEvent();
 
+        public bool isFocused { get; set; }
         public void ActivateInputField() { }
     }
 
