@@ -367,6 +367,7 @@ namespace UnityEngine
             foreach (var c in source.m_Components.Where(c => !c.m_Destroyed))
             {
                 var clone = (Component)c.ShallowClone();
+                FreshEvents(clone);
                 clone.m_GameObject = go;
                 map[c] = clone;
                 go.m_Components.Add(clone);
@@ -381,6 +382,15 @@ namespace UnityEngine
             foreach (var c in go.m_Components) ComponentAdded(c);
             foreach (var child in source.transform.m_Children.ToArray()) CloneTree(child.gameObject, go.transform, map);
             return go;
+        }
+
+        /// <summary>A clone gets its own events: listeners added at run time are not copied, as in Unity.</summary>
+        private static void FreshEvents(Component component)
+        {
+            for (var t = component.GetType(); t != null && t != typeof(Component); t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (typeof(Events.UnityEventBase).IsAssignableFrom(f.FieldType) && f.GetValue(component) != null)
+                        f.SetValue(component, Activator.CreateInstance(f.GetValue(component).GetType()));
         }
 
         /// <summary>References to objects inside the cloned hierarchy point at their clones.</summary>

@@ -1,0 +1,99 @@
+// Stands in for the Unity player: loads the client's script assemblies, boots them on the engine
+// stand-in with the command line as Unity passes it (-batchmode, -logFile, the client's own options),
+// loads the StartUp scene and runs frames at the target frame rate until the client quits.
+// Standard input stands in for the keyboard and mouse of the player window, one command a line:
+//   type <object> <text>   sets the text of the InputField on the named object
+//   click <name>           clicks the uGUI Button on the named object, else the IMGUI button with that text
+//   key <KeyCode>          presses and releases a key (one frame down)
+//   hold <KeyCode> / release <KeyCode>
+//   axis <name> <value>    sets an input axis (Horizontal, Vertical, Mouse X ...)
+//   show <object>          writes the texts shown on the named object and its children to the log
+//   quit                   asks the client to quit (Application.Quit)
+using System;
+using System.Collections.Concurrent;
+using Stopwatch = System.Diagnostics.Stopwatch;
+using System.Linq;
+using System.Threading;
+using UnityEngine;
+using UnityEngine.UI;
+
+internal static class Program
+{
+    private static readonly ConcurrentQueue<string> commands = new ConcurrentQueue<string>();
+
+    private static int Main(string[] args)
+    {
+        // Unity passes the player's command line with the program first, as GetCommandLineArgs does.
+        Scenes.Register();
+        Engine.Boot(Environment.GetCommandLineArgs(), "StartUp", typeof(ClientUpdateLoop).Assembly);
+        Console.CancelKeyPress += (_, e) => { e.Cancel = true; commands.Enqueue("quit"); };
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => commands.Enqueue("quit");
+        new Thread(ReadInput) { IsBackground = true, Name = "PlayerInput" }.Start();
+
+        var clock = Stopwatch.StartNew();
+        double last = 0;
+        var release = new System.Collections.Generic.List<KeyCode>();
+        while (!Engine.HasQuit)
+        {
+            foreach (var key in release) Input.SetKey(key, false);
+            release.Clear();
+            while (commands.TryDequeue(out var line)) Run(line, release);
+            double now = clock.Elapsed.TotalSeconds;
+            Engine.Frame((float)Math.Max(now - last, 1e-4));
+            last = now;
+            int fps = Application.targetFrameRate > 0 ? Application.targetFrameRate : 60;
+            double wait = 1.0 / fps - (clock.Elapsed.TotalSeconds - now);
+            if (wait > 0) Thread.Sleep(TimeSpan.FromSeconds(wait));
+        }
+        return Engine.ExitCode;
+    }
+
+    private static void ReadInput()
+    {
+        string line;
+        while ((line = Console.In.ReadLine()) != null)
+            if (line.Trim().Length > 0) commands.Enqueue(line.Trim());
+    }
+
+    private static void Run(string line, System.Collections.Generic.List<KeyCode> release)
+    {
+        var parts = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+        string verb = parts[0], name = parts.Length > 1 ? parts[1] : "", rest = parts.Length > 2 ? parts[2] : "";
+        switch (verb)
+        {
+            case "type":
+                var field = GameObject.Find(name)?.GetComponent<InputField>();
+                if (field != null) field.text = rest;
+                else Debug.LogWarning("[Player] no input field " + name);
+                break;
+            case "click":
+                var button = GameObject.Find(name)?.GetComponent<Button>();
+                if (button != null) button.onClick.Invoke();
+                else Engine.ClickButton(line.Substring(line.IndexOf(' ') + 1));
+                break;
+            case "key":
+            case "hold":
+            case "release":
+                if (!Enum.TryParse(name, true, out KeyCode key)) { Debug.LogWarning("[Player] unknown key " + name); break; }
+                Input.SetKey(key, verb != "release");
+                if (verb != "release") Engine.PostGuiEvent(new Event { type = EventType.KeyDown, keyCode = key });
+                if (verb == "key") release.Add(key);
+                break;
+            case "axis":
+                if (float.TryParse(rest, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var value))
+                    Input.SetAxis(name, value);
+                break;
+            case "show":
+                var shown = GameObject.Find(name);
+                Debug.Log("[Player] " + name + ": " + (shown == null ? "(not shown)"
+                    : string.Join(" | ", shown.GetComponentsInChildren<Text>().Select(t => t.text.Replace("\n", " / ")).Where(t => t.Length > 0))));
+                break;
+            case "quit":
+                Application.Quit();
+                break;
+            default:
+                Debug.LogWarning("[Player] unknown command " + verb);
+                break;
+        }
+    }
+}
