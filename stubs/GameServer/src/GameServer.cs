@@ -111,7 +111,11 @@ public sealed partial class GameServer : IDisposable
             try { packet = NetworkPacketSerializer.FromBytes(data); }
             catch (Exception) { continue; }
             if (!sessions.TryGetValue(packet.SessionId, out var session)) continue;
-            if (session.UdpPeer == null) session.UdpPeer = remote;
+            if (session.UdpPeer == null)
+            {
+                session.UdpPeer = new IPEndPoint(remote.Address, remote.Port);
+                ProbePathMtu(session);
+            }
             else if (!session.UdpPeer.Equals(remote)) continue;
             Dispatch(session, packet, "UDP");
         }
@@ -132,6 +136,17 @@ public sealed partial class GameServer : IDisposable
         catch (Exception e) when (e is not OutOfMemoryException)
         {
             log($"[GameServer] session {session.Id}: {type} failed: {e.Message}");
+        }
+    }
+
+    /// <summary>008's path MTU probes, one datagram of each candidate size; the client reports the largest that arrived (MtuReport 35).</summary>
+    private void ProbePathMtu(Session session)
+    {
+        foreach (int mtu in PathMtu.Candidates)
+        {
+            byte[] probe = PathMtu.BuildProbe(mtu, false, session.Id);
+            try { udp!.Send(probe, probe.Length, session.UdpPeer); }
+            catch (SocketException) { }
         }
     }
 
@@ -214,5 +229,22 @@ public sealed class Session
     public void Close()
     {
         try { client.Close(); } catch (ObjectDisposedException) { }
+    }
+}
+
+/// <summary>protobuf-net payloads, as the client's UnitySerializer writes and reads them.</summary>
+internal static class Proto
+{
+    public static byte[] Serialize<T>(T value)
+    {
+        using var stream = new MemoryStream();
+        ProtoBuf.Serializer.Serialize(stream, value);
+        return stream.ToArray();
+    }
+
+    public static T Deserialize<T>(byte[]? data)
+    {
+        using var stream = new MemoryStream(data ?? Array.Empty<byte>());
+        return ProtoBuf.Serializer.Deserialize<T>(stream);
     }
 }

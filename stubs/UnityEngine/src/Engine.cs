@@ -73,6 +73,9 @@ namespace UnityEngine
         /// <summary>The next IMGUI button (GUI.Button or GUILayout.Button) with this text returns true once.</summary>
         public static void ClickButton(string text) => GUI.s_PendingClick = text;
 
+        /// <summary>The next IMGUI text field drawn takes this text, as if typed into it.</summary>
+        public static void TypeText(string text) => GUI.s_PendingText = text;
+
         /// <summary>Queues an IMGUI input event (mouse, key) for the OnGUI passes of the next frame.</summary>
         public static void PostGuiEvent(Event e) => s_GuiEvents.Enqueue(e);
 

@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine: immediate-mode GUI. Nothing is drawn; every control returns what
 // it was given (text, toggle, slider, scroll position), and a button returns true only for a click
-// the host set (Engine.ClickButton). Event.current carries the pass (Layout, input, Repaint).
+// the host set (Engine.ClickButton); the next text field takes the text a host typed
+// (Engine.TypeText). Event.current carries the pass (Layout, input, Repaint).
 using System;
 
 namespace UnityEngine
@@ -129,7 +130,7 @@ namespace UnityEngine
 
     public class GUI
     {
-        internal static string s_PendingClick;
+        internal static string s_PendingClick, s_PendingText;
         private static string s_FocusedControl = "";
 
         public static GUISkin skin { get; set; } = new GUISkin();
@@ -155,10 +156,19 @@ namespace UnityEngine
             return true;
         }
 
+        /// <summary>The text the host typed goes into the next text field drawn outside the Layout pass.</summary>
+        internal static string Typed(string text)
+        {
+            if (s_PendingText == null || !enabled || Event.current?.type == EventType.Layout) return text;
+            text = s_PendingText;
+            s_PendingText = null;
+            return text;
+        }
+
         public static bool Button(Rect position, string text) => Clicked(text);
         public static bool Button(Rect position, GUIContent content, GUIStyle style) => Clicked(content?.text);
         public static bool Toggle(Rect position, bool value, GUIContent content, GUIStyle style) => value;
-        public static string TextField(Rect position, string text, int maxLength, GUIStyle style) => text;
+        public static string TextField(Rect position, string text, int maxLength, GUIStyle style) => Typed(text);
         public static void Label(Rect position, string text) { }
         public static void Label(Rect position, string text, GUIStyle style) { }
         public static void Label(Rect position, GUIContent content) { }
@@ -192,8 +202,8 @@ namespace UnityEngine
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => value;
         public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => value;
         public static int Toolbar(int selected, string[] texts, params GUILayoutOption[] options) => selected;
-        public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => text;
-        public static string TextArea(string text, params GUILayoutOption[] options) => text;
+        public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => GUI.Typed(text);
+        public static string TextArea(string text, params GUILayoutOption[] options) => GUI.Typed(text);
         public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => value;
         public static void Label(string text, params GUILayoutOption[] options) { }
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { }

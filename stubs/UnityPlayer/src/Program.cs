@@ -3,6 +3,7 @@
 // loads the StartUp scene and runs frames at the target frame rate until the client quits.
 // Standard input stands in for the keyboard and mouse of the player window, one command a line:
 //   type <object> <text>   sets the text of the InputField on the named object
+//   text <text>            types into the next IMGUI text field drawn
 //   click <name>           clicks the uGUI Button on the named object, else the IMGUI button with that text
 //   key <KeyCode>          presses and releases a key (one frame down)
 //   hold <KeyCode> / release <KeyCode>
@@ -65,6 +66,9 @@ internal static class Program
                 var field = GameObject.Find(name)?.GetComponent<InputField>();
                 if (field != null) field.text = rest;
                 else Debug.LogWarning("[Player] no input field " + name);
+                break;
+            case "text":
+                Engine.TypeText(line.Substring(line.IndexOf(' ') + 1));
                 break;
             case "click":
                 var button = GameObject.Find(name)?.GetComponent<Button>();
