@@ -19,6 +19,8 @@ namespace UnityEngine
         public float length { get; set; }
         public bool humanMotion { get; set; }
         public bool isLooping { get; set; }
+        /// <summary>True for a clip without curves or events.</summary>
+        public bool empty { get; set; }
     }
 
     public class RuntimeAnimatorController : Object

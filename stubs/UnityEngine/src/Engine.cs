@@ -137,6 +137,9 @@ namespace UnityEngine
 
         internal static void Register(GameObject go) { lock (s_Lock) s_GameObjects.Add(go); }
 
+        /// <summary>Takes an asset (a bundle's prefab) out of the scene objects.</summary>
+        internal static void Unregister(GameObject go) { lock (s_Lock) s_GameObjects.Remove(go); }
+
         internal static IEnumerable<T> FindObjects<T>(bool includeInactive) where T : Object
         {
             GameObject[] all;

@@ -163,6 +163,8 @@ namespace UnityEngine
             component.m_GameObject = this;
             m_Components.Add(component);
             Engine.ComponentAdded(component);
+            // As in Unity, a particle system comes with its renderer.
+            if (component is ParticleSystem && GetComponent<ParticleSystemRenderer>() == null) AddComponent<ParticleSystemRenderer>();
             return component;
         }
 
