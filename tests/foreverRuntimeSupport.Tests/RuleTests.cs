@@ -1,6 +1,7 @@
 using System.Numerics;
 using forever.RuntimeSupport;
 
+[Collection("RuntimePaths")]
 public class RuleTests
 {
     [Fact]
