@@ -71,16 +71,20 @@ public static class ClientWindowLayout
             if (e.type == EventType.MouseDown && e.button == 0 && dragging == null && title.Contains(e.mousePosition))
             {
                 dragging = id; resizing = false; grabOffset = e.mousePosition - window.Rect.position;
+                ClientPointerEventGate.Press("window");
                 e.Use();
             }
             else if (dragging == id && !resizing && e.type == EventType.MouseDrag)
             {
+                long started = ClientPointerEventGate.Begin();
                 window.Rect.position = e.mousePosition - grabOffset;
                 e.Use();
+                ClientPointerEventGate.Drag(started);
             }
             else if (dragging == id && e.type == EventType.MouseUp)
             {
                 dragging = null;
+                ClientPointerEventGate.End("window", true);
                 e.Use();
             }
         }
@@ -102,18 +106,22 @@ public static class ClientWindowLayout
             if (e.type == EventType.MouseDown && e.button == 0 && dragging == null && grip.Contains(e.mousePosition))
             {
                 dragging = id; resizing = true; grabOffset = e.mousePosition - new Vector2(rect.xMax, rect.yMax);
+                ClientPointerEventGate.Press("window");
                 e.Use();
             }
             else if (dragging == id && resizing && e.type == EventType.MouseDrag)
             {
+                long started = ClientPointerEventGate.Begin();
                 var corner = e.mousePosition - grabOffset;
                 window.Rect.width = Mathf.Max(window.MinSize.x, corner.x - window.Rect.x);
                 window.Rect.height = Mathf.Max(window.MinSize.y, corner.y - window.Rect.y);
                 e.Use();
+                ClientPointerEventGate.Drag(started);
             }
             else if (dragging == id && e.type == EventType.MouseUp)
             {
                 dragging = null;
+                ClientPointerEventGate.End("window", true);
                 e.Use();
             }
         }
@@ -139,7 +147,7 @@ public static class ClientWindowLayout
     /// <summary>The window was closed: it no longer counts, and a drag on it ends.</summary>
     public static void Release(string id)
     {
-        if (dragging == id) dragging = null;
+        if (dragging == id) { dragging = null; ClientPointerEventGate.End("window", false); }
         if (windows.TryGetValue(id, out var window)) window.Frame = int.MinValue;
     }
 

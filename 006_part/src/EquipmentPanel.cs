@@ -510,6 +510,7 @@ public sealed class EquipmentPanel : MonoBehaviour
         // Row rectangles are rebuilt only on Repaint, so layout and input passes keep the previous
         // frame's values for verify_row.
         if (Event.current.type == EventType.Repaint) rowRects.Clear();
+        long pointerStart = ClientPointerEventGate.Begin();
         var window = ClientWindowLayout.Apply("equipment", new Rect(20, 100, 760, 460), new Vector2(460, 320));
         UiTheme.DrawPanel(window, UiTheme.PanelBackground, true);
         GUI.Label(new Rect(window.x + 8, window.y + 1, window.width - 44, 22), Localization.Ui(chest == Guid.Empty ? "equipment" : "storage_and_equipment"));
@@ -555,6 +556,7 @@ public sealed class EquipmentPanel : MonoBehaviour
                 // press point in screen space; 16 is 4 squared.
                 dragging |= (GUIUtility.GUIToScreenPoint(Event.current.mousePosition) - dragStart).sqrMagnitude > 16f;
                 Event.current.Use();
+                ClientPointerEventGate.Drag(pointerStart);
             }
             if (dragging) AssetPreviewResolver.DrawItem(new Rect(
                 Event.current.mousePosition + new Vector2(12, 10), new Vector2(220, 42)), dragged.ItemKey,
@@ -627,6 +629,7 @@ public sealed class EquipmentPanel : MonoBehaviour
                     // held. CancelDrag gives it back only if it is still ours.
                     dragControl = GUIUtility.GetControlID(FocusType.Passive);
                     GUIUtility.hotControl = dragControl;
+                    ClientPointerEventGate.Press("equipment");
                     Event.current.Use();
                 }
                 if (role == "backpack")
@@ -694,6 +697,7 @@ public sealed class EquipmentPanel : MonoBehaviour
             || !target.Contains(Event.current.mousePosition)) return false;
         item = dragged; source = dragSource;
         lastRelease = "panel_target";
+        ClientPointerEventGate.End("equipment", true);
         CancelDrag();
         Event.current.Use();
         return true;
@@ -712,6 +716,7 @@ public sealed class EquipmentPanel : MonoBehaviour
         bool outsideWindow = dragging && dragSource == "backpack" && windowAtRelease == null;
         lastRelease = windowAtRelease != null ? "window:" + windowAtRelease
             : !dragging ? "no_drag_motion" : dragSource != "backpack" ? "not_backpack" : "world";
+        ClientPointerEventGate.End("equipment", true);
         CancelDrag();
         // A world drop made while a request is pending, or before the first snapshot, is recorded
         // but not sent.
@@ -780,6 +785,8 @@ public sealed class EquipmentPanel : MonoBehaviour
     private void CancelDrag()
     {
         if (dragControl != 0 && GUIUtility.hotControl == dragControl) GUIUtility.hotControl = 0;
+        // A drag still pressed here ends without its release.
+        ClientPointerEventGate.End("equipment", false);
         dragControl = 0;
         dragged = null; dragSource = null; dragging = false;
     }
