@@ -95,7 +95,7 @@ public sealed partial class GameServer
         }));
         SendLiveState(session, true);
         Broadcast(PacketType.Chat, Proto.Serialize(ServerReplyKeys.Format(ServerReplyKeys.PlayerJoined, ("name", session.DisplayName))), session);
-        log($"[GameServer] session {session.Id}: {session.DisplayName} spawned at {position}");
+        log($"[GameServer] session {session.Id}: {session.DisplayName} spawned at ({position.X:F1}, {position.Y:F1}, {position.Z:F1})");
     }
 
     /// <summary>InputPayload 5: one tick of movement; an empty payload is a keep-alive, a tick at or before the last one is stale.</summary>

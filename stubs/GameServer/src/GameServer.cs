@@ -32,6 +32,7 @@ public sealed partial class GameServer : IDisposable
     private readonly CancellationTokenSource stopping = new();
     /// <summary>One lock for the world: handlers of all sessions run under it, one at a time.</summary>
     private readonly object world = new();
+    private const double StaleSeconds = 5.0;
     private TcpListener? tcp;
     private UdpClient? udp;
     private int nextSession;
@@ -49,6 +50,10 @@ public sealed partial class GameServer : IDisposable
     {
         StartAuthorities();
         StartWorld();
+        StartItems();
+        StartSettlements();
+        StartPanels();
+        StartBots();
         tcp = new TcpListener(IPAddress.Loopback, options.Port);
         tcp.Start();
         Port = ((IPEndPoint)tcp.LocalEndpoint).Port;
@@ -60,6 +65,12 @@ public sealed partial class GameServer : IDisposable
         new Thread(TickLoop) { IsBackground = true, Name = "GameServer tick" }.Start();
         log($"[GameServer] listening on 127.0.0.1:{Port} (UDP {UdpPort}), world seed {options.Seed}");
     }
+
+    // The jobs beyond connect, login and world (items, settlements, panels, bots) register their routes here.
+    partial void StartItems();
+    partial void StartSettlements();
+    partial void StartPanels();
+    partial void StartBots();
 
     /// <summary>A request type and the handler that answers it.</summary>
     private void Route(PacketType type, Action<Session, NetworkPacket> handler) => routes[type] = handler;
@@ -163,7 +174,13 @@ public sealed partial class GameServer : IDisposable
         while (!stopping.Token.WaitHandle.WaitOne(TimeSpan.FromSeconds(1)))
         {
             var now = DateTime.UtcNow;
-            lock (world) Tick((now - last).TotalSeconds);
+            lock (world)
+            {
+                // A tick that comes far too late means the world the clients were sent fell behind.
+                if ((now - last).TotalSeconds > StaleSeconds)
+                    foreach (var session in sessions.Values.Where(s => s.InWorld)) session.Send(PacketType.ShardStale, Array.Empty<byte>());
+                Tick((now - last).TotalSeconds);
+            }
             last = now;
         }
     }
