@@ -50,7 +50,7 @@ public static class UnitySceneManager
     }
 
     private static bool IsMenu(ForeverGameState state)
-        => state == ForeverGameState.None ||
+        => state == ForeverGameState.None || state == ForeverGameState.AskForServerIP ||
              state == ForeverGameState.PreLoading || state == ForeverGameState.Login;
 
     private static void SetState(ForeverGameState newGameState)
@@ -58,7 +58,8 @@ public static class UnitySceneManager
         // Session teardown and reset run before any scene is unloaded or loaded.
         if (IsMenu(newGameState) && ClientWorldSession.Active)
             ClientWorldSession.Teardown();
-        if (newGameState == ForeverGameState.None)
+        // Back at the server picker the session is over: the next connect goes through PreLoading again.
+        if (newGameState == ForeverGameState.None || newGameState == ForeverGameState.AskForServerIP)
             GameClient.ResetSession();
         if (newGameState == ForeverGameState.Loading)
             ClientWorldSession.Begin();

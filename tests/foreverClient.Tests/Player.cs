@@ -35,6 +35,26 @@ public sealed class Player : IDisposable
 
     public void Send(string command) => process.StandardInput.WriteLine(command);
 
+    /// <summary>Sends commands a few frames apart, as a user clicks and types one thing after another.</summary>
+    public void Do(params string[] commands)
+    {
+        foreach (var command in commands)
+        {
+            Send(command);
+            Thread.Sleep(300);
+        }
+    }
+
+    /// <summary>The IMGUI texts of the last frame that contain the text, joined by newlines.</summary>
+    public string Screen(string text)
+    {
+        int from = LineCount;
+        Send("screen " + text);
+        WaitFor("[Player] screen end", 20, from);
+        lock (lines)
+            return string.Join("\n", lines.Skip(from).Where(l => l.StartsWith("[Player] screen: ", StringComparison.Ordinal)).Select(l => l.Substring(17)));
+    }
+
     /// <summary>The first log line from index <paramref name="from"/> on that contains the text; fails after the timeout.</summary>
     public string WaitFor(string text, int seconds = 60, int from = 0)
     {

@@ -118,13 +118,13 @@ public sealed partial class GameServer
         SendLiveState(session, false);
     }
 
-    /// <summary>Chat 1: a line is shown to everyone in the world, prefixed with its speaker.</summary>
+    /// <summary>Chat 1: a line ("speaker: text", as the client writes it) is shown to everyone in the world.</summary>
     private void OnChat(Session session, NetworkPacket packet)
     {
         string line = Proto.Deserialize<string>(packet.PacketData) ?? "";
         if (!session.InWorld || line.Trim().Length == 0) return;
-        log($"[GameServer] chat {session.DisplayName}: {line}");
-        Broadcast(PacketType.Chat, Proto.Serialize(session.DisplayName + ": " + line));
+        log($"[GameServer] chat {line}");
+        Broadcast(PacketType.Chat, Proto.Serialize(line));
     }
 
     /// <summary>Logout 49: the session ends; closing the socket is the client's confirmation.</summary>
@@ -138,7 +138,8 @@ public sealed partial class GameServer
     {
         if (!session.InWorld) return;
         session.InWorld = false;
-        log($"[GameServer] session {session.Id}: {session.DisplayName} left ({why})");
+        var at = session.Player!.State.Position;
+        log($"[GameServer] session {session.Id}: {session.DisplayName} left ({why}) at ({at.X:F1}, {at.Y:F1}, {at.Z:F1})");
         foreach (var other in sessions.Values.Where(o => o.InWorld && o.Player!.Visible.Contains(session.Character)))
             SendLiveState(other, false);
         Broadcast(PacketType.Chat, Proto.Serialize(ServerReplyKeys.Format(

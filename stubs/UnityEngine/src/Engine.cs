@@ -73,6 +73,9 @@ namespace UnityEngine
         /// <summary>The next IMGUI button (GUI.Button or GUILayout.Button) with this text returns true once.</summary>
         public static void ClickButton(string text) => GUI.s_PendingClick = text;
 
+        /// <summary>The IMGUI texts (labels, boxes, buttons, fields) the last frame showed.</summary>
+        public static string[] ScreenText => GUI.s_Shown.ToArray();
+
         /// <summary>The next IMGUI text field drawn takes this text, as if typed into it.</summary>
         public static void TypeText(string text) => GUI.s_PendingText = text;
 
@@ -108,6 +111,7 @@ namespace UnityEngine
             var events = new List<Event> { new Event { type = EventType.Layout } };
             while (s_GuiEvents.Count > 0) events.Add(s_GuiEvents.Dequeue());
             events.Add(new Event { type = EventType.Repaint, mousePosition = Input.GuiMousePosition });
+            GUI.s_Shown.Clear();
             foreach (var e in events)
             {
                 Event.current = e;

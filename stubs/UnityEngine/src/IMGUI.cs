@@ -131,6 +131,13 @@ namespace UnityEngine
     public class GUI
     {
         internal static string s_PendingClick, s_PendingText;
+        internal static readonly System.Collections.Generic.List<string> s_Shown = new System.Collections.Generic.List<string>();
+
+        /// <summary>Nothing is drawn, but the texts of the Repaint pass are kept: what the screen would show.</summary>
+        internal static void Show(string text)
+        {
+            if (!string.IsNullOrEmpty(text) && Event.current?.type == EventType.Repaint) s_Shown.Add(text);
+        }
         private static string s_FocusedControl = "";
 
         public static GUISkin skin { get; set; } = new GUISkin();
@@ -151,6 +158,7 @@ namespace UnityEngine
         /// <summary>True once for the button whose text the host clicked, outside the Layout pass.</summary>
         internal static bool Clicked(string text)
         {
+            Show(text);
             if (s_PendingClick == null || text != s_PendingClick || !enabled || Event.current?.type == EventType.Layout) return false;
             s_PendingClick = null;
             return true;
@@ -159,6 +167,7 @@ namespace UnityEngine
         /// <summary>The text the host typed goes into the next text field drawn outside the Layout pass.</summary>
         internal static string Typed(string text)
         {
+            Show(text);
             if (s_PendingText == null || !enabled || Event.current?.type == EventType.Layout) return text;
             text = s_PendingText;
             s_PendingText = null;
@@ -169,13 +178,13 @@ namespace UnityEngine
         public static bool Button(Rect position, GUIContent content, GUIStyle style) => Clicked(content?.text);
         public static bool Toggle(Rect position, bool value, GUIContent content, GUIStyle style) => value;
         public static string TextField(Rect position, string text, int maxLength, GUIStyle style) => Typed(text);
-        public static void Label(Rect position, string text) { }
-        public static void Label(Rect position, string text, GUIStyle style) { }
-        public static void Label(Rect position, GUIContent content) { }
-        public static void Label(Rect position, GUIContent content, GUIStyle style) { }
-        public static void Box(Rect position, string text) { }
-        public static void Box(Rect position, string text, GUIStyle style) { }
-        public static void Box(Rect position, GUIContent content, GUIStyle style) { }
+        public static void Label(Rect position, string text) => Show(text);
+        public static void Label(Rect position, string text, GUIStyle style) => Show(text);
+        public static void Label(Rect position, GUIContent content) => Show(content?.text);
+        public static void Label(Rect position, GUIContent content, GUIStyle style) => Show(content?.text);
+        public static void Box(Rect position, string text) => Show(text);
+        public static void Box(Rect position, string text, GUIStyle style) => Show(text);
+        public static void Box(Rect position, GUIContent content, GUIStyle style) => Show(content?.text);
         public static void DrawTexture(Rect position, Texture image) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, float borderWidth, float borderRadius) { }
@@ -205,10 +214,10 @@ namespace UnityEngine
         public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => GUI.Typed(text);
         public static string TextArea(string text, params GUILayoutOption[] options) => GUI.Typed(text);
         public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => value;
-        public static void Label(string text, params GUILayoutOption[] options) { }
-        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { }
-        public static void Label(GUIContent content, params GUILayoutOption[] options) { }
-        public static void Box(GUIContent content, GUIStyle style, params GUILayoutOption[] options) { }
+        public static void Label(string text, params GUILayoutOption[] options) => GUI.Show(text);
+        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Show(text);
+        public static void Label(GUIContent content, params GUILayoutOption[] options) => GUI.Show(content?.text);
+        public static void Box(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GUI.Show(content?.text);
         public static void Space(float pixels) { }
         public static void FlexibleSpace() { }
         public static void BeginHorizontal(params GUILayoutOption[] options) { }

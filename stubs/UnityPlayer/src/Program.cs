@@ -9,12 +9,15 @@
 //   hold <KeyCode> / release <KeyCode>
 //   axis <name> <value>    sets an input axis (Horizontal, Vertical, Mouse X ...)
 //   show <object>          writes the texts shown on the named object and its children to the log
+//   screen [text]          writes the IMGUI texts of the last frame (those containing the text) to the log
+//   where <object>         writes the named object's planet position to the log
 //   quit                   asks the client to quit (Application.Quit)
 using System;
 using System.Collections.Concurrent;
 using Stopwatch = System.Diagnostics.Stopwatch;
 using System.Linq;
 using System.Threading;
+using forever.Terrain.Unity;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -91,6 +94,17 @@ internal static class Program
                 var shown = GameObject.Find(name);
                 Debug.Log("[Player] " + name + ": " + (shown == null ? "(not shown)"
                     : string.Join(" | ", shown.GetComponentsInChildren<Text>().Select(t => t.text.Replace("\n", " / ")).Where(t => t.Length > 0))));
+                break;
+            case "screen":
+                foreach (var text in Engine.ScreenText.Where(t => t.Contains(name + (rest.Length > 0 ? " " + rest : ""), StringComparison.Ordinal)))
+                    Debug.Log("[Player] screen: " + text.Replace("\n", " / "));
+                Debug.Log("[Player] screen end");
+                break;
+            case "where":
+                var found = GameObject.Find(name);
+                var at = found == null ? default : FloatingOrigin.ToWorld(found.transform.position);
+                Debug.Log("[Player] " + name + " at " + (found == null ? "(not shown)"
+                    : string.Format(System.Globalization.CultureInfo.InvariantCulture, "({0:F1}, {1:F1}, {2:F1})", at.X, at.Y, at.Z)));
                 break;
             case "quit":
                 Application.Quit();
