@@ -117,6 +117,23 @@ public static class FeedbackProtocol
         return Write(response);
     }
 
+    /// <summary>The client's side: what it sends is checked as the server will check it.</summary>
+    public static byte[] EncodeSubmission(FeedbackSubmission submission)
+    {
+        Validate(submission);
+        return Write(submission);
+    }
+
+    public static byte[] EncodeHistoryRequest(FeedbackHistoryRequest request)
+    {
+        ValidateHistoryRequest(request);
+        return Write(request);
+    }
+
+    public static FeedbackResult DecodeResult(byte[] payload) => Read<FeedbackResult>(payload);
+
+    public static FeedbackHistoryResponse DecodeHistoryResponse(byte[] payload) => Read<FeedbackHistoryResponse>(payload);
+
     static bool Bad(string? text, int min, int max) => text == null || text.Length < min || text.Length > max;
 
     static T Read<T>(byte[] payload) where T : class =>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 
 namespace forever.RuntimeSupport;
 
@@ -33,4 +34,23 @@ public sealed class ProcessTelemetry : IDisposable
     public IEnumerable<KeyValuePair<string, double>> Metrics() => new Dictionary<string, double>(values, StringComparer.Ordinal);
 
     public void Dispose() => process.Dispose();
+}
+
+/// <summary>
+/// The game server's status for its players (packet ServerPerf), in the JSON form of Wire.
+/// Status holds the figures every player sees by name, as text: "players" (players online) and
+/// "simSpeed" (the simulation's speed factor, an invariant number), and whatever else the server
+/// adds. Processes, only for clients with the permission ui.perf.server and otherwise null, are
+/// the metrics of the server's ProcessTelemetry.
+/// </summary>
+public sealed class ServerPerfSample : WireMessage<ServerPerfSample>
+{
+    public Dictionary<string, string> Status { get; set; } = new Dictionary<string, string>(StringComparer.Ordinal);
+    public Dictionary<string, double>? Processes { get; set; }
+
+    internal override bool Valid() =>
+        Status != null && Status.Count <= 64 && Status.All(p => Name(p.Key) && Wire.Text(p.Value, 200))
+        && (Processes == null || Processes.Count <= 64 && Processes.All(p => Name(p.Key) && Wire.Finite(p.Value)));
+
+    static bool Name(string key) => key.Length > 0 && Wire.Text(key, 64);
 }
