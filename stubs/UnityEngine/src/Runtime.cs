@@ -1,9 +1,12 @@
 // Stand-in for the Unity engine: Application, Debug, Input/Cursor/Screen state that a host or a
-// test sets, SystemInfo (no graphics device), QualitySettings, Display, Resources and JsonUtility.
+// test sets, SystemInfo (no graphics device; the machine's OS, CPU and memory), QualitySettings,
+// Display, Resources and JsonUtility.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -198,6 +201,23 @@ namespace UnityEngine
         public static string graphicsDeviceName => "Null Device";
         public static int processorCount => Environment.ProcessorCount;
         public static bool supportsInstancing => false;
+        /// <summary>The null device has no memory of its own.</summary>
+        public static int graphicsMemorySize => 0;
+        public static string operatingSystem => RuntimeInformation.OSDescription;
+        /// <summary>The model name Linux gives in /proc/cpuinfo, else the architecture.</summary>
+        public static string processorType => CpuInfo("model name") ?? RuntimeInformation.ProcessArchitecture.ToString();
+        /// <summary>MHz of the first core from /proc/cpuinfo; 0 where it is not known, as in Unity.</summary>
+        public static int processorFrequency => double.TryParse(CpuInfo("cpu MHz"), NumberStyles.Float, CultureInfo.InvariantCulture, out double mhz) ? (int)mhz : 0;
+        /// <summary>MB of memory, as much as the runtime sees it may use.</summary>
+        public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / 1048576);
+
+        private static string CpuInfo(string field)
+        {
+            if (!File.Exists("/proc/cpuinfo")) return null;
+            string line = File.ReadLines("/proc/cpuinfo").FirstOrDefault(l => l.StartsWith(field, StringComparison.Ordinal));
+            int colon = line?.IndexOf(':') ?? -1;
+            return colon < 0 ? null : line.Substring(colon + 1).Trim();
+        }
     }
 
     public static class QualitySettings
