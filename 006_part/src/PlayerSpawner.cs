@@ -192,6 +192,9 @@ public static class PlayerSpawner
 
         // Lightweight server performance overlay.
         localUser.AddComponent<ServerPerfPanel>();
+        localUser.AddComponent<ClientPerfMonitor>();
+        localUser.AddComponent<FeedbackPanel>();
+        localUser.AddComponent<FeedbackHistoryPanel>();
 
         // Live settings, always present so the player can tweak controls
         // and movement at runtime.
