@@ -155,14 +155,7 @@ public sealed class ClientPerfMonitor : MonoBehaviour
     {
         if (!visible || text.Length == 0) return;
         float width = Mathf.Min(360f, Screen.width - 24f);
-        Rect rect = ClientWindowLayout.Apply(Window, new Rect(Screen.width - width - 12f, 48f, width, Mathf.Min(520f, Screen.height - 96f)), new Vector2(220f, 160f));
-        UiTheme.DrawPanel(rect);
-        GUI.Label(new Rect(rect.x + 6f, rect.y + 2f, rect.width - 12f, 22f), Localization.Ui("client_perf_title"));
-        GUILayout.BeginArea(new Rect(rect.x + 6f, rect.y + 24f, rect.width - 12f, rect.height - 42f));
-        scroll = GUILayout.BeginScrollView(scroll);
-        GUILayout.Label(text);
-        GUILayout.EndScrollView();
-        GUILayout.EndArea();
-        ClientWindowLayout.DrawGrip(rect);
+        ServerPerfPanel.DrawTextWindow(Window, new Rect(Screen.width - width - 12f, 48f, width, Mathf.Min(520f, Screen.height - 96f)),
+            Localization.Ui("client_perf_title"), text, ref scroll);
     }
 }

@@ -28,8 +28,7 @@ public class FeedbackHistoryPanel : MonoBehaviour
     private static int offset;
     private static bool hasMore;
     private static float sentAt;
-    private static CursorLockMode previousLock;
-    private static bool previousVisible;
+    private static (CursorLockMode Lock, bool Visible) previousCursor;
     private Vector2 scroll;
 
     public static bool IsOpen { get; private set; }
@@ -44,11 +43,7 @@ public class FeedbackHistoryPanel : MonoBehaviour
     {
         if (!IsOpen)
         {
-            ClientInputFocus.RememberCursor();
-            previousLock = Cursor.lockState;
-            previousVisible = Cursor.visible;
-            Cursor.lockState = CursorLockMode.None;
-            Cursor.visible = true;
+            previousCursor = FeedbackPanel.FreeCursor();
             IsOpen = true;
         }
         // Each opening shows the newest page afresh, nothing from before.
@@ -62,9 +57,7 @@ public class FeedbackHistoryPanel : MonoBehaviour
     {
         if (!IsOpen) return;
         IsOpen = false;
-        ClientWindowLayout.Release(Window);
-        ClientInputFocus.ConsumeGameplayFrame();
-        ClientInputFocus.RestoreCursor(previousLock, previousVisible);
+        FeedbackPanel.Closed(Window, previousCursor);
     }
 
     public static bool ContainsReport(Guid id) => items.Exists(item => item.Id == id);

@@ -25,8 +25,7 @@ public class FeedbackPanel : MonoBehaviour
     private static string subject = "", body = "", status = "";
     private static bool sending, focusSubject;
     private static float sentAt;
-    private static CursorLockMode previousLock;
-    private static bool previousVisible;
+    private static (CursorLockMode Lock, bool Visible) previousCursor;
     private Vector2 scroll;
 
     public static bool IsOpen { get; private set; }
@@ -37,11 +36,7 @@ public class FeedbackPanel : MonoBehaviour
     public static void Open()
     {
         if (IsOpen) return;
-        ClientInputFocus.RememberCursor();
-        previousLock = Cursor.lockState;
-        previousVisible = Cursor.visible;
-        Cursor.lockState = CursorLockMode.None;
-        Cursor.visible = true;
+        previousCursor = FreeCursor();
         IsOpen = true;
         focusSubject = true;
     }
@@ -50,10 +45,26 @@ public class FeedbackPanel : MonoBehaviour
     {
         if (!IsOpen) return;
         IsOpen = false;
-        ClientWindowLayout.Release(Window);
         GUIUtility.keyboardControl = 0;
+        Closed(Window, previousCursor);
+    }
+
+    /// <summary>Frees the cursor for a feedback window; returns the state to give back when it closes.</summary>
+    internal static (CursorLockMode Lock, bool Visible) FreeCursor()
+    {
+        ClientInputFocus.RememberCursor();
+        var previous = (Cursor.lockState, Cursor.visible);
+        Cursor.lockState = CursorLockMode.None;
+        Cursor.visible = true;
+        return previous;
+    }
+
+    /// <summary>A feedback window has closed: it no longer counts, and the cursor goes back unless another window still holds it.</summary>
+    internal static void Closed(string window, (CursorLockMode Lock, bool Visible) previous)
+    {
+        ClientWindowLayout.Release(window);
         ClientInputFocus.ConsumeGameplayFrame();
-        ClientInputFocus.RestoreCursor(previousLock, previousVisible);
+        ClientInputFocus.RestoreCursor(previous.Lock, previous.Visible);
     }
 
     public static void Receive(byte[] payload)

@@ -123,9 +123,16 @@ public class ServerPerfPanel : MonoBehaviour
     {
         if (!IsVisible || UnitySceneManager.GameState != ForeverGameState.Play) return;
         float width = Mathf.Min(340f, Screen.width - 24f);
-        Rect rect = ClientWindowLayout.Apply(Window, new Rect(Screen.width - width - 12f, 120f, width, Mathf.Min(420f, Screen.height - 140f)), new Vector2(220f, 160f));
+        DrawTextWindow(Window, new Rect(Screen.width - width - 12f, 120f, width, Mathf.Min(420f, Screen.height - 140f)),
+            Localization.Ui("server_perf_title"), text, ref scroll);
+    }
+
+    /// <summary>A movable window of plain text under a title, as the server and client perf overlays show.</summary>
+    internal static void DrawTextWindow(string id, Rect defaultRect, string title, string text, ref Vector2 scroll)
+    {
+        Rect rect = ClientWindowLayout.Apply(id, defaultRect, new Vector2(220f, 160f));
         UiTheme.DrawPanel(rect);
-        GUI.Label(new Rect(rect.x + 6f, rect.y + 2f, rect.width - 12f, 22f), Localization.Ui("server_perf_title"));
+        GUI.Label(new Rect(rect.x + 6f, rect.y + 2f, rect.width - 12f, 22f), title);
         GUILayout.BeginArea(new Rect(rect.x + 6f, rect.y + 24f, rect.width - 12f, rect.height - 42f));
         scroll = GUILayout.BeginScrollView(scroll);
         GUILayout.Label(text);
