@@ -11,7 +11,7 @@ using UnityEngine;
 /// <summary>
 /// The player's own feedback reports, newest first, one page of FeedbackProtocol.PageSize at a
 /// time (FeedbackHistoryRequest, answered by FeedbackHistoryResponse). Opened from the feedback
-/// panel and drawn over it.
+/// panel and drawn over it; like that panel it runs after the others for Escape.
 /// </summary>
 [DefaultExecutionOrder(100)]
 public class FeedbackHistoryPanel : MonoBehaviour

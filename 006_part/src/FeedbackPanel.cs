@@ -8,8 +8,9 @@ using UnityEngine;
 /// <summary>
 /// The player's bug and feedback report (feedback key, F10): a category, a subject and a text,
 /// sent as FeedbackSubmit with the machine's summary and answered by FeedbackResult once the
-/// server has stored it. It opens over other panels without closing them, so they leave Escape
-/// to it while it is open.
+/// server has stored it. It opens over other panels without closing them; they leave Escape to
+/// it while it is open, and it runs after them, so they still see it open on the Escape that
+/// closes it.
 /// </summary>
 [DefaultExecutionOrder(100)]
 public class FeedbackPanel : MonoBehaviour
