@@ -1,5 +1,8 @@
+using System.Runtime.CompilerServices;
 using forever.Goap.Protocol;
+using forever.Goap.Speech;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace foreverGoap.Tests;
 
@@ -107,4 +110,29 @@ public class ProtocolTests
         var plan = PlayerChainPlanner.Simulate("House", options, new Dictionary<string, int>(), harvestable, new List<string>(), false);
         Assert.Equal(PlayerChainAction.Place, plan[^1].Action);
     }
+
+    /// <summary>
+    /// The client's German table (006_part/Resources/Localization/de.json) must give every reply
+    /// key and every speech rule the server can send a text, with no placeholder left unfilled,
+    /// or the player reads raw keys.
+    /// </summary>
+    [Fact]
+    public void GermanClientTableCoversEveryReplyKeyAndSpeechRule()
+    {
+        var table = JObject.Parse(File.ReadAllText(ClientTable()));
+        string Lookup(string section, string key) => (string)table[section]?[key];
+        foreach (var key in typeof(ServerReplyKeys).GetFields().Where(f => f.IsLiteral && f.Name != nameof(ServerReplyKeys.Section)))
+            Assert.True(Lookup(ServerReplyKeys.Section, (string)key.GetValue(null)) != null, "no text for reply " + key.GetValue(null));
+        var fields = new Dictionary<string, string> { ["name"] = "Ida", ["job"] = "builder", ["target"] = "Wood", ["building"] = "House",
+            ["workplace"] = "Farm", ["carry"] = "Wood", ["amount"] = "3", ["settlement"] = "Ost", ["greeting"] = "named" };
+        foreach (var rule in NpcSpeechTable.Default.Rules.Select(r => r.Id).Append(NpcSpeechKeys.Fallback).Append(NpcSpeechKeys.TooFar))
+        {
+            Assert.True(Lookup(NpcSpeechKeys.RuleSection, rule) != null, "no text for speech rule " + rule);
+            fields["rule"] = rule;
+            Assert.DoesNotContain("{", NpcSpeechKeys.Render(fields, Lookup));
+        }
+    }
+
+    static string ClientTable([CallerFilePath] string here = "") =>
+        Path.Combine(Path.GetDirectoryName(here)!, "..", "..", "006_part", "Resources", "Localization", "de.json");
 }
