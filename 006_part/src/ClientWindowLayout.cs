@@ -82,11 +82,7 @@ public static class ClientWindowLayout
                 ClientPointerEventGate.Drag(started);
             }
             else if (dragging == id && e.type == EventType.MouseUp)
-            {
-                dragging = null;
-                ClientPointerEventGate.End("window", true);
-                e.Use();
-            }
+                EndDrag(e);
         }
         window.Rect = Clamp(window.Rect, window.MinSize);
         return window.Rect;
@@ -119,11 +115,7 @@ public static class ClientWindowLayout
                 ClientPointerEventGate.Drag(started);
             }
             else if (dragging == id && e.type == EventType.MouseUp)
-            {
-                dragging = null;
-                ClientPointerEventGate.End("window", true);
-                e.Use();
-            }
+                EndDrag(e);
         }
         if (e == null || e.type == EventType.Repaint)
         {
@@ -133,6 +125,13 @@ public static class ClientWindowLayout
             GUI.DrawTexture(new Rect(grip.x + 4f, grip.yMax - 4f, GripSize - 6f, 2f), Texture2D.whiteTexture);
             GUI.color = old;
         }
+    }
+
+    private static void EndDrag(Event e)
+    {
+        dragging = null;
+        ClientPointerEventGate.End("window", true);
+        e.Use();
     }
 
     /// <summary>A fixed area of UI (not movable) drawn this frame.</summary>
