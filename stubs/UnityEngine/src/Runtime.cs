@@ -52,6 +52,14 @@ namespace UnityEngine
         public static event Func<bool> wantsToQuit;
         public static event Action quitting;
 
+        public delegate void LogCallback(string condition, string stackTrace, LogType type);
+        /// <summary>Every Debug message, raised on the thread that logged it.</summary>
+        public static event LogCallback logMessageReceivedThreaded;
+
+        /// <summary>A null stack trace is taken from the logging call, only when someone listens.</summary>
+        internal static void RaiseLog(string condition, string stackTrace, LogType type) =>
+            logMessageReceivedThreaded?.Invoke(condition, stackTrace ?? Environment.StackTrace, type);
+
         public static void Quit() => Quit(0);
 
         /// <summary>Asks the wantsToQuit handlers; unless one refuses, the player quits at the end of the frame.</summary>
@@ -86,19 +94,22 @@ namespace UnityEngine
             }
         }
 
-        private static void Write(string text)
+        private static void Write(string text, LogType type, string stackTrace = null)
         {
             lock (s_Lock) Writer.WriteLine(text);
+            Application.RaiseLog(text, stackTrace, type);
         }
 
-        public static void Log(object message) => Write(message?.ToString() ?? "Null");
+        public static void Log(object message) => Write(message?.ToString() ?? "Null", LogType.Log);
         public static void Log(object message, Object context) => Log(message);
-        public static void LogWarning(object message) => Write(message?.ToString() ?? "Null");
+        public static void LogWarning(object message) => Write(message?.ToString() ?? "Null", LogType.Warning);
         public static void LogWarning(object message, Object context) => LogWarning(message);
-        public static void LogError(object message) => Write(message?.ToString() ?? "Null");
+        public static void LogError(object message) => Write(message?.ToString() ?? "Null", LogType.Error);
         public static void LogError(object message, Object context) => LogError(message);
-        public static void LogException(Exception exception) => Write(exception.ToString());
+        public static void LogException(Exception exception) => Write(exception.ToString(), LogType.Exception, exception.StackTrace ?? "");
     }
+
+    public enum LogType { Error = 0, Warning = 2, Log = 3, Exception = 4 }
 
     public enum KeyCode
     {
