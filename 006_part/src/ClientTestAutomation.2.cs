@@ -99,7 +99,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
     }
     private void BeginLiveHarvest()
     {
-        liveReceive = ReceiveLiveHarvest;
+        liveReceive = OnHarvestReply;
         GameClient.RequestDestroyWorldEntity(VegetationId.Format(harvestCell, harvestLayer, harvestIndex));
     }
     private bool SeekLiveHarvest(InputClient input)

@@ -208,7 +208,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
             case Step.GoapView:
                 if (!expectGoap)
                 {
-                    while (step <= Step.GoapCleanup)
+                    while (step <= Step.GoapTalk)
                     {
                         interactionResults.Add($"{step}:skipped:goap_disabled");
                         step++;

@@ -288,8 +288,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour {
     private enum Step { Chat, BuildableAssets, Inventory, BuildRejected, Build, BuildVisible, DestroyRejected, Destroy,
         HarvestRejected, Harvest, HarvestBooked, AdminTime, AdminTeleport, FallGuard, AdminReturn, WaterInfo, FruitDrop,
         FruitPickup, FruitBooked, GoapView, PlayerBlueprint, PlayerDeliver, PlayerSiteRemove, GoapStatus,
-        GoapTeleportCity, GoapTeleportNpc, GoapInspect, GoapTalk, AdminTeleportPlayer, Done,
-        GoapCleanup = GoapTalk }
+        GoapTeleportCity, GoapTeleportNpc, GoapInspect, GoapTalk, AdminTeleportPlayer, Done }
     private enum ObserverStage { SendCommand, AwaitRejection, SendWaterCommand, AwaitWaterRejection, AwaitRemotePlayer,
         AwaitDeparture, AwaitVisit, AwaitRemoval, Done }
     private enum InitialAuthorityState { Waiting, Received, TimedOut }
