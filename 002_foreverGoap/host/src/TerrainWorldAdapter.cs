@@ -248,18 +248,23 @@ public sealed class TerrainWorldAdapter : IWorldAdapter, IResourceInteractionAda
     bool SettlementSite(Vec3d point, List<Vec3d> existing, double spacing) =>
         existing.All(e => (point - e).Length >= spacing) && Buildable(point, SettlementClearance);
 
-    /// <summary>Land above the water, level enough, and clear of vegetation by the clearance.</summary>
-    bool Buildable(Vec3d point, double clearance)
+    bool Buildable(Vec3d point, double clearance) => SiteRefusal(terrain, vegetation, point, clearance).Length == 0;
+
+    /// <summary>Why a building may not stand at the point: "site_water" below the water (or
+    /// too close above it), "site_steep" too steep, "site_blocked" not clear of vegetation by
+    /// the clearance; "" on land above the water, level enough and clear. The game server asks
+    /// it for a player's placement on its own terrain.</summary>
+    public static string SiteRefusal(PlanetTerrain terrain, VegetationScatter vegetation, Vec3d point, double clearance)
     {
         var up = point.Normalized();
         double height = terrain.Height(up);
-        if (height < StandingWater.WaterLevelAt(terrain, up) + MinAboveWater) return false;
+        if (height < StandingWater.WaterLevelAt(terrain, up) + MinAboveWater) return "site_water";
         var east = Vec3d.Cross(Math.Abs(up.Y) < 0.9 ? Vec3d.UnitY : new Vec3d(1, 0, 0), up).Normalized();
         var north = Vec3d.Cross(up, east);
         var ground = up * terrain.Radius;
         foreach (var side in new[] { east, north, -east, -north })
-            if (Math.Abs(terrain.Height(ground + side * SlopeProbe) - height) / SlopeProbe > SiteSlope) return false;
-        return clearance <= 0 || vegetation.IsClear(up * (terrain.Radius + height), clearance);
+            if (Math.Abs(terrain.Height(ground + side * SlopeProbe) - height) / SlopeProbe > SiteSlope) return "site_steep";
+        return clearance <= 0 || vegetation.IsClear(up * (terrain.Radius + height), clearance) ? "" : "site_blocked";
     }
 
     /// <summary>

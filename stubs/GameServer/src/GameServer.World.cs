@@ -84,7 +84,8 @@ public sealed partial class GameServer
     private void OnSpawnRequest(Session session, NetworkPacket packet)
     {
         if (session.Character == Guid.Empty || session.InWorld) return;
-        var position = terrain.SurfacePoint(spawnDirection) + spawnDirection * 1.0;
+        var direction = SpawnDirection();
+        var position = terrain.SurfacePoint(direction) + direction * 1.0;
         session.Player = new Player { State = MovementState.At(position) };
         session.InWorld = true;
         var entity = Entity(session, 1);
@@ -156,6 +157,7 @@ public sealed partial class GameServer
             Broadcast(PacketType.WorldTime, clock.ToBytes());
         }
         foreach (var session in sessions.Values.Where(s => s.InWorld)) SendLiveState(session, false);
+        TickSettlements();
     }
 
     /// <summary>
@@ -194,6 +196,7 @@ public sealed partial class GameServer
         foreach (var entity in seen.Entities)
             batch.Operations.Add(new StateSyncOperation { Entity = Guid.Parse(entity.worldEntityId), PacketType = (int)PacketType.NetEntities,
                 DespawnType = (int)PacketType.DeSpawnPlayer, Payload = Proto.Serialize(new NetEntityDataSet { Entities = { entity } }) });
+        AddSettlementState(session, player, batch, snapshot);
         session.Send(PacketType.StateSync, batch.Encode());
     }
 

@@ -14,6 +14,8 @@ public sealed class GameServerOptions
 {
     public int Port = 27017;
     public string? BusinessCentral;
+    /// <summary>The settlement host's journal beside the Business Central store (default goap-world-SEED.journal).</summary>
+    public string? Journal;
     public int Seed;
     public double Radius = 97000.0;
     public double Hours = 8.0;
@@ -71,6 +73,7 @@ public sealed partial class GameServer : IDisposable
     partial void StartSettlements();
     partial void StartPanels();
     partial void StartBots();
+    partial void StopSettlements();
 
     /// <summary>A request type and the handler that answers it.</summary>
     private void Route(PacketType type, Action<Session, NetworkPacket> handler) => routes[type] = handler;
@@ -193,6 +196,7 @@ public sealed partial class GameServer : IDisposable
         udp?.Close();
         foreach (var session in sessions.Values) session.Close();
         StopAssetGateway();
+        StopSettlements();
         StopAuthorities();
         log("[GameServer] stopped");
     }

@@ -3,7 +3,7 @@ using System.Globalization;
 using System.Runtime.InteropServices;
 using forever.Stubs.GameServer;
 
-const string Usage = "usage: GameServer [--port 27017] [--bc bc-options.json] [--seed N] [--radius 97000] [--hours 8] [--key game-server.key] [--admin name,name] [--asset-port 5080]";
+const string Usage = "usage: GameServer [--port 27017] [--bc bc-options.json [--journal goap-world-SEED.journal]] [--seed N] [--radius 97000] [--hours 8] [--key game-server.key] [--admin name,name] [--asset-port 5080]";
 var options = new GameServerOptions();
 try
 {
@@ -15,6 +15,7 @@ try
         {
             case "--port": options.Port = int.Parse(value, CultureInfo.InvariantCulture); break;
             case "--bc": options.BusinessCentral = value; break;
+            case "--journal": options.Journal = value; break;
             case "--seed": options.Seed = int.Parse(value, CultureInfo.InvariantCulture); break;
             case "--radius": options.Radius = double.Parse(value, CultureInfo.InvariantCulture); break;
             case "--hours": options.Hours = double.Parse(value, CultureInfo.InvariantCulture); break;

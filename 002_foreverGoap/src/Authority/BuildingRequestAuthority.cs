@@ -1,0 +1,226 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using forever.Goap.Agents;
+using forever.Goap.Hosting;
+using forever.Goap.Protocol;
+using forever.RuntimeSupport;
+
+namespace forever.Goap.Authority;
+
+/// <summary>A player as the building requests name it: character id (the owner id) and display
+/// name (the world's OwnerPlayer).</summary>
+public readonly record struct BuildingPlayer(Guid Character, string Name);
+
+/// <summary>
+/// The server half of the journaled building requests (RuntimeSupport's BuildingClientRequest).
+/// Player sites live in the host's AgentWorld; this keeps what the world does not: the building
+/// a site belongs to, its owner, and the building's builder and site worker lists. Every request
+/// id is answered once and its answer kept until the client acknowledges it, so a request resent
+/// after a reconnect gets the same answer and is not applied twice. World calls run on the host's
+/// simulation thread; answers arrive through the callback from there.
+/// </summary>
+public sealed class BuildingRequestAuthority
+{
+    /// <summary>Encoded result and, for a refusal, its detail.</summary>
+    public delegate void Answer(byte[] result, byte[]? detail);
+
+    sealed class Receipt
+    {
+        public Guid Player;
+        public byte[] Request = Array.Empty<byte>();
+        public byte[]? Result, Detail;
+    }
+
+    sealed class Building
+    {
+        public Guid Owner;
+        public readonly List<Guid> Sites = new();
+        public readonly List<BuildingAccessEntry> Builders = new();
+        public readonly Dictionary<Guid, List<BuildingAccessEntry>> Workers = new();
+    }
+
+    static readonly Dictionary<string, BuildingRefusalCategory> Categories = new()
+    {
+        ["not_owner"] = BuildingRefusalCategory.Permission, ["site_water"] = BuildingRefusalCategory.Terrain,
+        ["site_steep"] = BuildingRefusalCategory.Terrain, ["site_blocked"] = BuildingRefusalCategory.Terrain,
+        ["occupied"] = BuildingRefusalCategory.Placement, ["unknown_blueprint"] = BuildingRefusalCategory.Placement
+    };
+
+    readonly AgentHost host;
+    readonly Func<Vec3, string> ground;
+    readonly Func<Guid, string> nameOf;
+    readonly object gate = new();
+    readonly Dictionary<Guid, Receipt> receipts = new();
+    readonly Dictionary<Guid, Building> buildings = new();
+    readonly Dictionary<Guid, Guid> buildingOfSite = new();
+
+    /// <param name="ground">Why the ground refuses a building at a position ("" when it takes one).</param>
+    /// <param name="nameOf">The name of a player or resident, for the access lists.</param>
+    public BuildingRequestAuthority(AgentHost host, Func<Vec3, string> ground, Func<Guid, string> nameOf)
+    {
+        this.host = host;
+        this.ground = ground;
+        this.nameOf = nameOf;
+    }
+
+    /// <summary>
+    /// One request as the client sent it. A known id is answered from its receipt (a status while
+    /// the world still works on it); a new one is checked and handed to the world.
+    /// </summary>
+    public void Handle(BuildingPlayer player, byte[] bytes, Answer answer)
+    {
+        var request = BuildingClientRequest.Decode(bytes);
+        Receipt receipt;
+        lock (gate)
+        {
+            if (receipts.TryGetValue(request.Id, out var known))
+            {
+                answer(known.Result ?? BuildingClientResult.Answer(known.Request, request.Id, false, "ok").Encode(), known.Detail);
+                return;
+            }
+            receipts[request.Id] = receipt = new Receipt { Player = player.Character, Request = bytes };
+        }
+        void Done(string reason)
+        {
+            lock (gate)
+            {
+                receipt.Result = BuildingClientResult.Answer(bytes, request.Id, true, reason).Encode();
+                receipt.Detail = reason == "ok" ? null : new BuildingClientResultDetail
+                {
+                    Id = request.Id, Reason = reason, Category = Categories.GetValueOrDefault(reason, BuildingRefusalCategory.Placement)
+                }.Encode();
+            }
+            answer(receipt.Result, receipt.Detail);
+        }
+        string refusal = Check(player, request);
+        if (refusal.Length > 0) { Done(refusal); return; }
+        host.Post(world => Done(Apply(world, player, request)));
+    }
+
+    /// <summary>BuildingAck: the player has seen these answers; their receipts go.</summary>
+    public void Acknowledge(BuildingPlayer player, IEnumerable<Guid> ids)
+    {
+        lock (gate)
+            foreach (var id in ids)
+                if (receipts.TryGetValue(id, out var receipt) && receipt.Player == player.Character) receipts.Remove(id);
+    }
+
+    /// <summary>One page of a building's builders or a site's workers; only its owner and builders see it.</summary>
+    public BuildingAccessPage Page(BuildingPlayer player, BuildingAccessQuery query)
+    {
+        lock (gate)
+        {
+            if (!buildings.TryGetValue(query.Building, out var building)
+                || query.List == BuildingAccessList.Workers && !building.Sites.Contains(query.Site))
+                return new BuildingAccessPage(query, BuildingAccessStatus.Unavailable, false, new List<BuildingAccessEntry>());
+            if (building.Owner != player.Character && !building.Builders.Any(b => b.Principal == player.Character))
+                return new BuildingAccessPage(query, BuildingAccessStatus.NotShared, false, new List<BuildingAccessEntry>());
+            var list = query.List == BuildingAccessList.Builders ? building.Builders : building.Workers.GetValueOrDefault(query.Site) ?? new();
+            var after = list.OrderBy(e => e.Principal).SkipWhile(e => query.After != Guid.Empty && e.Principal.CompareTo(query.After) <= 0).ToList();
+            return new BuildingAccessPage(query, BuildingAccessStatus.Ok, after.Count > BuildingAccessPage.MaxEntries,
+                after.Take(BuildingAccessPage.MaxEntries).ToList());
+        }
+    }
+
+    /// <summary>The building and owner of every player site the authority placed, for the view's rights block.</summary>
+    public void Annotate(IEnumerable<BuildingView> views)
+    {
+        lock (gate)
+            foreach (var view in views)
+                if (buildingOfSite.TryGetValue(view.Id, out var id))
+                {
+                    view.BuildingId = id;
+                    view.OwnerId = buildings[id].Owner;
+                }
+    }
+
+    /// <summary>What can be refused before the world is asked: ownership, the named building and site, the ground.</summary>
+    string Check(BuildingPlayer player, BuildingClientRequest request)
+    {
+        lock (gate)
+        {
+            Guid buildingId = request.Action switch
+            {
+                BuildingClientAction.PlaceBlueprint => Guid.Empty,
+                BuildingClientAction.ExtendBlueprint or BuildingClientAction.AttachComponent => request.Building,
+                BuildingClientAction.Deliver or BuildingClientAction.CancelSite or BuildingClientAction.DemolishSite => buildingOfSite.GetValueOrDefault(request.Site),
+                _ => request.Building
+            };
+            if (request.Action != BuildingClientAction.PlaceBlueprint && !(request.Action == BuildingClientAction.AttachComponent && buildingId == Guid.Empty))
+            {
+                if (!buildings.TryGetValue(buildingId, out var building)) return request.Site != Guid.Empty ? "unknown_site" : "unknown_building";
+                bool builder = building.Builders.Any(b => b.Principal == player.Character);
+                // Builders may deliver to the building's sites; everything else is the owner's.
+                if (building.Owner != player.Character && !(builder && request.Action == BuildingClientAction.Deliver)) return "not_owner";
+                if (request.Site != Guid.Empty && !building.Sites.Contains(request.Site)) return "unknown_site";
+                string listed = request.Action switch
+                {
+                    BuildingClientAction.AddBuilder => building.Builders.Any(b => b.Principal == request.Principal) ? "already_listed" : "",
+                    BuildingClientAction.RemoveBuilder => building.Builders.Any(b => b.Grant == request.ExpectedGrant) ? "" : "grant_changed",
+                    BuildingClientAction.AddWorker => Workers(building, request.Site).Any(w => w.Principal == request.Principal) ? "already_listed" : "",
+                    BuildingClientAction.RemoveWorker => Workers(building, request.Site).Any(w => w.Grant == request.ExpectedGrant) ? "" : "grant_changed",
+                    _ => ""
+                };
+                if (listed.Length > 0) return listed;
+            }
+        }
+        return request.Action is BuildingClientAction.PlaceBlueprint or BuildingClientAction.ExtendBlueprint or BuildingClientAction.AttachComponent
+            ? ground(new Vec3(request.X, request.Y, request.Z)) : "";
+    }
+
+    /// <summary>The request's change, on the simulation thread: the world's player sites, then the lists.</summary>
+    string Apply(AgentWorld world, BuildingPlayer player, BuildingClientRequest request)
+    {
+        switch (request.Action)
+        {
+            case BuildingClientAction.PlaceBlueprint:
+            case BuildingClientAction.ExtendBlueprint:
+            case BuildingClientAction.AttachComponent:
+                if (!world.PlacePlayerSite(player.Name, request.Worksite, new Vec3(request.X, request.Y, request.Z), request.Yaw, out var site, out var error))
+                    return error;
+                lock (gate)
+                {
+                    Guid id = request.Building != Guid.Empty ? request.Building : Guid.NewGuid();
+                    if (!buildings.TryGetValue(id, out var building)) buildings[id] = building = new Building { Owner = player.Character };
+                    building.Sites.Add(site);
+                    buildingOfSite[site] = id;
+                }
+                return "ok";
+            case BuildingClientAction.Deliver:
+                // The parcel is what the site still lacks; the player's carried items are not kept by this server.
+                return world.DeliverToPlayerSite(request.Site, world.PlayerSiteNeeds(request.Site), out _) ? "ok" : "unknown_site";
+            case BuildingClientAction.CancelSite:
+            case BuildingClientAction.DemolishSite:
+                var record = world.PlayerSites.FirstOrDefault(s => s.Id == request.Site);
+                if (record == null) return "unknown_site";
+                if (request.Action == BuildingClientAction.CancelSite && record.Completed) return "site_completed";
+                world.RemoveBuilding(request.Site, out _);
+                lock (gate)
+                {
+                    var building = buildings[buildingOfSite[request.Site]];
+                    building.Sites.Remove(request.Site);
+                    building.Workers.Remove(request.Site);
+                    buildingOfSite.Remove(request.Site);
+                }
+                return "ok";
+            default:
+                lock (gate)
+                {
+                    var building = buildings[request.Building];
+                    var list = request.Action is BuildingClientAction.AddBuilder or BuildingClientAction.RemoveBuilder
+                        ? building.Builders : Workers(building, request.Site);
+                    if (request.Action is BuildingClientAction.AddBuilder or BuildingClientAction.AddWorker)
+                        list.Add(new BuildingAccessEntry { Principal = request.Principal, Grant = Guid.NewGuid(), Name = BuildingAccessPage.SafeName(nameOf(request.Principal)) });
+                    else list.RemoveAll(e => e.Grant == request.ExpectedGrant);
+                }
+                return "ok";
+        }
+    }
+
+    static List<BuildingAccessEntry> Workers(Building building, Guid site)
+    {
+        if (!building.Workers.TryGetValue(site, out var list)) building.Workers[site] = list = new List<BuildingAccessEntry>();
+        return list;
+    }
+}
