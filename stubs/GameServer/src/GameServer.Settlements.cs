@@ -99,7 +99,7 @@ public sealed partial class GameServer
         if (view?.Settlements.FirstOrDefault() is { } first && first.Id != firstSettlement)
         {
             firstSettlement = first.Id;
-            log($"[GameServer] settlement '{first.Name}' founded at ({first.Center.X:F1}, {first.Center.Y:F1}, {first.Center.Z:F1})");
+            log($"[GameServer] first settlement '{first.Name}' at ({first.Center.X:F1}, {first.Center.Y:F1}, {first.Center.Z:F1})");
         }
         byte[]? dashboard = host.LatestDashboard?.Serialize();
         foreach (var session in players)

@@ -214,11 +214,14 @@ namespace UnityEngine
 
         public static GameObject Find(string name) => Engine.FindObjects<Transform>(false).Select(t => t.gameObject).FirstOrDefault(g => g.name == name);
 
+        private static Material DefaultMaterial;
+
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
             go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString() };
-            go.AddComponent<MeshRenderer>();
+            // Unity gives every primitive its built-in default material, shared by all of them.
+            go.AddComponent<MeshRenderer>().sharedMaterial = DefaultMaterial ??= new Material(Shader.Find("Standard")) { name = "Default-Material" };
             switch (type)
             {
                 case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;

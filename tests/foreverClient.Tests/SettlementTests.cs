@@ -1,0 +1,274 @@
+using System.Text.RegularExpressions;
+using forever.Goap.Hosting;
+using forever.Goap.Protocol;
+using forever.LiveState;
+using forever.Networking.NetworkPacket;
+using forever.Networking.Types;
+using forever.RuntimeSupport;
+using forever.Stubs.BusinessCentral;
+using forever.Terrain;
+using ProtoBuf;
+using Wire = forever.Client.Tests.ProtocolTests.Wire;
+
+namespace forever.Client.Tests;
+
+/// <summary>
+/// A world whose settlement host keeps its world in the Business Central stand-in (in process),
+/// so it founds its settlements; ready once the first one is founded.
+/// </summary>
+public sealed class SettlementWorld : IDisposable
+{
+    private readonly BusinessCentralStandIn standIn;
+    private readonly string options = Path.Combine(Path.GetTempPath(), "forever-bc-" + Guid.NewGuid() + ".json");
+
+    public SettlementWorld()
+    {
+        var company = Guid.NewGuid();
+        standIn = BusinessCentralStandIn.StartAsync("forever", "test", company).GetAwaiter().GetResult();
+        File.WriteAllText(options, $$"""
+            { "BcServerFqdn": "localhost", "BcServerInstance": "BC", "BcServerODataPort": "{{standIn.Port}}",
+              "CompanyId": "{{company}}", "Username": "forever", "Password": "test" }
+            """);
+        World = new GameWorld(options);
+        Settlement = Regex.Match(World.WaitFor("first settlement '", 120), "'(.+)'").Groups[1].Value;
+    }
+
+    public GameWorld World { get; }
+    public string Settlement { get; }
+
+    public void Dispose()
+    {
+        World.Dispose();
+        standIn.DisposeAsync().AsTask().GetAwaiter().GetResult();
+        File.Delete(options);
+    }
+}
+
+[CollectionDefinition("settlements")]
+public sealed class SettlementCollection : ICollectionFixture<SettlementWorld> { }
+
+/// <summary>The settlements of the in-process GOAP host in the client and on the wire.</summary>
+[Collection("settlements")]
+public class SettlementTests
+{
+    private readonly SettlementWorld settlements;
+    private GameWorld World => settlements.World;
+
+    public SettlementTests(SettlementWorld settlements) => this.settlements = settlements;
+
+    [Fact]
+    public void TheSettlementItsResidentsDashboardAndInspectionShowInTheClient()
+    {
+        using var player = World.Join("admin", "secret123", "Ada Admin");
+        string name = settlements.Settlement;
+        string hud = WaitForScreen(player, "Gebiet: " + name);
+        Assert.True(int.Parse(Regex.Match(hud, @"NPCs (\d+)").Groups[1].Value) > 0, hud);
+        // The floating labels of what is near (the inspection) and the dashboard (F6).
+        WaitForScreen(player, "<b>TownCenter</b> · " + name);
+        player.Do("key F6");
+        Assert.Contains(name + " (", WaitForScreen(player, "goap_mode"));
+        player.Do("key K");
+        WaitForScreen(player, "character_info.territory: " + name);
+    }
+
+    [Fact]
+    public void APlayerPlacesDeliversSharesAndDemolishesASiteOnce()
+    {
+        using var olga = Enter("olga", out var olgaId);
+        using var pia = Enter("pia", out var piaId);
+        var center = View(olga).Settlements.First(s => s.Name == settlements.Settlement).Center;
+        // Water refuses a placement with the terrain's reason.
+        var water = Request(olga, BuildingClientAction.PlaceBlueprint, worksite: "House", at: WaterNear(center));
+        Assert.Equal("site_water", water.Reason);
+        Assert.Equal(BuildingRefusalCategory.Terrain, BuildingClientResultDetail.Decode(olga.Read(PacketType.BuildingResultDetail).PacketData).Category);
+        // The first free spot around the settlement takes a house.
+        byte[] placed = Array.Empty<byte>();
+        foreach (var at in Around(center))
+        {
+            placed = Encode(BuildingClientAction.PlaceBlueprint, worksite: "House", at: at);
+            if (Answer(olga, placed).Reason == "ok") break;
+        }
+        // Every client sees the site, with its building and owner.
+        Assert.True(Eventually(() => Sites(pia, olgaId).Count == 1));
+        var site = Sites(pia, olgaId).Single();
+        Assert.NotEqual(Guid.Empty, site.BuildingId);
+
+        // Sent again after a reconnect, the same request gets the same answer and no second site.
+        using (var again = Enter("olga", out _))
+        {
+            again.Send(PacketType.BuildingRequest, placed);
+            Assert.True(again.Read(PacketType.BuildingRequest).PacketData.SequenceEqual(BuildingClientResult.Answer(placed, Decode(placed), true, "ok").Encode()));
+            Thread.Sleep(1500);
+            Assert.Single(Sites(again, olgaId));
+        }
+
+        // The owner shares the building with pia; pia may not change its lists.
+        Assert.Equal("ok", Request(olga, BuildingClientAction.AddBuilder, building: site.BuildingId, principal: piaId).Reason);
+        var page = Page(olga, site, BuildingAccessList.Builders);
+        Assert.Equal((BuildingAccessStatus.Ok, piaId), (page.Status, page.Entries.Single().Principal));
+        Assert.Equal("not_owner", Request(pia, BuildingClientAction.RemoveBuilder, building: site.BuildingId, principal: piaId, grant: page.Entries[0].Grant).Reason);
+
+        // Delivered, the site is complete; demolished, it is gone.
+        Assert.Equal("ok", Request(pia, BuildingClientAction.Deliver, site: site.Id).Reason);
+        Assert.True(Eventually(() => Sites(olga, olgaId).Single().Completed));
+        Assert.Equal("ok", Request(olga, BuildingClientAction.DemolishSite, site: site.Id).Reason);
+        Assert.True(Eventually(() => Sites(olga, olgaId).Count == 0));
+    }
+
+    [Fact]
+    public void AResidentAnswersInItsOwnWordsAndFromAfarSaysItIsTooFar()
+    {
+        using var wire = Enter("quinn", out _);
+        var me = wire.State(0).Position;
+        double Distance(NetEntityData r) => Math.Sqrt(Math.Pow(r.positionX - me.X, 2) + Math.Pow(r.positionY - me.Y, 2) + Math.Pow(r.positionZ - me.Z, 2));
+        Assert.Contains("npc_not_found", Talk(wire, Guid.NewGuid()));
+
+        var far = Residents(wire).Where(r => Distance(r) > 30).First();
+        Assert.True(NpcSpeechKeys.TryParse(Talk(wire, Guid.Parse(far.worldEntityId)), out _, out var fields));
+        Assert.Equal(NpcSpeechKeys.TooFar, fields[NpcSpeechKeys.Rule]);
+
+        // Residents come and go past the settlement's edge; the first one in reach answers with its rule.
+        string answer = "";
+        Assert.True(Eventually(() =>
+        {
+            var near = Residents(wire).OrderBy(Distance).First();
+            answer = Distance(near) < 8 ? Talk(wire, Guid.Parse(near.worldEntityId)) : "";
+            return NpcSpeechKeys.TryParse(answer, out _, out var said) && said[NpcSpeechKeys.Rule] != NpcSpeechKeys.TooFar;
+        }, 90));
+        Assert.StartsWith("[", answer);
+    }
+
+    /// <summary>A wire client of the account in the world, and its character.</summary>
+    private Wire Enter(string account, out Guid character)
+    {
+        var wire = new Wire(World.Server.Port);
+        wire.Login(new LoginRequest { Name = account, Password = "secret123", CharacterAction = "list" });
+        Assert.True(wire.Login(new LoginRequest { Name = account, Password = "secret123" }).Ok);
+        wire.Send(PacketType.SpawnPlayer, Array.Empty<byte>());
+        character = Guid.Parse(Serializer.Deserialize<SpawnObjectData>(new MemoryStream(wire.Read(PacketType.SpawnPlayer).PacketData)).WorldEntityId);
+        return wire;
+    }
+
+    /// <summary>The residents of the next live-state batch that carries some.</summary>
+    private static List<NetEntityData> Residents(Wire wire)
+    {
+        while (true)
+        {
+            var residents = StateSyncBatch.Decode(wire.Read(PacketType.StateSync).PacketData).Operations
+                .Where(o => o.PacketType == (int)PacketType.NetEntities)
+                .SelectMany(o => Serializer.Deserialize<NetEntityDataSet>(new MemoryStream(o.Payload)).Entities).Where(e => e.Type == 2).ToList();
+            if (residents.Count > 0) return residents;
+        }
+    }
+
+    /// <summary>The next settlement commit in the wire's live state.</summary>
+    private static SettlementViewPacket View(Wire wire)
+    {
+        while (true)
+            foreach (var operation in StateSyncBatch.Decode(wire.Read(PacketType.StateSync).PacketData).Operations)
+                if (operation.PacketType == (int)PacketType.SettlementView) return SettlementViewPacket.Deserialize(operation.Payload);
+    }
+
+    /// <summary>The player sites of an owner in the current view (a resync snapshot carries it at once).</summary>
+    private static List<BuildingView> Sites(Wire wire, Guid owner)
+    {
+        wire.Send(PacketType.StateResyncRequest, Array.Empty<byte>());
+        while (true)
+        {
+            var batch = StateSyncBatch.Decode(wire.Read(PacketType.StateSync).PacketData);
+            var view = batch.Operations.FirstOrDefault(o => o.PacketType == (int)PacketType.SettlementView);
+            if (batch.Snapshot && view != null) return SettlementViewPacket.Deserialize(view.Payload).Buildings.Where(b => b.OwnerId == owner).ToList();
+        }
+    }
+
+    private static byte[] Encode(BuildingClientAction action, string worksite = "", Vec3? at = null, Guid building = default,
+        Guid site = default, Guid principal = default, Guid grant = default) => new BuildingClientRequest
+    {
+        Id = Guid.NewGuid(), Action = action, IssuedUtcTicks = DateTime.UtcNow.Ticks, Worksite = worksite, Building = building,
+        Site = site, Principal = principal, ExpectedGrant = grant, X = at?.X ?? 0, Y = at?.Y ?? 0, Z = at?.Z ?? 0
+    }.Encode();
+
+    private static Guid Decode(byte[] request) => BuildingClientRequest.Decode(request).Id;
+
+    private static BuildingClientResult Request(Wire wire, BuildingClientAction action, string worksite = "", Vec3? at = null,
+        Guid building = default, Guid site = default, Guid principal = default, Guid grant = default)
+        => Answer(wire, Encode(action, worksite, at, building, site, principal, grant));
+
+    /// <summary>The final answer to a request (statuses while the world works on it are skipped).</summary>
+    private static BuildingClientResult Answer(Wire wire, byte[] request)
+    {
+        wire.Send(PacketType.BuildingRequest, request);
+        while (true)
+        {
+            var result = BuildingClientResult.Decode(wire.Read(PacketType.BuildingRequest).PacketData);
+            if (result.Final) return result;
+        }
+    }
+
+    private static BuildingAccessPage Page(Wire wire, BuildingView site, BuildingAccessList list)
+    {
+        wire.Send(PacketType.BuildingAccessQuery, new BuildingAccessQuery(Guid.NewGuid(), site.BuildingId, site.Id, list, Guid.Empty, 2).Encode());
+        return BuildingAccessPage.Decode(wire.Read(PacketType.BuildingAccessPage).PacketData);
+    }
+
+    private static string Talk(Wire wire, Guid resident)
+    {
+        using var data = new MemoryStream();
+        Serializer.Serialize(data, resident.ToString());
+        wire.Send(PacketType.NpcTalk, data.ToArray());
+        return Serializer.Deserialize<string>(new MemoryStream(wire.Read(PacketType.Chat).PacketData));
+    }
+
+    /// <summary>Points 40 to 160 m from the settlement's centre, in eight directions each.</summary>
+    private static IEnumerable<Vec3> Around(Vec3 center)
+    {
+        var up = new Vec3d(center.X, center.Y, center.Z);
+        double radius = up.Length;
+        up = up.Normalized();
+        var east = Vec3d.Cross(Vec3d.UnitY, up).Normalized();
+        var north = Vec3d.Cross(up, east);
+        for (double distance = 40; distance <= 160; distance += 30)
+            for (int i = 0; i < 8; i++)
+            {
+                var d = (up + (east * Math.Cos(i * Math.PI / 4) + north * Math.Sin(i * Math.PI / 4)) * (distance / radius)).Normalized() * radius;
+                yield return new Vec3(d.X, d.Y, d.Z);
+            }
+    }
+
+    /// <summary>The first point under the sea walking east from the settlement, as the host's site rule sees it.</summary>
+    private static Vec3 WaterNear(Vec3 center)
+    {
+        var terrain = new PlanetTerrain(new WorldParameters { Seed = 0, Radius = 30000 });
+        var vegetation = new VegetationScatter(terrain);
+        var up = new Vec3d(center.X, center.Y, center.Z).Normalized();
+        var east = Vec3d.Cross(Vec3d.UnitY, up).Normalized();
+        for (double angle = 0; angle < Math.PI; angle += 50.0 / terrain.Radius)
+        {
+            var point = terrain.SurfacePoint(up * Math.Cos(angle) + east * Math.Sin(angle));
+            if (TerrainWorldAdapter.SiteRefusal(terrain, vegetation, point, 0) == "site_water") return new Vec3(point.X, point.Y, point.Z);
+        }
+        throw new InvalidOperationException("no sea east of the settlement");
+    }
+
+    private static bool Eventually(Func<bool> condition, int seconds = 30)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > until) return false;
+            Thread.Sleep(300);
+        }
+        return true;
+    }
+
+    private static string WaitForScreen(Player player, string text)
+    {
+        for (int i = 0; i < 100; i++)
+        {
+            string shown = player.Screen(text);
+            if (shown.Contains(text)) return shown;
+            Thread.Sleep(300);
+        }
+        throw new TimeoutException($"'{text}' not on screen. Log:\n{player.Log}");
+    }
+}
