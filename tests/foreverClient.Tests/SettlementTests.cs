@@ -123,18 +123,22 @@ public class SettlementTests
         double Distance(NetEntityData r) => Math.Sqrt(Math.Pow(r.positionX - me.X, 2) + Math.Pow(r.positionY - me.Y, 2) + Math.Pow(r.positionZ - me.Z, 2));
         Assert.Contains("npc_not_found", Talk(wire, Guid.NewGuid()));
 
-        var far = Residents(wire).Where(r => Distance(r) > 30).First();
+        // Residents walk fast (the world clock runs 30 times real time): one well out of reach.
+        NetEntityData far = null!;
+        Assert.True(Eventually(() => Distance(far = Residents(wire).OrderByDescending(Distance).First()) > 30));
         Assert.True(NpcSpeechKeys.TryParse(Talk(wire, Guid.Parse(far.worldEntityId)), out _, out var fields));
         Assert.Equal(NpcSpeechKeys.TooFar, fields[NpcSpeechKeys.Rule]);
 
         // Residents come and go past the settlement's edge; the first one in reach answers with its rule.
         string answer = "";
+        double closest = double.MaxValue;
         Assert.True(Eventually(() =>
         {
             var near = Residents(wire).OrderBy(Distance).First();
-            answer = Distance(near) < 8 ? Talk(wire, Guid.Parse(near.worldEntityId)) : "";
+            closest = Math.Min(closest, Distance(near));
+            answer = Distance(near) < 12 ? Talk(wire, Guid.Parse(near.worldEntityId)) : "";
             return NpcSpeechKeys.TryParse(answer, out _, out var said) && said[NpcSpeechKeys.Rule] != NpcSpeechKeys.TooFar;
-        }, 90));
+        }, 90), $"closest {closest:F1} m, last answer {answer}");
         Assert.StartsWith("[", answer);
     }
 
