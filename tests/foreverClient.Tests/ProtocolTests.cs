@@ -69,10 +69,10 @@ public class ProtocolTests
             return LoginProtocol.DecodeResult(device, serverKey, challenge, Read(PacketType.LoginResult).PacketData)!;
         }
 
-        public void Input(int tick, float forward)
+        public void Input(int tick, float forward, SQuaternion? camera = null)
         {
             using var data = new MemoryStream();
-            Serializer.Serialize(data, new SInputPayload { Tick = tick, moveAxisForward = forward, cameraRotation = new SQuaternion { W = 1 } });
+            Serializer.Serialize(data, new SInputPayload { Tick = tick, moveAxisForward = forward, cameraRotation = camera ?? new SQuaternion { W = 1 } });
             Send(PacketType.InputPayload, data.ToArray());
         }
 

@@ -129,17 +129,27 @@ public class SettlementTests
         Assert.True(NpcSpeechKeys.TryParse(Talk(wire, Guid.Parse(far.worldEntityId)), out _, out var fields));
         Assert.Equal(NpcSpeechKeys.TooFar, fields[NpcSpeechKeys.Rule]);
 
-        // Residents come and go past the settlement's edge; the first one in reach answers with its rule.
+        // The player walks up to the nearest resident, who answers with its rule.
         string answer = "";
-        double closest = double.MaxValue;
+        int tick = 1;
         Assert.True(Eventually(() =>
         {
             var near = Residents(wire).OrderBy(Distance).First();
-            closest = Math.Min(closest, Distance(near));
-            answer = Distance(near) < 12 ? Talk(wire, Guid.Parse(near.worldEntityId)) : "";
-            return NpcSpeechKeys.TryParse(answer, out _, out var said) && said[NpcSpeechKeys.Rule] != NpcSpeechKeys.TooFar;
-        }, 90), $"closest {closest:F1} m, last answer {answer}");
+            if (Distance(near) < 10) return NpcSpeechKeys.TryParse(answer = Talk(wire, Guid.Parse(near.worldEntityId)), out _, out var said) && said[NpcSpeechKeys.Rule] != NpcSpeechKeys.TooFar;
+            var toward = new Vec3d(near.positionX - me.X, near.positionY - me.Y, near.positionZ - me.Z).Normalized();
+            for (int i = 0; i < 15; i++) wire.Input(tick++, 1f, Facing(toward));
+            me = wire.State(tick - 1).Position;
+            return false;
+        }, 90), answer);
         Assert.StartsWith("[", answer);
+    }
+
+    /// <summary>The camera rotation that looks along a direction (+Z turned onto it).</summary>
+    private static SQuaternion Facing(Vec3d direction)
+    {
+        var axis = Vec3d.Cross(new Vec3d(0, 0, 1), direction);
+        double w = 1 + direction.Z, length = Math.Sqrt(axis.LengthSquared + w * w);
+        return new SQuaternion { X = (float)(axis.X / length), Y = (float)(axis.Y / length), Z = (float)(axis.Z / length), W = (float)(w / length) };
     }
 
     /// <summary>A wire client of the account in the world, and its character.</summary>
