@@ -26,15 +26,11 @@ public sealed partial class GameServer
 
     private void StartAssetGateway()
     {
-        var models = EquipmentCatalog.All.Select(item => item.AssetKey)
-            .Concat(ItemModelCatalog.ResourceModels.Values).Concat(CraftedPlacement.ItemByAsset.Keys)
-            .Append(EquipmentCatalog.ChestAssetKey).Append(ItemModelCatalog.GroundBagAssetKey)
-            .Distinct().Select(ItemModelCatalog.PrefabPathOf);
         var bundles = new JArray
         {
             Bundle("characters", CharacterAppearanceCatalog.Bodies.Select(CharacterBodyAssets.AssetPath)),
             Bundle("animations", new[] { AnimationCatalog }),
-            Bundle("designer", models)
+            Bundle("designer", DesignerModels())
         };
         assetFiles["index.json"] = System.Text.Encoding.UTF8.GetBytes(new JObject { ["bundles"] = bundles }.ToString());
 
@@ -49,6 +45,12 @@ public sealed partial class GameServer
         AssetPort = new Uri(gateway.Urls.First()).Port;
         log($"[GameServer] asset gateway http://127.0.0.1:{AssetPort}/a/b/ ({bundles.Count} bundles)");
     }
+
+    /// <summary>The designer models: equipment, resources, crafted placements, the chest and the ground bag.</summary>
+    private static IEnumerable<string> DesignerModels() => EquipmentCatalog.All.Select(item => item.AssetKey)
+        .Concat(ItemModelCatalog.ResourceModels.Values).Concat(CraftedPlacement.ItemByAsset.Keys)
+        .Append(EquipmentCatalog.ChestAssetKey).Append(ItemModelCatalog.GroundBagAssetKey)
+        .Distinct().Select(ItemModelCatalog.PrefabPathOf);
 
     /// <summary>A placeholder bundle: one blank entry per asset path (the animation catalog holds no libraries).</summary>
     private JObject Bundle(string name, IEnumerable<string> assets)

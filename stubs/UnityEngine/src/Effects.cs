@@ -143,6 +143,20 @@ namespace UnityEngine
     public class AudioClip : Object
     {
         public float length { get; set; }
+
+        /// <summary>The length of a RIFF WAV file: its data chunk's bytes over the format's bytes per second; 0 for anything else.</summary>
+        internal static float WavSeconds(byte[] wav)
+        {
+            if (wav.Length < 12 || System.Text.Encoding.ASCII.GetString(wav, 0, 4) != "RIFF") return 0f;
+            int bytesPerSecond = 0;
+            for (int at = 12; at + 8 <= wav.Length; at += 8 + BitConverter.ToInt32(wav, at + 4))
+            {
+                string chunk = System.Text.Encoding.ASCII.GetString(wav, at, 4);
+                if (chunk == "fmt " && at + 20 <= wav.Length) bytesPerSecond = BitConverter.ToInt32(wav, at + 16);
+                else if (chunk == "data" && bytesPerSecond > 0) return BitConverter.ToInt32(wav, at + 4) / (float)bytesPerSecond;
+            }
+            return 0f;
+        }
     }
 
     public class AudioSource : Behaviour

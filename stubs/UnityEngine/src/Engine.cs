@@ -76,8 +76,15 @@ namespace UnityEngine
         /// <summary>The IMGUI texts (labels, boxes, buttons, fields) the last frame showed.</summary>
         public static string[] ScreenText => GUI.s_Shown.ToArray();
 
-        /// <summary>The next IMGUI text field drawn takes this text, as if typed into it.</summary>
+        /// <summary>The focused (or else the next) IMGUI text field drawn takes this text, as if typed into it.</summary>
         public static void TypeText(string text) => GUI.s_PendingText = text;
+
+        /// <summary>The next IMGUI slider drawn under a text starting with the label takes this value, as if dragged there.</summary>
+        public static void Slide(string label, float value)
+        {
+            GUI.s_PendingSlider = label;
+            GUI.s_PendingSliderValue = value;
+        }
 
         /// <summary>Queues an IMGUI input event (mouse, key) for the OnGUI passes of the next frame.</summary>
         public static void PostGuiEvent(Event e) => s_GuiEvents.Enqueue(e);

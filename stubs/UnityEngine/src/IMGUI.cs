@@ -1,7 +1,8 @@
 // Stand-in for the Unity engine: immediate-mode GUI. Nothing is drawn; every control returns what
 // it was given (text, toggle, slider, scroll position), and a button returns true only for a click
-// the host set (Engine.ClickButton); the next text field takes the text a host typed
-// (Engine.TypeText). Event.current carries the pass (Layout, input, Repaint).
+// the host set (Engine.ClickButton); the focused (or else the next) text field takes the text a
+// host typed (Engine.TypeText), the slider under a named label the value a host set
+// (Engine.Slide). Event.current carries the pass (Layout, input, Repaint).
 using System;
 
 namespace UnityEngine
@@ -136,9 +137,13 @@ namespace UnityEngine
         /// <summary>Nothing is drawn, but the texts of the Repaint pass are kept: what the screen would show.</summary>
         internal static void Show(string text)
         {
-            if (!string.IsNullOrEmpty(text) && Event.current?.type == EventType.Repaint) s_Shown.Add(text);
+            if (string.IsNullOrEmpty(text)) return;
+            s_LastText = text;
+            if (Event.current?.type == EventType.Repaint) s_Shown.Add(text);
         }
-        private static string s_FocusedControl = "";
+        private static string s_FocusedControl = "", s_NextControlName, s_LastText = "";
+        internal static string s_PendingSlider;
+        internal static float s_PendingSliderValue;
 
         public static GUISkin skin { get; set; } = new GUISkin();
         public static bool enabled { get; set; } = true;
@@ -164,11 +169,18 @@ namespace UnityEngine
             return true;
         }
 
-        /// <summary>The text the host typed goes into the next text field drawn outside the Layout pass.</summary>
+        /// <summary>
+        /// The text the host typed goes into the text field that has the keyboard (the one named
+        /// as the focused control) or, while no named control has it, into the next text field
+        /// drawn outside the Layout pass.
+        /// </summary>
         internal static string Typed(string text)
         {
             Show(text);
-            if (s_PendingText == null || !enabled || Event.current?.type == EventType.Layout) return text;
+            string name = s_NextControlName;
+            s_NextControlName = null;
+            if (s_PendingText == null || !enabled || Event.current?.type == EventType.Layout
+                || s_FocusedControl.Length > 0 && name != s_FocusedControl) return text;
             text = s_PendingText;
             s_PendingText = null;
             return text;
@@ -193,7 +205,16 @@ namespace UnityEngine
         public static void EndGroup() { }
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect) => scrollPosition;
         public static void EndScrollView() { }
-        public static void SetNextControlName(string name) { }
+        /// <summary>The slider drawn under the last text that starts with the label the host named (Engine.Slide) takes the host's value once.</summary>
+        internal static float Slid(float value, float leftValue, float rightValue)
+        {
+            if (s_PendingSlider == null || !enabled || Event.current?.type == EventType.Layout
+                || !s_LastText.StartsWith(s_PendingSlider, StringComparison.Ordinal)) return value;
+            s_PendingSlider = null;
+            return Mathf.Clamp(s_PendingSliderValue, Math.Min(leftValue, rightValue), Math.Max(leftValue, rightValue));
+        }
+
+        public static void SetNextControlName(string name) => s_NextControlName = name;
         public static void FocusControl(string name) => s_FocusedControl = name ?? "";
         public static string GetNameOfFocusedControl() => s_FocusedControl;
     }
@@ -213,7 +234,7 @@ namespace UnityEngine
         public static int Toolbar(int selected, string[] texts, params GUILayoutOption[] options) => selected;
         public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => GUI.Typed(text);
         public static string TextArea(string text, params GUILayoutOption[] options) => GUI.Typed(text);
-        public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => value;
+        public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => GUI.Slid(value, leftValue, rightValue);
         public static void Label(string text, params GUILayoutOption[] options) => GUI.Show(text);
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Show(text);
         public static void Label(GUIContent content, params GUILayoutOption[] options) => GUI.Show(content?.text);
@@ -261,7 +282,14 @@ namespace UnityEngine
         private static int s_NextControlId;
 
         public static int hotControl { get; set; }
-        public static int keyboardControl { get; set; }
+        private static int s_KeyboardControl;
+
+        /// <summary>Setting 0 takes the keyboard from every control, the named one too.</summary>
+        public static int keyboardControl
+        {
+            get => s_KeyboardControl;
+            set { s_KeyboardControl = value; if (value == 0) GUI.FocusControl(null); }
+        }
         public static int GetControlID(FocusType focus) => ++s_NextControlId;
         public static int GetControlID(int hint, FocusType focusType, Rect rect) => ++s_NextControlId;
         public static Vector2 GUIToScreenPoint(Vector2 guiPoint) => guiPoint;

@@ -184,8 +184,62 @@ namespace UnityEngine
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
-        public void ReadPixels(Rect source, int destX, int destY) { }
-        public byte[] EncodeToPNG() => Array.Empty<byte>();
+
+        /// <summary>Reads the screen into the texture. Nothing is rendered, so the screen is the main camera's clear colour (black without one).</summary>
+        public void ReadPixels(Rect source, int destX, int destY)
+        {
+            var clear = Camera.main != null ? Camera.main.backgroundColor : Color.black;
+            clear.a = 1f;
+            for (int y = 0; y < (int)source.height; y++)
+                for (int x = 0; x < (int)source.width; x++) SetPixel(destX + x, destY + y, clear);
+        }
+
+        /// <summary>A PNG of the pixels (8-bit RGBA, top row first as PNG wants it; the texture's row 0 is the bottom).</summary>
+        public byte[] EncodeToPNG()
+        {
+            var raw = new byte[height * (1 + width * 4)];
+            for (int y = 0, at = 0; y < height; y++)
+            {
+                raw[at++] = 0;
+                for (int x = 0; x < width; x++)
+                {
+                    Color32 c = m_Pixels[(height - 1 - y) * width + x];
+                    raw[at++] = c.r; raw[at++] = c.g; raw[at++] = c.b; raw[at++] = c.a;
+                }
+            }
+            var compressed = new System.IO.MemoryStream();
+            using (var zlib = new System.IO.Compression.ZLibStream(compressed, System.IO.Compression.CompressionLevel.Fastest, true)) zlib.Write(raw, 0, raw.Length);
+            var header = new byte[13];
+            System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header, width);
+            System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(4), height);
+            header[8] = 8;
+            header[9] = 6;
+            var png = new System.IO.MemoryStream();
+            png.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
+            PngChunk(png, "IHDR", header);
+            PngChunk(png, "IDAT", compressed.ToArray());
+            PngChunk(png, "IEND", Array.Empty<byte>());
+            return png.ToArray();
+        }
+
+        private static void PngChunk(System.IO.Stream png, string type, byte[] data)
+        {
+            var typed = new byte[4 + data.Length];
+            System.Text.Encoding.ASCII.GetBytes(type, 0, 4, typed, 0);
+            data.CopyTo(typed, 4);
+            uint crc = 0xFFFFFFFF;
+            foreach (byte b in typed)
+            {
+                crc ^= b;
+                for (int k = 0; k < 8; k++) crc = (crc >> 1) ^ (0xEDB88320u & (uint)-(int)(crc & 1));
+            }
+            var number = new byte[4];
+            System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(number, data.Length);
+            png.Write(number);
+            png.Write(typed);
+            System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(number, ~crc);
+            png.Write(number);
+        }
     }
 
     public class RenderTexture : Texture

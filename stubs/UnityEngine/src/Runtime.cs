@@ -237,21 +237,31 @@ namespace UnityEngine
         public override string ToString() => text;
     }
 
-    /// <summary>Only text assets exist: Resources/&lt;path&gt;.txt (or .json, .bytes ...) next to the program. Art loads as null.</summary>
+    /// <summary>
+    /// Assets are the files in Resources/ next to the program, found by path with any extension:
+    /// a text file (.txt, .json, .bytes ...) is a TextAsset; the art is not in the tree, so a
+    /// placeholder file of a shader, material or audio clip loads as a blank asset of that type (a
+    /// WAV placeholder gives the clip its length). Anything else loads as null.
+    /// </summary>
     public static class Resources
     {
         private static readonly string[] s_TextExtensions = { ".txt", ".json", ".bytes", ".csv", ".xml", ".yaml", ".html", ".md" };
 
         public static T Load<T>(string path) where T : Object
         {
-            if (typeof(T) != typeof(TextAsset) && typeof(T) != typeof(Object)) return null;
-            var root = Path.Combine(AppContext.BaseDirectory, "Resources");
-            foreach (var ext in s_TextExtensions)
-            {
-                var file = Path.Combine(root, path + ext);
-                if (File.Exists(file)) return new TextAsset(File.ReadAllText(file)) { name = Path.GetFileName(path) } as T;
-            }
-            return null;
+            var full = Path.Combine(AppContext.BaseDirectory, "Resources", path);
+            var directory = Path.GetDirectoryName(full);
+            var file = Directory.Exists(directory) ? Directory.GetFiles(directory, Path.GetFileName(full) + ".*").OrderBy(f => f, StringComparer.Ordinal).FirstOrDefault() : null;
+            if (file == null) return null;
+            bool text = s_TextExtensions.Contains(Path.GetExtension(file).ToLowerInvariant());
+            Object asset = typeof(T) == typeof(TextAsset) || typeof(T) == typeof(Object) ? (text ? new TextAsset(File.ReadAllText(file)) : null)
+                : text ? null
+                : typeof(T) == typeof(Shader) ? new Shader()
+                : typeof(T) == typeof(Material) ? new Material(Shader.Find("Standard"))
+                : typeof(T) == typeof(AudioClip) ? new AudioClip { length = AudioClip.WavSeconds(File.ReadAllBytes(file)) }
+                : null;
+            if (asset != null) asset.name = Path.GetFileName(path);
+            return asset as T;
         }
     }
 }

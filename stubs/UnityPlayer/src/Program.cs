@@ -3,7 +3,10 @@
 // loads the StartUp scene and runs frames at the target frame rate until the client quits.
 // Standard input stands in for the keyboard and mouse of the player window, one command a line:
 //   type <object> <text>   sets the text of the InputField on the named object
-//   text <text>            types into the next IMGUI text field drawn
+//   text <text>            types into the focused IMGUI text field, else the next one drawn
+//   focus <control>        gives the keyboard to the IMGUI control of that name (a click into a field)
+//   slide <value> <label>  drags the IMGUI slider drawn under the text starting with the label to the value
+//   mouse <x> <y>          moves the pointer to the screen position (pixels, origin bottom left)
 //   click <name>           clicks the uGUI Button on the named object, else the IMGUI button with that text
 //   key <KeyCode>          presses and releases a key (one frame down)
 //   hold <KeyCode> / release <KeyCode>
@@ -72,6 +75,18 @@ internal static class Program
                 break;
             case "text":
                 Engine.TypeText(line.Substring(line.IndexOf(' ') + 1));
+                break;
+            case "focus":
+                GUI.FocusControl(name);
+                break;
+            case "slide":
+            case "mouse":
+                var numbers = line.Split(' ', 4, StringSplitOptions.RemoveEmptyEntries);
+                if (numbers.Length < 3 || !float.TryParse(numbers[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var first))
+                { Debug.LogWarning("[Player] " + verb + ": numbers expected"); break; }
+                if (verb == "slide") Engine.Slide(string.Join(" ", numbers.Skip(2)), first);
+                else if (float.TryParse(numbers[2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var second))
+                    Input.mousePosition = new Vector3(first, second, 0f);
                 break;
             case "click":
                 var button = GameObject.Find(name)?.GetComponent<Button>();
