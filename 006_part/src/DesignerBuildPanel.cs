@@ -242,11 +242,9 @@ public sealed class DesignerBuildPanel : MonoBehaviour {
             // Any reply clears pending, including error replies and documents that fail to decode.
             pending = false;
             try {
-                // The content is first parsed as a bare object to detect a server error reply.
-                // Empty or non-object content throws a JsonException, which the filter below
-                // catches.
-                var error = JObject.Parse(document.Content ?? "");
-                if (error["error"] != null) { status = error.Value<string>("error"); SimpleChatHandler.AddError(Localization.Ui(status)); continue; }
+                // The content is first parsed to detect a server error reply, an object holding
+                // "error". Empty content throws a JsonException, which the filter below catches.
+                if (JToken.Parse(document.Content ?? "") is JObject error && error["error"] != null) { status = error.Value<string>("error"); SimpleChatHandler.AddError(Localization.Ui(status)); continue; }
                 var decoded = DesignerPlacement.Decode(document.Content);
                 // The hash is checked only after Decode succeeds. A mismatch throws, so the
                 // previous presets and hash are kept and only the status changes.

@@ -11,11 +11,15 @@ public sealed class GameWorld : IDisposable
     private readonly List<string> lines = new();
     private readonly string directory = Directory.CreateTempSubdirectory("forever-server-").FullName;
 
-    public GameWorld()
+    public GameWorld() : this(null) { }
+
+    /// <summary>A world whose stores are Business Central's, by the options file given.</summary>
+    internal GameWorld(string businessCentral)
     {
         Server = new GameServer(new GameServerOptions
         {
-            Port = 0, AssetPort = 0, Radius = 30000, KeyPath = Path.Combine(directory, "server.key"), Admins = new[] { "admin" }
+            Port = 0, AssetPort = 0, Radius = 30000, KeyPath = Path.Combine(directory, "server.key"), Admins = new[] { "admin" },
+            BusinessCentral = businessCentral
         }, line => { lock (lines) lines.Add(line); });
         Server.Start();
     }

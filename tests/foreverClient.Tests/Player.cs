@@ -13,16 +13,25 @@ public sealed class Player : IDisposable
     private readonly List<string> lines = new();
     public string Home { get; }
 
-    public Player(params string[] arguments)
+    /// <summary>The player runner's folder, beside the client's Resources.</summary>
+    private static readonly string Runner = Path.Combine(Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../..")),
+        "stubs/UnityPlayer/bin", Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/'))!), "net10.0");
+    private static readonly Lazy<Dictionary<string, string>> Texts = new(() =>
+        Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Path.Combine(Runner, "Resources/Localization/de.json")))["ui"]!
+            .ToObject<Dictionary<string, string>>()!.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase));
+
+    public Player(params string[] arguments) : this(true, arguments) { }
+
+    /// <summary>Without batch mode the client also runs what batch mode leaves out (the globe, screenshots).</summary>
+    public Player(bool batchMode, params string[] arguments)
     {
         Home = Directory.CreateTempSubdirectory("forever-client-").FullName;
-        var config = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/'))!);
-        var root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
-        var start = new ProcessStartInfo(Path.Combine(root, "stubs/UnityPlayer/bin", config, "net10.0/UnityPlayer"))
+        var start = new ProcessStartInfo(Path.Combine(Runner, "UnityPlayer"))
         {
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
         };
-        foreach (var argument in new[] { "-batchmode", "-logFile", "-" }.Concat(arguments)) start.ArgumentList.Add(argument);
+        foreach (var argument in (batchMode ? new[] { "-batchmode" } : Array.Empty<string>()).Concat(new[] { "-logFile", "-" }).Concat(arguments))
+            start.ArgumentList.Add(argument);
         start.Environment["HOME"] = Home;
         start.Environment["XDG_CONFIG_HOME"] = Path.Combine(Home, ".config");
         start.Environment["XDG_DATA_HOME"] = Path.Combine(Home, ".local/share");
@@ -54,6 +63,9 @@ public sealed class Player : IDisposable
         lock (lines)
             return string.Join("\n", lines.Skip(from).Where(l => l.StartsWith("[Player] screen: ", StringComparison.Ordinal)).Select(l => l.Substring(17)));
     }
+
+    /// <summary>The text the client shows for a UI key (German, as Localization.Ui gives it; the key itself when missing).</summary>
+    public static string Ui(string key) => Texts.Value.TryGetValue(key, out var text) ? text : key;
 
     /// <summary>The first log line from index <paramref name="from"/> on that contains the text; fails after the timeout.</summary>
     public string WaitFor(string text, int seconds = 60, int from = 0)

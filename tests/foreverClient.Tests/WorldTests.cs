@@ -118,7 +118,7 @@ public class WorldTests
         return player.Show("LoginStatus");
     }
 
-    private static string WaitForScreen(Player player, string text)
+    internal static string WaitForScreen(Player player, string text)
     {
         for (int i = 0; i < 100; i++)
         {

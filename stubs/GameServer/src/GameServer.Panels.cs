@@ -10,10 +10,10 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using forever.Goap.Authority;
-using forever.Movement;
 using forever.Networking.Assets;
 using forever.Networking.Equipment;
 using forever.Networking.NetworkPacket;
+using forever.Networking.Types;
 using forever.RuntimeSupport;
 using forever.Terrain;
 using Newtonsoft.Json;
@@ -68,6 +68,19 @@ public sealed partial class GameServer
         Route(PacketType.FeedbackHistoryRequest, (session, packet) => feedback.History(PeerOf(session), packet.PacketData));
         Route(PacketType.GlobeRequest, (session, packet) => globe.Receive(PeerOf(session), permissions.Has(session.Account, ForeverPermissions.WorldGeo), packet.PacketData));
         Route(PacketType.ClientKpi, (session, packet) => kpis.Receive(session.Account, packet.PacketData));
+        // A jump is an input that takes a grounded player off the ground: the others hear it there.
+        var step = routes[PacketType.InputPayload];
+        Route(PacketType.InputPayload, (session, packet) =>
+        {
+            bool grounded = session.Player?.State.Grounded == true;
+            step(session, packet);
+            if (grounded && session.Player is { State.Grounded: false } player && Proto.Deserialize<SInputPayload>(packet.PacketData).jumpDown)
+                Broadcast(PacketType.CharacterSound, new CharacterSound
+                {
+                    CharacterId = session.Character, Sequence = PeerOf(session).Sounds++,
+                    X = (float)player.State.Position.X, Y = (float)player.State.Position.Y, Z = (float)player.State.Position.Z
+                }.Encode(), session);
+        });
         Route(PacketType.BuildableAssets, OnBuildableAssets);
         Route(PacketType.ItemAssetMetadataRequest, OnItemAssetMetadata);
         new Thread(PanelLoop) { IsBackground = true, Name = "GameServer panels" }.Start();
@@ -89,16 +102,22 @@ public sealed partial class GameServer
         }, stopping.Token).GetAwaiter().GetResult();
     }
 
-    /// <summary>The asset list of models the gateway serves, each with an id drawn from its path.</summary>
+    /// <summary>
+    /// The asset list of models the gateway serves, each with an id drawn from its path. Their
+    /// provenance names the asset and no sources: no licence evidence for the art is in the tree.
+    /// </summary>
     private static NetAssetDataSet Assets(IEnumerable<string> paths, bool buildable)
     {
         var set = new NetAssetDataSet();
         foreach (string path in paths)
+        {
+            var id = new Guid(SHA256.HashData(Encoding.UTF8.GetBytes(path.ToLowerInvariant())).AsSpan(0, 16));
             set.Assets.Add(new NetAssetData
             {
-                Id = new Guid(SHA256.HashData(Encoding.UTF8.GetBytes(path.ToLowerInvariant())).AsSpan(0, 16)).ToString("D"),
-                Name = path, assetBundleName = "designer", isBuildable = buildable
+                Id = id.ToString("D"), Name = path, assetBundleName = "designer", isBuildable = buildable,
+                provenanceJson = JsonConvert.SerializeObject(new AssetProvenanceDocument { AssetId = id })
             });
+        }
         return set;
     }
 
@@ -133,9 +152,9 @@ public sealed partial class GameServer
 
     /// <summary>
     /// Ten times a second under the world lock: a player new in the world gets its settings
-    /// manifest and the explored cells; each player's surroundings are revealed to all; a jump is
-    /// heard by the others; the authorities send their queued replies; every PerfSeconds the
-    /// server's figures go out. Ends with the server, and the authorities with it.
+    /// manifest and the explored cells; each player's surroundings are revealed to all; the
+    /// authorities send their queued replies; every PerfSeconds the server's figures go out. Ends
+    /// with the server, and the authorities with it.
     /// </summary>
     private void PanelLoop()
     {
@@ -155,16 +174,6 @@ public sealed partial class GameServer
                         session.Send(PacketType.ExplorationState, Encoding.UTF8.GetBytes(explored.ToJson()));
                     }
                     explored.RevealAround(session.Player!.State.Position, RevealMeters, parameters.Radius, added);
-                    bool jumping = session.Player.State.Posture == CharacterPosture.Jump;
-                    if (jumping && !peer.Jumping)
-                    {
-                        var at = session.Player.State.Position;
-                        Broadcast(PacketType.CharacterSound, new CharacterSound
-                        {
-                            CharacterId = session.Character, Sequence = peer.Sounds++, X = (float)at.X, Y = (float)at.Y, Z = (float)at.Z
-                        }.Encode(), session);
-                    }
-                    peer.Jumping = jumping;
                 }
                 if (added.Count > 0)
                 {
@@ -208,7 +217,7 @@ public sealed partial class GameServer
     private sealed class Peer : IServicePeer, ISettingsPeer
     {
         private readonly Session session;
-        public bool Entered, Jumping;
+        public bool Entered;
         public int Sounds;
 
         public Peer(Session session) => this.session = session;

@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine: immediate-mode GUI. Nothing is drawn; every control returns what
-// it was given (text, toggle, slider, scroll position), and a button returns true only for a click
-// the host set (Engine.ClickButton); the focused (or else the next) text field takes the text a
+// it was given (text, toggle, slider, scroll position), and a button returns true (a toggle flips)
+// only for a click the host set (Engine.ClickButton); the focused (or else the next) text field takes the text a
 // host typed (Engine.TypeText), the slider under a named label the value a host set
 // (Engine.Slide). Event.current carries the pass (Layout, input, Repaint).
 using System;
@@ -188,7 +188,7 @@ namespace UnityEngine
 
         public static bool Button(Rect position, string text) => Clicked(text);
         public static bool Button(Rect position, GUIContent content, GUIStyle style) => Clicked(content?.text);
-        public static bool Toggle(Rect position, bool value, GUIContent content, GUIStyle style) => value;
+        public static bool Toggle(Rect position, bool value, GUIContent content, GUIStyle style) => Clicked(content?.text) != value;
         public static string TextField(Rect position, string text, int maxLength, GUIStyle style) => Typed(text);
         public static void Label(Rect position, string text) => Show(text);
         public static void Label(Rect position, string text, GUIStyle style) => Show(text);
@@ -229,8 +229,8 @@ namespace UnityEngine
 
         public static bool Button(string text, params GUILayoutOption[] options) => GUI.Clicked(text);
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Clicked(text);
-        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => value;
-        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => value;
+        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => GUI.Clicked(text) != value;
+        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Clicked(text) != value;
         public static int Toolbar(int selected, string[] texts, params GUILayoutOption[] options) => selected;
         public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => GUI.Typed(text);
         public static string TextArea(string text, params GUILayoutOption[] options) => GUI.Typed(text);

@@ -42,7 +42,7 @@ internal static class Program
         var release = new System.Collections.Generic.List<KeyCode>();
         while (!Engine.HasQuit)
         {
-            foreach (var key in release) Input.SetKey(key, false);
+            foreach (var key in release) Release(key);
             release.Clear();
             while (commands.TryDequeue(out var line)) Run(line, release);
             double now = clock.Elapsed.TotalSeconds;
@@ -53,6 +53,13 @@ internal static class Program
             if (wait > 0) Thread.Sleep(TimeSpan.FromSeconds(wait));
         }
         return Engine.ExitCode;
+    }
+
+    /// <summary>A key goes up: the legacy input and the IMGUI event, as the window reports it.</summary>
+    private static void Release(KeyCode key)
+    {
+        Input.SetKey(key, false);
+        Engine.PostGuiEvent(new Event { type = EventType.KeyUp, keyCode = key });
     }
 
     private static void ReadInput()
@@ -97,8 +104,9 @@ internal static class Program
             case "hold":
             case "release":
                 if (!Enum.TryParse(name, true, out KeyCode key)) { Debug.LogWarning("[Player] unknown key " + name); break; }
-                Input.SetKey(key, verb != "release");
-                if (verb != "release") Engine.PostGuiEvent(new Event { type = EventType.KeyDown, keyCode = key });
+                if (verb == "release") { Release(key); break; }
+                Input.SetKey(key, true);
+                Engine.PostGuiEvent(new Event { type = EventType.KeyDown, keyCode = key });
                 if (verb == "key") release.Add(key);
                 break;
             case "axis":
