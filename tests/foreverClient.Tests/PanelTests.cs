@@ -56,9 +56,10 @@ public class PanelTests
     {
         using var walker = world.Join("eve", "secret123", "Eve Explorer");
         int before = Explored(walker.WaitFor("[Exploration] "));
-        walker.Do("axis Vertical 1");
-        Thread.Sleep(4000);
-        walker.Do("axis Vertical 0");
+        // Back and to the left, where the other tests' players do not walk from the spawn.
+        walker.Do("axis Vertical -1", "axis Horizontal -1");
+        Thread.Sleep(5000);
+        walker.Do("axis Vertical 0", "axis Horizontal 0");
         Thread.Sleep(500);
         using var follower = world.Join("fay", "secret123", "Fay Follower");
         Assert.True(Explored(follower.WaitFor("[Exploration] ")) > before, "no cell revealed by walking");

@@ -102,6 +102,9 @@ public class StoredPanelTests
         {
             again.Do("hold LeftAlt", "key B", "release LeftAlt");
             Assert.NotEqual("", WaitForScreen(again, "low campfire"));
+            // The item browser opens from the designer and loads the item looks.
+            again.Do("click " + Ui("item_browser_title"));
+            Assert.NotEqual("", WaitForScreen(again, Ui("item_visual_unchanged")));
         }
         using var guest = world.Join("dan", "secret123", "Dan Guest");
         guest.Do("hold LeftAlt", "key B", "release LeftAlt");
