@@ -1,4 +1,5 @@
-// Stand-in for the game server: its command line. Runs until Ctrl+C or SIGTERM.
+// Stand-in for the game server: its command line. Runs until Ctrl+C or SIGTERM; each line typed on
+// its console is an operator's command (GameServer.Operator).
 using System.Globalization;
 using System.Runtime.InteropServices;
 using forever.Stubs.GameServer;
@@ -37,5 +38,6 @@ Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Set(); };
 using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context => { context.Cancel = true; stop.Set(); });
 using var server = new GameServer(options, line => Console.WriteLine(DateTime.Now.ToString("HH:mm:ss ", CultureInfo.InvariantCulture) + line));
 server.Start();
+new Thread(() => { for (string? line; (line = Console.ReadLine()) != null;) server.Operator(line); }) { IsBackground = true, Name = "GameServer console" }.Start();
 stop.Wait();
 return 0;
