@@ -1,7 +1,8 @@
 // Stands in for the Unity player: loads the client's script assemblies, boots them on the engine
 // stand-in with the command line as Unity passes it (-batchmode, -logFile, the client's own options),
 // loads the StartUp scene and runs frames at the target frame rate until the client quits.
-// Standard input stands in for the keyboard and mouse of the player window, one command a line:
+// Standard input stands in for the keyboard and mouse of the player window (a -nographics player,
+// such as a bot the client starts, has no window and reads none), one command a line:
 //   type <object> <text>   sets the text of the InputField on the named object
 //   text <text>            types into the next IMGUI text field drawn
 //   click <name>           clicks the uGUI Button on the named object, else the IMGUI button with that text
@@ -32,7 +33,7 @@ internal static class Program
         Engine.Boot(Environment.GetCommandLineArgs(), "StartUp", typeof(ClientUpdateLoop).Assembly);
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; commands.Enqueue("quit"); };
         AppDomain.CurrentDomain.ProcessExit += (_, _) => commands.Enqueue("quit");
-        new Thread(ReadInput) { IsBackground = true, Name = "PlayerInput" }.Start();
+        if (!args.Contains("-nographics")) new Thread(ReadInput) { IsBackground = true, Name = "PlayerInput" }.Start();
 
         var clock = Stopwatch.StartNew();
         double last = 0;
