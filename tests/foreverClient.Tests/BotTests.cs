@@ -1,0 +1,85 @@
+using System.Text.Json;
+using System.Text.RegularExpressions;
+
+namespace forever.Client.Tests;
+
+/// <summary>
+/// Bots and the acceptance robot: the operator's bot command starts bot clients on a player's client
+/// (or is refused there), a bot plays its profile, the robot walks its plan; each ends with its report.
+/// </summary>
+[Collection("world")]
+public class BotTests
+{
+    private readonly GameWorld world;
+
+    public BotTests(GameWorld world) => this.world = world;
+
+    [Fact]
+    public void ABotCommandStartsBotsThatLogInAndPlayUntilTheStopCommand()
+    {
+        using var host = world.Join("hanna", "secret123", "Hanna Host", new Player(world.ClientArguments.Concat(new[] { "-botsMaxAlive", "1" }).ToArray()));
+        int from = world.LineCount;
+        world.Server.Operator("bots hanna chat 2 30");
+        // Two were asked for; -botsMaxAlive lets one start.
+        host.WaitFor("[Bots] 1 Bot(s) 'chat' gestartet");
+        string bot = Regex.Match(host.WaitFor("[Bots] started name="), "name=(\\w+)").Groups[1].Value;
+        string character = world.WaitFor($"login '{bot}' action '' -> character ", 90, from).Split(" -> character ")[1];
+        world.WaitFor($"chat {bot}: Hallo zusammen!", 60, from);
+        world.Server.Operator("bots hanna stop");
+        host.WaitFor("[Bots] 1 Bot(s) beendet.");
+        world.WaitFor($"{character} left (connection closed)", 30, from);
+
+        // A client that does not host bots refuses the command and says so in its chat.
+        using var other = world.Join("ivo", "secret123", "Ivo Host", new Player(world.ClientArguments.Concat(new[] { "-allowBots", "0" }).ToArray()));
+        world.Server.Operator("bots ivo walk 1 30");
+        other.WaitFor("[Bots] command of 'operator' ignored (bot=False, allowed=False)");
+        Assert.Contains("Bot-Anforderung von operator abgelehnt", other.Screen("abgelehnt"));
+        Assert.DoesNotContain("[Bots] started", other.Log);
+    }
+
+    [Fact]
+    public void AWalkBotPlaysItsProfileAndReportsIt()
+    {
+        using var account = world.Join("jana", "secret123", "Jana Walker");
+        account.Send("quit");
+        account.WaitForExit();
+        string report = Path.Combine(account.Home, "walk.json");
+        using (var bot = Robot(account, "jana", "-botProfile", "walk", "-botPlaySeconds", "5", "-autoReport", report))
+            Assert.Equal(0, bot.WaitForExit(120));
+        var walked = JsonDocument.Parse(File.ReadAllText(report)).RootElement;
+        Assert.Equal((true, "walk", "observed", "play_seconds"), (walked.GetProperty("Passed").GetBoolean(), walked.GetProperty("BotProfile").GetString(),
+            walked.GetProperty("BotWorkloadStatus").GetString(), walked.GetProperty("BotCompletion").GetString()));
+        Assert.True(walked.GetProperty("BotDistanceMoved").GetSingle() >= 20f);
+
+        // A profile the driver does not know ends the run before the login.
+        string refused = Path.Combine(account.Home, "fly.json");
+        using (var bot = Robot(account, "jana", "-botProfile", "fly", "-autoReport", refused))
+            Assert.Equal(1, bot.WaitForExit(60));
+        Assert.StartsWith("-botProfile must be one of walk, chat", JsonDocument.Parse(File.ReadAllText(refused)).RootElement.GetProperty("Reason").GetString());
+    }
+
+    [Fact]
+    public void TheRobotWalksItsPlanAndReportsAFailedStepWithItsReason()
+    {
+        using var account = world.Join("kira", "secret123", "Kira Tester");
+        account.Send("quit");
+        account.WaitForExit();
+        string plan = Path.Combine(account.Home, "plan.txt"), report = Path.Combine(account.Home, "robot.json");
+        File.WriteAllLines(plan, new[] { "Hallo vom Roboter", "@motion reset", "@jump", "@wait 2", "@motion verify jump", "@motion verify roll" });
+        int from = world.LineCount;
+        using (var robot = Robot(account, "kira", "-autoMoveSeconds", "2", "-autoCommandFile", plan, "-autoReport", report))
+            Assert.Equal(1, robot.WaitForExit(120));
+        world.WaitFor("chat kira: Hallo vom Roboter", 10, from);
+        var result = JsonDocument.Parse(File.ReadAllText(report)).RootElement;
+        Assert.False(result.GetProperty("Passed").GetBoolean());
+        Assert.StartsWith("Actual motion was not observed: Motion roll frames=0", result.GetProperty("Reason").GetString());
+        Assert.True(result.GetProperty("MovedDistance").GetSingle() > 3f);
+        Assert.StartsWith("Motion jump frames=", result.GetProperty("Interactions")[0].GetString());
+    }
+
+    /// <summary>The robot logging in as the account whose device key it is given (-clientIdentity), as the launcher starts a bot.</summary>
+    private Player Robot(Player account, string name, params string[] options) => new(world.ClientArguments.Concat(new[]
+    {
+        "-clientIdentity", Path.Combine(account.Home, ".config/forever/identity.key"), "-autoPlayerName", name, "-autoQuitSeconds", "100"
+    }).Concat(options).ToArray());
+}
