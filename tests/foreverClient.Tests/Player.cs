@@ -16,9 +16,8 @@ public sealed class Player : IDisposable
     /// <summary>The player runner's folder, beside the client's Resources.</summary>
     private static readonly string Runner = Path.Combine(Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../..")),
         "stubs/UnityPlayer/bin", Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/'))!), "net10.0");
-    private static readonly Lazy<Dictionary<string, string>> Texts = new(() =>
-        Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Path.Combine(Runner, "Resources/Localization/de.json")))["ui"]!
-            .ToObject<Dictionary<string, string>>()!.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase));
+    private static readonly Lazy<Newtonsoft.Json.Linq.JObject> Texts = new(() =>
+        Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Path.Combine(Runner, "Resources/Localization/de.json"))));
 
     public Player(params string[] arguments) : this(true, arguments) { }
 
@@ -65,7 +64,12 @@ public sealed class Player : IDisposable
     }
 
     /// <summary>The text the client shows for a UI key (German, as Localization.Ui gives it; the key itself when missing).</summary>
-    public static string Ui(string key) => Texts.Value.TryGetValue(key, out var text) ? text : key;
+    public static string Ui(string key) => Text("ui", key);
+
+    /// <summary>The client's text for a key of a section of its table (the key itself when missing).</summary>
+    public static string Text(string section, string key)
+        => (Texts.Value[section] as Newtonsoft.Json.Linq.JObject)?.Properties()
+            .FirstOrDefault(p => string.Equals(p.Name, key, StringComparison.OrdinalIgnoreCase))?.Value.ToString() ?? key;
 
     /// <summary>The first log line from index <paramref name="from"/> on that contains the text; fails after the timeout.</summary>
     public string WaitFor(string text, int seconds = 60, int from = 0)

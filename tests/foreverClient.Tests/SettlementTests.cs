@@ -64,11 +64,11 @@ public class SettlementTests
         string hud = WaitForScreen(player, "Gebiet: " + name);
         Assert.True(int.Parse(Regex.Match(hud, @"NPCs (\d+)").Groups[1].Value) > 0, hud);
         // The floating labels of what is near (the inspection) and the dashboard (F6).
-        WaitForScreen(player, "<b>TownCenter</b> · " + name);
+        WaitForScreen(player, "<b>" + Player.Text("building", "TownCenter") + "</b> · " + name);
         player.Do("key F6");
-        Assert.Contains(name + " (", WaitForScreen(player, "goap_mode"));
+        Assert.Contains(name + " (", WaitForScreen(player, Player.Ui("goap_dashboard.mode")));
         player.Do("key K");
-        WaitForScreen(player, "character_info.territory: " + name);
+        WaitForScreen(player, Player.Ui("character_info.territory") + ": " + name);
     }
 
     [Fact]

@@ -12,7 +12,6 @@
 //   key <KeyCode>          presses and releases a key (one frame down)
 //   hold <KeyCode> / release <KeyCode>
 //   axis <name> <value>    sets an input axis (Horizontal, Vertical, Mouse X ...)
-//   mouse <x> <y>          moves the mouse pointer to a screen position (pixels from the bottom left)
 //   show <object>          writes the texts shown on the named object and its children to the log
 //   screen [text]          writes the IMGUI texts of the last frame (those containing the text) to the log
 //   where <object>         writes the named object's planet position to the log
@@ -114,11 +113,6 @@ internal static class Program
             case "axis":
                 if (float.TryParse(rest, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var value))
                     Input.SetAxis(name, value);
-                break;
-            case "mouse":
-                if (float.TryParse(name, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var x)
-                    && float.TryParse(rest, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var y))
-                    Input.mousePosition = new Vector3(x, y, 0f);
                 break;
             case "show":
                 var shown = GameObject.Find(name);
