@@ -6,16 +6,20 @@ namespace forever.Client.Tests;
 /// The game-server stand-in in this process (port 0, its asset gateway on port 0, a small planet)
 /// for the client tests, which start the real client on the player runner against it.
 /// </summary>
-public sealed class GameWorld : IDisposable
+public class GameWorld : IDisposable
 {
     private readonly List<string> lines = new();
     private readonly string directory = Directory.CreateTempSubdirectory("forever-server-").FullName;
 
-    public GameWorld()
+    public GameWorld() : this(null) { }
+
+    /// <summary>A world whose stores are Business Central's, given the path of its options file.</summary>
+    protected GameWorld(string businessCentral)
     {
         Server = new GameServer(new GameServerOptions
         {
-            Port = 0, AssetPort = 0, Radius = 30000, KeyPath = Path.Combine(directory, "server.key"), Admins = new[] { "admin" }
+            Port = 0, AssetPort = 0, Radius = 30000, KeyPath = Path.Combine(directory, "server.key"), Admins = new[] { "admin" },
+            BusinessCentral = businessCentral
         }, line => { lock (lines) lines.Add(line); });
         Server.Start();
     }
@@ -70,7 +74,7 @@ public sealed class GameWorld : IDisposable
         return player;
     }
 
-    public void Dispose()
+    public virtual void Dispose()
     {
         Server.Dispose();
         try { Directory.Delete(directory, true); } catch (IOException) { }

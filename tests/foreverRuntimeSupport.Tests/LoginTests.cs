@@ -78,5 +78,7 @@ public class LoginTests
         Assert.Equal(prepared, ChatRequestIdentity.PrepareGive(prepared, "alice"));
         Assert.Equal("/give player:bob Wood 3", ChatRequestIdentity.PrepareGive("/give player:bob Wood 3", ""));
         Assert.Equal("hello there you all", ChatRequestIdentity.PrepareGive("hello there you all", "alice"));
+        // As the chat sends it, after the speaker.
+        Assert.StartsWith("alice: /give player:bob Wood 3 ", ChatRequestIdentity.PrepareGive("alice: /give player:bob Wood 3", "alice"));
     }
 }

@@ -39,6 +39,10 @@ public sealed partial class GameServer
     private Vec3d spawnDirection;
     private double sinceWorldTime;
     private long generation;
+    /// <summary>Chat commands of the further jobs ("/give" ...): the session and the words after the speaker.</summary>
+    private readonly Dictionary<string, Action<Session, string[]>> chatCommands = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>What the further jobs add to a player's live-state batch (the session, the batch being built).</summary>
+    private readonly List<Action<Session, StateSyncBatch>> liveState = new();
 
     private void StartWorld()
     {
@@ -123,6 +127,16 @@ public sealed partial class GameServer
     {
         string line = Proto.Deserialize<string>(packet.PacketData) ?? "";
         if (!session.InWorld || line.Trim().Length == 0) return;
+        // The client writes "account: text"; a registered command is answered, not shown.
+        string speaker = session.Account + ": ";
+        string[] words = (line.StartsWith(speaker, StringComparison.OrdinalIgnoreCase) ? line[speaker.Length..] : line)
+            .Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        if (words.Length > 0 && chatCommands.TryGetValue(words[0], out var command))
+        {
+            log($"[GameServer] session {session.Id}: command {string.Join(' ', words)}");
+            command(session, words);
+            return;
+        }
         log($"[GameServer] chat {line}");
         Broadcast(PacketType.Chat, Proto.Serialize(line));
     }
@@ -194,6 +208,7 @@ public sealed partial class GameServer
         foreach (var entity in seen.Entities)
             batch.Operations.Add(new StateSyncOperation { Entity = Guid.Parse(entity.worldEntityId), PacketType = (int)PacketType.NetEntities,
                 DespawnType = (int)PacketType.DeSpawnPlayer, Payload = Proto.Serialize(new NetEntityDataSet { Entities = { entity } }) });
+        foreach (var add in liveState) add(session, batch);
         session.Send(PacketType.StateSync, batch.Encode());
     }
 

@@ -39,7 +39,11 @@ internal static class Program
         var release = new System.Collections.Generic.List<KeyCode>();
         while (!Engine.HasQuit)
         {
-            foreach (var key in release) Input.SetKey(key, false);
+            foreach (var key in release)
+            {
+                Input.SetKey(key, false);
+                Engine.PostGuiEvent(new Event { type = EventType.KeyUp, keyCode = key });
+            }
             release.Clear();
             while (commands.TryDequeue(out var line)) Run(line, release);
             double now = clock.Elapsed.TotalSeconds;
@@ -83,7 +87,7 @@ internal static class Program
             case "release":
                 if (!Enum.TryParse(name, true, out KeyCode key)) { Debug.LogWarning("[Player] unknown key " + name); break; }
                 Input.SetKey(key, verb != "release");
-                if (verb != "release") Engine.PostGuiEvent(new Event { type = EventType.KeyDown, keyCode = key });
+                Engine.PostGuiEvent(new Event { type = verb != "release" ? EventType.KeyDown : EventType.KeyUp, keyCode = key });
                 if (verb == "key") release.Add(key);
                 break;
             case "axis":
