@@ -6,15 +6,15 @@ namespace forever.Client.Tests;
 /// The game-server stand-in in this process (port 0, its asset gateway on port 0, a small planet)
 /// for the client tests, which start the real client on the player runner against it.
 /// </summary>
-public class GameWorld : IDisposable
+public sealed class GameWorld : IDisposable
 {
     private readonly List<string> lines = new();
     private readonly string directory = Directory.CreateTempSubdirectory("forever-server-").FullName;
 
     public GameWorld() : this(null) { }
 
-    /// <summary>A world whose stores are Business Central's, given the path of its options file.</summary>
-    protected GameWorld(string businessCentral)
+    /// <summary>A world whose stores are the Business Central of the options file.</summary>
+    internal GameWorld(string? businessCentral)
     {
         Server = new GameServer(new GameServerOptions
         {
@@ -74,7 +74,7 @@ public class GameWorld : IDisposable
         return player;
     }
 
-    public virtual void Dispose()
+    public void Dispose()
     {
         Server.Dispose();
         try { Directory.Delete(directory, true); } catch (IOException) { }

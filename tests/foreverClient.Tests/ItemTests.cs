@@ -1,37 +1,41 @@
 using System.Text.Json;
+using forever.Goap.Authority;
+using forever.Networking.Equipment;
+using forever.Networking.NetworkPacket;
+using forever.RuntimeSupport;
 using forever.Stubs.BusinessCentral;
+using forever.Terrain;
 
 namespace forever.Client.Tests;
 
 /// <summary>
-/// The game-server stand-in with its stores in the Business Central stand-in, both in this process:
-/// inventories, hands, piles and resource changes are kept there.
+/// A world whose inventories, hands, piles and resource changes are kept in the Business Central
+/// stand-in (in process).
 /// </summary>
-public sealed class ItemWorld : GameWorld
+public sealed class ItemWorld : IDisposable
 {
-    private readonly BusinessCentralStandIn businessCentral;
+    private readonly BusinessCentralStandIn standIn;
+    private readonly string options = Path.Combine(Path.GetTempPath(), "forever-bc-" + Guid.NewGuid() + ".json");
 
-    public ItemWorld() : this(StartBusinessCentral()) { }
-
-    private ItemWorld((BusinessCentralStandIn StandIn, string Options) started) : base(started.Options) => businessCentral = started.StandIn;
-
-    private static (BusinessCentralStandIn, string) StartBusinessCentral()
+    public ItemWorld()
     {
         var company = Guid.NewGuid();
-        var standIn = BusinessCentralStandIn.StartAsync("forever", "items", company).GetAwaiter().GetResult();
-        string options = Path.Combine(Directory.CreateTempSubdirectory("forever-bc-").FullName, "bc-options.json");
+        standIn = BusinessCentralStandIn.StartAsync("forever", "items", company).GetAwaiter().GetResult();
         File.WriteAllText(options, JsonSerializer.Serialize(new
         {
-            BcServerFqdn = "127.0.0.1", BcServerInstance = "BC", BcServerODataPort = standIn.Port.ToString(),
+            BcServerFqdn = "localhost", BcServerInstance = "BC", BcServerODataPort = standIn.Port.ToString(),
             CompanyId = company.ToString(), Username = "forever", Password = "items"
         }));
-        return (standIn, options);
+        World = new GameWorld(options);
     }
 
-    public override void Dispose()
+    public GameWorld World { get; }
+
+    public void Dispose()
     {
-        base.Dispose();
-        businessCentral.DisposeAsync().AsTask().GetAwaiter().GetResult();
+        World.Dispose();
+        standIn.DisposeAsync().AsTask().GetAwaiter().GetResult();
+        File.Delete(options);
     }
 }
 
@@ -42,9 +46,9 @@ public sealed class ItemCollection : ICollectionFixture<ItemWorld> { }
 [Collection("items")]
 public class ItemTests
 {
-    private readonly ItemWorld world;
+    private readonly GameWorld world;
 
-    public ItemTests(ItemWorld world) => this.world = world;
+    public ItemTests(ItemWorld items) => world = items.World;
 
     [Fact]
     public void TheInventoryWindowListsWhatThePlayerHoldsAndRefreshesWhileOpen()
@@ -101,10 +105,54 @@ public class ItemTests
         Assert.Contains("command_usage usage=%2Fgive%20player", Screen(gus, "command_usage"));
     }
 
+    [Fact]
+    public void HarvestingRemovesTheSourceForEveryClientAndPutsTheYieldInTheBackpack()
+    {
+        using var observer = world.Join("olga", "secret123", "Olga Observer");
+        using var wire = new ProtocolTests.Wire(world.Server.Port);
+        Assert.True(wire.Login(new LoginRequest { Name = "hank", Password = "secret123" }).Ok);
+        wire.Send(PacketType.SpawnPlayer, Array.Empty<byte>());
+        var at = wire.State(0).Position;
+        // What grows within reach of the harvester, as the world's vegetation places it.
+        var parameters = new WorldParameters { Seed = 0, Radius = 30000 };
+        parameters.TerrainDetails = TerrainDetailsDocument.Parse(TerrainDetailsDocument.LegacyJson, TerrainDetailsDocument.ContentHash(TerrainDetailsDocument.LegacyJson));
+        var terrain = new PlanetTerrain(parameters);
+        string cache = Path.Combine(Path.GetTempPath(), "forever-game-server", "hydrology");
+        var hydrology = HydrologyMap.LoadOrBuild(terrain, cache);
+        terrain.AttachHydrology(hydrology, StandingWater.LoadOrBuild(terrain, hydrology, cache, _ => { }));
+        var vegetation = new VegetationScatter(terrain, parameters.TerrainDetails.Catalog);
+        var yields = ResourceCatalog.LoadOrDefault(null);
+        Assert.True(vegetation.FindNearest(new Vec3d(at.X, at.Y, at.Z), EquipmentKeys.MaxDropDistance, new[] { VegetationLayer.Bushes, VegetationLayer.Details },
+            plant => yields.TryGet(vegetation.Catalog[plant.Species].Id, out var rule) && rule.Harvestable, out var cell, out var layer, out var found));
+        yields.TryGet(vegetation.Catalog[found.Species].Id, out var yield);
+        string id = VegetationId.Format(cell, layer, found.Index);
+
+        int from = observer.LineCount;
+        wire.Send(PacketType.DestroyWorldEntity, Serialize(id));
+        var changed = EquipmentResponse.Decode(wire.Read(PacketType.EquipmentResponse).PacketData);
+        Assert.Equal("changed", changed.Action);
+        Assert.Contains(changed.Containers.Single(c => c.Role == "backpack").Entries, e => e.ItemKey == yield.ItemName && e.Quantity == yield.Quantity);
+        observer.WaitFor("Resource deltas received: 1 (replaceAll=False)", 30, from);
+        // The source is gone: a second harvest is refused, and a client that comes later is told in its snapshot.
+        wire.Send(PacketType.DestroyWorldEntity, Serialize(id));
+        Assert.Equal("harvest_refused reason=source_missing", Deserialize(wire.Read(PacketType.Chat).PacketData));
+        using var late = world.Join("lena", "secret123", "Lena Late");
+        late.WaitFor("Resource deltas received: 1 (replaceAll=True)", 30);
+    }
+
+    private static byte[] Serialize(string text)
+    {
+        using var data = new MemoryStream();
+        ProtoBuf.Serializer.Serialize(data, text);
+        return data.ToArray();
+    }
+
+    private static string Deserialize(byte[] data) => ProtoBuf.Serializer.Deserialize<string>(new MemoryStream(data));
+
     private static void Chat(Player player, string line) => player.Do("key Return", "text " + line, "key Return");
 
     /// <summary>The IMGUI texts with the text once one is drawn (the chat's colour tags removed), else "".</summary>
-    private static string Screen(Player player, string text)
+    internal static string Screen(Player player, string text)
     {
         for (int i = 0; i < 60; i++)
         {
@@ -128,8 +176,10 @@ public class ConsoleTests
     public void TheConsoleRunsSpawnNpcAndRefusesUnknownCommandsAndWrongArguments()
     {
         using var player = world.Join("cora", "secret123", "Cora Console");
+        // Once the world shows (the HUD with the local time).
+        Assert.Contains("Ortszeit", ItemTests.Screen(player, "Ortszeit"));
         player.Do("key F12");
-        Assert.Contains("console", player.Screen("console"));
+        Assert.Contains("console", ItemTests.Screen(player, "console"));
         player.Do("text spawn_npc 2 5", "key Return", "text fly 1 2", "key Return", "text spawn_npc 2", "key Return");
         Assert.Contains("Spawn 5 NPCs of type 2", player.Screen("Spawn"));
         Assert.Contains("> fly 1 2\nconsole_unknown_command", player.Screen(""));

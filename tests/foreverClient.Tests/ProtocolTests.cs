@@ -45,7 +45,7 @@ public class ProtocolTests
     }
 
     /// <summary>A connection that reads the HELLO and seals requests with a device key of its own.</summary>
-    private sealed class Wire : IDisposable
+    internal sealed class Wire : IDisposable
     {
         private readonly TcpClient client = new();
         private readonly NetworkStream stream;

@@ -59,6 +59,7 @@ public sealed partial class GameServer
         chatCommands["/give"] = OnGive;
         chatCommands["/grant"] = OnGrant;
         liveState.Add(AddItemsLiveState);
+        StartCrafting();
         log($"[GameServer] items in Business Central; {vegetationDeltas.Count} vegetation changes");
     }
 
