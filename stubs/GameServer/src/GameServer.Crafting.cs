@@ -69,8 +69,8 @@ public sealed partial class GameServer
         switch (request.Action)
         {
             case PlayerCraftAction.List:
-                var (held, at, account) = (Held(session), V(session.Player!.State.Position), session.Account);
-                WithAgents(Answer, settlement => Answer(List(settlement, account, at, held, request, answer)));
+                var (held, at, player) = (Held(session), V(session.Player!.State.Position), session.DisplayName);
+                WithAgents(Answer, settlement => Answer(List(settlement, player, at, held, request, answer)));
                 break;
             case PlayerCraftAction.Start:
                 StartCraft(session, request.Context, request.SiteId, request.Recipe, request.Cycles, Guid.NewGuid(), null, null, Answer);
@@ -91,13 +91,13 @@ public sealed partial class GameServer
     }
 
     /// <summary>The recipes of the inventory or of the player's worksite in reach, with the player's counts; the reason.</summary>
-    private static string List(AgentWorld settlement, string account, Vec3 at, Dictionary<string, int> held, PlayerCraftRequest request, PlayerCraftCatalog answer)
+    private static string List(AgentWorld settlement, string player, Vec3 at, Dictionary<string, int> held, PlayerCraftRequest request, PlayerCraftCatalog answer)
     {
         List<CraftRecipe> recipes;
         if (request.Context == PlayerCraftContext.Inventory) recipes = settlement.InventoryCraftRecipes();
         else
         {
-            var site = settlement.PlayerCraftSitesNear(account, at, Reach, true).FirstOrDefault(s => s.Id == request.SiteId);
+            var site = settlement.PlayerCraftSitesNear(player, at, Reach, true).FirstOrDefault(s => s.Id == request.SiteId);
             if (site.Id == Guid.Empty) return "no_site";
             answer.WorksiteId = site.WorksiteId;
             recipes = site.Recipes;
@@ -148,13 +148,13 @@ public sealed partial class GameServer
             answer("busy");
             return;
         }
-        var (held, at, account) = (Held(session), V(session.Player!.State.Position), session.Account);
+        var (held, at, player) = (Held(session), V(session.Player!.State.Position), session.DisplayName);
         planning.Add(id);
         WithAgents(reason => { planning.Remove(id); answer(reason); }, settlement =>
         {
             PlayerCraftPlan plan = new();
             string reason = definition != null && definition != settlement.Catalog.Version ? "craft_definition_mismatch"
-                : Plan(settlement, context, account, at, site, recipe, cycles, held, out plan);
+                : Plan(settlement, context, player, at, site, recipe, cycles, held, out plan);
             lock (world)
             {
                 planning.Remove(id);
@@ -169,12 +169,12 @@ public sealed partial class GameServer
         });
     }
 
-    private static string Plan(AgentWorld settlement, PlayerCraftContext context, string account, Vec3 at, Guid site, string recipe, int cycles,
+    private static string Plan(AgentWorld settlement, PlayerCraftContext context, string player, Vec3 at, Guid site, string recipe, int cycles,
         Dictionary<string, int> held, out PlayerCraftPlan plan)
     {
         bool planned = context == PlayerCraftContext.Inventory
-            ? settlement.PlanPlayerInventoryCraft(account, recipe, cycles, out plan, out string error)
-            : settlement.PlanPlayerCraft(account, at, Reach, recipe, cycles, out plan, out error, site);
+            ? settlement.PlanPlayerInventoryCraft(player, recipe, cycles, out plan, out string error)
+            : settlement.PlanPlayerCraft(player, at, Reach, recipe, cycles, out plan, out error, site);
         var (give, tools, options) = (plan.Give, plan.Tools, plan.ToolOptions);
         return !planned ? error
             : give.Any(g => (held.TryGetValue(g.Key, out int count) ? count : 0) < g.Value) ? "missing_items"
