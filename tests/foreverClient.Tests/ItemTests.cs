@@ -85,6 +85,57 @@ public class ItemTests
     }
 
     [Fact]
+    public void APileDroppedOnTheGroundShowsForOthersOpensLikeAChestAndIsPickedUp()
+    {
+        using var admin = world.Join("admin", "secret123", "Ada Admin");
+        using var wire = new ProtocolTests.Wire(world.Server.Port);
+        Assert.True(wire.Login(new LoginRequest { Name = "otto", Password = "secret123" }).Ok);
+        wire.Send(PacketType.SpawnPlayer, Array.Empty<byte>());
+        var at = wire.State(0).Position;
+        Chat(admin, "/grant player:otto Wood 3");
+        var granted = Backpack(Equipment(wire, null)).Single(e => e.ItemKey == "Wood");
+        var drop = Equipment(wire, new EquipmentRequest { Action = "drop", SourceContainer = "backpack", EntryNo = granted.EntryNo, Quantity = 2, ItemKey = "Wood",
+            Target = new[] { at.X + 1f, at.Y, at.Z } });
+        Assert.True(drop.Success, drop.Reason);
+        string pile = drop.GroundId + "-" + ItemModelCatalog.GroundAssetKeyOf("Wood") + "(Clone)";
+        Assert.True(Eventually(() => !admin.Show(pile).Contains("(not shown)")), "the pile is not shown to the other client");
+        // Opened like a chest: one back into the backpack, then the rest picked up, and the pile is gone.
+        var open = Equipment(wire, new EquipmentRequest { Action = "open", ChestId = drop.GroundId });
+        var inPile = open.Containers.Single(c => c.Role == "chest").Entries.Single();
+        Assert.Equal(("Wood", 2), (inPile.ItemKey, inPile.Quantity));
+        var moved = Equipment(wire, new EquipmentRequest { Action = "transfer", ChestId = drop.GroundId, SourceContainer = "chest", TargetContainer = "backpack",
+            EntryNo = inPile.EntryNo, Quantity = 1 });
+        Assert.Equal(2, Backpack(moved).Where(e => e.ItemKey == "Wood").Sum(e => e.Quantity));
+        var picked = Equipment(wire, new EquipmentRequest { Action = "pickup", ChestId = drop.GroundId, TargetContainer = "backpack" });
+        Assert.Equal(3, Backpack(picked).Where(e => e.ItemKey == "Wood").Sum(e => e.Quantity));
+        Assert.True(Eventually(() => admin.Show(pile).Contains("(not shown)")), "the pile is still shown");
+        Assert.Equal("source_empty", Equipment(wire, new EquipmentRequest { Action = "open", ChestId = drop.GroundId }).Reason);
+    }
+
+    /// <summary>Sends the request (with a new id) and reads its answer; without one, reads the next push.</summary>
+    private static EquipmentResponse Equipment(ProtocolTests.Wire wire, EquipmentRequest request)
+    {
+        if (request != null)
+        {
+            request.Id = Guid.NewGuid();
+            wire.Send(PacketType.EquipmentRequest, request.Encode());
+        }
+        while (true)
+        {
+            var response = EquipmentResponse.Decode(wire.Read(PacketType.EquipmentResponse).PacketData);
+            if (request == null ? response.Action == "changed" : response.Id == request.Id) return response;
+        }
+    }
+
+    private static List<EquipmentEntry> Backpack(EquipmentResponse response) => response.Containers.Single(c => c.Role == "backpack").Entries;
+
+    private static bool Eventually(Func<bool> condition)
+    {
+        for (int i = 0; i < 60; i++, Thread.Sleep(250)) if (condition()) return true;
+        return false;
+    }
+
+    [Fact]
     public void GiveMovesItemsToAnotherPlayerAndGrantNeedsThePermission()
     {
         using var admin = world.Join("admin", "secret123", "Ada Admin");

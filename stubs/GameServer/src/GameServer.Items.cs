@@ -172,8 +172,12 @@ public sealed partial class GameServer
         if (!result.Succeeded) return result.ReasonCode;
         if (request.Action == EquipmentKeys.Drop) Publish(Spawn(piles[ground] = pile!));
         else if (move.ChestId != Guid.Empty && !Snapshot(session, move.ChestId).In(move.ChestId).Any() && piles.Remove(move.ChestId))
+        {
+            // An empty pile is gone: closed for whoever had it open, despawned for everyone.
+            foreach (var at in openPile.Where(o => o.Value == move.ChestId).ToList()) openPile.Remove(at.Key);
             foreach (var other in sessions.Values.Where(o => o.InWorld))
                 Queue(other, new StateSyncOperation { Entity = move.ChestId, PacketType = (int)PacketType.DeSpawnObject, DespawnType = -1, Payload = Proto.Serialize(move.ChestId) });
+        }
         return "ok";
     }
 
