@@ -1,7 +1,9 @@
 using System.Text.Json;
 using forever.Goap.Authority;
 using forever.Networking.Equipment;
+using forever.Networking.Inventory;
 using forever.Networking.NetworkPacket;
+using forever.Networking.Types;
 using forever.RuntimeSupport;
 using forever.Stubs.BusinessCentral;
 using forever.Terrain;
@@ -31,6 +33,9 @@ public sealed class ItemWorld : IDisposable
 
     public GameWorld World { get; }
 
+    /// <summary>The Business Central options file the world's stores use.</summary>
+    public string Options => options;
+
     public void Dispose()
     {
         World.Dispose();
@@ -46,9 +51,10 @@ public sealed class ItemCollection : ICollectionFixture<ItemWorld> { }
 [Collection("items")]
 public class ItemTests
 {
+    private readonly ItemWorld items;
     private readonly GameWorld world;
 
-    public ItemTests(ItemWorld items) => world = items.World;
+    public ItemTests(ItemWorld items) => (this.items, world) = (items, items.World);
 
     [Fact]
     public void TheInventoryWindowListsWhatThePlayerHoldsAndRefreshesWhileOpen()
@@ -61,6 +67,18 @@ public class ItemTests
         Assert.Contains("Wood × 3", Screen(ina, "Wood ×"));
         ina.Do("key I");
         Assert.Equal("", ina.Screen("Wood ×"));
+        // InventoryItems 15 answers a player's own container from its rows, and no other.
+        using var wire = new ProtocolTests.Wire(world.Server.Port);
+        Assert.True(wire.Login(new LoginRequest { Name = "ivo", Password = "secret123" }).Ok);
+        wire.Send(PacketType.SpawnPlayer, Array.Empty<byte>());
+        var ivo = Guid.Parse(ProtoBuf.Serializer.Deserialize<SpawnObjectData>(new MemoryStream(wire.Read(PacketType.SpawnPlayer).PacketData)).WorldEntityId);
+        Chat(admin, "/grant player:ivo Stone 2");
+        Equipment(wire, null);
+        wire.Send(PacketType.InventoryItems, Serialize(Guid.NewGuid()));
+        wire.Send(PacketType.InventoryItems, Serialize(ivo));
+        var items = ProtoBuf.Serializer.Deserialize<NetInventoryItems>(new MemoryStream(wire.Read(PacketType.InventoryItems).PacketData));
+        Assert.Equal(ivo.ToString(), items.containerId);
+        Assert.Equal(("Stone", 2), (items.Items.Single().itemName, items.Items.Single().Quantity));
     }
 
     [Fact]
@@ -187,14 +205,24 @@ public class ItemTests
         // The source is gone: a second harvest is refused, and a client that comes later is told in its snapshot.
         wire.Send(PacketType.DestroyWorldEntity, Serialize(id));
         Assert.Equal("harvest_refused reason=source_missing", Deserialize(wire.Read(PacketType.Chat).PacketData));
+
+        // Planting adds a plant where the player stands, for every client and in the world's resource store.
+        short species = Enumerable.Range(0, vegetation.Catalog.Count).Select(i => (short)i).First(i =>
+            yields.TryGet(vegetation.Catalog[i].Id, out var rule) && rule.MatureHours > 0 && vegetation.CanGrow(i, new Vec3d(at.X, at.Y, at.Z), out _));
+        var plant = new ResourcePlantRequest { Id = Guid.NewGuid(), Species = vegetation.Catalog[species].Id, X = at.X, Y = at.Y, Z = at.Z };
+        from = observer.LineCount;
+        wire.Send(PacketType.PlantResource, plant.Encode());
+        observer.WaitFor("Resource deltas received: 1 (replaceAll=False)", 30, from);
+        using var resources = new BusinessCentralResourceStore(BusinessCentralOptions.Load(items.Options));
+        Assert.True(Eventually(() => resources.LoadDeltasAsync(0, CancellationToken.None).GetAwaiter().GetResult().Any(d => d.Id == plant.Id && d.IsPlanted)));
         using var late = world.Join("lena", "secret123", "Lena Late");
-        late.WaitFor("Resource deltas received: 1 (replaceAll=True)", 30);
+        late.WaitFor("Resource deltas received: 2 (replaceAll=True)", 30);
     }
 
-    private static byte[] Serialize(string text)
+    private static byte[] Serialize<T>(T value)
     {
         using var data = new MemoryStream();
-        ProtoBuf.Serializer.Serialize(data, text);
+        ProtoBuf.Serializer.Serialize(data, value);
         return data.ToArray();
     }
 
