@@ -6,6 +6,7 @@
 // in memory, so the job runs only with --bc. The client's packets are read and answered with the
 // project's codecs (NetInventoryItems, EquipmentRequest/EquipmentResponse, ServerReplyKeys);
 // vegetation changes reach every client in its live state as 005's VegetationDeltaCodec batches.
+using forever.Goap.Agents;
 using forever.Goap.Authority;
 using forever.Goap.Protocol;
 using forever.LiveState;
@@ -101,8 +102,11 @@ public sealed partial class GameServer
                 if (reason == "ok") open = request.ChestId;
                 break;
             case EquipmentKeys.Grant:
-                reason = !permissions.Has(session.Account, ForeverPermissions.ItemGrant) ? "permission_denied"
-                    : Grant(session, session, request.ItemKey, request.Quantity, request.Id).ReasonCode;
+                reason = !permissions.Has(session.Account, ForeverPermissions.ItemGrant) ? "permission_denied" : Grant(session, session, new ItemGrantRequest
+                {
+                    CommandId = request.Id, GranterAccount = session.Account, GranterCharacterId = session.Character, RecipientId = session.Character,
+                    ItemKey = request.ItemKey, Quantity = request.Quantity, WorldSeed = options.Seed
+                }).ReasonCode;
                 break;
             default:
                 reason = Move(session, request, open, out ground);
@@ -374,7 +378,11 @@ public sealed partial class GameServer
         Publish(ToDelta(record)!.Value);
     }
 
-    /// <summary>/give player:&lt;name|id&gt; &lt;item&gt; &lt;amount&gt; [id]: from the sender's backpack to a player in reach.</summary>
+    /// <summary>
+    /// /give player:&lt;name|id&gt;|npc:&lt;name|id-prefix&gt; &lt;item&gt; &lt;amount&gt; [id]: from the
+    /// sender's backpack to a player or a resident in reach; a resident is checked and told by the
+    /// settlement world.
+    /// </summary>
     private void OnGive(Session session, string[] words)
     {
         if (!GiveCommand.TryParse(words, out var give))
@@ -382,32 +390,48 @@ public sealed partial class GameServer
             Reply(session, ServerReplyKeys.Format(CommandUsage, ("usage", GiveCommand.Usage)));
             return;
         }
-        var recipient = give!.Resident ? null : FindPlayer(give.Selector);
+        var request = new ItemTransferRequest
+        {
+            CommandId = give!.RequestId != Guid.Empty ? give.RequestId : GiveCommand.ImplicitId(serverEpoch, session.Character, session.Id, words),
+            SenderId = session.Character, ItemKey = give.ItemKey, Quantity = give.Quantity, SenderPosition = V(session.Player!.State.Position),
+            InteractionRange = Reach, WorldSeed = options.Seed
+        };
+        if (give.Resident)
+        {
+            WithResident(session, give.Selector, GiveRefused, (settlement, resident) =>
+            {
+                (request.RecipientId, request.RecipientIsResident, request.RecipientPosition) = (resident.Id, true, resident.Position);
+                string invalid = settlement.ValidateResidentGift(request);
+                var result = invalid.Length > 0 ? new ItemTransferResult { ReasonCode = invalid } : Wait(resources.TransferAsync(request, stopping.Token));
+                if (result.Succeeded && !result.Replay) settlement.ApplyConfirmedResidentGift(resident.Id, result);
+                lock (world) Gave(session, request, result, resident.Name, null);
+            });
+            return;
+        }
+        var recipient = FindPlayer(give.Selector);
         if (recipient == null)
         {
             Reply(session, ServerReplyKeys.Format(GiveRefused, ("reason", "recipient_missing")));
             return;
         }
-        var result = Wait(resources.TransferAsync(new ItemTransferRequest
-        {
-            CommandId = give.RequestId != Guid.Empty ? give.RequestId : GiveCommand.ImplicitId(serverEpoch, session.Character, session.Id, words),
-            SenderId = session.Character, RecipientId = recipient.Character, ItemKey = give.ItemKey, Quantity = give.Quantity,
-            SenderPosition = V(session.Player!.State.Position), RecipientPosition = V(recipient.Player!.State.Position), InteractionRange = Reach,
-            WorldSeed = options.Seed
-        }, stopping.Token));
-        if (!result.Succeeded)
-        {
-            Reply(session, ServerReplyKeys.Format(GiveRefused, ("reason", result.ReasonCode)));
-            return;
-        }
-        Reply(session, ServerReplyKeys.Format(GiveDone, ("item", give.ItemKey), ("amount", give.Quantity.ToString()), ("name", recipient.DisplayName)));
-        if (result.Replay) return;
-        Reply(recipient, ServerReplyKeys.Format(GiveReceived, ("item", give.ItemKey), ("amount", give.Quantity.ToString()), ("name", session.DisplayName)));
+        (request.RecipientId, request.RecipientPosition) = (recipient.Character, V(recipient.Player!.State.Position));
+        Gave(session, request, Wait(resources.TransferAsync(request, stopping.Token)), recipient.DisplayName, recipient);
+    }
+
+    /// <summary>The sender is told the outcome; a fresh transfer is told to a player recipient, and both see their rows.</summary>
+    private void Gave(Session session, ItemTransferRequest request, ItemTransferResult result, string name, Session? recipient)
+    {
+        (string Field, string Value) item = ("item", request.ItemKey), amount = ("amount", request.Quantity.ToString());
+        Reply(session, result.Succeeded ? ServerReplyKeys.Format(GiveDone, item, amount, ("name", name))
+            : ServerReplyKeys.Format(GiveRefused, ("reason", result.ReasonCode)));
+        if (!result.Succeeded || result.Replay) return;
         Push(session);
+        if (recipient == null) return;
+        Reply(recipient, ServerReplyKeys.Format(GiveReceived, item, amount, ("name", session.DisplayName)));
         Push(recipient);
     }
 
-    /// <summary>/grant [player:]&lt;name|id&gt; &lt;item&gt; &lt;amount&gt; [id]: new items for a player, for those with the grant permission.</summary>
+    /// <summary>/grant [player:]&lt;name|id&gt;|npc:&lt;name|id-prefix&gt; &lt;item&gt; &lt;amount&gt; [id]: new items, for those with the grant permission.</summary>
     private void OnGrant(Session session, string[] words)
     {
         if (!permissions.Has(session.Account, ForeverPermissions.ItemGrant))
@@ -420,25 +444,53 @@ public sealed partial class GameServer
             Reply(session, ServerReplyKeys.Format(CommandUsage, ("usage", GrantCommand.Usage)));
             return;
         }
-        var recipient = grant!.Resident ? null : FindPlayer(grant.Selector);
-        var result = recipient == null ? new ItemGrantResult { ReasonCode = "recipient_missing" }
-            : Grant(session, recipient, grant.ItemKey, grant.Quantity, grant.RequestId != Guid.Empty ? grant.RequestId : Guid.NewGuid());
-        Reply(session, result.Succeeded
-            ? ServerReplyKeys.Format(GrantDone, ("item", grant.ItemKey), ("amount", grant.Quantity.ToString()), ("name", recipient!.DisplayName))
+        var request = new ItemGrantRequest
+        {
+            CommandId = grant!.RequestId != Guid.Empty ? grant.RequestId : Guid.NewGuid(), GranterAccount = session.Account,
+            GranterCharacterId = session.Character, ItemKey = grant.ItemKey, Quantity = grant.Quantity, WorldSeed = options.Seed
+        };
+        void Granted(ItemGrantResult result, string name) => Reply(session, result.Succeeded
+            ? ServerReplyKeys.Format(GrantDone, ("item", grant.ItemKey), ("amount", grant.Quantity.ToString()), ("name", name))
             : ServerReplyKeys.Format(GrantRefused, ("reason", result.ReasonCode)));
+        if (grant.Resident)
+        {
+            WithResident(session, grant.Selector, GrantRefused, (settlement, resident) =>
+            {
+                (request.RecipientId, request.RecipientIsResident) = (resident.Id, true);
+                string invalid = settlement.ValidateResidentGrant(request);
+                var result = invalid.Length > 0 ? new ItemGrantResult { ReasonCode = invalid } : Wait(resources.GrantAsync(request, stopping.Token));
+                if (result.Succeeded && !result.Replay) settlement.ApplyConfirmedResidentGrant(resident.Id, result);
+                Granted(result, resident.Name);
+            });
+            return;
+        }
+        var recipient = FindPlayer(grant.Selector);
+        if (recipient == null) Granted(new ItemGrantResult { ReasonCode = "recipient_missing" }, "");
+        else
+        {
+            request.RecipientId = recipient.Character;
+            Granted(Grant(session, recipient, request), recipient.DisplayName);
+        }
     }
 
-    private ItemGrantResult Grant(Session granter, Session recipient, string itemKey, int quantity, Guid id)
+    private ItemGrantResult Grant(Session granter, Session recipient, ItemGrantRequest request)
     {
-        var result = Wait(resources.GrantAsync(new ItemGrantRequest
-        {
-            CommandId = id, GranterAccount = granter.Account, GranterCharacterId = granter.Character, RecipientId = recipient.Character,
-            ItemKey = itemKey, Quantity = quantity, WorldSeed = options.Seed
-        }, stopping.Token));
-        log($"[GameServer] grant {quantity} {itemKey} to {recipient.DisplayName} by {granter.Account} -> {(result.Succeeded ? "ok" : result.ReasonCode)}");
+        var result = Wait(resources.GrantAsync(request, stopping.Token));
+        log($"[GameServer] grant {request.Quantity} {request.ItemKey} to {recipient.DisplayName} by {granter.Account} -> {(result.Succeeded ? "ok" : result.ReasonCode)}");
         if (result.Succeeded && !result.Replay && recipient != granter) Push(recipient);
         return result;
     }
+
+    /// <summary>The resident an "npc:" selector names (by name, else by the start of its id), with the settlement world, on its thread.</summary>
+    private void WithResident(Session session, string selector, string refused, Action<AgentWorld, ResidentView> action) =>
+        WithAgents(reason => Reply(session, ServerReplyKeys.Format(refused, ("reason", reason))), settlement =>
+        {
+            var residents = settlement.BuildView().Residents;
+            var named = residents.Where(r => string.Equals(r.Name, selector, StringComparison.OrdinalIgnoreCase)).ToList();
+            if (named.Count == 0) named = residents.Where(r => r.Id.ToString("N").StartsWith(selector.Replace("-", ""), StringComparison.OrdinalIgnoreCase)).ToList();
+            if (named.Count == 1) action(settlement, named[0]);
+            else Reply(session, ServerReplyKeys.Format(refused, ("reason", "recipient_missing")));
+        });
 
     /// <summary>A player in the world by character id, display name or account name.</summary>
     private Session? FindPlayer(string selector) => sessions.Values.FirstOrDefault(s => s.InWorld
