@@ -1,5 +1,6 @@
 using System.Text.Json;
 using forever.Goap.Authority;
+using forever.Goap.Protocol;
 using forever.Networking.Equipment;
 using forever.Networking.Inventory;
 using forever.Networking.NetworkPacket;
@@ -7,6 +8,7 @@ using forever.Networking.Types;
 using forever.RuntimeSupport;
 using forever.Stubs.BusinessCentral;
 using forever.Terrain;
+using Newtonsoft.Json.Linq;
 
 namespace forever.Client.Tests;
 
@@ -62,11 +64,11 @@ public class ItemTests
         using var admin = world.Join("admin", "secret123", "Ada Admin");
         using var ina = world.Join("ina", "secret123", "Ina Holder");
         ina.Do("key I");
-        Assert.Contains("inventory_empty", Screen(ina, "inventory_empty"));
+        Assert.Contains(Shown.Ui("inventory_empty"), Screen(ina, Shown.Ui("inventory_empty")));
         Chat(admin, "/grant player:Ina Holder Wood 3");
-        Assert.Contains("Wood × 3", Screen(ina, "Wood ×"));
+        Assert.Contains(Shown.Item("Wood") + " × 3", Screen(ina, Shown.Item("Wood") + " ×"));
         ina.Do("key I");
-        Assert.Equal("", ina.Screen("Wood ×"));
+        Assert.Equal("", ina.Screen(Shown.Item("Wood") + " ×"));
         // InventoryItems 15 answers a player's own container from its rows, and no other.
         using var wire = new ProtocolTests.Wire(world.Server.Port);
         Assert.True(wire.Login(new LoginRequest { Name = "ivo", Password = "secret123" }).Ok);
@@ -87,19 +89,22 @@ public class ItemTests
         using var admin = world.Join("admin", "secret123", "Ada Admin");
         using var eli = world.Join("eli", "secret123", "Eli Hands");
         Chat(admin, "/grant player:Eli Hands Axe 2");
-        Assert.Contains("grant_done", Screen(admin, "grant_done"));
+        string granted = Shown.Reply(ServerReplyKeys.Format("grant_done", ("item", "Axe"), ("amount", "2"), ("name", "Eli Hands")));
+        Assert.Contains(granted, Screen(admin, granted));
+        string axes = Shown.Item("Axe") + " ×";
         eli.Do("key I");
-        Assert.Contains("Axe × 2", Screen(eli, "Axe ×"));
+        Assert.Contains(axes + " 2", Screen(eli, axes));
         int from = admin.LineCount;
-        eli.Do("click main_hand");
-        Assert.Contains("Axe × 1", Screen(eli, "Axe ×"));
-        Assert.Contains("main_hand\nAxe", Screen(eli, ""));
+        eli.Do("click " + Shown.Ui("main_hand"));
+        Assert.Contains(axes + " 1", Screen(eli, axes));
+        Assert.Contains(Shown.Ui("main_hand") + "\n" + Shown.Item("Axe"), Screen(eli, ""));
         // The other client is told what Eli holds and hands it to its character renderer.
         admin.WaitFor("[CharacterEquipment]", 30, from);
-        eli.Do("click main_hand");
-        Assert.Contains("equipment_error: equipment_slot_occupied", Screen(eli, "equipment_error"));
-        eli.Do("click unequip");
-        Assert.Contains("Axe × 2", Screen(eli, "Axe ×"));
+        eli.Do("click " + Shown.Ui("main_hand"));
+        string occupied = Shown.Ui("equipment_error") + ": " + Shown.Ui("equipment_slot_occupied");
+        Assert.Contains(occupied, Screen(eli, occupied));
+        eli.Do("click " + Shown.Ui("unequip"));
+        Assert.Contains(axes + " 2", Screen(eli, axes));
     }
 
     [Fact]
@@ -161,17 +166,17 @@ public class ItemTests
         using var hal = world.Join("hal", "secret123", "Hal Taker");
         Chat(admin, "/grant player:Gus Giver Stone 4");
         Chat(gus, "/give player:Hal Taker Stone 3");
-        Assert.Contains("give_done amount=3;item=Stone;name=Hal%20Taker", Screen(gus, "give_done"));
-        Assert.Contains("give_received amount=3;item=Stone;name=Gus%20Giver", Screen(hal, "give_received"));
+        ShowsReply(gus, "give_done", ("item", "Stone"), ("amount", "3"), ("name", "Hal Taker"));
+        ShowsReply(hal, "give_received", ("item", "Stone"), ("amount", "3"), ("name", "Gus Giver"));
         hal.Do("key I");
-        Assert.Contains("Stone × 3", Screen(hal, "Stone ×"));
+        Assert.Contains(Shown.Item("Stone") + " × 3", Screen(hal, Shown.Item("Stone") + " ×"));
         // The same words again are a new transfer: the client names each /give anew.
         Chat(gus, "/give player:Hal Taker Stone 3");
-        Assert.Contains("give_refused reason=insufficient_items", Screen(gus, "give_refused"));
+        ShowsReply(gus, "give_refused", ("reason", "insufficient_items"));
         Chat(gus, "/grant player:Gus Giver Stone 5");
-        Assert.Contains("grant_refused reason=permission_denied", Screen(gus, "grant_refused"));
+        ShowsReply(gus, "grant_refused", ("reason", "permission_denied"));
         Chat(gus, "/give Hal Stone");
-        Assert.Contains("command_usage usage=%2Fgive%20player", Screen(gus, "command_usage"));
+        ShowsReply(gus, "command_usage", ("usage", GiveCommand.Usage));
     }
 
     [Fact]
@@ -228,6 +233,13 @@ public class ItemTests
 
     private static string Deserialize(byte[] data) => ProtoBuf.Serializer.Deserialize<string>(new MemoryStream(data));
 
+    /// <summary>The server's reply as the client renders it in the chat.</summary>
+    private static void ShowsReply(Player player, string key, params (string, string)[] fields)
+    {
+        string shown = Shown.Reply(ServerReplyKeys.Format(key, fields));
+        Assert.Contains(shown, Screen(player, shown));
+    }
+
     private static void Chat(Player player, string line) => player.Do("key Return", "text " + line, "key Return");
 
     /// <summary>The IMGUI texts with the text once one is drawn (the chat's colour tags removed), else "".</summary>
@@ -258,12 +270,38 @@ public class ConsoleTests
         // Once the world shows (the HUD with the local time).
         Assert.Contains("Ortszeit", ItemTests.Screen(player, "Ortszeit"));
         player.Do("key F12");
-        Assert.Contains("console", ItemTests.Screen(player, "console"));
+        Assert.Contains(Shown.Ui("console"), ItemTests.Screen(player, Shown.Ui("console")));
         player.Do("text spawn_npc 2 5", "key Return", "text fly 1 2", "key Return", "text spawn_npc 2", "key Return");
         Assert.Contains("Spawn 5 NPCs of type 2", player.Screen("Spawn"));
-        Assert.Contains("> fly 1 2\nconsole_unknown_command", player.Screen(""));
-        Assert.Contains("> spawn_npc 2\nconsole_usage", player.Screen(""));
+        string usage = string.Format(Shown.Ui("console_usage"), "spawn_npc <type, amount>");
+        Assert.Contains("> fly 1 2\n" + string.Format(Shown.Ui("console_unknown_command"), "fly"), player.Screen(""));
+        Assert.Contains("> spawn_npc 2\n" + usage, player.Screen(""));
         player.Do("key F12");
-        Assert.DoesNotContain("console_usage", player.Screen("console_usage"));
+        Assert.Equal("", player.Screen(usage));
     }
+}
+
+/// <summary>
+/// What the client shows for its keys: the text of its German table (006_part/Resources/Localization,
+/// copied beside the client) where the table has one, else the key itself, as the client does.
+/// </summary>
+internal static class Shown
+{
+    private static readonly JObject Table = Load();
+
+    private static JObject Load()
+    {
+        string path = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../006_part/Resources/Localization/de.json"));
+        return File.Exists(path) ? JObject.Parse(File.ReadAllText(path)) : new JObject();
+    }
+
+    private static string Lookup(string section, string key) => Table[section]?[key]?.ToString();
+
+    public static string Ui(string key) => Lookup("ui", key) ?? key;
+
+    public static string Item(string key) => Lookup("item", key) ?? key;
+
+    /// <summary>A server reply line as the chat renders it (Localization.ServerMessage).</summary>
+    public static string Reply(string line) =>
+        ServerReplyKeys.TryParse(line, out var key, out var fields) && ServerReplyKeys.Render(key, fields, Lookup) is { } text ? "[Server] " + text : line;
 }
