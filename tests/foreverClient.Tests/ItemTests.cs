@@ -203,8 +203,7 @@ public class ItemTests
 
         int from = observer.LineCount;
         wire.Send(PacketType.DestroyWorldEntity, Serialize(id));
-        var changed = EquipmentResponse.Decode(wire.Read(PacketType.EquipmentResponse).PacketData);
-        Assert.Equal("changed", changed.Action);
+        var changed = Equipment(wire, null);
         Assert.Contains(changed.Containers.Single(c => c.Role == "backpack").Entries, e => e.ItemKey == yield.ItemName && e.Quantity == yield.Quantity);
         observer.WaitFor("Resource deltas received: 1 (replaceAll=False)", 30, from);
         // The source is gone: a second harvest is refused, and a client that comes later is told in its snapshot.

@@ -90,7 +90,7 @@ public sealed partial class GameServer
         switch (request.Action)
         {
             case EquipmentKeys.Snapshot:
-                foreach (var other in sessions.Values.Where(o => o != session && o.InWorld && handsOf.ContainsKey(o.Character)))
+                foreach (var other in sessions.Values.Where(o => o != session && o.InWorld && handsOf.GetValueOrDefault(o.Character)?.Count > 0))
                     session.Send(PacketType.EquipmentResponse, Appearance(other.Character).Encode());
                 break;
             case EquipmentKeys.Close:
@@ -112,6 +112,8 @@ public sealed partial class GameServer
                 reason = Move(session, request, open, out ground);
                 break;
         }
+        // A pile emptied by the move is gone.
+        if (open != Guid.Empty && !piles.ContainsKey(open)) open = Guid.Empty;
         if (open == Guid.Empty) openPile.Remove(session.Id);
         else openPile[session.Id] = open;
         session.Send(PacketType.EquipmentResponse, Response(session, request.Id, request.Action, reason, open, ground).Encode());
@@ -196,10 +198,10 @@ public sealed partial class GameServer
         foreach (var (slot, container) in snapshot.HandContainers)
             if (snapshot.In(container).FirstOrDefault() is { } held)
                 response.Hands.Add(new EquipmentHand { Slot = slot, ItemId = held.ItemId, ItemKey = held.ItemKey, AssetKey = EquipmentCatalog.HandAssetKeyOf(held.ItemKey) });
-        handsOf.TryGetValue(session.Character, out var before);
-        if (before == null || !before.Select(Describe).OrderBy(h => h).SequenceEqual(response.Hands.Select(Describe).OrderBy(h => h)))
+        var before = handsOf.GetValueOrDefault(session.Character) ?? new List<EquipmentHand>();
+        handsOf[session.Character] = response.Hands;
+        if (!before.Select(Describe).OrderBy(h => h).SequenceEqual(response.Hands.Select(Describe).OrderBy(h => h)))
         {
-            handsOf[session.Character] = response.Hands;
             byte[] appearance = Appearance(session.Character).Encode();
             foreach (var other in sessions.Values.Where(o => o != session && o.InWorld)) other.Send(PacketType.EquipmentResponse, appearance);
         }
