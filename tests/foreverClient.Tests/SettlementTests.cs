@@ -116,6 +116,66 @@ public class SettlementTests
     }
 
     [Fact]
+    public void APlayerCraftsAtItsFarmOnceEvenWhenTheIntentIsResent()
+    {
+        using var wire = Enter("ruth", out var ruthId);
+        var center = View(wire).Settlements.First(s => s.Name == settlements.Settlement).Center;
+        BuildingView? farm = null;
+        foreach (var at in Around(center))
+            if (Request(wire, BuildingClientAction.PlaceBlueprint, worksite: "Farm", at: at).Reason == "ok"
+                && Eventually(() => (farm = Sites(wire, ruthId).FirstOrDefault()) != null)) break;
+        Assert.NotNull(farm);
+        Assert.Equal("ok", Request(wire, BuildingClientAction.Deliver, site: farm!.Id).Reason);
+        Assert.True(Eventually(() => Sites(wire, ruthId).Single().Completed, 60));
+        // Crafting is done at the farm: the player walks up to it.
+        var me = wire.State(0).Position;
+        var target = new Vec3d(farm.Position.X, farm.Position.Y, farm.Position.Z);
+        int tick = 1;
+        Assert.True(Eventually(() =>
+        {
+            var toward = target - new Vec3d(me.X, me.Y, me.Z);
+            if (toward.Length < 4 + Math.Max(farm.Size.X, farm.Size.Z) / 2) return true;
+            for (int i = 0; i < 15; i++) wire.Input(tick++, 1f, Facing(toward.Normalized()));
+            me = wire.State(tick - 1).Position;
+            return false;
+        }, 90));
+
+        wire.Send(PacketType.CraftRequest, new PlayerCraftRequest { Action = PlayerCraftAction.List, Context = PlayerCraftContext.Worksite, SiteId = farm.Id }.Encode());
+        var catalog = PlayerCraftCatalog.Decode(wire.Read(PacketType.CraftResponse).PacketData);
+        var recipe = catalog.Recipes.Single(r => r.Id == "grow_grain");
+        // A recipe the farm does not offer is refused before anything starts.
+        Assert.Equal("unknown_recipe", Craft(wire, catalog, farm.Id, "chop_wood", out _).Reason);
+
+        var first = Craft(wire, catalog, farm.Id, recipe.Id, out byte[] intent);
+        Assert.Equal(("ok", false), (first.Reason, first.Final));
+        wire.Send(PacketType.CraftIntent, intent);
+        Assert.False(CraftClientIntentResult.Decode(wire.Read(PacketType.CraftRequest).PacketData).Final);
+        Assert.True(CraftClientIntentResult.Decode(wire.Read(PacketType.CraftRequest).PacketData).Final);
+        // Sent again after it finished, the intent is answered but crafted no second time.
+        int grain = Grain(wire);
+        wire.Send(PacketType.CraftIntent, intent);
+        Assert.True(CraftClientIntentResult.Decode(wire.Read(PacketType.CraftRequest).PacketData).Final);
+        Thread.Sleep(2000);
+        Assert.Equal((2, grain), (grain, Grain(wire)));
+    }
+
+    private static CraftClientIntentResult Craft(Wire wire, PlayerCraftCatalog catalog, Guid site, string recipe, out byte[] bytes)
+    {
+        var intent = new CraftClientIntent { Context = PlayerCraftContext.Worksite, SiteId = site, Recipe = recipe, Cycles = 1,
+            DefinitionHash = catalog.DefinitionHash, IssuedUtcTicks = CraftClientIntent.IssueTime(DateTime.UtcNow) };
+        intent.Id = CraftClientIntent.NewId(intent.IssuedUtcTicks);
+        wire.Send(PacketType.CraftIntent, bytes = intent.Encode());
+        return CraftClientIntentResult.Decode(wire.Read(PacketType.CraftRequest).PacketData);
+    }
+
+    private static int Grain(Wire wire)
+    {
+        wire.Send(PacketType.EquipmentRequest, new forever.Networking.Equipment.EquipmentRequest { Id = Guid.NewGuid(), Action = "snapshot" }.Encode());
+        return forever.Networking.Equipment.EquipmentResponse.Decode(wire.Read(PacketType.EquipmentResponse).PacketData)
+            .Containers[0].Entries.Where(e => e.ItemKey == "Grain").Sum(e => e.Quantity);
+    }
+
+    [Fact]
     public void AResidentAnswersInItsOwnWordsAndFromAfarSaysItIsTooFar()
     {
         using var wire = Enter("quinn", out _);

@@ -57,6 +57,8 @@ public sealed partial class GameServer
         if (options.BusinessCentral != null) goap["bc"] = options.BusinessCentral;
         if (options.Journal != null) goap["journal"] = options.Journal;
         host = forever.Goap.Hosting.Program.StartHost(goap, log);
+        // The items job crafts and gives to residents through the host's simulation thread.
+        withAgents = work => host.Post(work);
         host.Post(world =>
         {
             SettlementWorld = world;
