@@ -5,8 +5,8 @@ using UnityEngine;
 
 /// <summary>
 /// The Loading scene's script: after the character is chosen it loads the asset bundles, waits for
-/// the server's world parameters, builds the terrain and the sky in the scene, asks the server to
-/// spawn the player and then hands on to Play (OnLoadingCompleted).
+/// the server's world parameters and the planet built from them, builds the terrain and the sky in
+/// the scene, asks the server to spawn the player and then hands on to Play (OnLoadingCompleted).
 /// </summary>
 public class Loading : MonoBehaviour
 {
@@ -18,7 +18,9 @@ public class Loading : MonoBehaviour
         yield return AssetCache.LoadAssetBundlesFromWeb();
         if (!AssetCache.IsReady) UnityLogger.Warn("[Loading] Continuing without asset bundles: " + AssetCache.LastError);
 
-        while (MapManager.WorldParameters == null)
+        // A procedural planet is published (with its hydrology) only after its parameters arrived.
+        while (MapManager.WorldParameters == null
+               || MapManager.WorldParameters.Mode == forever.Terrain.TerrainMode.ProceduralPlanet && MapManager.Terrain == null)
         {
             if (!GameClient.IsConnected)
             {

@@ -1,5 +1,8 @@
 using forever.Stubs.GameServer;
 
+// Each test starts real client processes against in-process servers: one collection at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace forever.Client.Tests;
 
 /// <summary>
