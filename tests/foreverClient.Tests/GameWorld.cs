@@ -77,6 +77,18 @@ public sealed class GameWorld : IDisposable
         return player;
     }
 
+    /// <summary>Whether the condition comes true within the time, tried every 300 ms.</summary>
+    public static bool Eventually(Func<bool> condition, int seconds = 30)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > until) return false;
+            Thread.Sleep(300);
+        }
+        return true;
+    }
+
     public void Dispose()
     {
         Server.Dispose();

@@ -121,7 +121,7 @@ public class ItemTests
             Target = new[] { at.X + 1f, at.Y, at.Z } });
         Assert.True(drop.Success, drop.Reason);
         string pile = drop.GroundId + "-" + ItemModelCatalog.GroundAssetKeyOf("Wood") + "(Clone)";
-        Assert.True(Eventually(() => !admin.Show(pile).Contains("(not shown)")), "the pile is not shown to the other client");
+        Assert.True(GameWorld.Eventually(() => !admin.Show(pile).Contains("(not shown)")), "the pile is not shown to the other client");
         // Opened like a chest: one back into the backpack, then the rest picked up, and the pile is gone.
         var open = Equipment(wire, new EquipmentRequest { Action = "open", ChestId = drop.GroundId });
         var inPile = open.Containers.Single(c => c.Role == "chest").Entries.Single();
@@ -131,7 +131,7 @@ public class ItemTests
         Assert.Equal(2, Backpack(moved).Where(e => e.ItemKey == "Wood").Sum(e => e.Quantity));
         var picked = Equipment(wire, new EquipmentRequest { Action = "pickup", ChestId = drop.GroundId, TargetContainer = "backpack" });
         Assert.Equal(3, Backpack(picked).Where(e => e.ItemKey == "Wood").Sum(e => e.Quantity));
-        Assert.True(Eventually(() => admin.Show(pile).Contains("(not shown)")), "the pile is still shown");
+        Assert.True(GameWorld.Eventually(() => admin.Show(pile).Contains("(not shown)")), "the pile is still shown");
         Assert.Equal("source_empty", Equipment(wire, new EquipmentRequest { Action = "open", ChestId = drop.GroundId }).Reason);
     }
 
@@ -151,12 +151,6 @@ public class ItemTests
     }
 
     private static List<EquipmentEntry> Backpack(EquipmentResponse response) => response.Containers.Single(c => c.Role == "backpack").Entries;
-
-    private static bool Eventually(Func<bool> condition)
-    {
-        for (int i = 0; i < 60; i++, Thread.Sleep(250)) if (condition()) return true;
-        return false;
-    }
 
     [Fact]
     public void GiveMovesItemsToAnotherPlayerAndGrantNeedsThePermission()
@@ -218,7 +212,7 @@ public class ItemTests
         wire.Send(PacketType.PlantResource, plant.Encode());
         observer.WaitFor("Resource deltas received: 1 (replaceAll=False)", 30, from);
         using var resources = new BusinessCentralResourceStore(BusinessCentralOptions.Load(items.Options));
-        Assert.True(Eventually(() => resources.LoadDeltasAsync(0, CancellationToken.None).GetAwaiter().GetResult().Any(d => d.Id == plant.Id && d.IsPlanted)));
+        Assert.True(GameWorld.Eventually(() => resources.LoadDeltasAsync(0, CancellationToken.None).GetAwaiter().GetResult().Any(d => d.Id == plant.Id && d.IsPlanted)));
         using var late = world.Join("lena", "secret123", "Lena Late");
         late.WaitFor("Resource deltas received: 2 (replaceAll=True)", 30);
     }
@@ -235,7 +229,8 @@ public class ItemTests
     /// <summary>The server's reply as the client renders it in the chat.</summary>
     private static void ShowsReply(Player player, string key, params (string, string)[] fields)
     {
-        string shown = Shown.Reply(ServerReplyKeys.Format(key, fields));
+        // The chat escapes '<' in what it shows, so the reply is found by its text before one.
+        string shown = Shown.Reply(ServerReplyKeys.Format(key, fields)).Split('<')[0];
         Assert.Contains(shown, Screen(player, shown));
     }
 

@@ -89,7 +89,7 @@ public class SettlementTests
             if (Answer(olga, placed).Reason == "ok") break;
         }
         // Every client sees the site, with its building and owner.
-        Assert.True(Eventually(() => Sites(pia, olgaId).Count == 1));
+        Assert.True(GameWorld.Eventually(() => Sites(pia, olgaId).Count == 1));
         var site = Sites(pia, olgaId).Single();
         Assert.NotEqual(Guid.Empty, site.BuildingId);
 
@@ -110,9 +110,9 @@ public class SettlementTests
 
         // Delivered, the site is complete; demolished, it is gone.
         Assert.Equal("ok", Request(pia, BuildingClientAction.Deliver, site: site.Id).Reason);
-        Assert.True(Eventually(() => Sites(olga, olgaId).Single().Completed));
+        Assert.True(GameWorld.Eventually(() => Sites(olga, olgaId).Single().Completed));
         Assert.Equal("ok", Request(olga, BuildingClientAction.DemolishSite, site: site.Id).Reason);
-        Assert.True(Eventually(() => Sites(olga, olgaId).Count == 0));
+        Assert.True(GameWorld.Eventually(() => Sites(olga, olgaId).Count == 0));
     }
 
     [Fact]
@@ -123,15 +123,15 @@ public class SettlementTests
         BuildingView? farm = null;
         foreach (var at in Around(center))
             if (Request(wire, BuildingClientAction.PlaceBlueprint, worksite: "Farm", at: at).Reason == "ok"
-                && Eventually(() => (farm = Sites(wire, ruthId).FirstOrDefault()) != null)) break;
+                && GameWorld.Eventually(() => (farm = Sites(wire, ruthId).FirstOrDefault()) != null)) break;
         Assert.NotNull(farm);
         Assert.Equal("ok", Request(wire, BuildingClientAction.Deliver, site: farm!.Id).Reason);
-        Assert.True(Eventually(() => Sites(wire, ruthId).Single().Completed, 60));
+        Assert.True(GameWorld.Eventually(() => Sites(wire, ruthId).Single().Completed, 60));
         // Crafting is done at the farm: the player walks up to it.
         var me = wire.State(0).Position;
         var target = new Vec3d(farm.Position.X, farm.Position.Y, farm.Position.Z);
         int tick = 1;
-        Assert.True(Eventually(() =>
+        Assert.True(GameWorld.Eventually(() =>
         {
             var toward = target - new Vec3d(me.X, me.Y, me.Z);
             if (toward.Length < 4 + Math.Max(farm.Size.X, farm.Size.Z) / 2) return true;
@@ -185,14 +185,14 @@ public class SettlementTests
 
         // Residents walk fast (the world clock runs 30 times real time): one well out of reach.
         NetEntityData far = null!;
-        Assert.True(Eventually(() => Distance(far = Residents(wire).OrderByDescending(Distance).First()) > 30));
+        Assert.True(GameWorld.Eventually(() => Distance(far = Residents(wire).OrderByDescending(Distance).First()) > 30));
         Assert.True(NpcSpeechKeys.TryParse(Talk(wire, Guid.Parse(far.worldEntityId)), out _, out var fields));
         Assert.Equal(NpcSpeechKeys.TooFar, fields[NpcSpeechKeys.Rule]);
 
         // The player walks up to the nearest resident, who answers with its rule.
         string answer = "";
         int tick = 1;
-        Assert.True(Eventually(() =>
+        Assert.True(GameWorld.Eventually(() =>
         {
             var near = Residents(wire).OrderBy(Distance).First();
             if (Distance(near) < 10) return NpcSpeechKeys.TryParse(answer = Talk(wire, Guid.Parse(near.worldEntityId)), out _, out var said) && said[NpcSpeechKeys.Rule] != NpcSpeechKeys.TooFar;
@@ -322,17 +322,6 @@ public class SettlementTests
             if (TerrainWorldAdapter.SiteRefusal(terrain, vegetation, point, 0) == "site_water") return new Vec3(point.X, point.Y, point.Z);
         }
         throw new InvalidOperationException("no sea east of the settlement");
-    }
-
-    private static bool Eventually(Func<bool> condition, int seconds = 30)
-    {
-        var until = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > until) return false;
-            Thread.Sleep(300);
-        }
-        return true;
     }
 
     private static string WaitForScreen(Player player, string text)

@@ -102,9 +102,10 @@ public class StoredPanelTests
         {
             again.Do("hold LeftAlt", "key B", "release LeftAlt");
             Assert.NotEqual("", WaitForScreen(again, "low campfire"));
-            // The item browser opens from the designer and loads the item looks.
+            // The item browser opens from the designer and lists the server's item catalogue.
             again.Do("click " + Ui("item_browser_title"));
-            Assert.NotEqual("", WaitForScreen(again, Ui("item_visual_unchanged")));
+            Assert.True(GameWorld.Eventually(() => System.Text.RegularExpressions.Regex.Match(again.Screen(Ui("item_browser_items") + " ("), @"\((\d+)\)") is { Success: true } m
+                && int.Parse(m.Groups[1].Value) > 0));
         }
         using var guest = world.Join("dan", "secret123", "Dan Guest");
         guest.Do("hold LeftAlt", "key B", "release LeftAlt");

@@ -101,12 +101,19 @@ public sealed partial class GameServer
                     : (pile.Position - session.Player!.State.Position).Length > Reach ? "out_of_range" : "ok";
                 if (reason == "ok") open = request.ChestId;
                 break;
+            case EquipmentKeys.Catalog:
+                break;
             case EquipmentKeys.Grant:
+            case EquipmentKeys.Spawn:
                 reason = !permissions.Has(session.Account, ForeverPermissions.ItemGrant) ? "permission_denied" : Grant(session, session, new ItemGrantRequest
                 {
                     CommandId = request.Id, GranterAccount = session.Account, GranterCharacterId = session.Character, RecipientId = session.Character,
                     ItemKey = request.ItemKey, Quantity = request.Quantity, WorldSeed = options.Seed
                 }).ReasonCode;
+                // A spawned item is granted, then dropped where the designer aimed.
+                if (reason == "ok" && request.Action == EquipmentKeys.Spawn)
+                    reason = Move(session, new EquipmentRequest { Id = request.Id, Action = EquipmentKeys.Drop, ItemKey = request.ItemKey,
+                        Quantity = request.Quantity, Target = request.Target }, open, out ground);
                 break;
             default:
                 reason = Move(session, request, open, out ground);
@@ -116,7 +123,12 @@ public sealed partial class GameServer
         if (open != Guid.Empty && !piles.ContainsKey(open)) open = Guid.Empty;
         if (open == Guid.Empty) openPile.Remove(session.Id);
         else openPile[session.Id] = open;
-        session.Send(PacketType.EquipmentResponse, Response(session, request.Id, request.Action, reason, open, ground).Encode());
+        var response = Response(session, request.Id, request.Action, reason, open, ground);
+        // The item catalogue: the equippable items and the resources that have a model.
+        if (request.Action == EquipmentKeys.Catalog)
+            response.Catalog.AddRange(EquipmentCatalog.All.Select(item => new EquipmentCatalogItem { ItemKey = item.ItemKey, Category = "equipment" })
+                .Concat(ItemModelCatalog.ResourceModels.Keys.Select(key => new EquipmentCatalogItem { ItemKey = key, Category = "resource" })));
+        session.Send(PacketType.EquipmentResponse, response.Encode());
         if (reason != "ok" || request.Action is EquipmentKeys.Snapshot or EquipmentKeys.Open or EquipmentKeys.Close) return;
         log($"[GameServer] session {session.Id}: {request.Action} {request.ItemKey}{request.Slot} -> ok");
         // The others at the same pile see it change.
