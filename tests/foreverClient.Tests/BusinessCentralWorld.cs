@@ -8,7 +8,7 @@ namespace forever.Client.Tests;
 /// <summary>
 /// The game-server stand-in with its stores in Business Central: the Business Central stand-in in
 /// this process, holding the defaults an operator publishes for new accounts, and the server given
-/// its options file.
+/// its options file. Its settlement host keeps its world there too, so it founds settlements.
 /// </summary>
 public sealed class BusinessCentralWorld : IDisposable
 {
@@ -34,6 +34,10 @@ public sealed class BusinessCentralWorld : IDisposable
 
     public BusinessCentralOptions Options { get; }
     public GameWorld World { get; }
+
+    /// <summary>The name of the first settlement the host founded (waited for on first use).</summary>
+    public string Settlement => settlement ??= System.Text.RegularExpressions.Regex.Match(World.WaitFor("first settlement '", 120), "'(.+)'").Groups[1].Value;
+    private string? settlement;
 
     public void Dispose()
     {

@@ -1,4 +1,3 @@
-using System.Text.Json;
 using forever.Goap.Authority;
 using forever.Goap.Protocol;
 using forever.Networking.Equipment;
@@ -6,57 +5,19 @@ using forever.Networking.Inventory;
 using forever.Networking.NetworkPacket;
 using forever.Networking.Types;
 using forever.RuntimeSupport;
-using forever.Stubs.BusinessCentral;
 using forever.Terrain;
 using Newtonsoft.Json.Linq;
 
 namespace forever.Client.Tests;
 
-/// <summary>
-/// A world whose inventories, hands, piles and resource changes are kept in the Business Central
-/// stand-in (in process).
-/// </summary>
-public sealed class ItemWorld : IDisposable
-{
-    private readonly BusinessCentralStandIn standIn;
-    private readonly string options = Path.Combine(Path.GetTempPath(), "forever-bc-" + Guid.NewGuid() + ".json");
-
-    public ItemWorld()
-    {
-        var company = Guid.NewGuid();
-        standIn = BusinessCentralStandIn.StartAsync("forever", "items", company).GetAwaiter().GetResult();
-        File.WriteAllText(options, JsonSerializer.Serialize(new
-        {
-            BcServerFqdn = "localhost", BcServerInstance = "BC", BcServerODataPort = standIn.Port.ToString(),
-            CompanyId = company.ToString(), Username = "forever", Password = "items"
-        }));
-        World = new GameWorld(options);
-    }
-
-    public GameWorld World { get; }
-
-    /// <summary>The Business Central options file the world's stores use.</summary>
-    public string Options => options;
-
-    public void Dispose()
-    {
-        World.Dispose();
-        standIn.DisposeAsync().AsTask().GetAwaiter().GetResult();
-        File.Delete(options);
-    }
-}
-
-[CollectionDefinition("items")]
-public sealed class ItemCollection : ICollectionFixture<ItemWorld> { }
-
 /// <summary>Items in the running client: inventory, equipment, give and grant through the client's windows and chat.</summary>
-[Collection("items")]
+[Collection("bc-world")]
 public class ItemTests
 {
-    private readonly ItemWorld items;
+    private readonly BusinessCentralWorld stores;
     private readonly GameWorld world;
 
-    public ItemTests(ItemWorld items) => (this.items, world) = (items, items.World);
+    public ItemTests(BusinessCentralWorld stores) => (this.stores, world) = (stores, stores.World);
 
     [Fact]
     public void TheInventoryWindowListsWhatThePlayerHoldsAndRefreshesWhileOpen()
@@ -211,7 +172,7 @@ public class ItemTests
         from = observer.LineCount;
         wire.Send(PacketType.PlantResource, plant.Encode());
         observer.WaitFor("Resource deltas received: 1 (replaceAll=False)", 30, from);
-        using var resources = new BusinessCentralResourceStore(BusinessCentralOptions.Load(items.Options));
+        using var resources = new BusinessCentralResourceStore(stores.Options);
         Assert.True(GameWorld.Eventually(() => resources.LoadDeltasAsync(0, CancellationToken.None).GetAwaiter().GetResult().Any(d => d.Id == plant.Id && d.IsPlanted)));
         using var late = world.Join("lena", "secret123", "Lena Late");
         late.WaitFor("Resource deltas received: 2 (replaceAll=True)", 30);

@@ -5,56 +5,20 @@ using forever.LiveState;
 using forever.Networking.NetworkPacket;
 using forever.Networking.Types;
 using forever.RuntimeSupport;
-using forever.Stubs.BusinessCentral;
 using forever.Terrain;
 using ProtoBuf;
 using Wire = forever.Client.Tests.ProtocolTests.Wire;
 
 namespace forever.Client.Tests;
 
-/// <summary>
-/// A world whose settlement host keeps its world in the Business Central stand-in (in process),
-/// so it founds its settlements; ready once the first one is founded.
-/// </summary>
-public sealed class SettlementWorld : IDisposable
-{
-    private readonly BusinessCentralStandIn standIn;
-    private readonly string options = Path.Combine(Path.GetTempPath(), "forever-bc-" + Guid.NewGuid() + ".json");
-
-    public SettlementWorld()
-    {
-        var company = Guid.NewGuid();
-        standIn = BusinessCentralStandIn.StartAsync("forever", "test", company).GetAwaiter().GetResult();
-        File.WriteAllText(options, $$"""
-            { "BcServerFqdn": "localhost", "BcServerInstance": "BC", "BcServerODataPort": "{{standIn.Port}}",
-              "CompanyId": "{{company}}", "Username": "forever", "Password": "test" }
-            """);
-        World = new GameWorld(options);
-        Settlement = Regex.Match(World.WaitFor("first settlement '", 120), "'(.+)'").Groups[1].Value;
-    }
-
-    public GameWorld World { get; }
-    public string Settlement { get; }
-
-    public void Dispose()
-    {
-        World.Dispose();
-        standIn.DisposeAsync().AsTask().GetAwaiter().GetResult();
-        File.Delete(options);
-    }
-}
-
-[CollectionDefinition("settlements")]
-public sealed class SettlementCollection : ICollectionFixture<SettlementWorld> { }
-
 /// <summary>The settlements of the in-process GOAP host in the client and on the wire.</summary>
-[Collection("settlements")]
+[Collection("bc-world")]
 public class SettlementTests
 {
-    private readonly SettlementWorld settlements;
+    private readonly BusinessCentralWorld settlements;
     private GameWorld World => settlements.World;
 
-    public SettlementTests(SettlementWorld settlements) => this.settlements = settlements;
+    public SettlementTests(BusinessCentralWorld settlements) => this.settlements = settlements;
 
     [Fact]
     public void TheSettlementItsResidentsDashboardAndInspectionShowInTheClient()
