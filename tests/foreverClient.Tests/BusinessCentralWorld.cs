@@ -1,5 +1,4 @@
 using forever.Goap.Authority;
-using forever.RuntimeSupport;
 using forever.Stubs.BusinessCentral;
 using Newtonsoft.Json.Linq;
 
@@ -7,29 +6,26 @@ namespace forever.Client.Tests;
 
 /// <summary>
 /// The game-server stand-in with its stores in Business Central: the Business Central stand-in in
-/// this process, holding the defaults an operator publishes for new accounts, and the server given
-/// its options file. Its settlement host keeps its world there too, so it founds settlements.
+/// this process, with a company of its own, and the server given its options file (which publishes
+/// the user defaults it ships with there). Its settlement host keeps its world there too, so it
+/// founds settlements.
 /// </summary>
 public sealed class BusinessCentralWorld : IDisposable
 {
-    public const string Defaults = """{"graphics":{"objectDistance":600},"ui":{"language":"de"}}""";
     private readonly BusinessCentralStandIn standIn;
-    private readonly string optionsFile = Path.GetTempFileName();
+    public readonly string OptionsFile = Path.GetTempFileName();
 
     public BusinessCentralWorld()
     {
         var company = Guid.NewGuid();
         standIn = BusinessCentralStandIn.StartAsync("forever", "test", company).GetAwaiter().GetResult();
-        File.WriteAllText(optionsFile, new JObject
+        File.WriteAllText(OptionsFile, new JObject
         {
             ["BcServerFqdn"] = "127.0.0.1", ["BcServerInstance"] = "BC", ["BcServerODataPort"] = standIn.Port.ToString(),
             ["CompanyId"] = company.ToString(), ["Username"] = "forever", ["Password"] = "test"
         }.ToString());
-        Options = BusinessCentralOptions.Load(optionsFile);
-        using (var settings = new BusinessCentralSettingsStore(Options))
-            settings.SaveExactAsync(null, "GAME", "", "user_defaults", Defaults, SettingsSync.Hash(Defaults), "operator", CancellationToken.None)
-                .GetAwaiter().GetResult();
-        World = new GameWorld(optionsFile);
+        Options = BusinessCentralOptions.Load(OptionsFile);
+        World = new GameWorld(OptionsFile);
     }
 
     public BusinessCentralOptions Options { get; }
@@ -43,7 +39,7 @@ public sealed class BusinessCentralWorld : IDisposable
     {
         World.Dispose();
         standIn.DisposeAsync().AsTask().GetAwaiter().GetResult();
-        File.Delete(optionsFile);
+        File.Delete(OptionsFile);
     }
 }
 

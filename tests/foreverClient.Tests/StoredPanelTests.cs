@@ -45,6 +45,29 @@ public class StoredPanelTests
     }
 
     [Fact]
+    public void OnAFreshStoreTheShippedDefaultsArePublishedAndTheAdminPublishesTheCurrentValues()
+    {
+        using var fresh = new BusinessCentralWorld();
+        using var settings = new BusinessCentralSettingsStore(fresh.Options);
+        SettingDocumentRecord Published() => settings.ListAsync("GAME", "", CancellationToken.None).GetAwaiter().GetResult().Single(r => r.Name == "user_defaults");
+        Assert.Equal(1, Published().Revision);
+        using (var admin = fresh.World.Join("admin", "secret123", "Ada Admin"))
+        {
+            admin.WaitFor("[UserSettings] manifest:");
+            OpenSettings(admin);
+            admin.Do("slide 70 " + Ui("field_of_view"), "click " + Ui("apply"));
+            fresh.World.WaitFor("[UserSettings] admin/graphics stored");
+            OpenSettings(admin);
+            admin.Do("click " + Ui("defaults_publish_current_applied"), "click " + Ui("defaults_publish_confirm"));
+            Assert.NotEqual("", WaitForScreen(admin, Ui("defaults_published")));
+        }
+        Assert.Equal((2, 70), (Published().Revision, Newtonsoft.Json.Linq.JObject.Parse(Published().Content)["graphics"]!.Value<int>("fieldOfView")));
+        // The next start leaves the published document as it is.
+        fresh.World.Dispose();
+        using (new GameWorld(fresh.OptionsFile)) Assert.Equal(2, Published().Revision);
+    }
+
+    [Fact]
     public void FeedbackIsStoredAndListedAndAnEmptyTextIsNotSent()
     {
         using var player = world.Join("fin", "secret123", "Fin Feedback");

@@ -47,6 +47,7 @@ public sealed partial class GameServer
         kpis = new ClientKpiAuthority(log, log);
         if (businessCentral is { } bc)
         {
+            PublishUserDefaults(bc);
             var run = RunLog();
             feedback.Start(() => new BusinessCentralFeedbackStore(bc), run.ServerRunId, run.SettingsVersion);
             kpis.Start(new BusinessCentralClientKpiStore(bc));
@@ -84,6 +85,21 @@ public sealed partial class GameServer
         Route(PacketType.BuildableAssets, OnBuildableAssets);
         Route(PacketType.ItemAssetMetadataRequest, OnItemAssetMetadata);
         new Thread(PanelLoop) { IsBackground = true, Name = "GameServer panels" }.Start();
+    }
+
+    /// <summary>
+    /// The user defaults that ship with the server (002's data/user_defaults.json), published in a
+    /// settings store that has none yet: SettingsAuthority builds every manifest on them. A
+    /// published document stays as it is.
+    /// </summary>
+    private void PublishUserDefaults(BusinessCentralOptions bc)
+    {
+        using var store = new BusinessCentralSettingsStore(bc);
+        var published = Wait(store.ListAsync("GAME", "", stopping.Token)).FirstOrDefault(r => r.Name == "user_defaults");
+        if (published is { Revision: > 0 }) return;
+        string json = SettingsSync.Canonicalize(UserDefaults.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "user_defaults.json"))).ToString());
+        Wait(store.SaveExactAsync(published, "GAME", "", "user_defaults", json, SettingsSync.Hash(json), "server-initial-defaults", stopping.Token));
+        log("[GameServer] user defaults published");
     }
 
     /// <summary>This run's row in the Business Central run log, which feedback reports name.</summary>
