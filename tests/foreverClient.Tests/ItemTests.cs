@@ -188,14 +188,14 @@ public class ItemTests
     private static string Deserialize(byte[] data) => ProtoBuf.Serializer.Deserialize<string>(new MemoryStream(data));
 
     /// <summary>The server's reply as the client renders it in the chat.</summary>
-    private static void ShowsReply(Player player, string key, params (string, string)[] fields)
+    internal static void ShowsReply(Player player, string key, params (string, string)[] fields)
     {
         // The chat escapes '<' in what it shows, so the reply is found by its text before one.
         string shown = Shown.Reply(ServerReplyKeys.Format(key, fields)).Split('<')[0];
         Assert.Contains(shown, Screen(player, shown));
     }
 
-    private static void Chat(Player player, string line) => player.Do("key Return", "text " + line, "key Return");
+    internal static void Chat(Player player, string line) => player.Do("key Return", "text " + line, "key Return");
 
     /// <summary>The IMGUI texts with the text once one is drawn (the chat's colour tags removed), else "".</summary>
     internal static string Screen(Player player, string text)

@@ -42,6 +42,11 @@ public class PanelTests
             Assert.Contains("Ada Admin", WaitForScreen(admin, "Ada Admin"));
             Assert.Equal("", admin.Screen(Ui("globe_loading")));
             Assert.NotEqual("", admin.Screen(Ui("globe_title")));
+            // A right click on the globe (cmd.tp.geo) teleports there: 100 px east of the player at its centre.
+            double Longitude() => double.Parse(Regex.Match(WaitForScreen(admin, "Lon "), @"Lon (-?[\d.]+)").Groups[1].Value, CultureInfo.InvariantCulture);
+            double before = Longitude();
+            admin.Do("mouse 740 370", "key Mouse1");
+            Assert.True(GameWorld.Eventually(() => Longitude() - before > 10), "the player did not move east");
         }
         using var player = world.Join("gil", "secret123", "Gil Guest", new Player(false, world.ClientArguments));
         int from = world.LineCount;

@@ -188,7 +188,7 @@ public class SettlementTests
     }
 
     /// <summary>The residents of the next live-state batch that carries some.</summary>
-    private static List<NetEntityData> Residents(Wire wire)
+    internal static List<NetEntityData> Residents(Wire wire)
     {
         while (true)
         {

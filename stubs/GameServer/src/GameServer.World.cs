@@ -20,6 +20,8 @@ public sealed class Player
     public MovementState State;
     public SQuaternion Rotation = new() { W = 1 };
     public int WorkAction;
+    /// <summary>The solver of a movement preview (/movement preview) until it is reset; null for the world's.</summary>
+    public KinematicCharacterSolver? Movement;
     /// <summary>The ticks of the live-state stream this player's client has been sent.</summary>
     public long Generation, Revision;
     public readonly HashSet<Guid> Visible = new();
@@ -35,6 +37,7 @@ public sealed partial class GameServer
     private VegetationScatter vegetation = null!;
     private WorldClock clock = null!;
     private KinematicCharacterSolver solver = null!;
+    private ProceduralMovementWorld movementWorld = null!;
     private string settingsJson = "";
     private Vec3d spawnDirection;
     private double sinceWorldTime;
@@ -46,7 +49,8 @@ public sealed partial class GameServer
 
     private void StartWorld()
     {
-        settingsJson = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "PlayerSettings.json"));
+        // A movement document saved with /movement is the one from the next start on.
+        settingsJson = File.ReadAllText(File.Exists(SavedMovementPath) ? SavedMovementPath : Path.Combine(AppContext.BaseDirectory, "PlayerSettings.json"));
         parameters = new WorldParameters { Seed = options.Seed, Radius = options.Radius };
         string json = TerrainDetailsDocument.LegacyJson;
         details = TerrainDetailsDocument.Parse(json, TerrainDetailsDocument.ContentHash(json));
@@ -58,7 +62,7 @@ public sealed partial class GameServer
         terrain.AttachHydrology(hydrology, StandingWater.LoadOrBuild(terrain, hydrology, cache, line => log("[Hydrology] " + line)));
         vegetation = new VegetationScatter(terrain, details.Catalog);
         clock = new WorldClock { ElapsedHours = options.Hours };
-        solver = new KinematicCharacterSolver(MovementSettingsCodec.Parse(settingsJson), new ProceduralMovementWorld(vegetation));
+        solver = new KinematicCharacterSolver(MovementSettingsCodec.Parse(settingsJson), movementWorld = new ProceduralMovementWorld(vegetation));
         // Players arrive on land near longitude 0, where the first settlement is founded.
         spawnDirection = terrain.FindLandDirection(new Vec3d(0, 0, 1));
         generation = DateTime.UtcNow.Ticks;
@@ -69,6 +73,7 @@ public sealed partial class GameServer
         Route(PacketType.Logout, OnLogout);
         Route(PacketType.StateResyncRequest, (session, _) => SendLiveState(session, true));
         Route(PacketType.MtuReport, (session, packet) => log($"[GameServer] session {session.Id}: path MTU {PathMtu.Read(packet.PacketData)}"));
+        StartCommands();
     }
 
     /// <summary>After the character is chosen: the world's parameters and time, the movement document and the player's rights.</summary>
@@ -117,13 +122,13 @@ public sealed partial class GameServer
             Jump = input.jumpDown, CrouchPressed = input.crouchDown, CrouchReleased = input.crouchUp,
             Prone = input.proneDown, Roll = input.rollDown
         };
-        solver.Step(ref player.State, in step, TickSeconds);
+        (player.Movement ?? solver).Step(ref player.State, in step, TickSeconds);
         player.State.LastTick = input.Tick;
         player.Rotation = Facing(player.State, step.CameraForward);
         SendLiveState(session, false);
     }
 
-    /// <summary>Chat 1: a line ("speaker: text", as the client writes it) is shown to everyone in the world.</summary>
+    /// <summary>Chat 1: a line ("speaker: text", as the client writes it) is shown to everyone in the world; a command is answered.</summary>
     private void OnChat(Session session, NetworkPacket packet)
     {
         string line = Proto.Deserialize<string>(packet.PacketData) ?? "";
@@ -136,6 +141,13 @@ public sealed partial class GameServer
         {
             log($"[GameServer] session {session.Id}: command {string.Join(' ', words)}");
             command(session, words);
+            return;
+        }
+        // A command that no route takes is answered to its sender alone.
+        if (words.Length > 0 && words[0].StartsWith('/'))
+        {
+            log($"[GameServer] session {session.Id}: unknown command {words[0]}");
+            Reply(session, ServerReplyKeys.CommandUnknown);
             return;
         }
         log($"[GameServer] chat {line}");

@@ -231,7 +231,13 @@ namespace UnityEngine
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Clicked(text);
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => GUI.Clicked(text) != value;
         public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Clicked(text) != value;
-        public static int Toolbar(int selected, string[] texts, params GUILayoutOption[] options) => selected;
+        /// <summary>Each tab is a button: the one the host clicked is selected.</summary>
+        public static int Toolbar(int selected, string[] texts, params GUILayoutOption[] options)
+        {
+            for (int i = 0; i < texts.Length; i++)
+                if (GUI.Clicked(texts[i])) selected = i;
+            return selected;
+        }
         public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => GUI.Typed(text);
         public static string TextArea(string text, params GUILayoutOption[] options) => GUI.Typed(text);
         public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => GUI.Slid(value, leftValue, rightValue);
