@@ -190,13 +190,14 @@ public class SettlementTests
     /// <summary>The residents of the next live-state batch that carries some.</summary>
     internal static List<NetEntityData> Residents(Wire wire)
     {
-        while (true)
+        for (var until = DateTime.UtcNow.AddSeconds(60); DateTime.UtcNow < until;)
         {
             var residents = StateSyncBatch.Decode(wire.Read(PacketType.StateSync).PacketData).Operations
                 .Where(o => o.PacketType == (int)PacketType.NetEntities)
                 .SelectMany(o => Serializer.Deserialize<NetEntityDataSet>(new MemoryStream(o.Payload)).Entities).Where(e => e.Type == 2).ToList();
             if (residents.Count > 0) return residents;
         }
+        throw new TimeoutException("no resident within the player's interest");
     }
 
     /// <summary>The next settlement commit in the wire's live state.</summary>
