@@ -178,6 +178,35 @@ public class ItemTests
         late.WaitFor("Resource deltas received: 2 (replaceAll=True)", 30);
     }
 
+    [Fact]
+    public void TheInventoryListsTheHandRecipesAndCraftsAnAxeButNoBoardsWithoutOne()
+    {
+        using var admin = world.Join("admin", "secret123", "Ada Admin");
+        using var wire = new ProtocolTests.Wire(world.Server.Port);
+        Assert.True(wire.Login(new LoginRequest { Name = "hugo", Password = "secret123" }).Ok);
+        wire.Send(PacketType.SpawnPlayer, Array.Empty<byte>());
+        foreach (string item in new[] { "StoneBlade 1", "Branch 1", "PrimitiveRope 1", "Wood 2" })
+        {
+            Chat(admin, "/grant player:hugo " + item);
+            Equipment(wire, null);
+        }
+        wire.Send(PacketType.CraftRequest, new PlayerCraftRequest { Action = PlayerCraftAction.List, Context = PlayerCraftContext.Inventory }.Encode());
+        var catalog = PlayerCraftCatalog.Decode(wire.Read(PacketType.CraftResponse).PacketData);
+        Assert.Equal(new[] { "boards_with_axe_by_hand", "campfire_kit_by_hand", "primitive_rope_by_hand", "primitive_stone_axe_by_hand",
+            "primitive_stone_hammer_by_hand", "stone_blade_by_hand", "stone_blade_knapped_with_hammer_by_hand" }, catalog.Recipes.Select(r => r.Id).Order());
+        Assert.True(catalog.Recipes.Single(r => r.Id == "primitive_stone_axe_by_hand").HasAll(1));
+
+        // Boards need an axe in hand or backpack; with none the start is refused.
+        Assert.Equal("missing_tools", SettlementTests.Craft(wire, catalog, Guid.Empty, "boards_with_axe_by_hand", out _).Reason);
+        var axe = SettlementTests.Craft(wire, catalog, Guid.Empty, "primitive_stone_axe_by_hand", out _);
+        Assert.Equal(("ok", false), (axe.Reason, axe.Final));
+        var done = CraftClientIntentResult.Decode(wire.Read(PacketType.CraftRequest).PacketData);
+        Assert.Equal(("ok", true), (done.Reason, done.Final));
+        var backpack = Backpack(Equipment(wire, null));
+        Assert.Equal(1, backpack.Where(e => e.ItemKey == "PrimitiveStoneAxe").Sum(e => e.Quantity));
+        Assert.DoesNotContain(backpack, e => e.ItemKey is "StoneBlade" or "Branch" or "PrimitiveRope");
+    }
+
     private static byte[] Serialize<T>(T value)
     {
         using var data = new MemoryStream();

@@ -123,9 +123,11 @@ public class SettlementTests
         Assert.Equal((2, grain), (grain, Grain(wire)));
     }
 
-    private static CraftClientIntentResult Craft(Wire wire, PlayerCraftCatalog catalog, Guid site, string recipe, out byte[] bytes)
+    /// <summary>A journaled start, as the craft window sends it: at the site, or without one from the inventory.</summary>
+    internal static CraftClientIntentResult Craft(Wire wire, PlayerCraftCatalog catalog, Guid site, string recipe, out byte[] bytes)
     {
-        var intent = new CraftClientIntent { Context = PlayerCraftContext.Worksite, SiteId = site, Recipe = recipe, Cycles = 1,
+        var context = site == Guid.Empty ? PlayerCraftContext.Inventory : PlayerCraftContext.Worksite;
+        var intent = new CraftClientIntent { Context = context, SiteId = site, Recipe = recipe, Cycles = 1,
             DefinitionHash = catalog.DefinitionHash, IssuedUtcTicks = CraftClientIntent.IssueTime(DateTime.UtcNow) };
         intent.Id = CraftClientIntent.NewId(intent.IssuedUtcTicks);
         wire.Send(PacketType.CraftIntent, bytes = intent.Encode());

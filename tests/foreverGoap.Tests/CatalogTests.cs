@@ -6,7 +6,8 @@ namespace foreverGoap.Tests;
 public class CatalogTests
 {
     static readonly string Shipped = AgentCatalog.FindDefaultDirectory();
-    static readonly HarvestSource[] Harvest = { new() { Species = "Oak", Item = "Wood" }, new() { Species = "Granite", Item = "Stone" } };
+    static readonly HarvestSource[] Harvest = { new() { Species = "Oak", Item = "Wood" }, new() { Species = "Granite", Item = "Stone" },
+        new() { Species = "bush", Item = "PlantFiber" }, new() { Species = "branch", Item = "Branch" } };
 
     static Dictionary<string, string> Files() =>
         AgentCatalog.Files.Concat(AgentCatalog.OptionalFiles).Where(f => File.Exists(Path.Combine(Shipped, f)))
@@ -63,7 +64,7 @@ public class CatalogTests
         var report = AgentCatalogValidator.ValidateFiles(Files(), null, Harvest);
         Assert.True(report.Valid, string.Join("\n", report.Issues));
         Assert.Empty(report.Warnings);
-        Assert.Equal((4, 0), (report.ReachableItems, report.UnreachableItems));
+        Assert.Equal((12, 0), (report.ReachableItems, report.UnreachableItems));
 
         var broken = AgentCatalogValidator.ValidateFiles(Edited("production_recipes.json", "\"outputs\": [\"Grain\"]", "\"outputs\": [\"Flour\"]"), null, Harvest);
         Assert.False(broken.Valid);
