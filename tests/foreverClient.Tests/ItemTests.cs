@@ -158,12 +158,14 @@ public class ItemTests
 
         int from = observer.LineCount;
         wire.Send(PacketType.DestroyWorldEntity, Serialize(id));
+        // The harvester is told as the client's bots and robot read it: "[Ernte] … geerntet" with "+N Item".
+        Assert.Equal($"[Ernte] {vegetation.Catalog[found.Species].Id} geerntet: +{yield.Quantity} {yield.ItemName}", Deserialize(wire.Read(PacketType.Chat).PacketData));
         var changed = Equipment(wire, null);
         Assert.Contains(changed.Containers.Single(c => c.Role == "backpack").Entries, e => e.ItemKey == yield.ItemName && e.Quantity == yield.Quantity);
         observer.WaitFor("Resource deltas received: 1 (replaceAll=False)", 30, from);
-        // The source is gone: a second harvest is refused, and a client that comes later is told in its snapshot.
+        // The source is gone: a second harvest is refused as a removal of nothing, and a client that comes later is told in its snapshot.
         wire.Send(PacketType.DestroyWorldEntity, Serialize(id));
-        Assert.Equal("harvest_refused reason=source_missing", Deserialize(wire.Read(PacketType.Chat).PacketData));
+        Assert.Equal("[Bauen] Abgelehnt: source_missing", Deserialize(wire.Read(PacketType.Chat).PacketData));
 
         // Planting adds a plant where the player stands, for every client and in the world's resource store.
         short species = Enumerable.Range(0, vegetation.Catalog.Count).Select(i => (short)i).First(i =>

@@ -27,7 +27,8 @@ public sealed partial class GameServer
     /// <summary>How far a player reaches a pile, another player or a plant (the client's drop distance).</summary>
     private const double Reach = EquipmentKeys.MaxDropDistance;
     private const string CommandUsage = "command_usage", GiveDone = "give_done", GiveReceived = "give_received",
-        GiveRefused = "give_refused", GrantDone = "grant_done", GrantRefused = "grant_refused", HarvestRefused = "harvest_refused";
+        GiveRefused = "give_refused", GrantDone = "grant_done", GrantRefused = "grant_refused", HarvestRefused = "harvest_refused",
+        HarvestPrefix = "[Ernte] ", RemovalRefused = "[Bauen] Abgelehnt: ";
     private BusinessCentralResourceStore resources = null!;
     private ResourceCatalog yields = null!;
     private ResourceDeltaWriter plantings = null!;
@@ -319,7 +320,10 @@ public sealed partial class GameServer
     /// <summary>
     /// DestroyWorldEntity 11 with a vegetation id: felling, breaking or picking it, with the tool its
     /// layer needs, goes to the harvest authority, which removes the source and puts the yield in the
-    /// backpack. Other ids (sites, world objects) go to the job that routed them before.
+    /// backpack. Other ids (sites, world objects) go to the job that routed them before. The player
+    /// is told in the chat as the client reads it: the harvest "[Ernte] bush geerntet: +2 PlantFiber"
+    /// or "[Ernte] Abgelehnt: reason" (the authority's), a removal that the route's own checks refuse
+    /// (nothing there, out of reach, no tool) "[Bauen] Abgelehnt: reason".
     /// </summary>
     private void OnHarvest(Session session, NetworkPacket packet, Action<Session, NetworkPacket>? other)
     {
@@ -330,12 +334,14 @@ public sealed partial class GameServer
             return;
         }
         if (!session.InWorld) return;
-        string reason = Harvest(session, cell, layer, index);
-        log($"[GameServer] session {session.Id}: harvest {id} -> {reason}");
-        if (reason == "ok") Push(session);
-        else Reply(session, ServerReplyKeys.Format(HarvestRefused, ("reason", reason)));
+        string reply = Harvest(session, cell, layer, index);
+        if (!reply.StartsWith(HarvestPrefix)) reply = RemovalRefused + reply;
+        log($"[GameServer] session {session.Id}: harvest {id} -> {reply}");
+        Reply(session, reply);
+        if (reply.Contains(" geerntet: ")) Push(session);
     }
 
+    /// <summary>The harvest's reply, or the reason that the route's own checks refuse it.</summary>
     private string Harvest(Session session, ChunkKey cell, VegetationLayer layer, int index)
     {
         if (!vegetation.TryGetInstance(cell, layer, index, out var plant)) return "source_missing";
@@ -353,13 +359,13 @@ public sealed partial class GameServer
             ItemName = rule.ItemName, ItemCategory = rule.ItemCategory, ItemSubcategory = rule.ItemSubcategory, Quantity = rule.Quantity, InteractionId = "harvest"
         };
         var result = Wait(resources.HarvestAsync(request, stopping.Token));
-        if (!result.Succeeded) return result.ReasonCode;
+        if (!result.Succeeded) return HarvestPrefix + "Abgelehnt: " + result.ReasonCode;
         Publish(new VegetationDelta
         {
             Id = result.DeltaId, Cell = cell, Layer = layer, Index = index, State = VegetationDeltaState.Removed, Species = plant.Species,
             Position = plant.Position, Scale = plant.Scale, RespawnAt = request.RespawnAt
         });
-        return "ok";
+        return $"{HarvestPrefix}{species} geerntet: +{rule.Quantity} {rule.ItemName}";
     }
 
     /// <summary>PlantResource 68: a plant of the species where it may grow, within reach, written as a planted delta.</summary>
