@@ -178,14 +178,14 @@ public class ItemTests
         late.WaitFor("Resource deltas received: 2 (replaceAll=True)", 30);
     }
 
-    private static byte[] Serialize<T>(T value)
+    internal static byte[] Serialize<T>(T value)
     {
         using var data = new MemoryStream();
         ProtoBuf.Serializer.Serialize(data, value);
         return data.ToArray();
     }
 
-    private static string Deserialize(byte[] data) => ProtoBuf.Serializer.Deserialize<string>(new MemoryStream(data));
+    internal static string Deserialize(byte[] data) => ProtoBuf.Serializer.Deserialize<string>(new MemoryStream(data));
 
     /// <summary>The server's reply as the client renders it in the chat.</summary>
     private static void ShowsReply(Player player, string key, params (string, string)[] fields)
@@ -195,7 +195,7 @@ public class ItemTests
         Assert.Contains(shown, Screen(player, shown));
     }
 
-    private static void Chat(Player player, string line) => player.Do("key Return", "text " + line, "key Return");
+    internal static void Chat(Player player, string line) => player.Do("key Return", "text " + line, "key Return");
 
     /// <summary>The IMGUI texts with the text once one is drawn (the chat's colour tags removed), else "".</summary>
     internal static string Screen(Player player, string text)

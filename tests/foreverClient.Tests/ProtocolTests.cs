@@ -96,14 +96,16 @@ public class ProtocolTests
             stream.Write(frame, 0, frame.Length);
         }
 
+        /// <summary>The next packet of the type, within 30 s.</summary>
         public NetworkPacket Read(PacketType type)
         {
             client.ReceiveTimeout = 30000;
-            while (true)
+            for (var until = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < until;)
             {
                 var packet = NetworkPacketSerializer.FromBytes(PacketFraming.ReadFrame(stream) ?? throw new IOException("closed"));
                 if (packet.PacketType == (int)type) return packet;
             }
+            throw new TimeoutException(type + " not received");
         }
 
         private static string Text(byte[] data) => Serializer.Deserialize<string>(new MemoryStream(data));

@@ -97,7 +97,7 @@ public sealed partial class GameServer
                 open = Guid.Empty;
                 break;
             case EquipmentKeys.Open:
-                reason = !piles.TryGetValue(request.ChestId, out var pile) ? "source_empty"
+                reason = !TryGetChest(request.ChestId, out var pile) ? "source_empty"
                     : (pile.Position - session.Player!.State.Position).Length > Reach ? "out_of_range" : "ok";
                 if (reason == "ok") open = request.ChestId;
                 break;
@@ -120,7 +120,7 @@ public sealed partial class GameServer
                 break;
         }
         // A pile emptied by the move is gone.
-        if (open != Guid.Empty && !piles.ContainsKey(open)) open = Guid.Empty;
+        if (open != Guid.Empty && !TryGetChest(open, out _)) open = Guid.Empty;
         if (open == Guid.Empty) openPile.Remove(session.Id);
         else openPile[session.Id] = open;
         var response = Response(session, request.Id, request.Action, reason, open, ground);
@@ -165,7 +165,7 @@ public sealed partial class GameServer
                 move.Quantity = 1;
                 break;
             case EquipmentKeys.Transfer:
-                if (request.ChestId != open || !piles.TryGetValue(open, out pile)) return "chest_not_open";
+                if (request.ChestId != open || !TryGetChest(open, out pile)) return "chest_not_open";
                 (move.ChestId, move.ChestAssetKey, move.ChestPosition) = (open, pile.AssetKey, V(pile.Position));
                 (move.SourceRole, move.TargetRole) = (request.SourceContainer, request.TargetContainer);
                 move.ExpectedItemKey = Expected(request.SourceContainer == EquipmentKeys.Backpack ? session.Character : open);
@@ -189,13 +189,8 @@ public sealed partial class GameServer
         var result = Wait(resources.MoveAsync(move, stopping.Token));
         if (!result.Succeeded) return result.ReasonCode;
         if (request.Action == EquipmentKeys.Drop) Publish(Spawn(piles[ground] = pile!));
-        else if (move.ChestId != Guid.Empty && !Snapshot(session, move.ChestId).In(move.ChestId).Any() && piles.Remove(move.ChestId))
-        {
-            // An empty pile is gone: closed for whoever had it open, despawned for everyone.
-            foreach (var at in openPile.Where(o => o.Value == move.ChestId).ToList()) openPile.Remove(at.Key);
-            foreach (var other in sessions.Values.Where(o => o.InWorld))
-                Queue(other, new StateSyncOperation { Entity = move.ChestId, PacketType = (int)PacketType.DeSpawnObject, DespawnType = -1, Payload = Proto.Serialize(move.ChestId) });
-        }
+        // An empty pile is gone.
+        else if (move.ChestId != Guid.Empty && !Snapshot(session, move.ChestId).In(move.ChestId).Any() && piles.Remove(move.ChestId)) RemoveFromWorld(move.ChestId);
         return "ok";
     }
 

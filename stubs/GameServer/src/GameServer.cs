@@ -52,6 +52,7 @@ public sealed partial class GameServer : IDisposable
     {
         StartAuthorities();
         StartWorld();
+        StartObjects();
         StartItems();
         StartSettlements();
         StartPanels();
@@ -68,7 +69,8 @@ public sealed partial class GameServer : IDisposable
         log($"[GameServer] listening on 127.0.0.1:{Port} (UDP {UdpPort}), world seed {options.Seed}");
     }
 
-    // The jobs beyond connect, login and world (items, settlements, panels, bots) register their routes here.
+    // The jobs beyond connect, login and world (objects, items, settlements, panels, bots) register their routes here.
+    partial void StartObjects();
     partial void StartItems();
     partial void StartSettlements();
     partial void StartPanels();
