@@ -209,14 +209,14 @@ public class ItemTests
         Assert.DoesNotContain(backpack, e => e.ItemKey is "StoneBlade" or "Branch" or "PrimitiveRope");
     }
 
-    private static byte[] Serialize<T>(T value)
+    internal static byte[] Serialize<T>(T value)
     {
         using var data = new MemoryStream();
         ProtoBuf.Serializer.Serialize(data, value);
         return data.ToArray();
     }
 
-    private static string Deserialize(byte[] data) => ProtoBuf.Serializer.Deserialize<string>(new MemoryStream(data));
+    internal static string Deserialize(byte[] data) => ProtoBuf.Serializer.Deserialize<string>(new MemoryStream(data));
 
     /// <summary>The server's reply as the client renders it in the chat.</summary>
     internal static void ShowsReply(Player player, string key, params (string, string)[] fields)
