@@ -32,7 +32,7 @@ public class CommandTests
         Chat(admin, "/perms");
         Assert.NotEqual("", WaitForScreen(admin, "cmd.tp.geo"));
 
-        using var wire = Enter("tess");
+        using var wire = Wire.Enter(world.Server.Port, "tess");
         var resident = SettlementTests.Residents(wire).First().worldEntityId;
         Chat(admin, "/tp npc " + resident);
         ShowsReply(admin, ServerReplyKeys.NpcTeleported, ("npc", resident));
@@ -73,12 +73,12 @@ public class CommandTests
             return Math.Sqrt(velocity.X * velocity.X + velocity.Y * velocity.Y + velocity.Z * velocity.Z);
         }
         Assert.Equal(8, Speed(), 0.5);
-        Send(wire, "admin: /movement preview 12 9 10 " + hash + " RollSpeed=7");
+        wire.Say("admin: /movement preview 12 9 10 " + hash + " RollSpeed=7");
         var preview = Preview(wire);
         Assert.Equal((true, 12f, 7f), (preview.Value<bool>("active"), preview["movement"]!["Controller"]!.Value<float>("MaxStableMoveSpeed"),
             preview["movement"]!["Controller"]!.Value<float>("RollSpeed")));
         Assert.Equal(12, Speed(), 0.5);
-        Send(wire, "admin: /movement reset");
+        wire.Say("admin: /movement reset");
         Assert.False(Preview(wire).Value<bool>("active"));
         Assert.Equal(8, Speed(), 0.5);
     }
@@ -87,26 +87,10 @@ public class CommandTests
     private static void OpenMovement(Player player) =>
         player.Do("mouse 640 360", "key Q", "mouse 640 460", "key Mouse0", "key Mouse0", "click " + Ui("movement"));
 
-    /// <summary>A wire client of the account in the world.</summary>
-    private Wire Enter(string account)
-    {
-        var wire = new Wire(world.Server.Port);
-        Assert.True(wire.Login(new LoginRequest { Name = account, Password = "secret123" }).Ok);
-        wire.Send(PacketType.SpawnPlayer, Array.Empty<byte>());
-        return wire;
-    }
-
-    private static void Send(Wire wire, string line)
-    {
-        using var data = new MemoryStream();
-        Serializer.Serialize(data, line);
-        wire.Send(PacketType.Chat, data.ToArray());
-    }
-
     /// <summary>The server's answer to a chat line (others arriving or leaving passed over).</summary>
     private static string Command(Wire wire, string line)
     {
-        Send(wire, line);
+        wire.Say(line);
         while (true)
         {
             string reply = Serializer.Deserialize<string>(new MemoryStream(wire.Read(PacketType.Chat).PacketData));

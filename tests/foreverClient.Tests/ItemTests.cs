@@ -72,9 +72,7 @@ public class ItemTests
     public void APileDroppedOnTheGroundShowsForOthersOpensLikeAChestAndIsPickedUp()
     {
         using var admin = world.Join("admin", "secret123", "Ada Admin");
-        using var wire = new ProtocolTests.Wire(world.Server.Port);
-        Assert.True(wire.Login(new LoginRequest { Name = "otto", Password = "secret123" }).Ok);
-        wire.Send(PacketType.SpawnPlayer, Array.Empty<byte>());
+        using var wire = ProtocolTests.Wire.Enter(world.Server.Port, "otto");
         var at = wire.State(0).Position;
         Chat(admin, "/grant player:otto Wood 3");
         var granted = Backpack(Equipment(wire, null)).Single(e => e.ItemKey == "Wood");
@@ -138,9 +136,7 @@ public class ItemTests
     public void HarvestingRemovesTheSourceForEveryClientAndPutsTheYieldInTheBackpack()
     {
         using var observer = world.Join("olga", "secret123", "Olga Observer");
-        using var wire = new ProtocolTests.Wire(world.Server.Port);
-        Assert.True(wire.Login(new LoginRequest { Name = "hank", Password = "secret123" }).Ok);
-        wire.Send(PacketType.SpawnPlayer, Array.Empty<byte>());
+        using var wire = ProtocolTests.Wire.Enter(world.Server.Port, "hank");
         var at = wire.State(0).Position;
         // What grows within reach of the harvester, as the world's vegetation places it.
         var parameters = new WorldParameters { Seed = 0, Radius = 30000 };
@@ -184,9 +180,7 @@ public class ItemTests
     public void TheInventoryListsTheHandRecipesAndCraftsAnAxeButNoBoardsWithoutOne()
     {
         using var admin = world.Join("admin", "secret123", "Ada Admin");
-        using var wire = new ProtocolTests.Wire(world.Server.Port);
-        Assert.True(wire.Login(new LoginRequest { Name = "hugo", Password = "secret123" }).Ok);
-        wire.Send(PacketType.SpawnPlayer, Array.Empty<byte>());
+        using var wire = ProtocolTests.Wire.Enter(world.Server.Port, "hugo");
         foreach (string item in new[] { "StoneBlade 1", "Branch 1", "PrimitiveRope 1", "Wood 2" })
         {
             Chat(admin, "/grant player:hugo " + item);

@@ -61,7 +61,7 @@ public class ObjectTests
     {
         using var granter = Enter("admin");
         using var carl = world.Join("carl", "secret123", "Carl Camper");
-        Say(granter, "/grant player:Carl Camper Campfire 1");
+        granter.Say("/grant player:Carl Camper Campfire 1");
         carl.Do("key I");
         Assert.Contains(Shown.Item("Campfire") + " × 1", ItemTests.Screen(carl, Shown.Item("Campfire") + " ×"));
         int from = world.LineCount;
@@ -82,7 +82,7 @@ public class ObjectTests
         using var pete = Enter("pete");
         using var nora = Enter("nora");
         using var oskar = world.Join("oskar", "secret123", "Oskar Onlooker");
-        Say(granter, "/grant player:pete Campfire 1");
+        granter.Say("/grant player:pete Campfire 1");
         pete.Read(PacketType.EquipmentResponse);
         Place(pete, "designer_campfire", true);
         var campfire = Spawned(pete).WorldEntityId;
@@ -108,14 +108,7 @@ public class ObjectTests
     }
 
     /// <summary>A player in the world on the wire.</summary>
-    private ProtocolTests.Wire Enter(string account)
-    {
-        var wire = new ProtocolTests.Wire(world.Server.Port);
-        Assert.True(wire.Login(new LoginRequest { Name = account, Password = "secret123" }).Ok);
-        wire.Send(PacketType.SpawnPlayer, Array.Empty<byte>());
-        wire.Read(PacketType.SpawnPlayer);
-        return wire;
-    }
+    private ProtocolTests.Wire Enter(string account) => ProtocolTests.Wire.Enter(world.Server.Port, account);
 
     /// <summary>SpawnObject 7 as the client's RequestSpawnObject sends it, beside the player (a metre away unless told).</summary>
     private static void Place(ProtocolTests.Wire wire, string asset, bool consumeItem, float away = 1)
@@ -137,8 +130,6 @@ public class ObjectTests
                     return ProtoBuf.Serializer.Deserialize<SpawnObjectData>(new MemoryStream(operation.Payload));
         throw new TimeoutException("nothing spawned");
     }
-
-    private static void Say(ProtocolTests.Wire wire, string line) => wire.Send(PacketType.Chat, ItemTests.Serialize(line));
 
     /// <summary>The server's next reply about building, within 30 s.</summary>
     private static string Reply(ProtocolTests.Wire wire)

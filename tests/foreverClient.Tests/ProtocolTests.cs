@@ -69,6 +69,24 @@ public class ProtocolTests
             return LoginProtocol.DecodeResult(device, serverKey, challenge, Read(PacketType.LoginResult).PacketData)!;
         }
 
+        /// <summary>A connection of the account (registered on first use) whose player is in the world.</summary>
+        public static Wire Enter(int port, string account)
+        {
+            var wire = new Wire(port);
+            Assert.True(wire.Login(new LoginRequest { Name = account, Password = "secret123" }).Ok);
+            wire.Send(PacketType.SpawnPlayer, Array.Empty<byte>());
+            wire.Read(PacketType.SpawnPlayer);
+            return wire;
+        }
+
+        /// <summary>A chat line, as the client sends it.</summary>
+        public void Say(string line)
+        {
+            using var data = new MemoryStream();
+            Serializer.Serialize(data, line);
+            Send(PacketType.Chat, data.ToArray());
+        }
+
         public void Input(int tick, float forward, SQuaternion? camera = null)
         {
             using var data = new MemoryStream();
