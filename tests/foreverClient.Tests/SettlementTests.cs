@@ -38,9 +38,11 @@ public class SettlementTests
     [Fact]
     public void APlayerPlacesDeliversSharesAndDemolishesASiteOnce()
     {
+        // The settlement is founded first: a player's first view may come before it.
+        string name = settlements.Settlement;
         using var olga = Enter("olga", out var olgaId);
         using var pia = Enter("pia", out var piaId);
-        var center = View(olga).Settlements.First(s => s.Name == settlements.Settlement).Center;
+        var center = View(olga).Settlements.First(s => s.Name == name).Center;
         // Water refuses a placement with the terrain's reason.
         var water = Request(olga, BuildingClientAction.PlaceBlueprint, worksite: "House", at: WaterNear(center));
         Assert.Equal("site_water", water.Reason);
@@ -72,8 +74,17 @@ public class SettlementTests
         Assert.Equal((BuildingAccessStatus.Ok, piaId), (page.Status, page.Entries.Single().Principal));
         Assert.Equal("not_owner", Request(pia, BuildingClientAction.RemoveBuilder, building: site.BuildingId, principal: piaId, grant: page.Entries[0].Grant).Reason);
 
+        // A builder delivers what it carries: nothing is refused; what the site needs leaves the
+        // backpack, once, even when the delivery is sent again.
+        Assert.Equal("missing_items", Request(pia, BuildingClientAction.Deliver, site: site.Id).Reason);
+        Assert.Equal(BuildingRefusalCategory.Materials, BuildingClientResultDetail.Decode(pia.Read(PacketType.BuildingResultDetail).PacketData).Category);
+        Grant(pia, "pia", "Wood 7", "Stone 2");
+        byte[] delivery = Encode(BuildingClientAction.Deliver, site: site.Id);
+        Assert.Equal("ok", Answer(pia, delivery).Reason);
+        Assert.Equal((1, 0), (Carried(pia, "Wood"), Carried(pia, "Stone")));
+        Assert.Equal("ok", Answer(pia, delivery).Reason);
+        Assert.Equal(1, Carried(pia, "Wood"));
         // Delivered, the site is complete; demolished, it is gone.
-        Assert.Equal("ok", Request(pia, BuildingClientAction.Deliver, site: site.Id).Reason);
         Assert.True(GameWorld.Eventually(() => Sites(olga, olgaId).Single().Completed));
         Assert.Equal("ok", Request(olga, BuildingClientAction.DemolishSite, site: site.Id).Reason);
         Assert.True(GameWorld.Eventually(() => Sites(olga, olgaId).Count == 0));
@@ -82,13 +93,15 @@ public class SettlementTests
     [Fact]
     public void APlayerCraftsAtItsFarmOnceEvenWhenTheIntentIsResent()
     {
+        string name = settlements.Settlement;
         using var wire = Enter("ruth", out var ruthId);
-        var center = View(wire).Settlements.First(s => s.Name == settlements.Settlement).Center;
+        var center = View(wire).Settlements.First(s => s.Name == name).Center;
         BuildingView? farm = null;
         foreach (var at in Around(center))
             if (Request(wire, BuildingClientAction.PlaceBlueprint, worksite: "Farm", at: at).Reason == "ok"
                 && GameWorld.Eventually(() => (farm = Sites(wire, ruthId).FirstOrDefault()) != null)) break;
         Assert.NotNull(farm);
+        Grant(wire, "ruth", "Wood 4");
         Assert.Equal("ok", Request(wire, BuildingClientAction.Deliver, site: farm!.Id).Reason);
         Assert.True(GameWorld.Eventually(() => Sites(wire, ruthId).Single().Completed, 60));
         // Crafting is done at the farm: the player walks up to it.
@@ -116,11 +129,11 @@ public class SettlementTests
         Assert.False(CraftClientIntentResult.Decode(wire.Read(PacketType.CraftRequest).PacketData).Final);
         Assert.True(CraftClientIntentResult.Decode(wire.Read(PacketType.CraftRequest).PacketData).Final);
         // Sent again after it finished, the intent is answered but crafted no second time.
-        int grain = Grain(wire);
+        int grain = Carried(wire, "Grain");
         wire.Send(PacketType.CraftIntent, intent);
         Assert.True(CraftClientIntentResult.Decode(wire.Read(PacketType.CraftRequest).PacketData).Final);
         Thread.Sleep(2000);
-        Assert.Equal((2, grain), (grain, Grain(wire)));
+        Assert.Equal((2, grain), (grain, Carried(wire, "Grain")));
     }
 
     /// <summary>A journaled start, as the craft window sends it: at the site, or without one from the inventory.</summary>
@@ -134,11 +147,22 @@ public class SettlementTests
         return CraftClientIntentResult.Decode(wire.Read(PacketType.CraftRequest).PacketData);
     }
 
-    private static int Grain(Wire wire)
+    /// <summary>The admin grants the player items ("Wood 4"); each arrives in its backpack.</summary>
+    private void Grant(Wire wire, string player, params string[] items)
+    {
+        using var admin = Wire.Enter(World.Server.Port, "admin");
+        foreach (string item in items)
+        {
+            admin.Say("/grant player:" + player + " " + item);
+            wire.Read(PacketType.EquipmentResponse);
+        }
+    }
+
+    private static int Carried(Wire wire, string item)
     {
         wire.Send(PacketType.EquipmentRequest, new forever.Networking.Equipment.EquipmentRequest { Id = Guid.NewGuid(), Action = "snapshot" }.Encode());
         return forever.Networking.Equipment.EquipmentResponse.Decode(wire.Read(PacketType.EquipmentResponse).PacketData)
-            .Containers[0].Entries.Where(e => e.ItemKey == "Grain").Sum(e => e.Quantity);
+            .Containers[0].Entries.Where(e => e.ItemKey == item).Sum(e => e.Quantity);
     }
 
     [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using forever.Goap.Agents;
 using forever.Goap.Hosting;
 using forever.Goap.Protocol;
@@ -18,7 +19,9 @@ public readonly record struct BuildingPlayer(Guid Character, string Name);
 /// a site belongs to, its owner, and the building's builder and site worker lists. Every request
 /// id is answered once and its answer kept until the client acknowledges it, so a request resent
 /// after a reconnect gets the same answer and is not applied twice. World calls run on the host's
-/// simulation thread; answers arrive through the callback from there.
+/// simulation thread; answers arrive through the callback from there. A delivery brings what the
+/// player carries: the world holds what the site still needs of it, the resource store takes that
+/// from the player's backpack, and the world then gets what was taken.
 /// </summary>
 public sealed class BuildingRequestAuthority
 {
@@ -44,12 +47,15 @@ public sealed class BuildingRequestAuthority
     {
         ["not_owner"] = BuildingRefusalCategory.Permission, ["site_water"] = BuildingRefusalCategory.Terrain,
         ["site_steep"] = BuildingRefusalCategory.Terrain, ["site_blocked"] = BuildingRefusalCategory.Terrain,
-        ["occupied"] = BuildingRefusalCategory.Placement, ["unknown_blueprint"] = BuildingRefusalCategory.Placement
+        ["occupied"] = BuildingRefusalCategory.Placement, ["unknown_blueprint"] = BuildingRefusalCategory.Placement,
+        ["missing_items"] = BuildingRefusalCategory.Materials, ["missing_tools"] = BuildingRefusalCategory.Tools
     };
 
     readonly AgentHost host;
     readonly Func<Vec3, string> ground;
     readonly Func<Guid, string> nameOf;
+    readonly Func<Guid, EquipmentSnapshot> carried;
+    readonly Func<ItemConsumeRequest, ItemConsumeResult> take;
     readonly object gate = new();
     readonly Dictionary<Guid, Receipt> receipts = new();
     readonly Dictionary<Guid, Building> buildings = new();
@@ -57,11 +63,16 @@ public sealed class BuildingRequestAuthority
 
     /// <param name="ground">Why the ground refuses a building at a position ("" when it takes one).</param>
     /// <param name="nameOf">The name of a player or resident, for the access lists.</param>
-    public BuildingRequestAuthority(AgentHost host, Func<Vec3, string> ground, Func<Guid, string> nameOf)
+    /// <param name="carried">What a player's character carries: its backpack (the character's container) and hands.</param>
+    /// <param name="take">Takes items from a character's backpack (the resource store's consume).</param>
+    public BuildingRequestAuthority(AgentHost host, Func<Vec3, string> ground, Func<Guid, string> nameOf,
+        Func<Guid, EquipmentSnapshot> carried, Func<ItemConsumeRequest, ItemConsumeResult> take)
     {
         this.host = host;
         this.ground = ground;
         this.nameOf = nameOf;
+        this.carried = carried;
+        this.take = take;
     }
 
     /// <summary>
@@ -95,7 +106,39 @@ public sealed class BuildingRequestAuthority
         }
         string refusal = Check(player, request);
         if (refusal.Length > 0) { Done(refusal); return; }
-        host.Post(world => Done(Apply(world, player, request)));
+        if (request.Action == BuildingClientAction.Deliver) Deliver(player, request, Done);
+        else host.Post(world => Done(Apply(world, player, request)));
+    }
+
+    /// <summary>
+    /// Deliver: the site's tools must be among what the player carries (held, not spent); what its
+    /// backpack holds that the site still needs is held in the world, taken by the resource store
+    /// under the request's id (a take is never made twice) and then delivered; a take the store
+    /// refuses releases the hold.
+    /// </summary>
+    void Deliver(BuildingPlayer player, BuildingClientRequest request, Action<string> done)
+    {
+        var snapshot = carried(player.Character);
+        var backpack = snapshot.In(player.Character).GroupBy(r => r.ItemKey, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(g => g.Key, g => g.Sum(r => r.Quantity), StringComparer.OrdinalIgnoreCase);
+        host.Post(world =>
+        {
+            var record = world.PlayerSites.FirstOrDefault(s => s.Id == request.Site);
+            Dictionary<string, int> held = new();
+            string refusal = record == null ? "unknown_site" : record.Completed ? "site_completed"
+                : !world.PlayerSiteTools(request.Site).All(tool => snapshot.Rows.Any(r => r.Quantity > 0 && string.Equals(r.ItemKey, tool, StringComparison.OrdinalIgnoreCase))) ? "missing_tools"
+                : !world.HoldPlayerDelivery(request.Id, request.Site, backpack, out held) ? "missing_items" : "";
+            if (refusal.Length > 0) { done(refusal); return; }
+            Task.Run(() =>
+            {
+                var taken = take(new ItemConsumeRequest { CommandId = request.Id, ContainerId = player.Character, Items = held });
+                host.Post(after =>
+                {
+                    if (!taken.Succeeded) after.ReleasePlayerDelivery(request.Id);
+                    done(!taken.Succeeded ? taken.ReasonCode : after.CompletePlayerDelivery(request.Id, taken.Consumed, out _) ? "ok" : "unknown_site");
+                });
+            });
+        });
     }
 
     /// <summary>BuildingAck: the player has seen these answers; their receipts go.</summary>
@@ -187,9 +230,6 @@ public sealed class BuildingRequestAuthority
                     buildingOfSite[site] = id;
                 }
                 return "ok";
-            case BuildingClientAction.Deliver:
-                // The parcel is what the site still lacks; the player's carried items are not kept by this server.
-                return world.DeliverToPlayerSite(request.Site, world.PlayerSiteNeeds(request.Site), out _) ? "ok" : "unknown_site";
             case BuildingClientAction.CancelSite:
             case BuildingClientAction.DemolishSite:
                 var record = world.PlayerSites.FirstOrDefault(s => s.Id == request.Site);

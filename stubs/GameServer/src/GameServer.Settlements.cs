@@ -5,7 +5,8 @@
 // LatestDashboard) goes to the clients: settlements and sites as settlement commits, residents
 // near a player as NPC entities in the live state, the dashboard and an inspection of what is
 // near. Building requests, access pages and NPC talk are answered by 002's
-// BuildingRequestAuthority, the host's world and 002's NpcSpeechTable.
+// BuildingRequestAuthority, the host's world and 002's NpcSpeechTable; a delivery takes what the
+// player carries from its backpack in the items job's resource store (so it needs --bc).
 using System.Diagnostics;
 using System.Globalization;
 using forever.Goap.Agents;
@@ -67,7 +68,8 @@ public sealed partial class GameServer
         for (int i = 0; i < Planners; i++)
             planners.Add(forever.Goap.Hosting.Program.StartPlanner(new Dictionary<string, string> { ["port"] = host.Port.ToString(CultureInfo.InvariantCulture) }, log));
         buildingRequests = new BuildingRequestAuthority(host,
-            position => TerrainWorldAdapter.SiteRefusal(terrain, vegetation, new Vec3d(position.X, position.Y, position.Z), 0), NameOf);
+            position => TerrainWorldAdapter.SiteRefusal(terrain, vegetation, new Vec3d(position.X, position.Y, position.Z), 0), NameOf,
+            character => businessCentral == null ? new EquipmentSnapshot() : Wait(resources.ReadEquipmentAsync(character, Guid.Empty, stopping.Token)), TakeForSite);
         Route(PacketType.BuildingRequest, OnBuildingRequest);
         Route(PacketType.BuildingAck, (session, packet) => buildingRequests.Acknowledge(Principal(session), BuildingClientAck.Decode(packet.PacketData)));
         Route(PacketType.BuildingAccessQuery, (session, packet) => session.Send(PacketType.BuildingAccessPage,
@@ -231,6 +233,16 @@ public sealed partial class GameServer
         string line = NpcSpeechKeys.Format(resident.Name, fields);
         log($"[GameServer] session {session.Id}: talk {line}");
         session.Send(PacketType.Chat, Proto.Serialize(line));
+    }
+
+    /// <summary>A delivery's take from the backpack; the player's inventory window then shows what is left.</summary>
+    private ItemConsumeResult TakeForSite(ItemConsumeRequest request)
+    {
+        var taken = Wait(resources.ConsumeAsync(request, stopping.Token));
+        if (taken.Succeeded)
+            lock (world)
+                foreach (var session in sessions.Values.Where(s => s.Character == request.ContainerId)) Push(session);
+        return taken;
     }
 
     private static BuildingPlayer Principal(Session session) => new(session.Character, session.DisplayName);
