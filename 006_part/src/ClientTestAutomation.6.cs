@@ -675,10 +675,10 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
     bool SkipHarvest()
     {
         var reason = MapManager.IsProcedural ? "no_target" : "legacy_terrain";
-        // Every step from the current one through FruitPickup is skipped, so the Step order
-        // defines the harvest block. It returns false because step has already advanced past the
-        // skipped steps.
-        while (step <= Step.FruitPickup)
+        // Every step from the current one through FruitBooked (the booking of the fruit pickup) is
+        // skipped, so the Step order defines the harvest block. It returns false because step has
+        // already advanced past the skipped steps.
+        while (step <= Step.FruitBooked)
         {
             interactionResults.Add($"{step}:skipped:{reason}");
             step++;
