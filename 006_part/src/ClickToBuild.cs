@@ -742,7 +742,8 @@ public class ClickToBuild : MonoBehaviour
     }
 
     public static bool BlueprintModeEnabled { get; private set; }
-    public static BuildAssignment ComponentAssignment { get; private set;}
+    // Until the first aim it is a new building, so the build bar can say so.
+    public static BuildAssignment ComponentAssignment { get; private set;} = new BuildAssignment(BuildAssignmentKind.New, Guid.Empty, false);
     public static BuildCursorState CursorState => BuildPlacementControls.Resolve(
         BlueprintModeEnabled || CraftedPlacementActive,
         Cursor.lockState == CursorLockMode.Locked,

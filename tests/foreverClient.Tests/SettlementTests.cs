@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using forever.Goap.Agents;
 using forever.Goap.Hosting;
 using forever.Goap.Protocol;
 using forever.LiveState;
@@ -77,6 +78,41 @@ public class SettlementTests
         Assert.True(GameWorld.Eventually(() => Sites(olga, olgaId).Single().Completed));
         Assert.Equal("ok", Request(olga, BuildingClientAction.DemolishSite, site: site.Id).Reason);
         Assert.True(GameWorld.Eventually(() => Sites(olga, olgaId).Count == 0));
+    }
+
+    [Fact]
+    public void PartsAreOfferedAndAFloorAttachedToACompletedFoundationIsSeenByAnotherClient()
+    {
+        using var uma = Enter("uma", out var umaId);
+        using var vic = Enter("vic", out _);
+        // The parts are offered with their costs and tools, bound to the module catalog the client knows.
+        var view = View(uma);
+        Assert.Equal((ConstructionModuleCatalog.CatalogId, ConstructionModuleCatalog.FixedV3Hash), (view.ModuleCatalogId, view.ModuleCatalogHash));
+        var offered = view.Blueprints.Single(b => b.WorksiteId == Floor);
+        Assert.Equal(("Wood=2;Boards=6", "PrimitiveStoneHammer", 4.0), (offered.Costs, offered.Tools, offered.Size.X));
+
+        // A foundation is placed as a blueprint, delivered and completed.
+        var center = view.Settlements.First(s => s.Name == settlements.Settlement).Center;
+        BuildingView? foundation = null;
+        foreach (var at in Around(center))
+            if (Request(uma, BuildingClientAction.PlaceBlueprint, worksite: Foundation, at: at).Reason == "ok"
+                && GameWorld.Eventually(() => (foundation = Sites(uma, umaId).FirstOrDefault()) != null)) break;
+        Grant("uma", "Stone 8", "Boards 4", "PrimitiveStoneHammer 1");
+        Assert.Equal("ok", Request(uma, BuildingClientAction.Deliver, site: foundation!.Id).Reason);
+        Assert.True(GameWorld.Eventually(() => Sites(uma, umaId).Single().Completed));
+
+        // A floor on it, tilted as the client posed it, joins its building; the other client sees it there.
+        var up = new Vec3d(foundation.Up.X, foundation.Up.Y, foundation.Up.Z) * foundation.Size.Y;
+        var top = new Vec3(foundation.Position.X + up.X, foundation.Position.Y + up.Y, foundation.Position.Z + up.Z);
+        Assert.Equal("ok", Attach(uma, foundation.BuildingId, foundation.Id, top, pitch: 5).Reason);
+        BuildingView? floor = null;
+        Assert.True(GameWorld.Eventually(() => (floor = Sites(vic, umaId).FirstOrDefault(s => s.WorksiteId == Floor)) != null));
+        Assert.Equal((foundation.BuildingId, top, 5f, ConstructionModuleCatalog.CatalogId), (floor!.BuildingId, floor.Position, floor.Pitch, floor.CatalogId));
+
+        // Another player's building is not a host, an unknown host is none, and a part of another building is refused there.
+        Assert.Equal("not_owner", Attach(vic, foundation.BuildingId, foundation.Id, top).Reason);
+        Assert.Equal("unknown_site", Attach(uma, foundation.BuildingId, Guid.NewGuid(), top).Reason);
+        Assert.Equal("occupied", Attach(vic, Guid.Empty, Guid.Empty, top).Reason);
     }
 
     [Fact]
@@ -230,6 +266,27 @@ public class SettlementTests
     }.Encode();
 
     private static Guid Decode(byte[] request) => BuildingClientRequest.Decode(request).Id;
+
+    private const string Foundation = "construction.module.foundation.v1", Floor = "construction.module.floor.v1";
+
+    /// <summary>A floor attached to a host of a building (a new building without either), as the client's component mode sends it.</summary>
+    private static BuildingClientResult Attach(Wire wire, Guid building, Guid host, Vec3 at, double pitch = 0)
+    {
+        var request = new BuildingComponentDraft { Pitch = pitch }.Request(Guid.NewGuid(), Floor, building, host, at.X, at.Y, at.Z);
+        request.IssuedUtcTicks = DateTime.UtcNow.Ticks;
+        return Answer(wire, request.Encode());
+    }
+
+    /// <summary>The admin grants the items ("Key N") to the player, each answered before the next.</summary>
+    private void Grant(string player, params string[] items)
+    {
+        using var admin = Wire.Enter(World.Server.Port, "admin");
+        foreach (var item in items)
+        {
+            admin.Say($"/grant player:{player} {item}");
+            while (!ItemTests.Deserialize(admin.Read(PacketType.Chat).PacketData).Contains("grant_")) { }
+        }
+    }
 
     private static BuildingClientResult Request(Wire wire, BuildingClientAction action, string worksite = "", Vec3? at = null,
         Guid building = default, Guid site = default, Guid principal = default, Guid grant = default)

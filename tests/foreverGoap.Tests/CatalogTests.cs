@@ -63,16 +63,17 @@ public class CatalogTests
     {
         var report = AgentCatalogValidator.ValidateFiles(Files(), null, Harvest);
         Assert.True(report.Valid, string.Join("\n", report.Issues));
-        Assert.Empty(report.Warnings);
-        Assert.Equal((12, 0), (report.ReachableItems, report.UnreachableItems));
+        // The smith's hammer is named as the construction parts' other tool; nothing in the catalog makes it.
+        var unmade = Assert.Single(report.Warnings);
+        Assert.Equal(("production_unreachable", "SmithHammer", 12, 1), (unmade.Code, unmade.Subject, report.ReachableItems, report.UnreachableItems));
 
         var broken = AgentCatalogValidator.ValidateFiles(Edited("production_recipes.json", "\"outputs\": [\"Grain\"]", "\"outputs\": [\"Flour\"]"), null, Harvest);
         Assert.False(broken.Valid);
         var error = Assert.Single(broken.Errors);
         Assert.Equal(("reference_unknown", "recipe grow_grain"), (error.Code, error.Subject));
         // With the farm making flour nothing yields grain any more: the production graph says so.
-        var unreachable = Assert.Single(broken.Warnings);
-        Assert.Equal(("production_unreachable", "Grain", 1), (unreachable.Code, unreachable.Subject, broken.UnreachableItems));
+        var unreachable = Assert.Single(broken.Warnings, w => w.Subject == "Grain");
+        Assert.Equal(("production_unreachable", 2), (unreachable.Code, broken.UnreachableItems));
         Assert.Contains("no producer for 'Grain'", unreachable.Message);
     }
 

@@ -133,9 +133,14 @@ public static class Program
         return text.ToString();
     }
 
-    static AgentCatalog Catalog(IReadOnlyDictionary<string, string> options) =>
-        AgentCatalog.LoadDirectory(options.GetValueOrDefault("catalog") ?? AgentCatalog.FindDefaultDirectory()
+    /// <summary>The catalog's definition with the construction modules (the directory's
+    /// construction_modules.json, else the project's fixed catalog); its catalog version is still
+    /// that of the files, which host and planners compare at Hello.</summary>
+    public static VersionedGoapDefinition Definition(IReadOnlyDictionary<string, string> options) =>
+        VersionedGoapDefinition.LoadDirectoryWithConstructionModules(options.GetValueOrDefault("catalog") ?? AgentCatalog.FindDefaultDirectory()
             ?? throw new ArgumentException("no catalog directory found; give --catalog DIR"));
+
+    static AgentCatalog Catalog(IReadOnlyDictionary<string, string> options) => Definition(options).CreateCatalog();
 
     static Dictionary<string, string> Options(string[] args)
     {

@@ -193,7 +193,11 @@ namespace forever.Goap.Agents
         }
         /// <summary>Half the horizontal diagonal of the scaled footprint serves as the collision radius.</summary>
         private double FootprintRadius(WorksiteDef def)
-            => 0.5 * Math.Sqrt(def.ScaleX * def.ScaleX + def.ScaleZ * def.ScaleZ) * options.BuildingScale;
+            => 0.5 * Math.Sqrt(def.ScaleX * def.ScaleX + def.ScaleZ * def.ScaleZ) * Scale(def);
+        /// <summary>A worksite's scale counts in BuildingScale metres; a construction part's (placement mode Component)
+        /// is its module's size in metres.</summary>
+        private double Scale(WorksiteDef def)
+            => string.Equals(def.PlacementMode, "Component", StringComparison.Ordinal) ? 1 : options.BuildingScale;
         /// <summary>
         /// IsChild does not clamp negative ages, so a birth time in the future still counts as a
         /// child.
@@ -276,6 +280,12 @@ namespace forever.Goap.Agents
         /// <summary>Create a player-owned construction site, assigned to the settlement whose territory holds it.</summary>
         public bool PlacePlayerSite(string ownerPlayer, string worksiteId, Protocol.Vec3 position, float yaw,
                                     out Guid siteId, out string error)
+            => PlacePlayerSite(ownerPlayer, worksiteId, position, yaw, null, out siteId, out error);
+        /// <param name="building">For a construction part, the sites of the building it joins: it stands where it was
+        /// posed, not on the ground below, and only the building's own sites do not make it occupied. Null for a site on
+        /// the ground.</param>
+        public bool PlacePlayerSite(string ownerPlayer, string worksiteId, Protocol.Vec3 position, float yaw,
+                                    ICollection<Guid>? building, out Guid siteId, out string error)
         {
             siteId = Guid.Empty; error = "";
             // Refuse a blank owner rather than normalizing it.
@@ -283,10 +293,11 @@ namespace forever.Goap.Agents
             if (!catalog.Blueprints.ContainsKey(worksiteId) || !catalog.Worksites.TryGetValue(worksiteId, out WorksiteDef def))
             { error = "unknown_blueprint"; return false; }
             double radius = FootprintRadius(def);
-            var surface = adapter.ProjectToSurface(position);
+            var surface = building == null ? adapter.ProjectToSurface(position) : position;
             // Footprints need a gap of one extra unit. Radii 5 and 3 must be at least 9 apart.
             // Player sites and every settlement's buildings are checked.
-            if (buildingById.Values.Any(b => Protocol.Vec3.Distance(b.Record.Position, surface) < b.Radius + radius + 1))
+            if (buildingById.Values.Any(b => building?.Contains(b.Record.Id) != true
+                    && Protocol.Vec3.Distance(b.Record.Position, surface) < b.Radius + radius + 1))
             { error = "occupied"; return false; }
             // Guid.Empty means no territory holds the site. RefreshPlayerSiteTerritories reassigns
             // it while it is unfinished.
@@ -359,7 +370,7 @@ namespace forever.Goap.Agents
                 .Select(x => new Protocol.BlueprintOption
                 {
                     WorksiteId = x.def.Id,
-                    Size = new Protocol.Vec3(x.def.ScaleX, x.def.ScaleY, x.def.ScaleZ) * options.BuildingScale,
+                    Size = new Protocol.Vec3(x.def.ScaleX, x.def.ScaleY, x.def.ScaleZ) * Scale(x.def),
                     // The stock token is the resource id (the selector's authored key, otherwise the first catalog key it matches) so a client can map a blueprint's
                     // costs and tools straight back to the world catalog without re-deriving selector behaviour.
                     Costs = string.Join(";", x.b.Costs.Select(c => { string key = CostKey(c); return key == null ? null : key + "=" + c.Amount.ToString(CultureInfo.InvariantCulture); }).Where(s => s != null)),

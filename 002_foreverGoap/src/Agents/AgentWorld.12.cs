@@ -239,7 +239,7 @@ namespace forever.Goap.Agents
             {
                 Id = b.Record.Id, SettlementId = b.Record.SettlementId, WorksiteId = b.Record.WorksiteId,
                 Position = b.Record.Position, Up=b.Record.Position.Normalized(), Yaw = b.Record.Yaw,
-                Size = new Vec3(b.Def.ScaleX, b.Def.ScaleY, b.Def.ScaleZ) * options.BuildingScale,
+                Size = new Vec3(b.Def.ScaleX, b.Def.ScaleY, b.Def.ScaleZ) * Scale(b.Def),
                 ColorRgba = b.Def.ColorRgba, Progress = b.Progress, Completed = b.Record.Completed,
                 Detail = BuildingDetail(null, b), OwnerPlayer = b.Record.OwnerPlayer
             });

@@ -36,6 +36,8 @@ public sealed class BuildingRequestAuthority
     {
         public Guid Owner;
         public readonly List<Guid> Sites = new();
+        /// <summary>The pitch and roll each site was posed at (the world keeps a site's yaw only).</summary>
+        public readonly Dictionary<Guid, (float Pitch, float Roll)> Angles = new();
         public readonly List<BuildingAccessEntry> Builders = new();
         public readonly Dictionary<Guid, List<BuildingAccessEntry>> Workers = new();
     }
@@ -123,7 +125,8 @@ public sealed class BuildingRequestAuthority
         }
     }
 
-    /// <summary>The building and owner of every player site the authority placed, for the view's rights block.</summary>
+    /// <summary>The building and owner of every player site the authority placed, for the view's rights block, and the
+    /// pitch and roll of its parts.</summary>
     public void Annotate(IEnumerable<BuildingView> views)
     {
         lock (gate)
@@ -132,6 +135,7 @@ public sealed class BuildingRequestAuthority
                 {
                     view.BuildingId = id;
                     view.OwnerId = buildings[id].Owner;
+                    (view.Pitch, view.Roll) = buildings[id].Angles.GetValueOrDefault(view.Id);
                 }
     }
 
@@ -147,12 +151,15 @@ public sealed class BuildingRequestAuthority
                 BuildingClientAction.Deliver or BuildingClientAction.CancelSite or BuildingClientAction.DemolishSite => buildingOfSite.GetValueOrDefault(request.Site),
                 _ => request.Building
             };
-            if (request.Action != BuildingClientAction.PlaceBlueprint && !(request.Action == BuildingClientAction.AttachComponent && buildingId == Guid.Empty))
+            // A part with neither building nor host starts a new building.
+            if (request.Action != BuildingClientAction.PlaceBlueprint
+                && !(request.Action == BuildingClientAction.AttachComponent && buildingId == Guid.Empty && request.Site == Guid.Empty))
             {
                 if (!buildings.TryGetValue(buildingId, out var building)) return request.Site != Guid.Empty ? "unknown_site" : "unknown_building";
                 bool builder = building.Builders.Any(b => b.Principal == player.Character);
-                // Builders may deliver to the building's sites; everything else is the owner's.
-                if (building.Owner != player.Character && !(builder && request.Action == BuildingClientAction.Deliver)) return "not_owner";
+                // Builders may deliver to the building's sites and attach parts to it; everything else is the owner's.
+                if (building.Owner != player.Character
+                    && !(builder && request.Action is BuildingClientAction.Deliver or BuildingClientAction.AttachComponent)) return "not_owner";
                 if (request.Site != Guid.Empty && !building.Sites.Contains(request.Site)) return "unknown_site";
                 string listed = request.Action switch
                 {
@@ -177,7 +184,14 @@ public sealed class BuildingRequestAuthority
             case BuildingClientAction.PlaceBlueprint:
             case BuildingClientAction.ExtendBlueprint:
             case BuildingClientAction.AttachComponent:
-                if (!world.PlacePlayerSite(player.Name, request.Worksite, new Vec3(request.X, request.Y, request.Z), request.Yaw, out var site, out var error))
+                // A part stands at its pose, beside and on the parts of its own building; its host must still stand.
+                List<Guid>? parts = null;
+                if (request.Action == BuildingClientAction.AttachComponent)
+                {
+                    if (request.Site != Guid.Empty && world.PlayerSites.All(s => s.Id != request.Site)) return "unknown_site";
+                    lock (gate) parts = buildings.TryGetValue(request.Building, out var joined) ? joined.Sites.ToList() : new List<Guid>();
+                }
+                if (!world.PlacePlayerSite(player.Name, request.Worksite, new Vec3(request.X, request.Y, request.Z), request.Yaw, parts, out var site, out var error))
                     return error;
                 lock (gate)
                 {
@@ -185,6 +199,7 @@ public sealed class BuildingRequestAuthority
                     if (!buildings.TryGetValue(id, out var building)) buildings[id] = building = new Building { Owner = player.Character };
                     building.Sites.Add(site);
                     buildingOfSite[site] = id;
+                    building.Angles[site] = (request.Pitch, request.Roll);
                 }
                 return "ok";
             case BuildingClientAction.Deliver:
@@ -200,6 +215,7 @@ public sealed class BuildingRequestAuthority
                 {
                     var building = buildings[buildingOfSite[request.Site]];
                     building.Sites.Remove(request.Site);
+                    building.Angles.Remove(request.Site);
                     building.Workers.Remove(request.Site);
                     buildingOfSite.Remove(request.Site);
                 }

@@ -33,6 +33,8 @@ public sealed partial class GameServer
     private readonly List<PlannerService> planners = new();
     private BuildingRequestAuthority buildingRequests = null!;
     private List<BlueprintOption> blueprints = new();
+    /// <summary>The construction modules of the host's catalog, which the view names for its parts.</summary>
+    private ConstructionModuleCatalog modules = null!;
     private long viewVersion = -1;
     private byte[] viewBytes = Array.Empty<byte>();
     private Guid firstSettlement;
@@ -57,6 +59,7 @@ public sealed partial class GameServer
         if (options.BusinessCentral != null) goap["bc"] = options.BusinessCentral;
         if (options.Journal != null) goap["journal"] = options.Journal;
         host = forever.Goap.Hosting.Program.StartHost(goap, log);
+        modules = forever.Goap.Hosting.Program.Definition(goap).ConstructionModules;
         // The items job crafts and gives to residents through the host's simulation thread.
         withAgents = work => host.Post(work);
         host.Post(world =>
@@ -148,7 +151,10 @@ public sealed partial class GameServer
     private static StateSyncOperation Despawn(Guid resident) => new()
         { Entity = resident, PacketType = (int)PacketType.DeSpawnNpc, DespawnType = -1, Payload = Proto.Serialize(resident) };
 
-    /// <summary>SettlementView 24: the view's settlements and sites, the blueprints, and the building rights of the player sites.</summary>
+    /// <summary>
+    /// SettlementView 24: the view's settlements and sites, the blueprints, the building rights of the player sites, and
+    /// the module catalog its parts are bound to (a fixed catalog has no client view: the client knows its modules).
+    /// </summary>
     private byte[] ViewBytes(AgentWorldView view)
     {
         if (view.Version == viewVersion) return viewBytes;
@@ -159,8 +165,14 @@ public sealed partial class GameServer
             var at = new Vec3d(resident.Position.X, resident.Position.Y, resident.Position.Z);
             residentMotion[resident.Id] = (at, residentMotion.TryGetValue(resident.Id, out var last) ? at - last.At : Vec3d.Zero);
         }
+        foreach (var part in view.Buildings.Where(b => modules.Modules.ContainsKey(b.WorksiteId)))
+            (part.CatalogId, part.CatalogHash) = (modules.Id, modules.Hash);
         return viewBytes = new SettlementViewPacket
-            { Settlements = view.Settlements, Buildings = view.Buildings, Blueprints = blueprints, BuildingRightsActive = true }.Serialize();
+        {
+            Settlements = view.Settlements, Buildings = view.Buildings, Blueprints = blueprints, BuildingRightsActive = true,
+            ModuleCatalogId = modules.Id, ModuleCatalogHash = modules.Hash,
+            ModuleCatalogs = modules.ToClientView() is { } catalog ? new() { catalog } : new()
+        }.Serialize();
     }
 
     /// <summary>A resident as the client shows it (type 2, GoapResident): upright, facing where it walked since the last view.</summary>
