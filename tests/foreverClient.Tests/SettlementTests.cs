@@ -94,6 +94,7 @@ public class SettlementTests
     [Fact]
     public void PartsAreOfferedAndAFloorAttachedToACompletedFoundationIsSeenByAnotherClient()
     {
+        string name = settlements.Settlement;
         using var uma = Enter("uma", out var umaId);
         using var vic = Enter("vic", out _);
         // The parts are offered with their costs and tools, bound to the module catalog the client knows.
@@ -103,13 +104,17 @@ public class SettlementTests
         Assert.Equal(("Wood=2;Boards=6", "PrimitiveStoneHammer", 4.0), (offered.Costs, offered.Tools, offered.Size.X));
 
         // A foundation is placed as a blueprint, delivered and completed.
-        var center = view.Settlements.First(s => s.Name == settlements.Settlement).Center;
+        var center = view.Settlements.First(s => s.Name == name).Center;
         BuildingView? foundation = null;
         foreach (var at in Around(center))
             if (Request(uma, BuildingClientAction.PlaceBlueprint, worksite: Foundation, at: at).Reason == "ok"
                 && GameWorld.Eventually(() => (foundation = Sites(uma, umaId).FirstOrDefault()) != null)) break;
-        Grant(uma, "uma", "Stone 8", "Boards 4", "PrimitiveStoneHammer 1");
-        Assert.Equal("ok", Request(uma, BuildingClientAction.Deliver, site: foundation!.Id).Reason);
+        // Its materials without its tool are refused, with the tools category.
+        Grant(uma, "uma", "Stone 8", "Boards 4");
+        Assert.Equal("missing_tools", Request(uma, BuildingClientAction.Deliver, site: foundation!.Id).Reason);
+        Assert.Equal(BuildingRefusalCategory.Tools, BuildingClientResultDetail.Decode(uma.Read(PacketType.BuildingResultDetail).PacketData).Category);
+        Grant(uma, "uma", "PrimitiveStoneHammer 1");
+        Assert.Equal("ok", Request(uma, BuildingClientAction.Deliver, site: foundation.Id).Reason);
         Assert.True(GameWorld.Eventually(() => Sites(uma, umaId).Single().Completed));
 
         // A floor on it, tilted as the client posed it, joins its building; the other client sees it there.
@@ -300,7 +305,6 @@ public class SettlementTests
         request.IssuedUtcTicks = DateTime.UtcNow.Ticks;
         return Answer(wire, request.Encode());
     }
-
 
     private static BuildingClientResult Request(Wire wire, BuildingClientAction action, string worksite = "", Vec3? at = null,
         Guid building = default, Guid site = default, Guid principal = default, Guid grant = default)

@@ -113,7 +113,8 @@ public sealed class BuildingRequestAuthority
     }
 
     /// <summary>
-    /// Deliver: the site's tools must be among what the player carries (held, not spent); what its
+    /// Deliver: the site's tools (one of each tool's alternatives) must be among what the player
+    /// carries (held, not spent); what its
     /// backpack holds that the site still needs is held in the world, taken by the resource store
     /// under the request's id (a take is never made twice) and then delivered; a take the store
     /// refuses releases the hold.
@@ -128,7 +129,7 @@ public sealed class BuildingRequestAuthority
             var record = world.PlayerSites.FirstOrDefault(s => s.Id == request.Site);
             Dictionary<string, int> held = new();
             string refusal = record == null ? "unknown_site" : record.Completed ? "site_completed"
-                : !world.PlayerSiteTools(request.Site).All(tool => snapshot.Rows.Any(r => r.Quantity > 0 && string.Equals(r.ItemKey, tool, StringComparison.OrdinalIgnoreCase))) ? "missing_tools"
+                : !world.Catalog.Blueprints[record.WorksiteId].Tools.All(tool => snapshot.Rows.Any(r => r.Quantity > 0 && world.Catalog.Matches(tool, r.ItemKey))) ? "missing_tools"
                 : !world.HoldPlayerDelivery(request.Id, request.Site, backpack, out held) ? "missing_items" : "";
             if (refusal.Length > 0) { done(refusal); return; }
             Task.Run(() =>
