@@ -75,8 +75,8 @@ public class SettlementTests
         Assert.Equal((BuildingAccessStatus.Ok, piaId), (page.Status, page.Entries.Single().Principal));
         Assert.Equal("not_owner", Request(pia, BuildingClientAction.RemoveBuilder, building: site.BuildingId, principal: piaId, grant: page.Entries[0].Grant).Reason);
 
-        // A builder delivers what it carries: nothing is refused; what the site needs leaves the
-        // backpack, once, even when the delivery is sent again.
+        // A builder delivers what it carries: carrying nothing, it is refused; what the site needs
+        // leaves the backpack, once, even when the delivery is sent again.
         Assert.Equal("missing_items", Request(pia, BuildingClientAction.Deliver, site: site.Id).Reason);
         Assert.Equal(BuildingRefusalCategory.Materials, BuildingClientResultDetail.Decode(pia.Read(PacketType.BuildingResultDetail).PacketData).Category);
         Grant(pia, "pia", "Wood 7", "Stone 2");

@@ -114,10 +114,9 @@ public sealed class BuildingRequestAuthority
 
     /// <summary>
     /// Deliver: the site's tools (one of each tool's alternatives) must be among what the player
-    /// carries (held, not spent); what its
-    /// backpack holds that the site still needs is held in the world, taken by the resource store
-    /// under the request's id (a take is never made twice) and then delivered; a take the store
-    /// refuses releases the hold.
+    /// carries (held, not spent); what its backpack holds that the site still needs is held in the
+    /// world, taken by the resource store under the request's id (a take is never made twice) and
+    /// then delivered; a take the store refuses releases the hold.
     /// </summary>
     void Deliver(BuildingPlayer player, BuildingClientRequest request, Action<string> done)
     {
