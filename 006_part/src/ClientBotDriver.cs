@@ -1557,8 +1557,11 @@ public sealed class ClientBotDriver : MonoBehaviour
         }
         Vector3 aimPoint = root + up * 0.5f;
         LookRotation = Quaternion.LookRotation(ray, up);
-        if (input != null && input.CharacterCamera != null)
+        if (input != null && input.CharacterCamera != null) {
             input.CharacterCamera.PlanarDirection = ray;
+            // The view turns at once, so the aim below is seen along this ray, not the last candidate's.
+            input.CharacterCamera.UpdateWithInput(0f, 0f, Vector3.zero);
+        }
         Camera camera = Camera.main;
         Vector3 screen = camera != null ? camera.WorldToScreenPoint(aimPoint) : Vector3.zero;
         // An off-screen aim drops this candidate; the next pass probes a new one.

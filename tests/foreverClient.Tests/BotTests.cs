@@ -77,6 +77,18 @@ public class BotTests
         Assert.StartsWith("Motion jump frames=", result.GetProperty("Interactions")[0].GetString());
     }
 
+    [Fact]
+    public void TheRobotWithoutAPlanWalksAndPassesItsChecksFromTheSpawnOn()
+    {
+        using var account = world.Join("lars", "secret123", "Lars Tester");
+        account.Send("quit");
+        account.WaitForExit();
+        string report = Path.Combine(account.Home, "checks.json");
+        using (var robot = Robot(account, "lars", "-autoMoveSeconds", "2", "-autoReport", report))
+            Assert.Equal(0, robot.WaitForExit(120));
+        Assert.True(JsonDocument.Parse(File.ReadAllText(report)).RootElement.GetProperty("Passed").GetBoolean());
+    }
+
     /// <summary>The robot logging in as the account whose device key it is given (-clientIdentity), as the launcher starts a bot.</summary>
     private Player Robot(Player account, string name, params string[] options) => new(world.ClientArguments.Concat(new[]
     {

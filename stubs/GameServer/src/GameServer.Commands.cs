@@ -1,8 +1,9 @@
 // Stand-in for the game server: the chat commands that the client's own panels and its robot send.
 // /tp sets the player on the ground of 005's planet (geo: latitude and longitude in degrees, as
 // GlobeView's right click sends them; city: a settlement's centre; npc: beside a resident) and
-// tells its client with Teleport 23. /movement sets the movement panel's values over the movement
-// document (checked by 004's MovementSettingsCodec with RuntimeSupport's MotionTuning): a preview
+// tells its client with Teleport 23; a geo teleport is answered tp_committed, as the QA bots wait
+// for. /movement sets the movement panel's values over the movement document (checked by 004's
+// MovementSettingsCodec with RuntimeSupport's MotionTuning): a preview
 // steps that player alone on the server until it is reset and reaches its client as the settings
 // document movement.preview (002's SettingsAuthority.SendTransient); without "preview" the document
 // is kept beside the server key and handed to every player from the next start. /perms answers
@@ -79,6 +80,7 @@ public sealed partial class GameServer
         var at = player.State.Position;
         log($"[GameServer] session {session.Id}: {session.DisplayName} teleported ({form} {target}) to ({at.X:F1}, {at.Y:F1}, {at.Z:F1})");
         if (form == "npc") Reply(session, ServerReplyKeys.Format(ServerReplyKeys.NpcTeleported, ("npc", target)));
+        else if (form == "geo") Reply(session, "tp_committed");
     }
 
     /// <summary>An angle in degrees within ±limit, in radians; null when it is none.</summary>

@@ -89,13 +89,14 @@ public sealed partial class GameServer
         session.Send(PacketType.Permissions, Encoding.UTF8.GetBytes(permissions.Text(session.Account)));
     }
 
-    /// <summary>SpawnPlayer 8 (the Loading scene's request): the player appears on land and the others see it arrive.</summary>
+    /// <summary>SpawnPlayer 8 (the Loading scene's request): the player appears upright on land and the others see it arrive.</summary>
     private void OnSpawnRequest(Session session, NetworkPacket packet)
     {
         if (session.Character == Guid.Empty || session.InWorld) return;
         var direction = SpawnDirection();
         var position = terrain.SurfacePoint(direction) + direction * 1.0;
-        session.Player = new Player { State = MovementState.At(position) };
+        var state = MovementState.At(position);
+        session.Player = new Player { State = state, Rotation = Facing(state, Vec3d.Zero) };
         session.InWorld = true;
         var entity = Entity(session, 1);
         session.Send(PacketType.SpawnPlayer, Proto.Serialize(new SpawnObjectData
