@@ -96,7 +96,8 @@ public sealed partial class GameServer
         var direction = SpawnDirection();
         var position = terrain.SurfacePoint(direction) + direction * 1.0;
         var state = MovementState.At(position);
-        session.Player = new Player { State = state, Rotation = Facing(state, Vec3d.Zero) };
+        // Upright, facing back the way SpawnDirection stepped off the settlement's centre.
+        session.Player = new Player { State = state, Rotation = Facing(state, -MovementMath.AnyTangent(direction)) };
         session.InWorld = true;
         var entity = Entity(session, 1);
         session.Send(PacketType.SpawnPlayer, Proto.Serialize(new SpawnObjectData
