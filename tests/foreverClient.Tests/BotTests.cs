@@ -40,9 +40,7 @@ public class BotTests
     [Fact]
     public void AWalkBotPlaysItsProfileAndReportsIt()
     {
-        using var account = world.Join("jana", "secret123", "Jana Walker");
-        account.Send("quit");
-        account.WaitForExit();
+        using var account = LoggedOut("jana", "Jana Walker");
         string report = Path.Combine(account.Home, "walk.json");
         using (var bot = Robot(account, "jana", "-botProfile", "walk", "-botPlaySeconds", "5", "-autoReport", report))
             Assert.Equal(0, bot.WaitForExit(120));
@@ -61,9 +59,7 @@ public class BotTests
     [Fact]
     public void TheRobotWalksItsPlanAndReportsAFailedStepWithItsReason()
     {
-        using var account = world.Join("kira", "secret123", "Kira Tester");
-        account.Send("quit");
-        account.WaitForExit();
+        using var account = LoggedOut("kira", "Kira Tester");
         string plan = Path.Combine(account.Home, "plan.txt"), report = Path.Combine(account.Home, "robot.json");
         File.WriteAllLines(plan, new[] { "Hallo vom Roboter", "@motion reset", "@jump", "@wait 2", "@motion verify jump", "@motion verify roll" });
         int from = world.LineCount;
@@ -80,13 +76,20 @@ public class BotTests
     [Fact]
     public void TheRobotWithoutAPlanWalksAndPassesItsChecksFromTheSpawnOn()
     {
-        using var account = world.Join("lars", "secret123", "Lars Tester");
-        account.Send("quit");
-        account.WaitForExit();
+        using var account = LoggedOut("lars", "Lars Tester");
         string report = Path.Combine(account.Home, "checks.json");
         using (var robot = Robot(account, "lars", "-autoMoveSeconds", "2", "-autoReport", report))
             Assert.Equal(0, robot.WaitForExit(120));
         Assert.True(JsonDocument.Parse(File.ReadAllText(report)).RootElement.GetProperty("Passed").GetBoolean());
+    }
+
+    /// <summary>An account with its character, logged in once (its device key remembered) and quit again.</summary>
+    private Player LoggedOut(string name, string character)
+    {
+        var account = world.Join(name, "secret123", character);
+        account.Send("quit");
+        account.WaitForExit();
+        return account;
     }
 
     /// <summary>The robot logging in as the account whose device key it is given (-clientIdentity), as the launcher starts a bot.</summary>
