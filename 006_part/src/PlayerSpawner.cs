@@ -50,7 +50,7 @@ public static class PlayerSpawner
         cameraFollowPoint.transform.localPosition = Vector3.up * 0.75f;
 
         cc.Motor = ccGameObject.AddComponent<KinematicCharacterMotor>();
-        cc.Motor.SetCapsuleDimensions(0.5f, 2f, 0f);
+        cc.Motor.SetCapsuleDimensions(0.5f, 2f, 1f);
 
         var position = new Vector3(
             spawnObjectData.NetEntityData.positionX,

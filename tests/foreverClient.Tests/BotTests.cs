@@ -1,18 +1,24 @@
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using forever.Goap.Protocol;
+using forever.Movement;
+using forever.RuntimeSupport;
+using forever.Terrain;
+using static forever.Client.Tests.SettlementTests;
 
 namespace forever.Client.Tests;
 
 /// <summary>
 /// Bots and the acceptance robot: the operator's bot command starts bot clients on a player's client
 /// (or is refused there), a bot plays its profile, the robot walks its plan; each ends with its report.
+/// The world founds settlements, on whose land players build.
 /// </summary>
-[Collection("world")]
+[Collection("bc-world")]
 public class BotTests
 {
     private readonly GameWorld world;
 
-    public BotTests(GameWorld world) => this.world = world;
+    public BotTests(BusinessCentralWorld settlements) => world = settlements.World;
 
     [Fact]
     public void ABotCommandStartsBotsThatLogInAndPlayUntilTheStopCommand()
@@ -79,6 +85,50 @@ public class BotTests
         using var account = LoggedOut("lars", "Lars Tester");
         string report = Path.Combine(account.Home, "checks.json");
         using (var robot = Robot(account, "lars", "-autoMoveSeconds", "2", "-autoReport", report))
+            Assert.Equal(0, robot.WaitForExit(120));
+        Assert.True(JsonDocument.Parse(File.ReadAllText(report)).RootElement.GetProperty("Passed").GetBoolean());
+    }
+
+    [Fact]
+    public void TheBuildersRobotWalksOntoItsFinishedFloorAndIsStoppedByItsWall()
+    {
+        using var account = LoggedOut("mara", "Mara Builder");
+        // A foundation, a floor on it and a wall on the floor's edge, built and completed over the wire.
+        using (var mara = Enter(world.Server.Port, "mara", out var owner))
+        {
+            Grant(world.Server.Port, mara, "mara", "PrimitiveStoneHammer 1", "Stone 8", "Boards 16", "Wood 4");
+            // A step rises 0.4 m at most: the foundation starts a building posed 0.45 m into level ground (as the client's
+            // component mode sends a fitted one), so the floor's top stands 0.25 m above it; the wall stands on the floor's edge.
+            var terrain = new PlanetTerrain(new WorldParameters { Seed = 0, Radius = 30000 });
+            Vec3d Ground(Vec3 at, double along) => MovementSolid.TryUpright(new Vec3d(at.X, at.Y, at.Z), new Vec3d(at.X, at.Y, at.Z), 0,
+                new Vec3d(0, 0, along), new Vec3d(1, 1, 1), out var edge) ? terrain.SurfacePoint(edge.Center.Normalized()) : Vec3d.Zero;
+            BuildingView? foundation = null;
+            foreach (var at in Around(View(mara).Settlements.First().Center))
+            {
+                var ground = Ground(at, 0);
+                var sunk = ground - ground.Normalized() * .45;
+                if (new[] { -2.0, 2.0 }.All(z => Math.Abs(Ground(at, z).Length - ground.Length) < .1) && Attach(mara, Guid.Empty, Guid.Empty, new Vec3(sunk.X, sunk.Y, sunk.Z), worksite: Foundation).Reason == "ok"
+                    && GameWorld.Eventually(() => (foundation = Sites(mara, owner).FirstOrDefault()) != null)) break;
+            }
+            BuildingView Completed(BuildingView part)
+            {
+                Assert.Equal("ok", Request(mara, BuildingClientAction.Deliver, site: part.Id).Reason);
+                Assert.True(GameWorld.Eventually(() => Sites(mara, owner).Single(s => s.Id == part.Id).Completed));
+                return part;
+            }
+            BuildingView Attached(BuildingView host, string worksite, Vec3d offset)
+            {
+                Assert.True(MovementSolid.TryUpright(new Vec3d(host.Position.X, host.Position.Y, host.Position.Z), new Vec3d(host.Up.X, host.Up.Y, host.Up.Z),
+                    host.Yaw, offset + new Vec3d(0, host.Size.Y, 0), new Vec3d(1, 1, 1), out var at));
+                Assert.Equal("ok", Attach(mara, host.BuildingId, host.Id, new Vec3(at.Center.X, at.Center.Y, at.Center.Z), worksite: worksite).Reason);
+                BuildingView? part = null;
+                Assert.True(GameWorld.Eventually(() => (part = Sites(mara, owner).FirstOrDefault(s => s.WorksiteId == worksite)) != null));
+                return Completed(part!);
+            }
+            Attached(Attached(Completed(foundation!), Floor, Vec3d.Zero), Wall, new Vec3d(0, 0, 1.9));
+        }
+        string report = Path.Combine(account.Home, "qawalk.json");
+        using (var robot = Robot(account, "mara", "-botProfile", "qawalk", "-botPlaySeconds", "200", "-autoReport", report))
             Assert.Equal(0, robot.WaitForExit(120));
         Assert.True(JsonDocument.Parse(File.ReadAllText(report)).RootElement.GetProperty("Passed").GetBoolean());
     }

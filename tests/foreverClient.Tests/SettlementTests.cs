@@ -188,10 +188,12 @@ public class SettlementTests
         return CraftClientIntentResult.Decode(wire.Read(PacketType.CraftRequest).PacketData);
     }
 
+    private void Grant(Wire wire, string player, params string[] items) => Grant(World.Server.Port, wire, player, items);
+
     /// <summary>The admin grants the player items ("Wood 4"); each arrives in its backpack.</summary>
-    private void Grant(Wire wire, string player, params string[] items)
+    internal static void Grant(int port, Wire wire, string player, params string[] items)
     {
-        using var admin = Wire.Enter(World.Server.Port, "admin");
+        using var admin = Wire.Enter(port, "admin");
         foreach (string item in items)
         {
             admin.Say("/grant player:" + player + " " + item);
@@ -243,10 +245,12 @@ public class SettlementTests
         return new SQuaternion { X = (float)(axis.X / length), Y = (float)(axis.Y / length), Z = (float)(axis.Z / length), W = (float)(w / length) };
     }
 
+    private Wire Enter(string account, out Guid character) => Enter(World.Server.Port, account, out character);
+
     /// <summary>A wire client of the account in the world, and its character.</summary>
-    private Wire Enter(string account, out Guid character)
+    internal static Wire Enter(int port, string account, out Guid character)
     {
-        var wire = new Wire(World.Server.Port);
+        var wire = new Wire(port);
         wire.Login(new LoginRequest { Name = account, Password = "secret123", CharacterAction = "list" });
         Assert.True(wire.Login(new LoginRequest { Name = account, Password = "secret123" }).Ok);
         wire.Send(PacketType.SpawnPlayer, Array.Empty<byte>());
@@ -268,7 +272,7 @@ public class SettlementTests
     }
 
     /// <summary>The next settlement commit in the wire's live state.</summary>
-    private static SettlementViewPacket View(Wire wire)
+    internal static SettlementViewPacket View(Wire wire)
     {
         while (true)
             foreach (var operation in StateSyncBatch.Decode(wire.Read(PacketType.StateSync).PacketData).Operations)
@@ -276,7 +280,7 @@ public class SettlementTests
     }
 
     /// <summary>The player sites of an owner in the current view (a resync snapshot carries it at once).</summary>
-    private static List<BuildingView> Sites(Wire wire, Guid owner)
+    internal static List<BuildingView> Sites(Wire wire, Guid owner)
     {
         wire.Send(PacketType.StateResyncRequest, Array.Empty<byte>());
         while (true)
@@ -296,17 +300,17 @@ public class SettlementTests
 
     private static Guid Decode(byte[] request) => BuildingClientRequest.Decode(request).Id;
 
-    private const string Foundation = "construction.module.foundation.v1", Floor = "construction.module.floor.v1";
+    internal const string Foundation = "construction.module.foundation.v1", Floor = "construction.module.floor.v1", Wall = "construction.module.wall-solid.v1";
 
-    /// <summary>A floor attached to a host of a building (a new building without either), as the client's component mode sends it.</summary>
-    private static BuildingClientResult Attach(Wire wire, Guid building, Guid host, Vec3 at, double pitch = 0)
+    /// <summary>A floor (or another part) attached to a host of a building (a new building without either), as the client's component mode sends it.</summary>
+    internal static BuildingClientResult Attach(Wire wire, Guid building, Guid host, Vec3 at, double pitch = 0, string worksite = Floor)
     {
-        var request = new BuildingComponentDraft { Pitch = pitch }.Request(Guid.NewGuid(), Floor, building, host, at.X, at.Y, at.Z);
+        var request = new BuildingComponentDraft { Pitch = pitch }.Request(Guid.NewGuid(), worksite, building, host, at.X, at.Y, at.Z);
         request.IssuedUtcTicks = DateTime.UtcNow.Ticks;
         return Answer(wire, request.Encode());
     }
 
-    private static BuildingClientResult Request(Wire wire, BuildingClientAction action, string worksite = "", Vec3? at = null,
+    internal static BuildingClientResult Request(Wire wire, BuildingClientAction action, string worksite = "", Vec3? at = null,
         Guid building = default, Guid site = default, Guid principal = default, Guid grant = default)
         => Answer(wire, Encode(action, worksite, at, building, site, principal, grant));
 
@@ -336,7 +340,7 @@ public class SettlementTests
     }
 
     /// <summary>Points 40 to 160 m from the settlement's centre, in eight directions each.</summary>
-    private static IEnumerable<Vec3> Around(Vec3 center)
+    internal static IEnumerable<Vec3> Around(Vec3 center)
     {
         var up = new Vec3d(center.X, center.Y, center.Z);
         double radius = up.Length;

@@ -169,6 +169,8 @@ public sealed partial class GameServer
         }
         foreach (var part in view.Buildings.Where(b => modules.Modules.ContainsKey(b.WorksiteId)))
             (part.CatalogId, part.CatalogHash) = (modules.Id, modules.Hash);
+        // The players walk on and against the finished parts from the view the clients are sent.
+        movementWorld.Replace(StructureSolids(view.Buildings));
         return viewBytes = new SettlementViewPacket
         {
             Settlements = view.Settlements, Buildings = view.Buildings, Blueprints = blueprints, BuildingRightsActive = true,
@@ -176,6 +178,39 @@ public sealed partial class GameServer
             ModuleCatalogs = modules.ToClientView() is { } catalog ? new() { catalog } : new()
         }.Serialize();
     }
+
+    /// <summary>
+    /// The solids of the finished parts as the client makes them (GoapClientView.PublishStructureSolids): a completed,
+    /// level part of the catalog gets each solid of its data module when none is rotated, else the foundation, the
+    /// floor and the solid wall one box of their size; the others get none.
+    /// </summary>
+    private List<MovementSolid> StructureSolids(List<BuildingView> parts)
+    {
+        var solids = new List<MovementSolid>();
+        foreach (var part in parts.Where(b => b.Completed && b.Pitch == 0f && b.Roll == 0f && modules.Modules.ContainsKey(b.WorksiteId)))
+        {
+            var (origin, up) = (new Vec3d(part.Position.X, part.Position.Y, part.Position.Z), new Vec3d(part.Up.X, part.Up.Y, part.Up.Z));
+            var module = modules.Modules[part.WorksiteId];
+            if (modules.IsDataDriven && module.Solids.All(s => s.RotationX == 0 && s.RotationY == 0 && s.RotationZ == 0 && s.RotationW == 1))
+            {
+                // All or nothing, as the client's.
+                var posed = new List<MovementSolid>();
+                foreach (var s in module.Solids)
+                    if (MovementSolid.TryUpright(origin, up, part.Yaw, new Vec3d(s.Center.X, s.Center.Y, s.Center.Z), new Vec3d(s.Size.X, s.Size.Y, s.Size.Z), out var solid))
+                        posed.Add(solid);
+                if (posed.Count == module.Solids.Count) solids.AddRange(posed);
+                continue;
+            }
+            var size = new Vec3d(part.Size.X, part.Size.Y, part.Size.Z);
+            if (SingleSolidModules.Contains(part.WorksiteId) && MovementSolid.TryUpright(origin, up, part.Yaw, new Vec3d(0, size.Y * 0.5, 0), size, out var box))
+                solids.Add(box);
+        }
+        return solids;
+    }
+
+    /// <summary>The modules the client stands on as one box of the part's size (ConstructionModuleVisuals.SingleSolidModules).</summary>
+    private static readonly HashSet<string> SingleSolidModules = new(StringComparer.Ordinal)
+        { "construction.module.foundation.v1", "construction.module.floor.v1", "construction.module.wall-solid.v1" };
 
     /// <summary>A resident as the client shows it (type 2, GoapResident): upright, facing where it walked since the last view.</summary>
     private NetEntityData Resident(ResidentView resident, Vec3d at, double sampleTime)

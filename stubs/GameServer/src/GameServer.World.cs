@@ -1,6 +1,7 @@
 // Stand-in for the game server: the world a player enters. The planet is 005's PlanetTerrain with
 // its hydrology and WorldClock; movement is 004's KinematicCharacterSolver over the
-// ProceduralMovementWorld (the code the client predicts with), stepped once per received input;
+// ProceduralMovementWorld and the finished parts' solids (the code the client predicts with),
+// stepped once per received input;
 // permissions come from 002's PermissionAuthority. Remote players, joins, leaves and the player's
 // own authoritative state reach each client as 009 StateSync batches.
 using System.Text;
@@ -37,7 +38,7 @@ public sealed partial class GameServer
     private VegetationScatter vegetation = null!;
     private WorldClock clock = null!;
     private KinematicCharacterSolver solver = null!;
-    private ProceduralMovementWorld movementWorld = null!;
+    private StructureMovementWorld movementWorld = null!;
     private string settingsJson = "";
     private Vec3d spawnDirection;
     private double sinceWorldTime;
@@ -62,7 +63,7 @@ public sealed partial class GameServer
         terrain.AttachHydrology(hydrology, StandingWater.LoadOrBuild(terrain, hydrology, cache, line => log("[Hydrology] " + line)));
         vegetation = new VegetationScatter(terrain, details.Catalog);
         clock = new WorldClock { ElapsedHours = options.Hours };
-        solver = new KinematicCharacterSolver(MovementSettingsCodec.Parse(settingsJson), movementWorld = new ProceduralMovementWorld(vegetation));
+        solver = new KinematicCharacterSolver(MovementSettingsCodec.Parse(settingsJson), movementWorld = new StructureMovementWorld(new ProceduralMovementWorld(vegetation)));
         // Players arrive on land near longitude 0, where the first settlement is founded.
         spawnDirection = terrain.FindLandDirection(new Vec3d(0, 0, 1));
         generation = DateTime.UtcNow.Ticks;
