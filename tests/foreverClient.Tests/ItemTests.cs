@@ -1,5 +1,6 @@
 using forever.Goap.Authority;
 using forever.Goap.Protocol;
+using forever.Movement;
 using forever.Networking.Equipment;
 using forever.Networking.Inventory;
 using forever.Networking.NetworkPacket;
@@ -174,6 +175,13 @@ public class ItemTests
         Assert.True(GameWorld.Eventually(() => resources.LoadDeltasAsync(0, CancellationToken.None).GetAwaiter().GetResult().Any(d => d.Id == plant.Id && d.IsPlanted)));
         using var late = world.Join("lena", "secret123", "Lena Late");
         late.WaitFor("Resource deltas received: 2 (replaceAll=True)", 30);
+        // The plant stands where players arrive, so the next one arrives clear of it.
+        var planted = resources.LoadDeltasAsync(0, CancellationToken.None).GetAwaiter().GetResult().Single(d => d.Id == plant.Id);
+        using var arriving = ProtocolTests.Wire.Enter(world.Server.Port, "lenz");
+        var stands = arriving.State(0).Position;
+        var apart = new Vec3d(stands.X - planted.PositionX, stands.Y - planted.PositionY, stands.Z - planted.PositionZ);
+        Assert.True(MovementMath.Tangent(apart, new Vec3d(planted.PositionX, planted.PositionY, planted.PositionZ).Normalized()).Length
+            >= vegetation.Catalog[species].ColliderRadius + MovementSettingsCodec.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "PlayerSettings.json"))).BodyRadius);
     }
 
     [Fact]

@@ -86,13 +86,29 @@ public sealed partial class GameServer
         host?.Stop(true);
     }
 
-    /// <summary>Players arrive beside the first settlement once the host has founded it, else where the world puts them.</summary>
+    /// <summary>
+    /// Players arrive beside the first settlement once the host has founded it (20 m off its centre; where a
+    /// tree, a rock or a finished part stands there, the nearest free metre to either side), else where the
+    /// world puts them.
+    /// </summary>
     private Vec3d SpawnDirection()
     {
         var center = host?.LatestView?.Settlements.FirstOrDefault()?.Center;
         if (center is not { } c) return spawnDirection;
         var up = new Vec3d(c.X, c.Y, c.Z).Normalized();
-        return (up + MovementMath.AnyTangent(up) * (20.0 / terrain.Radius)).Normalized();
+        var along = MovementMath.AnyTangent(up);
+        Vec3d At(int metres) => (up + (along * 20.0 + Vec3d.Cross(up, along) * metres) * (1 / terrain.Radius)).Normalized();
+        int aside = 0;
+        while (Math.Abs(aside) < 20 && !Clear(terrain.SurfacePoint(At(aside)))) aside = aside > 0 ? -aside : 1 - aside;
+        return At(aside);
+    }
+
+    /// <summary>Whether a body stands free at the point: no tree or rock, no finished part within its radius.</summary>
+    private bool Clear(Vec3d point)
+    {
+        var solids = new List<MovementSolid>();
+        movementWorld.Solids(point, solver.Settings.BodyRadius, solids);
+        return solids.Count == 0 && vegetation.IsClear(point, solver.Settings.BodyRadius);
     }
 
     /// <summary>Each second: the players' positions to the host; the dashboard and an inspection of what is near to each player.</summary>

@@ -45,7 +45,9 @@ internal static class Program
         {
             foreach (var key in release) Release(key);
             release.Clear();
-            while (commands.TryDequeue(out var line)) Run(line, release);
+            // One command a frame, as a player's hands act one thing after another: a long frame does not merge
+            // a held key, the key pressed with it and its release into one.
+            if (commands.TryDequeue(out var line)) Run(line, release);
             double now = clock.Elapsed.TotalSeconds;
             Engine.Frame((float)Math.Max(now - last, 1e-4));
             last = now;
