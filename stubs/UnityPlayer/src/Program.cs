@@ -43,11 +43,13 @@ internal static class Program
         var release = new System.Collections.Generic.List<KeyCode>();
         while (!Engine.HasQuit)
         {
+            bool released = release.Count > 0;
             foreach (var key in release) Release(key);
             release.Clear();
-            // One command a frame, as a player's hands act one thing after another: a long frame does not merge
-            // a held key, the key pressed with it and its release into one.
-            if (commands.TryDequeue(out var line)) Run(line, release);
+            // One command a frame, and none in the frame a pressed key goes up, as a player's hands act one thing
+            // after another: a long frame does not merge a held key, the key pressed with it and its release into
+            // one, and what follows a key sees what the key did.
+            if (!released && commands.TryDequeue(out var line)) Run(line, release);
             double now = clock.Elapsed.TotalSeconds;
             Engine.Frame((float)Math.Max(now - last, 1e-4));
             last = now;
