@@ -53,7 +53,9 @@ public class StoredPanelTests
         Assert.Equal(1, Published().Revision);
         using (var admin = fresh.World.Join("admin", "secret123", "Ada Admin"))
         {
-            admin.WaitFor("[UserSettings] manifest:");
+            // As a player waits for the window's "noch abgeglichen" line to go: the documents the manifest asks
+            // for have come, so none of them arrives after the edit and takes its place.
+            admin.WaitFor("[UserSettings] ui from server");
             OpenSettings(admin);
             admin.Do("slide 70 " + Ui("field_of_view"), "click " + Ui("apply"));
             fresh.World.WaitFor("[UserSettings] admin/graphics stored");
