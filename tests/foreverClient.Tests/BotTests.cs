@@ -86,7 +86,10 @@ public class BotTests
         string report = Path.Combine(account.Home, "checks.json");
         using (var robot = Robot(account, "lars", "-autoMoveSeconds", "2", "-autoReport", report))
             Assert.Equal(0, robot.WaitForExit(120));
-        Assert.True(JsonDocument.Parse(File.ReadAllText(report)).RootElement.GetProperty("Passed").GetBoolean());
+        var checks = JsonDocument.Parse(File.ReadAllText(report)).RootElement;
+        Assert.True(checks.GetProperty("Passed").GetBoolean());
+        // The server steps each input as the client predicts it: no more than the few corrections of the arrival.
+        Assert.InRange(checks.GetProperty("Corrections").GetInt32(), 0, 3);
     }
 
     [Fact]

@@ -3,6 +3,7 @@ using forever.Goap.Agents;
 using forever.Goap.Hosting;
 using forever.Goap.Protocol;
 using forever.LiveState;
+using forever.Movement;
 using forever.Networking.NetworkPacket;
 using forever.Networking.Types;
 using forever.RuntimeSupport;
@@ -211,6 +212,8 @@ public class SettlementTests
     [Fact]
     public void AResidentAnswersInItsOwnWordsAndFromAfarSaysItIsTooFar()
     {
+        // The settlement is founded first: a player arrives beside it, among its residents.
+        _ = settlements.Settlement;
         using var wire = Enter("quinn", out _);
         var me = wire.State(0).Position;
         double Distance(NetEntityData r) => Math.Sqrt(Math.Pow(r.positionX - me.X, 2) + Math.Pow(r.positionY - me.Y, 2) + Math.Pow(r.positionZ - me.Z, 2));
@@ -230,7 +233,8 @@ public class SettlementTests
             var near = Residents(wire).OrderBy(Distance).First();
             if (Distance(near) < 10) return NpcSpeechKeys.TryParse(answer = Talk(wire, Guid.Parse(near.worldEntityId)), out _, out var said) && said[NpcSpeechKeys.Rule] != NpcSpeechKeys.TooFar;
             var toward = new Vec3d(near.positionX - me.X, near.positionY - me.Y, near.positionZ - me.Z).Normalized();
-            for (int i = 0; i < 15; i++) wire.Input(tick++, 1f, Facing(toward));
+            // It holds forward until the world's next tick brings the residents again (a second): one input a movement tick.
+            for (int i = 0; i < 1 / MovementPrediction.TickSeconds; i++) wire.Input(tick++, 1f, Facing(toward));
             me = wire.State(tick - 1).Position;
             return false;
         }, 90), answer);

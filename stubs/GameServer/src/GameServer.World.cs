@@ -1,7 +1,7 @@
 // Stand-in for the game server: the world a player enters. The planet is 005's PlanetTerrain with
 // its hydrology and WorldClock; movement is 004's KinematicCharacterSolver over the
 // ProceduralMovementWorld and the finished parts' solids (the code the client predicts with),
-// stepped once per received input;
+// stepped once per received input by the tick the client predicts with;
 // permissions come from 002's PermissionAuthority. Remote players, joins, leaves and the player's
 // own authoritative state reach each client as 009 StateSync batches.
 using System.Text;
@@ -30,7 +30,6 @@ public sealed class Player
 
 public sealed partial class GameServer
 {
-    private const double TickSeconds = 1.0 / 30.0;
     private const double WorldTimeSeconds = 10.0;
     private WorldParameters parameters = null!;
     private TerrainDetailsDocument details = null!;
@@ -125,7 +124,7 @@ public sealed partial class GameServer
             Jump = input.jumpDown, CrouchPressed = input.crouchDown, CrouchReleased = input.crouchUp,
             Prone = input.proneDown, Roll = input.rollDown
         };
-        (player.Movement ?? solver).Step(ref player.State, in step, TickSeconds);
+        (player.Movement ?? solver).Step(ref player.State, in step, MovementPrediction.TickSeconds);
         player.State.LastTick = input.Tick;
         player.Rotation = Facing(player.State, step.CameraForward);
         SendLiveState(session, false);
