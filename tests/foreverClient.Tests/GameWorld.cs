@@ -65,6 +65,8 @@ public sealed class GameWorld : IDisposable
         int from = LineCount;
         player.Do("type UsernameInput " + account, "type PasswordInput " + password, "click btnLogin");
         WaitFor($"login '{account}' action 'list' -> roster", 60, from);
+        // The server logs the roster before it sends it, so the roster is looked at once it is on screen.
+        WorldTests.WaitForScreen(player, "Charakterauswahl");
         if (!player.Screen(character).Contains(character))
         {
             from = LineCount;
