@@ -20,10 +20,21 @@ namespace forever.Goap.Agents
                     if (r.Task?.Kind == "construct" && r.Task.SiteId == site.Record.Id && r.Record.CarryAmount > 0
                         && r.Record.CarryKey.Length > 0 && FirstOpenCost(site, r.Record.CarryKey) == costIndex)
                         remaining -= r.Record.CarryAmount;
+            int[] taken = new int[site.Blueprint.Costs.Count];
             foreach (var load in playerLoads.Values)
                 if (load.Site == site.Record.Id)
                     foreach (KeyValuePair<string, int> item in load.Items)
-                        if (FirstOpenCost(site, item.Key) == costIndex) remaining -= item.Value;
+                    {
+                        // Held units spill across matching slots in order, as DeliverToPlayerSite does.
+                        int left = item.Value;
+                        for (int i = 0; i <= costIndex && left > 0; i++)
+                        {
+                            if (!catalog.Matches(site.Blueprint.Costs[i], item.Key)) continue;
+                            int amount = Math.Min(left, Math.Max(0, site.Blueprint.Costs[i].Amount - site.Record.Delivered[i] - taken[i]));
+                            taken[i] += amount; left -= amount;
+                            if (i == costIndex) remaining -= amount;
+                        }
+                    }
             // Carried and held amounts together can exceed what is missing, so the result is
             // clamped at zero.
             return Math.Max(0, remaining);
