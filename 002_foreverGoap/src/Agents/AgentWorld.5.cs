@@ -58,6 +58,7 @@ namespace forever.Goap.Agents
 
         private readonly Queue<Building> relocations = new Queue<Building>();
         private readonly HashSet<Guid> townMoveTried = new HashSet<Guid>();
+        private int relocationGeneration;
 
         public AgentWorld(AgentCatalog catalog, IWorldAdapter adapter, AgentWorldOptions options = null)
         {
@@ -129,6 +130,7 @@ namespace forever.Goap.Agents
                         "The persisted resident action-state set is invalid or contains duplicate command IDs.");
 
             relocations.Clear(); this.relocationRunning = false; townMoveTried.Clear();
+            this.relocationGeneration++;
             this.SettlementsRelocated = 0;
             SettlementsMovedOnLoad = 0; BuildingsQueuedOnLoad = 0; BuildingsRelocated = 0; BuildingRelocationsFailed = 0;
             // Centres are stored before reprojection so that buildings and residents keep their
@@ -360,8 +362,11 @@ namespace forever.Goap.Agents
             // The list includes this town's own current centre.
             var existing = settlements.Select(x => x.Record.Center).ToList();
             double minimum = options.SettlementSpacing;
+            int generation = this.relocationGeneration;
             adapter.FindSettlementSite(existing, minimum, this.Marshal<Vec3?>(center =>
             {
+                // A callback from a search started before the last load is ignored.
+                if (generation != this.relocationGeneration) return;
                 this.relocationRunning = false;
                 s.PlacementPending = false;
                 // The settlement may have been removed while the search ran, for example by a
@@ -395,9 +400,12 @@ namespace forever.Goap.Agents
                 // callback fires, so the while loop stops here rather than starting a second
                 // search.
                 relocationRunning = true; s.PlacementPending = true;
+                int generation = this.relocationGeneration;
                 adapter.FindBuildingSite(s.Record.Center, building.Radius, Math.Max(options.SettlementRadius, options.SettlementSpacing * .5), occupied,
                     this.Marshal<Vec3?>(site =>
                     {
+                        // A callback from a search started before the last load is ignored.
+                        if (generation != this.relocationGeneration) return;
                         this.relocationRunning = false;
                         s.PlacementPending = false;
                         // The first failure for a town moves the whole town to new land and keeps
