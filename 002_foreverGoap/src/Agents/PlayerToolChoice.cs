@@ -86,7 +86,7 @@ public sealed class InventoryCraftingCatalog
     }
     public List<CraftRecipe> Recipes() => recipes.Select(r => new CraftRecipe
     {
-        Id = r.Recipe.Id, Seconds = r.Recipe.Seconds,
+        Id = r.Recipe.Id, Seconds = (float)r.Seconds,
         Inputs = new(r.Recipe.Inputs, StringComparer.OrdinalIgnoreCase),
         Outputs = new(r.Recipe.Outputs, StringComparer.OrdinalIgnoreCase),
         Tools = new(r.Recipe.Tools), ToolOptions = r.Recipe.ToolOptions.Select(o => o.ToArray()).ToList()
