@@ -166,14 +166,14 @@ public sealed class AccountLoginService
             return deviceKeyId.Length > 0 && r.KeyId == deviceKeyId;
         }
     }
-    /// <summary>True for an unexpired preauthorisation that names a device key.</summary>
+    /// <summary>True for an unexpired bot reservation, which carries a public key.</summary>
     private bool HasBotPreauthorisation(string name)
     {
         lock (preauthorised)
         {
             if (!preauthorised.TryGetValue(name, out var r)) return false;
             if (r.Expires <= Clock()) { preauthorised.Remove(name); return false; }
-            return r.KeyId.Length > 0;
+            return r.PublicKey.Length > 0;
         }
     }
     public Func<string, Guid?>? LegacyCharacterIdResolver { get; set; }
