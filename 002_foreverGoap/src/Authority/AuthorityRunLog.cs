@@ -255,7 +255,12 @@ namespace forever.Goap.Authority {
           DuplicatePropertyNameHandling = DuplicatePropertyNameHandling.Error,
           CommentHandling = CommentHandling.Ignore
         };
-        token = JObject.Parse(value, settings);
+        // Date-like strings stay strings, so the canonical text does not depend on the time zone.
+        using (var reader = new JsonTextReader(new StringReader(value)) { DateParseHandling = DateParseHandling.None }) {
+          token = JObject.Load(reader, settings);
+          // Reading on makes trailing content after the object fail, as it did before.
+          while (reader.Read()) { }
+        }
       } catch (JsonException ex) {
         throw new ArgumentException("Configuration must be valid JSON.", name, ex);
       }
