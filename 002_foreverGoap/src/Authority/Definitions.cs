@@ -245,6 +245,9 @@ namespace forever.Goap.Authority
                 // goal.
                 if (value?.PendingRequest == null && value != null && value.Cursor == value.ActionIds.Count
                     && definition.Domain.IsGoalSatisfied(snapshot.Facts)) { journal.CompleteCycle(ct); return new ResidentMealStep("meal_confirmed", null, true); }
+                // Otherwise a finished plan is dropped, so a new one is made from this snapshot.
+                if (value?.PendingRequest == null && value != null && value.Cursor == value.ActionIds.Count)
+                { journal.ClearPlan(ct); executor = null; value = null; }
                 // The demand is journaled before it is sent, so a restart resends the same
                 // CommandId instead of a new one.
                 if (value == null && snapshot.Actor.Fed)
