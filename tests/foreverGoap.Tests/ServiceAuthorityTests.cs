@@ -124,6 +124,12 @@ public class ServiceAuthorityTests
         Assert.Equal(raster, snapshot.Terrain);
         Assert.Equal("Ost", snapshot.Markers.Single().Name);
         Assert.False(globe.Receive(peer, true, new byte[] { 2 }));
+        // A request that Clear drops leaves the peer free to ask again.
+        now = now.AddSeconds(1);
+        Assert.True(globe.Receive(peer, true, new byte[] { 0 }));
+        globe.Clear();
+        now = now.AddSeconds(1);
+        Assert.True(globe.Receive(peer, true, new byte[] { 0 }));
         Assert.Throws<InvalidDataException>(() => GlobeProtocol.Encode(new GlobeSnapshot { Terrain = new byte[5] }));
     }
 }

@@ -119,7 +119,11 @@ namespace forever.Goap.Authority
 
         public void Clear()
         {
-            while (requests.TryDequeue(out _)) { }
+            while (requests.TryDequeue(out var request))
+            {
+                var state = states.GetOrCreateValue(request.Peer);
+                lock (state) state.Pending = false;
+            }
         }
 
         private void Terrain(GlobeSnapshot snapshot, GlobeTerrainSource? available)
