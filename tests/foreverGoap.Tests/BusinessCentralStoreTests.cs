@@ -121,6 +121,20 @@ public class BusinessCentralStoreTests
         var refused = await resources.HarvestAsync(late, None);
         Assert.Equal((false, 1L, 1L), (refused.Succeeded, refused.SourceRevisionBefore, refused.SourceRevisionAfter));
         Assert.Equal(2, (await resources.ReadEquipmentAsync(container, Guid.Empty, None)).In(container).Single().Quantity);
+
+        // A batch that Stop cancels while it is being written is written by the final flush.
+        var writing = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        using var stopping = new ResourceDeltaWriter(async (batch, ct) =>
+        {
+            if (writing.TrySetResult()) await Task.Delay(Timeout.Infinite, ct);
+            return await resources.WriteDeltasAsync(batch, ct);
+        }, TimeSpan.Zero);
+        var seedling = Planted(2);
+        stopping.Start();
+        stopping.Create(seedling);
+        await writing.Task;
+        stopping.Stop(TimeSpan.FromSeconds(10));
+        Assert.Contains(seedling.Id, (await resources.LoadDeltasAsync(101, None)).Select(d => d.Id));
     }
 
     [Fact]

@@ -103,7 +103,12 @@ public sealed class ResourceDeltaWriter : IDisposable
             // Cancellation is rethrown only for this caller's token; any other exception counts as
             // a failed batch.
             try { results = await write(requests, ct).ConfigureAwait(false); }
-            catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
+            {
+                // A cancelled batch goes back to the queue unless a newer request replaced it.
+                lock (gate) foreach (var item in batch) queued.TryAdd(item.Id, item);
+                throw;
+            }
             catch (Exception ex)
             {
                 // When write throws, every request in the batch gets the same message.
@@ -132,28 +137,32 @@ public sealed class ResourceDeltaWriter : IDisposable
     public async Task FlushAsync(Guid id, CancellationToken ct)
     {
         Pending? mine;
-        lock (gate)
-        {
-            // Only this entity is taken out and written on its own, outside flushGate, so
-            // unrelated queued requests stay for the timer.
-            queued.TryGetValue(id, out mine);
-            if (mine is not null) queued.Remove(id);
-        }
-        if (mine is null)
-        {
-            // Nothing queued for this id; waiting on flushGate lets an in-flight batch that may
-            // hold it finish first.
-            await flushGate.WaitAsync(ct).ConfigureAwait(false);
-            flushGate.Release();
-            return;
-        }
+        // Waiting on flushGate first lets an in-flight batch that may hold an earlier request
+        // for this id finish before this entity is taken out.
+        await flushGate.WaitAsync(ct).ConfigureAwait(false);
         IReadOnlyList<string> results;
         try
         {
-            results = await write([(mine.Id, mine.Create!)], ct).ConfigureAwait(false);
+            lock (gate)
+            {
+                // Only this entity is taken out and written on its own, so
+                // unrelated queued requests stay for the timer.
+                queued.TryGetValue(id, out mine);
+                if (mine is not null) queued.Remove(id);
+            }
+            if (mine is null)
+            {
+                // Nothing queued for this id.
+                return;
+            }
+            try
+            {
+                results = await write([(mine.Id, mine.Create!)], ct).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
+            catch (Exception ex) { results = [ex.GetBaseException().Message]; }
         }
-        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
-        catch (Exception ex) { results = [ex.GetBaseException().Message]; }
+        finally { flushGate.Release(); }
         Interlocked.Increment(ref Batches);
         Interlocked.Increment(ref Sent);
         if (results.Count > 0 && !string.IsNullOrEmpty(results[0]))
