@@ -80,6 +80,7 @@ namespace forever.Goap.Authority
             groups.UnionWith(groupPermissions.Keys);
             // Memberships may reference a group created automatically, without explicit grants.
             if (defaultGroup != null) groups.Add(defaultGroup);
+            groups.UnionWith(playerGroups.Values.Where(g => g != null));
         }
 
         public IReadOnlyCollection<string> Groups => groups;
