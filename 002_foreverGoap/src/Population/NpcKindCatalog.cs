@@ -161,6 +161,10 @@ namespace forever.Goap.Population
 					{
 						kind.Visible = false;
 					}
+					if (catalog.Find(kind.Id) != null)
+					{
+						throw new FormatException("NPC kind '" + kind.Id + "': duplicate id.");
+					}
 					catalog.Kinds.Add(kind);
 				}
 			}
@@ -202,8 +206,8 @@ namespace forever.Goap.Population
 		// sum to the total when any kind has a weight, so the cap is exact.
 		public Dictionary<string, int> Distribute(int total)
 		{
-			// Ids are keyed case-insensitively. Two kinds whose ids differ only in case make
-			// ToDictionary throw, and Parse does not reject such duplicates.
+			// Ids are keyed case-insensitively. Parse rejects two kinds whose ids differ only in
+			// case, so the keys are unique.
 			Dictionary<string, int> result = Kinds.ToDictionary(delegate (NpcKind k) { return k.Id; }, delegate (NpcKind _) { return 0; }, StringComparer.OrdinalIgnoreCase);
 			double weightSum = Kinds.Sum(delegate (NpcKind k) { return k.Weight; });
 			// A zero or negative cap, or no weight at all, yields the all-zero map.
