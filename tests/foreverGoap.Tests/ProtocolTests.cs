@@ -109,6 +109,14 @@ public class ProtocolTests
         Assert.Equal((PlayerChainAction.Research, "Workbench"), (step.Action, step.WorksiteId));
         var plan = PlayerChainPlanner.Simulate("House", options, new Dictionary<string, int>(), harvestable, new List<string>(), false);
         Assert.Equal(PlayerChainAction.Place, plan[^1].Action);
+        // Four crafting levels down to a harvested resource are as reachable as Item plans them.
+        var chain = new List<BlueprintOption>
+        {
+            new() { WorksiteId = "Workbench", Recipes = "a:wood=1>a=1@1|b:a=1>b=1@1|c:b=1>c=1@1|d:c=1>d=1@1" },
+            new() { WorksiteId = "Tower", Costs = "d=1" },
+        };
+        step = PlayerChainPlanner.Next("Tower", chain, new Dictionary<string, int>(), harvestable, new List<string> { "Workbench" }, false);
+        Assert.Equal((PlayerChainAction.Gather, "wood"), (step.Action, step.Item));
     }
 
     /// <summary>

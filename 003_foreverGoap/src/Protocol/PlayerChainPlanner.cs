@@ -143,7 +143,7 @@ namespace forever.Goap.Protocol
                 try
                 {
                     return options.Any(o => CraftRecipe.Parse(o.Recipes)
-                        .Any(r => r.Outputs.ContainsKey(item) && Usable(o, r, depth + 1)));
+                        .Any(r => r.Outputs.ContainsKey(item) && Usable(o, r, depth)));
                 }
                 finally { visiting.Remove(item); }
             }
