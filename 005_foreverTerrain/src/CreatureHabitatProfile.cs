@@ -46,7 +46,7 @@ namespace forever.Terrain
         {
             position = default(Vec3d);
             // Near-zero directions are refused before normalizing.
-            if (!Finite(radius) || radius <= 0 || !Finite(direction.Length) || direction.Length < .5) return false;
+            if (!Finite(radius) || radius <= 0 || !Finite(direction.Length) || direction.Length < 1e-9) return false;
             Vec3d axis = direction.Normalized();
             CreatureHabitat mode = spawning ? SpawnHabitat : Habitat;
             double altitude;
