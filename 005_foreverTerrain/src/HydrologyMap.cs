@@ -1027,6 +1027,29 @@ public sealed class HydrologyMap
         return $"hydrology-v{FormatVersion}-g2-{hash:x16}";
     }
 
+    /// <summary>Key suffix covering every setting that Build reads.</summary>
+    private static string SettingsKey(HydrologySettings settings)
+    {
+        ulong hash = 14695981039346656037UL;
+        double[] values =
+        {
+            settings.StraitCells, settings.StraitRadiusFactor,
+            settings.MarginalSeaArea, settings.MarginalSeaOceanShare,
+            settings.EnclosureRays, settings.EnclosureRadiusFactor,
+            settings.EnclosureThreshold, settings.EnclosureGrowThreshold,
+            settings.InlandSeaArea, settings.OceanicInlandSeaArea,
+            settings.OceanicInlandSeaMinDepth, settings.LargeLakeArea,
+            settings.MediumLakeArea, settings.PondArea,
+        };
+        foreach (double value in values)
+            foreach (byte b in BitConverter.GetBytes(value))
+            {
+                hash ^= b;
+                hash *= 1099511628211UL;
+            }
+        return $"-s{hash:x16}";
+    }
+
     /// <summary>
     /// Builds the map, or loads the exact same map from cacheDirectory when a
     /// previous run built it for the same planet.
@@ -1035,7 +1058,7 @@ public sealed class HydrologyMap
         HydrologySettings settings = null, CancellationToken cancellation = default,
         Action<string> log = null)
     {
-        string key = CacheKey(terrain.Parameters);
+        string key = CacheKey(terrain.Parameters) + (settings == null ? string.Empty : SettingsKey(settings));
         // A null or empty directory turns caching off.
         string path = string.IsNullOrEmpty(cacheDirectory) ? null : Path.Combine(cacheDirectory, key + ".bin");
 
