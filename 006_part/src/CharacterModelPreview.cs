@@ -397,7 +397,7 @@ public sealed class CharacterModelPreview : System.IDisposable
         {
             ReleaseDrag();
             focus = null;
-            zoom = 1f;
+            SetZoom(1f);
             if (current.type != EventType.Used) current.Use();
         }
     }
