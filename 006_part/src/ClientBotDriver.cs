@@ -435,7 +435,7 @@ public sealed class ClientBotDriver : MonoBehaviour
                     // right after it.
                     SetPhase(Phase.Harvest, now, ActionInterval);
                 } else if (now - phaseStartedAt > 25f || IsStuck(position, now)) {
-                    failedTargets.Add(targetId);
+                    failedTargets.Add(PositionKey(target));
                     StartWander(up, now, 4f);
                 }
                 break;
