@@ -90,6 +90,13 @@ public static class FloatingOriginScene
             for (var i = 0; i < transform.childCount; i++) Shift(transform.GetChild(i), delta, depth + 1);
             return;
         }
+        // Character motors and cameras below this transform already shifted themselves, so they
+        // are put back where their own shift left them after the transform moves.
+        var selfShifted = transform.GetComponentsInChildren<Transform>()
+            .Where(t => t.GetComponent<KinematicCharacterMotor>() != null || t.GetComponent<ExampleCharacterCamera>() != null)
+            .ToArray();
+        var positions = selfShifted.Select(t => t.position).ToArray();
         transform.position -= delta;
+        for (var i = 0; i < selfShifted.Length; i++) selfShifted[i].position = positions[i];
     }
 }
