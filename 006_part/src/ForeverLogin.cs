@@ -195,7 +195,7 @@ public class ForeverLogin : MonoBehaviour
     {
         // A pending request is left to finish through Complete. Only an idle selection screen
         // falls back when the connection drops.
-        if (roster != null && !waiting && !GameClient.IsConnected)
+        if (DoUpdate && roster != null && !waiting && !GameClient.IsConnected)
         {
             LeaveCharacterSelection();
             ShowStatus(ClientLogin.Describe("not_connected"), UiSeverity.Error);
