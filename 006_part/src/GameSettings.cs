@@ -58,8 +58,17 @@ public class GameSettings
             // The local file is only a diagnostic comparison.
         }
         // Structural comparison avoids false mismatches from serializer whitespace or field order.
-        bool localDiffers = localText != null
-            && !JsonUtility.ToJson(Parse(localText)).Equals(JsonUtility.ToJson(settings));
+        bool localDiffers;
+        try
+        {
+            localDiffers = localText != null
+                && !JsonUtility.ToJson(Parse(localText)).Equals(JsonUtility.ToJson(settings));
+        }
+        catch (System.Exception)
+        {
+            // A local file that cannot be parsed is reported as differing.
+            localDiffers = true;
+        }
         // Both are set together, so Shared and a default LoadFromJSON agree.
         serverJson = json;
         shared = settings;
