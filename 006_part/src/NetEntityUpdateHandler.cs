@@ -242,6 +242,8 @@ public static class NetEntityUpdateHandler
         // Seed pose so the proxy has something to hold until its first update. Confirmed stays
         // false, so that update replaces this seed.
         proxy.Snapshots.Add(new Snapshot { Time = MonotonicTime, Position = body.position, Rotation = body.rotation, Scale = transform.localScale });
+        if (npcs.TryGetValue(worldEntityId, out NpcProxy earlier) && earlier.Root != null && earlier.Root != transform)
+            UnityEngine.Object.Destroy(earlier.Root.gameObject);
         npcs[worldEntityId] = proxy;
 
         UnityLogger.Verbose($"[NetEntityUpdateHandler] Registered NPC proxy {worldEntityId}");
