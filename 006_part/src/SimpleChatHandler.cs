@@ -63,8 +63,9 @@ public class SimpleChatHandler : MonoBehaviour {
   }
 
   void Update() {
-    // Enter opens the input only while no other panel or dialog holds the keyboard.
-    if (showChatInput || BuildingRequestClient.IsResultDialogOpen || AnimationPreviewPanel.IsOpen || ConsoleController.IsOpen || FeedbackPanel.IsOpen ||
+    // Enter opens the input only during play and while no other panel or dialog holds the keyboard.
+    if (showChatInput || UnitySceneManager.GameState != ForeverGameState.Play ||
+        BuildingRequestClient.IsResultDialogOpen || AnimationPreviewPanel.IsOpen || ConsoleController.IsOpen || FeedbackPanel.IsOpen ||
         FeedbackHistoryPanel.IsOpen) return;
     if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter)) {
       ClientInputFocus.PrepareModalSwitch(true);
