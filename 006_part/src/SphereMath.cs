@@ -55,7 +55,7 @@ public static class SphereMath
         AzimuthAngle(fromPosition, toPosition, out azimuthAngle);
 
         // The rotation is about the world y axis only, applied to the unit from-direction.
-        return Quaternion.Euler(0, azimuthAngle * Mathf.Rad2Deg, 0) * fromPosition.normalized;
+        return Quaternion.Euler(0, -azimuthAngle * Mathf.Rad2Deg, 0) * fromPosition.normalized;
     }
 
     public static void SurfaceProjectionDirectionTo(Vector3 fromPosition, Vector3 toPosition, ref Vector3 direction)
@@ -63,7 +63,7 @@ public static class SphereMath
         float azimuthAngle;
         AzimuthAngle(fromPosition, toPosition, out azimuthAngle);
 
-        direction = Quaternion.Euler(0, azimuthAngle * Mathf.Rad2Deg, 0) * fromPosition.normalized;
+        direction = Quaternion.Euler(0, -azimuthAngle * Mathf.Rad2Deg, 0) * fromPosition.normalized;
     }
 
     public static Vector3 PerpendicularVectorDirectionTo(Vector3 fromPosition, Vector3 toPosition)
@@ -81,7 +81,7 @@ public static class SphereMath
 
     public static void GreatCircleDirectionTo(Vector3 fromPosition, Vector3 toPosition, ref Vector3 direction)
     {
-        direction = CalculatePerpendicularVector(fromPosition, toPosition).normalized;
+        direction = Vector3.Cross(CalculatePerpendicularVector(fromPosition, toPosition), fromPosition).normalized;
     }
 
     public static void DirectionTowards(Vector3 from, Vector3 to, ref Vector3 direction)
