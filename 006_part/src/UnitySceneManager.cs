@@ -106,6 +106,9 @@ public static class UnitySceneManager
                 SceneManager.LoadScene("Pause", LoadSceneMode.Additive);
                 break;
 
+            case ForeverGameState.None:
+                break;
+
             default:
                 // This throws after the session steps above have run, and GameState is left
                 // unchanged.
