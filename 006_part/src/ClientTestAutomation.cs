@@ -211,7 +211,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
     int warnings;
     string firstError;
 
-    // #881: the three-hour fast-forward probe. 3 h of in-game time is
+    // The three-hour fast-forward probe. 3 h of in-game time is
     // 3/24 = 12.5% of the 24-h day.
     const float FastForwardHours = 3f;
 
@@ -249,7 +249,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
     const float RemotePlayerReach = 6f;
     const float VisitSeconds = 2f;
 
-    // "/gather" fruit probe (#626): the first matching resource harvests
+    // "/gather" fruit probe: the first matching resource harvests
     // at the given cell, layer and instance index; the reply must be a clean
     // confirmation without a nearby-list fallback.
     ChunkKey harvestCell;
@@ -326,7 +326,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
     float maxSpawnRotationStep;
     float maxSpawnUpDeviation;
 
-    // #746: the two map probes. Globe motion: the web map must drag and
+    // The two map probes. Globe motion: the web map must drag and
     // rotate; the authority must not move and no unload may occur.
     Vector3? mapMovementStart;
     Vector3 mapAuthorityStart;
@@ -389,7 +389,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
     double globeLongitudeStart;
     int globeTextureBaseline;
 
-    // Physics motion acceptance (#812 reopen): roll must stay suppressed
+    // Physics motion acceptance: roll must stay suppressed
     // across forward/backward steps and across a jump's ground/jump/land
     // sequence, with position advancing along real motion.
     const float MaxFixtureReach = 7.5f;

@@ -297,7 +297,7 @@ public sealed class CommandLedger {
     /// expiry horizons merge by maximum and incoming session sequences are adopted. Returns an exact undo handle.</summary>
     public LedgerMerge MergeMigration(CommandLedgerSnapshot incoming, IEnumerable<EntityId> sessionEntities) =>
         MergeMigration(incoming, sessionEntities, false, null);
-    /// <summary>Budgeted merge (handoff Phase 2): when <paramref name="skipCovered"/> is true, final
+    /// <summary>Budgeted merge: when <paramref name="skipCovered"/> is true, final
     /// receipts inside the current horizon that fail the caller's pin predicate are skipped
     /// rather than retained. <paramref name="isPinned"/> must cover every retained receipt
     /// that needs its own record; an unpinned covered receipt is already representable by the
@@ -363,8 +363,8 @@ public sealed class CommandLedger {
         ExpiredUpToUtcTicks = priorHorizon;
         return merge;
     }
-    /// <summary>Restore the exact prior ledger state if a merge's authoritative step failed
-    /// (handoff Phase 2): removes only this merge's receipts and restores the observed sequences
+    /// <summary>Restore the exact prior ledger state if a merge's authoritative step failed:
+    /// removes only this merge's receipts and restores the observed sequences
     /// and expiry horizon.</summary>
     public void UndoMerge(LedgerMerge merge) {
         if (merge == null) throw new ArgumentNullException(nameof(merge));
@@ -398,7 +398,7 @@ public sealed class CommandLedger {
         return snapshot;
     }
     /// <summary>Export only receipts outside the donor's loss-free incremental base
-    /// (handoff Phase 2) plus every session sequence: the canonical base reconstructs the rest,
+    /// plus every session sequence: the canonical base reconstructs the rest,
     /// and pins plus pruning conventions keep donor receipt expiry and local pruning aligned.</summary>
     public CommandLedgerSnapshot ExportExcept(HashSet<CommandId> known) {
         // known filters receipts only; the horizon and all session sequences are still exported.
@@ -410,7 +410,7 @@ public sealed class CommandLedger {
         return snapshot;
     }
 
-    /// <summary>Export only receipts a scoped acceptance can consume (handoff Phase 2): final
+    /// <summary>Export only receipts a scoped acceptance can consume: final
     /// receipts whose actor or target is outside the accepted continuation's actor scope are
     /// omitted and counted, EXCEPT receipts the caller's retained predicate still needs as an
     /// independent record (e.g. pins for commands returned later). Session sequences and the
