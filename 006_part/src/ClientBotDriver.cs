@@ -1383,10 +1383,10 @@ public sealed class ClientBotDriver : MonoBehaviour
                 }
                 break;
             case 4: {
-                int now2 = EquipmentPanel.BackpackQuantity(task.Item);
-                if (now2 >= qaBaseline + task.Amount) {
+                int have = EquipmentPanel.BackpackQuantity(task.Item);
+                if (have >= qaBaseline + task.Amount) {
                     CraftingPanel.RunProbe(new[] { "close" }, out _);
-                    UnityEngine.Debug.Log(Tag + string.Format("qa_craft_completed recipe={0};item={1};have={2}", task.Key, task.Item, now2));
+                    UnityEngine.Debug.Log(Tag + string.Format("qa_craft_completed recipe={0};item={1};have={2}", task.Key, task.Item, have));
                     NextQaTask(now);
                 }
                 break;

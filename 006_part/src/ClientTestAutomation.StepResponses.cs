@@ -6,7 +6,7 @@ using forever.Networking.Types;
 
 using NetworkPacket = forever.Networking.NetworkPacket.NetworkPacket;
 
-using UnitySerializerDs = forever.Networking.Serializers.UnitySerializer;
+using forever.Networking.Serializers;
 
 using Object = UnityEngine.Object;
 
@@ -246,7 +246,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
 		if (this.step == Step.FruitPickup && packet.PacketType == (byte)PacketTypes.Log && this.fruitTarget.HasValue
 			&& this.fruitDrops < 7)
 		{
-			var fruitText = UnitySerializerDs.ToSString(packet.PacketData);
+			var fruitText = UnitySerializer.ToSString(packet.PacketData);
 			if (fruitText.StartsWith(BuildRejectPrefix) && fruitText.Contains("nicht im Blickfeld"))
 			{
 				this.rejectedFruit.Add(this.fruitTarget.Value);
@@ -262,7 +262,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
 		{
 			if (packet.PacketType == (byte)PacketTypes.Log)
 			{
-				var failure = UnitySerializerDs.ToSString(packet.PacketData);
+				var failure = UnitySerializer.ToSString(packet.PacketData);
 				if (failure.StartsWith(BuildRejectPrefix))
 				{
 					// The server's reach check can lag behind the client's position: wait briefly and try again.
@@ -283,7 +283,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
 		// The admin steps answer with a server log message.
 		if (this.step >= Step.AdminTime && packet.PacketType == (byte)PacketTypes.Log)
 		{
-			var reply = UnitySerializerDs.ToSString(packet.PacketData);
+			var reply = UnitySerializer.ToSString(packet.PacketData);
 			// Log lines that are not replies to the automation are ignored here.
 			if (!IsAutomationSystemReply(reply))
 			{
@@ -505,7 +505,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
 		{
 			case Step.Chat:
 				// Only an exact echo of the chat token counts.
-				return packet.PacketType == (byte)PacketTypes.Log && UnitySerializerDs.ToSString(packet.PacketData) == this.chatToken;
+				return packet.PacketType == (byte)PacketTypes.Log && UnitySerializer.ToSString(packet.PacketData) == this.chatToken;
 			case Step.BuildableAssets:
 				if (packet.PacketType != (byte)PacketTypes.BuildableAssets)
 				{
@@ -552,7 +552,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
 
 				if (packet.PacketType == (byte)PacketTypes.Log)
 				{
-					return UnitySerializerDs.ToSString(packet.PacketData).StartsWith(BuildRejectPrefix);
+					return UnitySerializer.ToSString(packet.PacketData).StartsWith(BuildRejectPrefix);
 				}
 
 				return false;
@@ -562,7 +562,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
 					return false;
 				}
 
-				var spawn = UnitySerializerDs.Deserialize<SpawnObjectData>(packet.PacketData);
+				var spawn = UnitySerializer.Deserialize<SpawnObjectData>(packet.PacketData);
 				var spawnPosition = new Vector3(spawn.NetEntityData.positionX, spawn.NetEntityData.positionY, spawn.NetEntityData.positionZ);
 				// Spawns of another asset, or more than 0.1 units from the build point, are
 				// ignored as unrelated.
@@ -582,7 +582,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
 
 				if (packet.PacketType == (byte)PacketTypes.Log)
 				{
-					return UnitySerializerDs.ToSString(packet.PacketData).StartsWith(BuildRejectPrefix);
+					return UnitySerializer.ToSString(packet.PacketData).StartsWith(BuildRejectPrefix);
 				}
 
 				return false;
@@ -590,14 +590,14 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
 				if (packet.PacketType == (byte)PacketTypes.DespawnGameObject)
 				{
 					// Only the despawn of the entity built earlier counts.
-					return UnitySerializerDs.Deserialize<Guid>(packet.PacketData) == this.builtEntityId;
+					return UnitySerializer.Deserialize<Guid>(packet.PacketData) == this.builtEntityId;
 				}
 
 				return false;
 			case Step.HarvestRejected:
 				if (packet.PacketType == (byte)PacketTypes.Log)
 				{
-					return UnitySerializerDs.ToSString(packet.PacketData).StartsWith(BuildRejectPrefix);
+					return UnitySerializer.ToSString(packet.PacketData).StartsWith(BuildRejectPrefix);
 				}
 
 				return false;
@@ -610,7 +610,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
 					return false;
 				}
 
-				var harvestText = UnitySerializerDs.ToSString(packet.PacketData);
+				var harvestText = UnitySerializer.ToSString(packet.PacketData);
 				if (!harvestText.StartsWith(HarvestPrefix))
 				{
 					return false;

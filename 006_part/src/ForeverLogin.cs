@@ -97,16 +97,16 @@ public class ForeverLogin : MonoBehaviour
         Font controlFont = usernameInput.textComponent.font;
 
         var toggleArgs = new UnityEngine.UI.DefaultControls.Resources();
-        GameObject toggleg = UnityEngine.UI.DefaultControls.CreateToggle(toggleArgs);
-        toggleg.name = "RememberToggle";
-        toggleg.transform.SetParent(usernameInput.transform.parent, false);
-        rememberToggle = toggleg.GetComponent<Toggle>();
+        GameObject toggleObject = UnityEngine.UI.DefaultControls.CreateToggle(toggleArgs);
+        toggleObject.name = "RememberToggle";
+        toggleObject.transform.SetParent(usernameInput.transform.parent, false);
+        rememberToggle = toggleObject.GetComponent<Toggle>();
         rememberToggle.isOn = true;
-        Text toggleLabel = toggleg.GetComponentInChildren<Text>();
+        Text toggleLabel = toggleObject.GetComponentInChildren<Text>();
         toggleLabel.font = controlFont;
         toggleLabel.text = "Gerät merken";
         toggleLabel.raycastTarget = true;
-        RectTransform toggleRect = toggleg.transform as RectTransform;
+        RectTransform toggleRect = toggleObject.transform as RectTransform;
         toggleRect.anchoredPosition = userRect.anchoredPosition - new Vector2(0f, 2f * step);
         toggleRect.sizeDelta = new Vector2(userRect.sizeDelta.x, 20f);
 

@@ -759,12 +759,12 @@ public static class GameClient
         return true;
     }
 
-    public static void RequestGmAddItemToInventoryMy(string containerId, string itemIdentitfier, int quantity)
+    public static void RequestGmAddItemToInventoryMy(string containerId, string itemIdentifier, int quantity)
     {
         NetworkPacket networkPacket = new NetworkPacket
         {
             PacketType = (int)PacketType.GmAddItemToInventoryMy,
-            PacketData = forever.Networking.Serializers.UnitySerializer.Serialize<StringStringInt>(new StringStringInt() { S1 = containerId, S2 = itemIdentitfier, I2 = quantity }),
+            PacketData = forever.Networking.Serializers.UnitySerializer.Serialize<StringStringInt>(new StringStringInt() { S1 = containerId, S2 = itemIdentifier, I2 = quantity }),
         };
         NetworkClient.Send(networkPacket);
         return;
@@ -880,7 +880,7 @@ public static class GameClient
         ClickToBuild.ToggleBuildMenu();
     }
     
-    private static void OpenCrafingMenu()
+    private static void OpenCraftingMenu()
     {
     }
 

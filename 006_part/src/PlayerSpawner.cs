@@ -146,9 +146,9 @@ public static class PlayerSpawner
         inputClient.CharacterCamera = characterCamera;
 
         // First-person hides the avatar body.
-        var visive = meshRoot.AddComponent<FirstPersonVisibility>();
-        visive.ViewCamera = characterCamera.Camera;
-        visive.Eye = cameraFollowPoint.transform;
+        var visibility = meshRoot.AddComponent<FirstPersonVisibility>();
+        visibility.ViewCamera = characterCamera.Camera;
+        visibility.Eye = cameraFollowPoint.transform;
         ccGameObject.AddComponent<SoundPlayer>();
 
         if (characterCamera.GetComponent<AudioListener>() == null)

@@ -96,7 +96,7 @@ public static class UnityQueuedObjectSpawner
     /// Despawns are queued rather than applied here, so they run through ProcessQueues over later
     /// calls. Entries still waiting for a prefab are not included.
     /// </summary>
-    public static void DeswawnAll()
+    public static void DespawnAll()
     {
         foreach (var key in Objects.Keys.ToList())
             operations.Enqueue((key, null, false));

@@ -875,10 +875,10 @@ namespace forever.Terrain.Unity {
             foreach (Vector4 source in tints) { tint += source; }
             // Batches always hold at least one instance, so there is no division by zero.
             tint /= tints.Length;
-            Color source2 = material.GetColor("_Color");
+            Color baseColor = material.GetColor("_Color");
             // The tints are averaged and multiply the material colour. For example, (1,0.5,1) and
             // (0.5,0.5,1) give (0.75,0.5,1).
-            block.SetColor("_Color", new Color(source2.r * tint.x, source2.g * tint.y, source2.b * tint.z, source2.a));
+            block.SetColor("_Color", new Color(baseColor.r * tint.x, baseColor.g * tint.y, baseColor.b * tint.z, baseColor.a));
         }
         /// <summary>
         /// Summing the absolute linear terms with the extents gives a box that contains the rotated

@@ -107,10 +107,10 @@ public sealed partial class AgentWorld
             if (produce)
             {
                 if (!loadedActionStates.ContainsKey(state.ActiveCommandId)) { FaultUnrecoverableAction(resident, "restore_action_state_missing"); return; }
-                string produceFault = InvalidProduceRestore(resident, state, out var recipe, out var site2);
+                string produceFault = InvalidProduceRestore(resident, state, out var recipe, out var produceSite);
                 if (produceFault != null) { FaultUnrecoverableAction(resident, "restore_invalid_produce_state:" + produceFault); return; }
                 var task = new TaskRun { CommandId = state.ActiveCommandId, UnitKey = state.UnitKey, Kind = "produce", Target = state.TaskTarget, SiteId = state.WorksiteId };
-                task.Routine = ProduceRoutine(resident, task, recipe, site2);
+                task.Routine = ProduceRoutine(resident, task, recipe, produceSite);
                 resident.Task = task;
                 resident.Activity = state.CurrentAction == "approach_worksite" ? "walking" : "producing";
                 continue;

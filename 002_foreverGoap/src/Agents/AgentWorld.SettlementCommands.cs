@@ -437,14 +437,14 @@ public sealed partial class AgentWorld {
   private double EmigrationPressure(Settlement s, int returning = 0) {
     // Returning residents count as adults with no home and no job. The total passed on also
     // includes children.
-    int n = returning, noHome = returning, idle = returning;
+    int adults = returning, noHome = returning, idle = returning;
     foreach (Resident r in s.Residents) {
       if (IsChild(r)) continue;
-      n++;
+      adults++;
       if (r.Record.HomeId == Guid.Empty) noHome++;
       if (r.Record.JobId.Length == 0) idle++;
     }
-    return catalog.Emigration.Pressure(s.Residents.Count + returning, options.PopulationCap, n, noHome, idle);
+    return catalog.Emigration.Pressure(s.Residents.Count + returning, options.PopulationCap, adults, noHome, idle);
   }
 
   private ArchetypeDef? ChooseArchetype(int donorResidents, int adults) {

@@ -50,7 +50,7 @@ internal static class ConstructionLegacySchema
             if (spawn != null) { var obj=Object(spawn); Allowed(obj,"clearanceMultiplier","depleteOnHarvest","enabled","initialResourceYield","maxWorldCount","minimumClearance","minimumFootprintRadius","placementAttempts"); Booleans(obj,"depleteOnHarvest","enabled"); Numbers(obj,"clearanceMultiplier","initialResourceYield","maxWorldCount","minimumClearance","minimumFootprintRadius","placementAttempts"); }
             // The id is required, non-empty and unique across all files. It is checked last, after
             // the field types.
-            var id2=worksite.Value<string>("id") ?? ""; if (id2.Length==0 || !ids.Add(id2)) throw new ArgumentException("construction_legacy_id_invalid");
+            var worksiteId=worksite.Value<string>("id") ?? ""; if (worksiteId.Length==0 || !ids.Add(worksiteId)) throw new ArgumentException("construction_legacy_id_invalid");
         }
         foreach (var blueprint in Objects(document["blueprints"]))
         {
@@ -59,7 +59,7 @@ internal static class ConstructionLegacySchema
             foreach (var tool in Objects(blueprint["requiredToolSelectors"])) Selector(tool);
             // worksiteKind may be missing or empty. When present it must be unique across files.
             // It is tracked apart from worksite ids, so it may equal one.
-            var id2=blueprint.Value<string>("worksiteKind") ?? ""; if (id2.Length!=0 && !blueprints.Add(id2)) throw new ArgumentException("construction_legacy_id_invalid");
+            var worksiteKind=blueprint.Value<string>("worksiteKind") ?? ""; if (worksiteKind.Length!=0 && !blueprints.Add(worksiteKind)) throw new ArgumentException("construction_legacy_id_invalid");
         }
     }
     private static void CheckDuplicates(string text)

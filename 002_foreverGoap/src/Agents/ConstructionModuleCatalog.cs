@@ -221,7 +221,7 @@ namespace forever.Goap.Agents
         /// Doubles are compared exactly and faces are compared in order, so reordering faces that
         /// are otherwise equal counts as a different shape.
         /// </summary>
-        private static bool SameShape(ConstructionModuleDefinition a, ConstructionModuleDefinition b) => a.Kind == b.Kind && a.Solids.Count == b.Solids.Count && a.Solids.Zip(b.Solids, (l, r) => l.Id == r.Id && Sc(l.Center, r.Center) && Sc(l.Size, r.Size) && l.RotationX == r.RotationX && l.RotationY == r.RotationY && l.RotationZ == r.RotationZ && l.RotationW == r.RotationW).All(v => v) && Faces(a.TerrainSupportFaces, b.TerrainSupportFaces) && Faces(a.ModuleSupportFaces, b.ModuleSupportFaces) && Faces(a.HostFaces, b.HostFaces);
+        private static bool SameShape(ConstructionModuleDefinition a, ConstructionModuleDefinition b) => a.Kind == b.Kind && a.Solids.Count == b.Solids.Count && a.Solids.Zip(b.Solids, (l, r) => l.Id == r.Id && SameVector(l.Center, r.Center) && SameVector(l.Size, r.Size) && l.RotationX == r.RotationX && l.RotationY == r.RotationY && l.RotationZ == r.RotationZ && l.RotationW == r.RotationW).All(v => v) && Faces(a.TerrainSupportFaces, b.TerrainSupportFaces) && Faces(a.ModuleSupportFaces, b.ModuleSupportFaces) && Faces(a.HostFaces, b.HostFaces);
         private static bool Faces(IReadOnlyList<ConstructionFace> x, IReadOnlyList<ConstructionFace> y) => x.Count == y.Count && x.Zip(y, (l, r) => l.Solid == r.Solid && l.Face == r.Face).All(v => v);
 
         /// <summary>Registers the modules as component-only worksites and their blueprints.</summary>
@@ -292,7 +292,7 @@ namespace forever.Goap.Agents
     /// </summary>
     private static double Number(JToken value) { if (value?.Type != JTokenType.Float && value?.Type != JTokenType.Integer) throw new ArgumentException("construction_catalog_field_invalid"); double v=value.Value<double>(); if (double.IsNaN(v) || double.IsInfinity(v)) throw new ArgumentException("construction_catalog_field_invalid"); return v; }
     private static forever.Goap.Protocol.Vec3 V(ConstructionVector v) => new forever.Goap.Protocol.Vec3(v.X, v.Y, v.Z);
-    private static bool Sc(ConstructionVector x, ConstructionVector y) => x.X == y.X && x.Y == y.Y && x.Z == y.Z;
+    private static bool SameVector(ConstructionVector x, ConstructionVector y) => x.X == y.X && x.Y == y.Y && x.Z == y.Z;
     private static ConstructionVector Vector(JToken value) { var a = ArrayValue(value,3,3); return new ConstructionVector(Number(a[0]),Number(a[1]),Number(a[2])); }
     private static string ComputeHash(JObject source) { using var sha = SHA256.Create(); return Hex(sha.ComputeHash(Encoding.UTF8.GetBytes(SerializeCanonical(source)))); }
     internal static string SerializeCanonical(JToken source) { using var writer = new StringWriter(CultureInfo.InvariantCulture); using (var json = new JsonTextWriter(writer)) { json.Formatting=Formatting.None; json.Culture=CultureInfo.InvariantCulture; WriteCanonical(source,json); json.Flush(); return writer.ToString(); } }

@@ -121,11 +121,11 @@ namespace forever.Goap.Authority
                 }
                 // A successful POST returns the receipt in its body. A failed POST with no stored
                 // command throws BusinessCentralApiException here.
-                ActionReceipt response2 = Receipt(await ReadResponseAsync(response).ConfigureAwait(false));
+                ActionReceipt receipt = Receipt(await ReadResponseAsync(response).ConfigureAwait(false));
                 // A receipt that does not match means the command id was reused for a different
                 // action.
-                RequireMatching(response2, request);
-                return response2;
+                RequireMatching(receipt, request);
+                return receipt;
             }
         }
 

@@ -216,10 +216,10 @@ public sealed class SettlementViewPacket
                 byId.Add(building.Id, building);
             }
             var seen = new HashSet<Guid>();
-            int count2 = AgentProtocol.ReadCount(r);
-            if (!packet.BuildingRightsActive || count2 > packet.Buildings.Count)
+            int mappingCount = AgentProtocol.ReadCount(r);
+            if (!packet.BuildingRightsActive || mappingCount > packet.Buildings.Count)
                 throw new InvalidDataException("Invalid building view suffix.");
-            for (int i = 0; i < count2; i++)
+            for (int i = 0; i < mappingCount; i++)
             {
                 Guid site = AgentProtocol.ReadGuid(r), building = AgentProtocol.ReadGuid(r), owner = AgentProtocol.ReadGuid(r);
                 // Site, building and owner must all be non-empty, the building id must differ from
@@ -240,16 +240,16 @@ public sealed class SettlementViewPacket
                 if (!ValidCatalog(id, hash)) throw new InvalidDataException("Invalid module catalog.");
             }
             packet.ModuleCatalogId = id; packet.ModuleCatalogHash = hash;
-            int count3 = AgentProtocol.ReadCount(r);
+            int catalogEntryCount = AgentProtocol.ReadCount(r);
             // An empty packet catalog counts only if at least one building entry follows. An empty
             // id with a non-empty hash already failed ValidCatalog.
-            if (count3 > packet.Buildings.Count || (count3 == 0 && id.Length == 0))
+            if (catalogEntryCount > packet.Buildings.Count || (catalogEntryCount == 0 && id.Length == 0))
                 throw new InvalidDataException("Invalid module catalog suffix.");
             // Building Ids are indexed only when entries follow, so empty or duplicate Ids are
             // rejected only then.
-            var byId = count3 > 0 ? IndexBuildings(packet.Buildings) : new Dictionary<Guid, BuildingView>();
+            var byId = catalogEntryCount > 0 ? IndexBuildings(packet.Buildings) : new Dictionary<Guid, BuildingView>();
             var seen = new HashSet<Guid>();
-            for (int i = 0; i < count3; i++)
+            for (int i = 0; i < catalogEntryCount; i++)
             {
                 var site = AgentProtocol.ReadGuid(r);
                 string itemId = r.ReadString(), itemHash = r.ReadString();
