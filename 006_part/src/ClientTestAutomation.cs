@@ -943,13 +943,13 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
 
     void ObserveAutomationPacket(NetworkPacket packet)
     {
-        if (packet.PacketType == (int)Packets.ChatMessage)
+        if (packet.PacketType == Packets.ChatMessage)
             ObserveAutomationChat(packet);
-        if (packet.PacketType == (int)Packets.ServerStopping)
+        if (packet.PacketType == Packets.ServerStopping)
         {
             lock (automationSyncGate) automationCursor.MarkStale();
         }
-        if (packet.PacketType == (int)Packets.StateSync)
+        if (packet.PacketType == Packets.StateSync)
         {
             // Batches are decoded and applied under the sync lock. Operations are fed back as
             // ordinary packets; the lock is re-entrant, so nested calls do not block. Malformed
@@ -970,16 +970,16 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
             }
             return;
         }
-        if (packet.PacketType == (int)Packets.TerrainEcologyData)
+        if (packet.PacketType == Packets.TerrainEcologyData)
             Interlocked.Increment(ref chunksReceived);
-        if (packet.PacketType == (int)Packets.TerrainChunkUnload)
+        if (packet.PacketType == Packets.TerrainChunkUnload)
             Interlocked.Increment(ref chunkUnloads);
-        if (packet.PacketType == (int)Packets.NpcUpdate)
+        if (packet.PacketType == Packets.NpcUpdate)
             Interlocked.Increment(ref npcUpdates);
         // The high-frequency projections would drown the queue.
-        if (packet.PacketType == (int)Packets.EntityMoved
-            || packet.PacketType == (int)Packets.NpcUpdate
-            || packet.PacketType == (int)Packets.TerrainEcologyData
+        if (packet.PacketType == Packets.EntityMoved
+            || packet.PacketType == Packets.NpcUpdate
+            || packet.PacketType == Packets.TerrainEcologyData
             || observedPackets.Count >= 4096) return;
         observedPackets.Enqueue(packet);
     }

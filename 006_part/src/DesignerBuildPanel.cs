@@ -259,8 +259,7 @@ public sealed class DesignerBuildPanel : MonoBehaviour {
     }
     void Request(bool save) {
         pending = true; sentAt = Time.unscaledTime; status = "equipment_pending";
-        var client = GameClient.NetworkClient;
-        client.Send(new NetworkPacket { PacketType = save ? 43 : 41,
+        GameClient.NetworkClient.Send(new NetworkPacket { PacketType = save ? 43 : 41,
             PacketData = SettingsSync.Encode(new[] { new SettingsDocumentData { Name = "designer_presets", Hash = hash ?? "", Content = save ? DesignerPlacement.Encode(presets) : null } }) });
     }
     /// <summary>

@@ -6,7 +6,7 @@ public static class SphereMath
     {
         v.Normalize();
         // A zero vector stays zero after Normalize, so f is 0 and the division gives NaN.
-        float f = (float)Mathf.Sqrt(v.x * v.x + v.y * v.y + v.z * v.z);
+        float f = Mathf.Sqrt(v.x * v.x + v.y * v.y + v.z * v.z);
         return new Vector3(v.x / f, v.y / f, v.z / f);
     }
 
@@ -134,7 +134,7 @@ public static class SphereMath
         // Atan, unlike Atan2, limits y to (-π/2, π/2). Acos returns NaN when |position.y| exceeds
         // sphereRadius.
         return new Vector2(
-            (float)Mathf.Acos(position.y / sphereRadius),
-            (float)Mathf.Atan(position.x / position.z));
+            Mathf.Acos(position.y / sphereRadius),
+            Mathf.Atan(position.x / position.z));
     }
 }

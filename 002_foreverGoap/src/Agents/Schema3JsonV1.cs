@@ -466,14 +466,12 @@ internal static partial class Schema3JsonV1
 
     private static JsonTextReader Reader(string text)
     {
-            // Date-like strings stay strings, so slicing and hashing see them as written.
-            var reader = new JsonTextReader(new StringReader(text)) { DateParseHandling = DateParseHandling.None };
-            return reader;
+        // Date-like strings stay strings, so slicing and hashing see them as written.
+        return new JsonTextReader(new StringReader(text)) { DateParseHandling = DateParseHandling.None };
     }
 
     private static JsonTextWriter Writer(TextWriter text)
     {
-            var writer = new JsonTextWriter(text) { Formatting = Formatting.None, Culture = CultureInfo.InvariantCulture };
-            return writer;
+        return new JsonTextWriter(text) { Formatting = Formatting.None, Culture = CultureInfo.InvariantCulture };
     }
     }
