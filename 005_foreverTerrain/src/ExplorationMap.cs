@@ -41,7 +41,7 @@ namespace forever.Terrain
         {
             // For radius 97000: 1.0515 * 97000 / 50 ≈ 2040, log2 ≈ 10.99, rounded to 11 and
             // clamped to 8. For radius 1000 the result is about 4.39, so 4.
-            double d = Math.Log(1.0514622242382672 * radius / TargetCellSize, 2.0);
+            double d = Math.Log(IcoSphere.BaseEdge * radius / TargetCellSize, 2.0);
             return Math.Max(MinDepth, Math.Min(MaxDepth, (int)Math.Round(d)));
         }
 

@@ -100,9 +100,9 @@ public sealed class HydrologyMap
     public int Neighbours(int cell, Span<int> result)
     {
         int n = 0;
-        for (int i = 0; i < 6; i++)
+        for (int i = 0; i < MaxNeighbours; i++)
         {
-            int other = neighbours[cell * 6 + i];
+            int other = neighbours[cell * MaxNeighbours + i];
             if (other < 0) break;
             result[n++] = other;
         }
@@ -345,7 +345,7 @@ public sealed class HydrologyMap
 
         position = new Vec3d[cells];
         area = new float[cells];
-        neighbours = new int[cells * 6];
+        neighbours = new int[cells * MaxNeighbours];
         for (int k = 0; k < neighbours.Length; k++) neighbours[k] = -1;
 
         // Accumulate flat triangle areas over the triangulation, then scale so
@@ -409,8 +409,8 @@ public sealed class HydrologyMap
 
     private void AddNeighbour(int cell, int other)
     {
-        int start = cell * 6;
-        for (int i = 0; i < 6; i++)
+        int start = cell * MaxNeighbours;
+        for (int i = 0; i < MaxNeighbours; i++)
         {
             int existing = neighbours[start + i];
             // An edge is reached from both triangles beside it, so a repeated link is ignored.
@@ -447,9 +447,9 @@ public sealed class HydrologyMap
         {
             bool water = IsWaterCell(i);
             double initial = double.PositiveInfinity;
-            for (int k = 0; k < 6; k++)
+            for (int k = 0; k < MaxNeighbours; k++)
             {
-                int other = neighbours[i * 6 + k];
+                int other = neighbours[i * MaxNeighbours + k];
                 if (other < 0) break;
                 // The shore is placed halfway along the chord to the nearest neighbour on the
                 // other side.
@@ -470,9 +470,9 @@ public sealed class HydrologyMap
             int cell = queue.Dequeue();
             queued[cell] = false;
             bool water = IsWaterCell(cell);
-            for (int k = 0; k < 6; k++)
+            for (int k = 0; k < MaxNeighbours; k++)
             {
-                int other = neighbours[cell * 6 + k];
+                int other = neighbours[cell * MaxNeighbours + k];
                 if (other < 0) break;
                 // Distance spreads only within the same side, so a path across land never shortens
                 // a water distance.
@@ -518,9 +518,9 @@ public sealed class HydrologyMap
             {
                 int cell = stack.Pop();
                 areaSum += area[cell];
-                for (int k = 0; k < 6; k++)
+                for (int k = 0; k < MaxNeighbours; k++)
                 {
-                    int other = neighbours[cell * 6 + k];
+                    int other = neighbours[cell * MaxNeighbours + k];
                     if (other < 0) break;
                     if (component[other] < 0 && IsWaterCell(other))
                     {
@@ -627,9 +627,9 @@ public sealed class HydrologyMap
             {
                 int current = stack.Pop();
                 areaSum += area[current];
-                for (int k = 0; k < 6; k++)
+                for (int k = 0; k < MaxNeighbours; k++)
                 {
-                    int other = neighbours[current * 6 + k];
+                    int other = neighbours[current * MaxNeighbours + k];
                     if (other < 0) break;
                     if (part[other] < 0 && body[other] == 0 && shoreDistance[other] >= peek)
                     {
@@ -676,9 +676,9 @@ public sealed class HydrologyMap
         while (query.Count > 0)
         {
             int cell = query.Dequeue();
-            for (int k = 0; k < 6; k++)
+            for (int k = 0; k < MaxNeighbours; k++)
             {
-                int other = neighbours[cell * 6 + k];
+                int other = neighbours[cell * MaxNeighbours + k];
                 if (other < 0) break;
                 if (labelled[other] < 0 && body[other] == 0)
                 {
@@ -727,9 +727,9 @@ public sealed class HydrologyMap
                 int cell = stack.Pop();
                 seeds.Add(cell);
                 areaSum += area[cell];
-                for (int k = 0; k < 6; k++)
+                for (int k = 0; k < MaxNeighbours; k++)
                 {
-                    int other = neighbours[cell * 6 + k];
+                    int other = neighbours[cell * MaxNeighbours + k];
                     if (other < 0) break;
                     if (part[other] == -1 && body[other] == 0
                         && enclosure[other] >= settings.EnclosureThreshold)
@@ -758,9 +758,9 @@ public sealed class HydrologyMap
         while (growQueue.Count > 0)
         {
             int cell = growQueue.Dequeue();
-            for (int k = 0; k < 6; k++)
+            for (int k = 0; k < MaxNeighbours; k++)
             {
-                int other = neighbours[cell * 6 + k];
+                int other = neighbours[cell * MaxNeighbours + k];
                 if (other < 0) break;
                 if (part[other] == -1 && body[other] == 0
                     && enclosure[other] >= settings.EnclosureGrowThreshold)
@@ -787,9 +787,9 @@ public sealed class HydrologyMap
             {
                 int cell = stack.Pop();
                 sum += area[cell];
-                for (int k = 0; k < 6; k++)
+                for (int k = 0; k < MaxNeighbours; k++)
                 {
-                    int other = neighbours[cell * 6 + k];
+                    int other = neighbours[cell * MaxNeighbours + k];
                     if (other < 0) break;
                     if (keep[other] < 0 && body[other] == 0 && part[other] <= 0)
                     {
@@ -814,9 +814,9 @@ public sealed class HydrologyMap
         while (growQueue.Count > 0)
         {
             int cell = growQueue.Dequeue();
-            for (int k = 0; k < 6; k++)
+            for (int k = 0; k < MaxNeighbours; k++)
             {
-                int other = neighbours[cell * 6 + k];
+                int other = neighbours[cell * MaxNeighbours + k];
                 if (other < 0) break;
                 if (part[other] < 0 && body[other] == 0)
                 {
@@ -948,9 +948,9 @@ public sealed class HydrologyMap
             if (plate[cell] < oceanicPlate.Length && oceanicPlate[plate[cell]]) oceanic[b] += a;
             weighted[b] += position[cell] * a;
 
-            for (int k = 0; k < 6; k++)
+            for (int k = 0; k < MaxNeighbours; k++)
             {
-                int other = neighbours[cell * 6 + k];
+                int other = neighbours[cell * MaxNeighbours + k];
                 if (other < 0) break;
                 if (body[other] < 0) edge[b] += Distance(cell, other) * circumference;
             }
@@ -978,9 +978,9 @@ public sealed class HydrologyMap
         {
             int ba = body[cell];
             if (ba < 0) continue;
-            for (int k = 0; k < 6; k++)
+            for (int k = 0; k < MaxNeighbours; k++)
             {
-                int other = neighbours[cell * 6 + k];
+                int other = neighbours[cell * MaxNeighbours + k];
                 if (other < 0) break;
                 int bb = body[other];
                 // This skips land, the same body and the reverse direction, so each pair is

@@ -441,7 +441,7 @@ public sealed class PlanetTerrain
 	public double Height(Vec3d direction)
 	{
 		var dir = direction.Normalized();
-		Span<RegionWeight> regions = stackalloc RegionWeight[8];
+		Span<RegionWeight> regions = stackalloc RegionWeight[SphereRegions.MaxBlendRegions];
 		return Evaluate(dir, regions, out _, out _, out _, out _, out _, out _, out _);
 	}
 
@@ -457,7 +457,7 @@ public sealed class PlanetTerrain
 	public TerrainSample Sample(Vec3d direction)
 	{
 		var dir = direction.Normalized();
-		Span<RegionWeight> regions = stackalloc RegionWeight[8];
+		Span<RegionWeight> regions = stackalloc RegionWeight[SphereRegions.MaxBlendRegions];
 		double elevation = Evaluate(dir, regions, out int count, out double continental, out double carve,
 			out int plate, out double uplift, out int volcano, out double volcanic);
 		var sample = new TerrainSample

@@ -329,6 +329,6 @@ namespace forever.Terrain
         public int Index;
 
         /// <summary>True for a fruit a player planted rather than one generated.</summary>
-        public bool IsPlanted => Index >= 1048576;
+        public bool IsPlanted => Index >= VegetationDelta.PlantedIndexBase;
     }
 }

@@ -317,7 +317,7 @@ namespace forever.Terrain
         {
             lock (sync)
             {
-                int next = 1048576;
+                int next = VegetationDelta.PlantedIndexBase;
                 if (cells.TryGetValue((cell, layer), out CellDeltas deltas))
                 {
                     foreach (int index in deltas.ByIndex.Keys) if (index >= next) next = index + 1;

@@ -427,14 +427,14 @@ public sealed class ClientBotDriver : MonoBehaviour
                     FindResource(position, now);
                 break;
             case Phase.Approach:
-                if (Steer(position, up, FloatingOrigin.ToLocal(target), 3.5f)) {
+                if (Steer(position, up, FloatingOrigin.ToLocal(target), HarvestDistance)) {
                     Stop();
                     GameClient.RequestDestroyWorldEntity(targetId);
                     UnityEngine.Debug.Log(Tag + "harvest " + targetId);
                     // nextActionAt is set to now when the wait ends, so the next search starts
                     // right after it.
                     SetPhase(Phase.Harvest, now, ActionInterval);
-                } else if (now - phaseStartedAt > 25f || IsStuck(position, now)) {
+                } else if (now - phaseStartedAt > ApproachTimeout || IsStuck(position, now)) {
                     failedTargets.Add(PositionKey(target));
                     StartWander(up, now, 4f);
                 }
@@ -464,7 +464,7 @@ public sealed class ClientBotDriver : MonoBehaviour
 
             case Phase.ToSite:
                 // Within 15 m and stuck for 3 s also counts as arrived.
-                if (Steer(position, up, FloatingOrigin.ToLocal(sitePosition), 6f) || NearEnough(position, FloatingOrigin.ToLocal(sitePosition), now)) {
+                if (Steer(position, up, FloatingOrigin.ToLocal(sitePosition), DeliverDistance) || NearEnough(position, FloatingOrigin.ToLocal(sitePosition), now)) {
                     Stop();
                     GameClient.RequestDeliverToSite(siteId.ToString());
                     UnityEngine.Debug.Log(Tag + "deliver " + siteId);

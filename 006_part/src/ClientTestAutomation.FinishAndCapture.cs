@@ -257,7 +257,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
         // Up to 8 rejected species are recorded. Each one clears liveStarted so the live step
         // starts over. Once 8 are recorded, a further not_harvestable falls through to the failure
         // check.
-        if (reply == "not_harvestable" && unharvestableSpecies.Count < 8)
+        if (reply == "not_harvestable" && unharvestableSpecies.Count < MaxUnharvestableSpecies)
         {
             unharvestableSpecies.Add(harvestSpecies);
             Debug.Log(Tag + "harvest_species_rejected species=" + harvestSpecies);

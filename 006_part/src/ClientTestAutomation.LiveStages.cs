@@ -291,7 +291,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour {
                 // Only replies in RetryableSiteReplies are retried. The post-increment allows
                 // attempts 0 to 5, six retries in all, each delayed 1.2 seconds of real time. Any
                 // other rejection ends the run.
-                if (RetryableSiteReplies.Contains(key) && liveSiteAttempts++ < 6) { liveStarted = false; liveNext = Time.realtimeSinceStartup + 1.2f; }
+                if (RetryableSiteReplies.Contains(key) && liveSiteAttempts++ < MaxLiveSiteAttempts) { liveStarted = false; liveNext = Time.realtimeSinceStartup + 1.2f; }
                 else Finish(false, "Live-State building_place rejected: " + key, current);
             };
             livePoll = current => FindObjectsOfType<GoapBuildingTarget>().Any(b => MatchesAutomationSite(b, liveSite, liveBlueprint.WorksiteId, false));

@@ -102,7 +102,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
         if (sessionVerifiedAt >= 0f)
         {
             // Hold briefly so the verification screenshot shows the menu backdrop.
-            if (Time.realtimeSinceStartup - sessionVerifiedAt >= 2f) Finish(true, "");
+            if (Time.realtimeSinceStartup - sessionVerifiedAt >= SessionEvidenceSeconds) Finish(true, "");
             return;
         }
         // Checked before the menu state, so the timeout also fires when the menu is never reached.
@@ -209,7 +209,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
         if (Time.realtimeSinceStartup - playEnteredAt - 2f < moveSeconds) return;
         moveFinished = true;
         // Measure only after settling, with a bound: check on every update until grounded.
-        landingDeadline = Time.realtimeSinceStartup + 3f;
+        landingDeadline = Time.realtimeSinceStartup + LandingSeconds;
         EvaluateMovement(input);
     }
 
@@ -228,7 +228,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
         Debug.Log(Tag + string.Format("move_finished position={0};distance={1:F2};radialDelta={2:F2};grounded={3}", current, movedDistance, radialDelta, onGround));
         // Only the first failing check is reported, and success does not finish the run here.
         string failure = movedDistance <= 0.5f ? "Movement below threshold."
-            : Mathf.Abs(radialDelta) > 3f ? string.Format("Character left the surface (radial delta {0:F2}).", radialDelta)
+            : Mathf.Abs(radialDelta) > MaxRadialDelta ? string.Format("Character left the surface (radial delta {0:F2}).", radialDelta)
             : !onGround ? "Character not grounded after movement." : "";
         if (failure.Length > 0) Finish(false, failure, input);
     }
@@ -237,7 +237,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
     {
         // Rotation is sampled only for 6 seconds after the character first appears. spawnSeenAt
         // stays negative until then.
-        if (spawnSeenAt >= 0f && Time.realtimeSinceStartup - spawnSeenAt > 6f) return;
+        if (spawnSeenAt >= 0f && Time.realtimeSinceStartup - spawnSeenAt > SpawnObservationSeconds) return;
         InputClient input = GameObject.FindObjectOfType<InputClient>();
         if (input == null || input.Character == null || input.Character.Motor == null) return;
         if (spawnSeenAt < 0f) spawnSeenAt = Time.realtimeSinceStartup;
@@ -343,7 +343,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
                 break;
             case ObserverStage.AwaitVisit:
                 // The visit stage needs the player within 6 units, not just present.
-                advance = RemotePlayerVisible(observePlayer, 6f, input);
+                advance = RemotePlayerVisible(observePlayer, RemotePlayerReach, input);
                 break;
             case ObserverStage.AwaitRemoval:
                 advance = !RemotePlayerVisible(observePlayer, float.MaxValue, input);
@@ -418,8 +418,8 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
             return;
         }
         float limit = step == Step.BuildableAssets ? 90f
-            : step == Step.GoapView ? 90f
-            : IsBusinessCentralStep(step) ? BusinessCentralStepTimeout : 15f;
+            : step == Step.GoapView ? GoapViewTimeout
+            : IsBusinessCentralStep(step) ? BusinessCentralStepTimeout : StepTimeout;
         if (Time.realtimeSinceStartup - stepStartedAt > limit)
         {
             interactionResults.Add(string.Format("{0}:timeout", step));
@@ -472,10 +472,10 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
             initial == InitialAuthorityState.TimedOut ? "No authoritative server state received." :
             input.Snaps > 0 ? string.Format("{0} prediction snaps (client and server diverged).", input.Snaps) :
             maxSpawnRotationStep > MaxSpawnRotationStep ? string.Format("Character rotated {0:F0} degrees in one frame after spawn ({1}).", maxSpawnRotationStep, spawnRotationNote) :
-            maxSpawnUpDeviation > 30f ? string.Format("Character up axis deviated {0:F0} degrees from the surface normal after spawn ({1}).", maxSpawnUpDeviation, spawnRotationNote) :
+            maxSpawnUpDeviation > MaxSpawnUpDeviation ? string.Format("Character up axis deviated {0:F0} degrees from the surface normal after spawn ({1}).", maxSpawnUpDeviation, spawnRotationNote) :
             expectedNpcs > 0 && NetEntityUpdateHandler.NpcCount < expectedNpcs ? string.Format("Only {0} of {1} NPCs are tracked by the client.", NetEntityUpdateHandler.NpcCount, expectedNpcs) :
             expectedNpcs > 0 && !npcRate.Ready ? string.Format("NPC update observation lasted only {0:F1}s (expected >= {1}).", npcRate.Seconds, NpcUpdateRateWindow.MinimumSeconds) :
-            expectedNpcs > 0 && NpcUpdatesPerSecond < 3f ? string.Format("Only {0:F1} NPC update packets/s (expected >= {1}).", NpcUpdatesPerSecond, 3f) :
+            expectedNpcs > 0 && NpcUpdatesPerSecond < MinNpcUpdatesPerSecond ? string.Format("Only {0:F1} NPC update packets/s (expected >= {1}).", NpcUpdatesPerSecond, MinNpcUpdatesPerSecond) :
             !MapManager.IsProcedural && movedDistance > MinDistanceForUnload && System.Threading.Volatile.Read(ref chunkUnloads) == 0 ? string.Format("Moved {0:F0} units but the server unloaded no terrain chunks.", movedDistance) :
             MapManager.IsProcedural && movedDistance > MinDistanceForUnload && TerrainColliders != null && TerrainColliders.Chunks.TotalBuilt <= TerrainColliders.Chunks.LoadedCount ? string.Format("Moved {0:F0} units but no terrain collider chunk was unloaded.", movedDistance) :
             MapManager.IsProcedural && MapManager.ProceduralView.Lod.ShownCount == 0 ? "No procedural terrain LOD chunk is visible." :

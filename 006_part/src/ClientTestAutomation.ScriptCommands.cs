@@ -25,16 +25,16 @@ public sealed partial class ClientTestAutomation : MonoBehaviour {
                 interactionResults.Add(suffix);
                 Debug.Log(Tag + suffix);
                 moderationProbe = null;
-                nextCommandAt = now + 2f;
+                nextCommandAt = now + CommandIntervalSeconds;
             } else if (now - moderationProbeStarted > 15f) Finish(false, "Moderation probe timed out: " + moderationProbe, input);
             return;
         }
         // An unset schedule makes the first command wait 2 s rather than run at once.
-        if (nextCommandAt <= 0f) nextCommandAt = now + 2f;
+        if (nextCommandAt <= 0f) nextCommandAt = now + CommandIntervalSeconds;
         if (now < nextCommandAt) return;
         // Rescheduling before dispatch gives every handled command a 2 s gap unless its branch
         // overrides it.
-        nextCommandAt = now + 2f;
+        nextCommandAt = now + CommandIntervalSeconds;
         if (commandsSent < autoCommands.Length) {
             // The index advances before the command runs. Every wait branch below undoes it with
             // commandsSent--, so the same command is retried every 0.25 s instead of being
@@ -109,7 +109,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour {
                 // failing.
                 if (CraftingPanel.HasPendingRequest || (craftArgs.Length == 1 && !CraftFixtureReady(craftArgs[0], input))) {
                     if (craftWaitStarted < 0f) craftWaitStarted = now;
-                    if (now - craftWaitStarted > 90f) { Finish(false, $"Crafting '{craftArgs[0]}' did not settle: site={craftFixtureSite};{CraftingPanel.DiagnosticSnapshot}", input); return; }
+                    if (now - craftWaitStarted > CraftFixtureTimeout) { Finish(false, $"Crafting '{craftArgs[0]}' did not settle: site={craftFixtureSite};{CraftingPanel.DiagnosticSnapshot}", input); return; }
                     commandsSent--; nextCommandAt = now + 0.25f; return;
                 }
                 craftWaitStarted = -1f;
@@ -148,7 +148,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour {
             if (command.StartsWith("@graphics ", StringComparison.Ordinal)) { var failure=ProbeGraphics(command.Substring(10)); if(failure!=null){Finish(false,"Graphics probe: "+failure,input);return;} return; }
             // The teardown count is recorded as a baseline so a later teardown can be told apart.
             // await-disconnect waits up to 90 s without asking to leave.
-            if (command == "@session leave" || command == "@session await-disconnect") { bool leave=command=="@session leave"; sessionLeaveTeardowns=ClientWorldSession.TeardownCount; sessionLeaveAt=now; sessionProbeTimeout=leave?SessionLeaveTimeout:90f; Debug.Log(Tag+(leave?"session_leave requested":"session_await_disconnect waiting")); if(leave)GameClient.LeaveSession(); return; }
+            if (command == "@session leave" || command == "@session await-disconnect") { bool leave=command=="@session leave"; sessionLeaveTeardowns=ClientWorldSession.TeardownCount; sessionLeaveAt=now; sessionProbeTimeout=leave?SessionLeaveTimeout:SessionAwaitDisconnectTimeout; Debug.Log(Tag+(leave?"session_leave requested":"session_await_disconnect waiting")); if(leave)GameClient.LeaveSession(); return; }
             // "ascend N" accepts 0 < N ≤ 10 seconds, parsed with the invariant culture, and needs
             // replicated flight. The next command waits until the ascent ends plus 2 s: "ascend 3"
             // at t=100 resumes at t=105. Verify actions only arm moderationProbe, which the top of

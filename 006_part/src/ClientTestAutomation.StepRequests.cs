@@ -109,7 +109,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
                 timeBefore = MapManager.Clock.ElapsedHours;
                 // The invariant culture keeps the number text independent of the machine locale;
                 // the formatted /tp commands below do the same.
-                SendAutomationChat(playerName + ": /time +" + 3f.ToString(CultureInfo.InvariantCulture));
+                SendAutomationChat(playerName + ": /time +" + FastForwardHours.ToString(CultureInfo.InvariantCulture));
                 break;
 
             case Step.AdminTeleport:
@@ -283,7 +283,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
                 foreach (var stale in GoapClientView.FindPlayerSites(
                     owner => owner != playerName &&
                         owner.StartsWith("tester", StringComparison.Ordinal),
-                    input.Character.Motor.TransientPosition, radius: 15f))
+                    input.Character.Motor.TransientPosition, radius: StaleSiteRadius))
                 {
                     staleSites.Enqueue(stale);
                 }
@@ -610,7 +610,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
         // there.
         var eye = position + FloatingOrigin.Up(position) * 1.6f;
         if (!view.Vegetation.FindNearest(
-            FloatingOrigin.ToWorld(position), 9d, layers,
+            FloatingOrigin.ToWorld(position), HarvestSearchRadius, layers,
             candidate =>
             {
                 var species = view.Vegetation.Catalog[(int)candidate.Species];

@@ -53,7 +53,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
 				// Passes once the clock has stopped fast-forwarding and has moved at least three
 				// hours, with 0.05 h of slack. For example, if timeBefore is 10.0, it passes from
 				// 12.95 on.
-				return MapManager.Clock != null && !MapManager.Clock.IsFastForwarding && MapManager.Clock.ElapsedHours >= this.timeBefore + 3.0 - 0.05;
+				return MapManager.Clock != null && !MapManager.Clock.IsFastForwarding && MapManager.Clock.ElapsedHours >= this.timeBefore + FastForwardHours - 0.05;
 			case Step.AdminTeleport:
 				// Comparing angles from the world origin checks the direction only, so the height
 				// the player lands at does not matter. On procedural maps a separate check
@@ -67,7 +67,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
 				return input.Teleports >= this.teleportsBefore + 2 && SurfaceOffset(position) > -1f
 					&& input.Character.Motor.GroundingStatus.IsStableOnGround;
 			case Step.AdminReturn:
-				return input.Teleports > this.teleportsBefore && Vector3.Distance(position, this.adminStart) < 3f
+				return input.Teleports > this.teleportsBefore && Vector3.Distance(position, this.adminStart) < TeleportPositionTolerance
 					&& input.Character.Motor.GroundingStatus.IsStableOnGround;
 			case Step.FruitDrop:
 				if (this.TryFindFruit(backendPosition))
@@ -155,7 +155,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
 						GameClient.RequestNpcTalk(this.goapNpcId);
 					}
 				}
-				else if (this.talkAttempts < 3 && Time.realtimeSinceStartup - this.talkSentAt > 5f
+				else if (this.talkAttempts < MaxTalkAttempts && Time.realtimeSinceStartup - this.talkSentAt > TalkResendSeconds
 					&& NetEntityUpdateHandler.TryGetNpcPosition(this.goapNpcId, out Vector3 pokedPosition))
 				{
 					this.talkAttempts++;
@@ -223,7 +223,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
 				// Besides the teleport, the other player must be seen within 6 units and at least
 				// 2 s must have passed since the step started.
 				return input.Teleports > this.teleportsBefore
-					&& RemotePlayerVisible(this.teleportToPlayer, 6f, input)
+					&& RemotePlayerVisible(this.teleportToPlayer, RemotePlayerReach, input)
 					&& Time.realtimeSinceStartup - this.stepStartedAt > 2f;
 		}
 
@@ -359,7 +359,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
 					return true;
 				}
 
-				if ((keyed ? rule == "too_far" : reply.Contains("zu weit entfernt")) && this.talkAttempts < 3 && !this.talkTeleportPending)
+				if ((keyed ? rule == "too_far" : reply.Contains("zu weit entfernt")) && this.talkAttempts < MaxTalkAttempts && !this.talkTeleportPending)
 				{
 					// The NPC moved away — get back and ask again.
 					Debug.Log(ClientTestAutomation.Tag + $"npc_talk_retry attempt={this.talkAttempts}");
@@ -413,7 +413,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
 				// Placement is retried at another spot until six attempts have been made.
 				if (this.step == Step.PlayerBlueprint && (siteKey == "occupied"
 					|| siteKey == "site_invalid" || siteKey == "out_of_range")
-					&& this.placeAttempts < 6)
+					&& this.placeAttempts < MaxPlaceAttempts)
 				{
 					// try the next free spot
 					this.retryPlaceAt = Time.realtimeSinceStartup + 1.2f;
@@ -461,7 +461,7 @@ public sealed partial class ClientTestAutomation : MonoBehaviour
 					return false;
 				}
 
-				if (this.step == Step.PlayerBlueprint && reply.Contains("kein Platz") && this.placeAttempts < 6)
+				if (this.step == Step.PlayerBlueprint && reply.Contains("kein Platz") && this.placeAttempts < MaxPlaceAttempts)
 				{
 					this.retryPlaceAt = Time.realtimeSinceStartup + 1.2f;
 					return false;

@@ -315,7 +315,7 @@ public sealed class DesignerBuildPanel : MonoBehaviour {
         GUILayout.EndScrollView(); GUILayout.EndVertical(); GUILayout.BeginVertical();
         GUILayout.Label(DesignerPlacement.Label(draft.Asset)); DrawModelInfo();
         Numeric("designer_scale", ref scaleText, .05f, 10);
-        Numeric("designer_height", ref heightText, -12, 12, "heightStep"); Numeric("designer_yaw", ref yawText, -180, 180, "yawStep");
+        Numeric("designer_height", ref heightText, -DesignerPlacement.MaxHeight, DesignerPlacement.MaxHeight, "heightStep"); Numeric("designer_yaw", ref yawText, -180, 180, "yawStep");
         Numeric("designer_pitch", ref pitchText, -180, 180); Numeric("designer_roll", ref rollText, -180, 180);
         var stepsValid = DesignerWorkflow.TryStep("yawStep", yawStepText, out _) && DesignerWorkflow.TryStep("heightStep", heightStepText, out _);
         // Saving steps stays disabled until the settings are synchronized and no defaults request

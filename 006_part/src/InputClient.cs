@@ -30,7 +30,7 @@ public class InputClient : MonoBehaviour
     public ExampleCharacterCamera CharacterCamera;
     private static InputClient? movementOwner;
     
-    readonly InputPayload[] _wireInputs = new InputPayload[1024];
+    readonly InputPayload[] _wireInputs = new InputPayload[BUFFER_SIZE];
     private MovementPrediction? _prediction;
     private int _structuresVersion = -1;
     private Vector3 _facing = Vector3.zero;

@@ -604,7 +604,7 @@ public static class NetEntityUpdateHandler
         if (step <= TeleportDistance) MaxSnapshotStep = Mathf.Max(MaxSnapshotStep, step);
 
         // Bounded logging of large per-snapshot steps without flooding the game log.
-        if (step > 5f && largeStepLogs < MaxLargeStepLogs)
+        if (step > LargeStepLogDistance && largeStepLogs < MaxLargeStepLogs)
         {
             largeStepLogs++;
             UnityLogger.Info($"[NetEntityUpdateHandler] large_npc_step id={data.worldEntityId};step={step:F2};" +

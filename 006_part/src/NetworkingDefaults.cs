@@ -177,7 +177,7 @@ public static class ServerProfiles
     /// <summary>Game server and release gateway on this machine.</summary>
     public static readonly ServerProfile Local = new(
         key: "local", label: "Localhost",
-        host: "localhost", port: 27017,
+        host: "localhost", port: NetworkingDefaults.TCP_SERVER_PORT,
         assetUrl: "http://127.0.0.1:5080/a/b/");
 
     /// <summary>The Dev server (also the default when nothing is chosen).</summary>
@@ -335,7 +335,7 @@ public static class ServerProfiles
             var lastAttempt = i == endpoints.Count - 1;
             // Only the last address may open server selection, so a failure on an earlier one
             // moves on silently.
-            if (GameClient.Connect(endpoint, 0, showServerSelectionOnFailure && lastAttempt))
+            if (GameClient.Connect(endpoint, NetworkingDefaults.UDP_CLIENT_PORT, showServerSelectionOnFailure && lastAttempt))
             {
                 Record($"{profile.Label}: {profile.Host} → {endpoint} TCP (Spielserver): verbunden");
                 return true;

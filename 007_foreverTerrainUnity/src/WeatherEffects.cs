@@ -11,7 +11,7 @@ namespace forever.Terrain.Unity
     {
         private ParticleSystem rain, snow, sand, steam;
         private Material material;
-        private readonly ParticleSystem.Particle[] steamParticles = new ParticleSystem.Particle[160];
+        private readonly ParticleSystem.Particle[] steamParticles = new ParticleSystem.Particle[EnvironmentVisibility.MaxSteamParticles];
         private WeatherSample weather;
         private float targetRain, targetSnow, targetFog, targetSand;
         private float rainIntensity, snowIntensity, fogDensity, sandIntensity;
@@ -83,11 +83,11 @@ namespace forever.Terrain.Unity
 
             // Probe 0 is the viewer's own point. Probes 1 to 8 sit 24 units out in the tangent
             // plane at 45° steps.
-            for (int i = 0; i < 9; i++)
+            for (int i = 0; i < EnvironmentVisibility.LavaProbeCount; i++)
             {
                 double angle = i * Math.PI / 4.0;
                 Vec3d probe = viewer + (i == 0 ? Vec3d.Zero :
-                    tangent * (24.0 * Math.Cos(angle)) + bitangent * (24.0 * Math.Sin(angle)));
+                    tangent * (EnvironmentVisibility.LavaProbeRadius * Math.Cos(angle)) + bitangent * (EnvironmentVisibility.LavaProbeRadius * Math.Sin(angle)));
                 Vec3d sample = probe.Normalized();
                 LavaProbesLastSample++;
                 int cell = terrain.Hydrology.CellAt(sample);
@@ -156,7 +156,7 @@ namespace forever.Terrain.Unity
             // Build places every emitter above the viewer. Sand instead fills a 24 x 12 x 24 box
             // centred on the viewer.
             var sandMain = sand.main;
-            sandMain.maxParticles = 360;
+            sandMain.maxParticles = EnvironmentVisibility.MaxSandParticles;
             var sandShape = sand.shape;
             sandShape.scale = new Vector3(24f, 12f, 24f);
             sandShape.position = Vector3.zero;
@@ -168,7 +168,7 @@ namespace forever.Terrain.Unity
             // stays over the rim where it is produced.
             steam = Build("LavaMist", new Color(0.65f, 0.66f, 0.68f, 0.3f), 1.8f, 6f, -2.6f, false);
             var steamMain = steam.main;
-            steamMain.maxParticles = 160;
+            steamMain.maxParticles = EnvironmentVisibility.MaxSteamParticles;
             // Live mist particles stay in place when the host moves; OnOriginShift corrects them
             // on a recentre.
             steamMain.simulationSpace = ParticleSystemSimulationSpace.World;

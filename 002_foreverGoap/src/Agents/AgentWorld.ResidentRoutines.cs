@@ -37,7 +37,7 @@ namespace forever.Goap.Agents
 
                     // && binds tighter than ||, so StillWanted is checked only after at least one
                     // cycle. Production stops after 4 cycles at most.
-                    if (produce.CompletedCycles >= 4 || !HasInputs(s, recipe) || produce.CompletedCycles > 0 && !StillWanted(s, recipe))
+                    if (produce.CompletedCycles >= MaxProduceCycles || !HasInputs(s, recipe) || produce.CompletedCycles > 0 && !StillWanted(s, recipe))
                     {
                         // Running out after one or more cycles ends the task without a failure
                         // reason.
@@ -402,7 +402,7 @@ namespace forever.Goap.Agents
             r.Sleeping = false;
         }
 
-        bool ConversationReady(Resident r) => !r.Sleeping && r.Record.Hunger < 0.55f && r.Record.Energy >= 0.15f;
+        bool ConversationReady(Resident r) => !r.Sleeping && r.Record.Hunger < AgentBrains.HungryThreshold && r.Record.Energy >= AgentBrains.TiredThreshold;
 
         /// <summary>
         /// The other resident must be idle or already in a conversation, and not already being

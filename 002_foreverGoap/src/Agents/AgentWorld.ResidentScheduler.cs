@@ -675,7 +675,7 @@ public sealed partial class AgentWorld
         var state = r.Record.SimulationState;
         bool ready = SchedulerReady(r);
         // Ready residents get priority 1 so they sort to the front; everyone else gets 0.
-        priority = ready ? 1 : 0;
+        priority = ready ? ReadyResidentPriority : NormalResidentPriority;
         // A NaN or infinite decision time is treated as due now.
         double wake = double.IsNaN(state.NextDecisionTimeHours) || double.IsInfinity(state.NextDecisionTimeHours)
             ? Hours : state.NextDecisionTimeHours;

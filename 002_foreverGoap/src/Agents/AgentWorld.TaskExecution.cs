@@ -135,11 +135,11 @@ public sealed partial class AgentWorld
                 {
                     if (!catalog.Strategy(r.Settlement.Record.StrategyId).AcceptsForeignBuilds
                         || !AgentBrains.SuitablePlayerHelper(r.Record.JobId) || r.Sleeping
-                        || r.Record.Hunger >= 0.55f || r.Record.Energy < 0.15f)
+                        || r.Record.Hunger >= AgentBrains.HungryThreshold || r.Record.Energy < AgentBrains.TiredThreshold)
                         return "unsuitable_helper";
-                    if (Vec3.Distance(r.Record.Position, picked.Record.Position) > 60) return "site_too_far";
+                    if (Vec3.Distance(r.Record.Position, picked.Record.Position) > AgentBrains.PlayerHelpRadius) return "site_too_far";
                     if (r.Settlement.Residents.Count(x => x.Task?.Kind == "construct"
-                        && x.Task.SiteId == picked.Record.Id) >= 2) return "enough_helpers";
+                        && x.Task.SiteId == picked.Record.Id) >= AgentBrains.MaxPlayerSiteHelpers) return "enough_helpers";
                     if (NextPlayerConstructionCost(r.Settlement, picked) < 0) return "missing_surplus";
                 }
                 if (!HasTools(r.Settlement, picked.Blueprint)) return "missing_tool";

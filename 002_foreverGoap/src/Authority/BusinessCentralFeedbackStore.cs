@@ -141,7 +141,7 @@ namespace forever.Goap.Authority
                 {
                     RequestId = request.RequestId,
                     Offset = request.Offset,
-                    HasMore = rows.Count > 20 && request.Offset < 980
+                    HasMore = rows.Count > FeedbackProtocol.PageSize && request.Offset < FeedbackProtocol.MaxOffset
                 };
                 foreach (var token in rows)
                 {
@@ -151,7 +151,7 @@ namespace forever.Goap.Authority
                         throw new InvalidDataException("Feedback history ownership mismatch.");
                     // Rows after the first 20 still go through the ownership check above but are
                     // not added.
-                    if (result.Items.Count == 20) continue;
+                    if (result.Items.Count == FeedbackProtocol.PageSize) continue;
                     if (!Guid.TryParse(token.Value<string>("id"), out var id) || id == Guid.Empty)
                         throw new InvalidDataException("Invalid feedback history identity.");
                     result.Items.Add(new FeedbackHistoryItem

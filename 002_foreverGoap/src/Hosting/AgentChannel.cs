@@ -120,7 +120,7 @@ namespace forever.Goap.Hosting
     {
         public string HostId = "goap-host";
         public string BindAddress = "127.0.0.1";
-        public int Port = 7790;
+        public int Port = AgentProtocol.DefaultPort;
         public PartitionMode Mode;
         public int BucketSize = 25;
         public double TickHz = 10;

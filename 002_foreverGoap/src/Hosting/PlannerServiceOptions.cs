@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using forever.Goap.Protocol;
 
 namespace forever.Goap.Hosting;
 
@@ -8,7 +9,7 @@ namespace forever.Goap.Hosting;
 /// identity, and the roles it volunteers to serve.</summary>
 public sealed class PlannerServiceOptions {
     public string Host = "127.0.0.1";
-    public int Port = 7790;
+    public int Port = AgentProtocol.DefaultPort;
     /// <summary>
     /// Including the process id keeps two services on one machine distinct.
     /// </summary>
