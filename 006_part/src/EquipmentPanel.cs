@@ -478,6 +478,13 @@ public sealed class EquipmentPanel : MonoBehaviour
                 status = "";
             }
         }
+        // Unscaled time keeps the 20 second limit independent of Time.timeScale.
+        if (pending != Guid.Empty && Time.unscaledTime - sentAt > 20f)
+        {
+            pending = Guid.Empty;
+            status = Localization.Ui("equipment_unconfirmed");
+            SimpleChatHandler.AddWarning(status);
+        }
         // The inventory key toggles the panel. Escape only closes it, and not while a keyboard
         // modal has focus.
         if (ClientInputFocus.CanSwitchMenus && !WorldMap.IsOpen && !GlobeView.IsOpen && Input.GetKeyDown(KeyBindings.Get("inventory"))) Toggle();
@@ -492,13 +499,6 @@ public sealed class EquipmentPanel : MonoBehaviour
         {
             lastRelease = "unseen_release";
             CancelDrag();
-        }
-        // Unscaled time keeps the 20 second limit independent of Time.timeScale.
-        if (pending != Guid.Empty && Time.unscaledTime - sentAt > 20f)
-        {
-            pending = Guid.Empty;
-            status = Localization.Ui("equipment_unconfirmed");
-            SimpleChatHandler.AddWarning(status);
         }
     }
 

@@ -70,7 +70,7 @@ namespace forever.Networking.NetworkPacket
         public void AddFlag(PacketFlags flag) => SetFlag(flag, true);
 
         /// <summary>
-        /// Clearing removes every bit of flag, including bits shared with other values.
+        /// Clearing removes every bit of flag and leaves the other flags set.
         /// </summary>
         public void SetFlag(PacketFlags flag, bool setOrUnset)
         {

@@ -157,8 +157,8 @@ namespace forever.Networking.NetworkPacket
         None = 0,
         Reliable = 1,
         TransactionBegin = 2,
-        TransactionEnd = 3,
-        BufferRequest = 4,
-        DestroyImmediate = 5
+        TransactionEnd = 4,
+        BufferRequest = 8,
+        DestroyImmediate = 16
     }
 }

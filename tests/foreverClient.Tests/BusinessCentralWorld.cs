@@ -12,13 +12,18 @@ namespace forever.Client.Tests;
 /// </summary>
 public sealed class BusinessCentralWorld : IDisposable
 {
-    private readonly BusinessCentralStandIn standIn;
+    private BusinessCentralStandIn standIn;
+    private readonly Guid company = Guid.NewGuid();
+    private readonly string? dataFile;
     public readonly string OptionsFile = Path.GetTempFileName();
 
-    public BusinessCentralWorld()
+    public BusinessCentralWorld() : this(null) { }
+
+    /// <summary>With a data file, the stand-in keeps its rows across an <see cref="Outage"/>.</summary>
+    internal BusinessCentralWorld(string? dataFile)
     {
-        var company = Guid.NewGuid();
-        standIn = BusinessCentralStandIn.StartAsync("forever", "test", company).GetAwaiter().GetResult();
+        this.dataFile = dataFile;
+        standIn = BusinessCentralStandIn.StartAsync("forever", "test", company, dataFile).GetAwaiter().GetResult();
         File.WriteAllText(OptionsFile, new JObject
         {
             ["BcServerFqdn"] = "127.0.0.1", ["BcServerInstance"] = "BC", ["BcServerODataPort"] = standIn.Port.ToString(),
@@ -35,11 +40,20 @@ public sealed class BusinessCentralWorld : IDisposable
     public string Settlement => settlement ??= System.Text.RegularExpressions.Regex.Match(World.WaitFor("first settlement '", 120), "'(.+)'").Groups[1].Value;
     private string? settlement;
 
+    /// <summary>Business Central is away while <paramref name="during"/> runs, then back on its port with its rows.</summary>
+    public void Outage(Action during)
+    {
+        standIn.DisposeAsync().AsTask().GetAwaiter().GetResult();
+        during();
+        standIn = BusinessCentralStandIn.StartAsync("forever", "test", company, dataFile, "https://127.0.0.1:" + standIn.Port).GetAwaiter().GetResult();
+    }
+
     public void Dispose()
     {
         World.Dispose();
         standIn.DisposeAsync().AsTask().GetAwaiter().GetResult();
         File.Delete(OptionsFile);
+        if (dataFile != null) File.Delete(dataFile);
     }
 }
 

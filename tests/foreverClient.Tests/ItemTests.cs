@@ -46,6 +46,18 @@ public class ItemTests
     }
 
     [Fact]
+    public void AnInventoryRequestLeftUnansweredWhileTheWindowIsClosedDoesNotLockIt()
+    {
+        using var own = new BusinessCentralWorld(Path.Combine(Path.GetTempPath(), "forever-bc-" + Guid.NewGuid() + ".json"));
+        using var uma = own.World.Join("uma", "secret123", "Uma Unanswered");
+        // Opened while Business Central is away, the snapshot is never answered; the window is closed within the 20 s limit.
+        own.Outage(() => { uma.Do("key I", "key I"); Thread.Sleep(2000); });
+        Thread.Sleep(21000);
+        uma.Do("key I");
+        Assert.Contains(Shown.Ui("inventory_empty"), Screen(uma, Shown.Ui("inventory_empty")));
+    }
+
+    [Fact]
     public void AnEquippedItemIsInTheHandAndAFullSlotIsRefusedWithTheAuthoritysReason()
     {
         using var admin = world.Join("admin", "secret123", "Ada Admin");

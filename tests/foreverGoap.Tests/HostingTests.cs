@@ -193,6 +193,7 @@ public class HostingTests
         request.ContractVersion = 2;
         request.ActorId = request.GoapCommandId = Guid.NewGuid();
         request.RecipeId = "break_stone";
+        request.CommandId = StableOperationId.ResourceHarvest(request.WorldSeed, request.ActorId, request.GoapCommandId, rock.Id);
         request.ValidateContract();
 
         var receipt = Answer<ResourceHarvestResult>(done => adapter.Harvest(request, done));
@@ -203,6 +204,13 @@ public class HostingTests
         another.CommandId = Guid.NewGuid();
         var gone = Answer<ResourceHarvestResult>(done => adapter.Harvest(another, done));
         Assert.Equal((false, "resource_gone"), (gone.Succeeded, gone.ReasonCode));
-        Assert.NotEqual(rock.Id, Answer<ResourceNode>(done => adapter.FindResource(new List<string> { "Rock" }, site, 260, Array.Empty<string>(), done))?.Id);
+        var next = Answer<ResourceNode>(done => adapter.FindResource(new List<string> { "Rock" }, site, 260, Array.Empty<string>(), done));
+        Assert.NotEqual(rock.Id, next?.Id);
+        // The same actor and command harvest a second source under an operation id of its own.
+        var second = next!.HarvestRequest!.Copy();
+        (second.ContractVersion, second.ActorId, second.GoapCommandId, second.RecipeId) = (2, request.ActorId, request.GoapCommandId, "break_stone");
+        second.CommandId = StableOperationId.ResourceHarvest(second.WorldSeed, second.ActorId, second.GoapCommandId, next.Id);
+        var taken = Answer<ResourceHarvestResult>(done => adapter.Harvest(second, done));
+        Assert.Equal((true, second.Fingerprint()), (taken.Succeeded, taken.RequestFingerprint));
     }
 }

@@ -99,7 +99,7 @@ public class ClientNetworkingTests
         NetworkPacketType: INPUT=5 InventoryContainerData=15 BuildingStructureIntent=78 BuildingResultAck=80
         Packets: ChatMessage=1 TerrainEcologyData=3 EntityMoved=6 NpcUpdate=10 TerrainChunkUnload=19 StateSync=69 ServerStopping=71
         PacketTypes: Log=1 TrySpawnObject=7 DespawnGameObject=12 AddInventoryItems=15 BuildableAssets=18
-        NetworkPacketFlags: reliable=1 first=2 final=3";
+        NetworkPacketFlags: reliable=1 first=2 final=4";
 
     [Fact]
     public void EveryClientSpellingNamesTheNumberOfTheGapList()

@@ -12,6 +12,12 @@ public class PacketTests
         var back = NetworkPacketSerializer.FromBytes(packet.ToBytes());
         Assert.Equal(42, back.Tick);
         Assert.Equal("hallo", Encoding.UTF8.GetString(back.PacketData));
+        // A reliable first chunk is not also the last, and clearing one flag keeps the others.
+        back.AddFlag(PacketFlags.Reliable);
+        back.AddFlag(PacketFlags.TransactionBegin);
+        Assert.False(NetworkPacketSerializer.FromBytes(back.ToBytes()).HasFlag(PacketFlags.TransactionEnd));
+        back.SetFlag(PacketFlags.TransactionEnd, false);
+        Assert.True(back.HasFlag(PacketFlags.Reliable) && back.HasFlag(PacketFlags.TransactionBegin));
 
         var second = new NetworkPacket { PacketType = (int)PacketType.Teleport, Tick = 43 }.ToBytes();
         var stream = new MemoryStream();

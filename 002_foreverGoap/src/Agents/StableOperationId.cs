@@ -21,8 +21,8 @@ namespace forever.Goap.Agents
             if (string.IsNullOrWhiteSpace(sourceId)) throw new ArgumentException("Source ID is required.", nameof(sourceId));
             // The name uses invariant formatting and "N" GUIDs so the same inputs hash the same
             // bytes on every machine and locale. The version tag in the name separates schemes.
-            return CreateV5(ReservationNamespace, string.Join("|", "resource-harvest:v2",
-                worldSeed.ToString(CultureInfo.InvariantCulture), actorId.ToString("N"), commandId.ToString("N")));
+            return CreateV5(ReservationNamespace, string.Join("|", "resource-harvest:v3",
+                worldSeed.ToString(CultureInfo.InvariantCulture), actorId.ToString("N"), commandId.ToString("N"), sourceId));
         }
 
         /// <summary>Creates a distinct, stable ID for each operation sequence of one harvest.
